@@ -1,0 +1,12 @@
+namespace CydeLix.Engines.AutoBeast.Platform;
+
+/// <summary>
+/// The single abstraction every external executable goes through.
+/// </summary>
+public interface IProcessRunner
+{
+    /// <param name="fileName">Executable name or file path.</param>
+    /// <param name="arguments">Raw native command tail (for tools whose switches are space-delimited by design).</param>
+    Task<ProcessResult> RunAsync(string fileName, string arguments, TimeSpan timeout,
+        CancellationToken ct = default);
+}

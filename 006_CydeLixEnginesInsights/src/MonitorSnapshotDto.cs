@@ -1,0 +1,18 @@
+namespace CydeLix.Engines.Insights;
+
+public sealed record MonitorSnapshotDto
+{
+    public long TimestampMs { get; init; }
+    /// <summary>
+    /// Null when no CPU reading was taken; the lists below default to empty instead.
+    /// </summary>
+    public MonitorCpu? Cpu { get; init; }
+    public MonitorMemory? Memory { get; init; }
+    public IReadOnlyList<MonitorGpu> Gpus { get; init; } = Array.Empty<MonitorGpu>();
+    public IReadOnlyList<MonitorDisk> Disks { get; init; } = Array.Empty<MonitorDisk>();
+    public IReadOnlyList<MonitorTemp> Temps { get; init; } = Array.Empty<MonitorTemp>();
+    /// <summary>
+    /// A snapshot built without a score reads as 100, not 0.
+    /// </summary>
+    public double HealthScore { get; init; } = 100;
+}

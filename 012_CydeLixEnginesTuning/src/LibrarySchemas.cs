@@ -1,0 +1,8 @@
+namespace CydeLix.Engines.Tuning;
+
+public enum LlmProvider { Ollama, Lmstudio, OpenaiCompatible }
+
+/// <summary>
+/// Ordered from least to most risky, so comparisons by declared order are meaningful.
+/// </summary>
+public enum RiskTier { Safe, Low, Medium, High }
