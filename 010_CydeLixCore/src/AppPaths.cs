@@ -65,11 +65,15 @@ public sealed class AppPaths
     public string Profiles => Path.Combine(Root, "profiles");
 
     /// <summary>
-    /// A plain prefix test, so a sibling such as "CydeLixOld" also matches; comparison ignores
-    /// case.
+    /// The root itself or anything below it; a sibling such as "CydeLixOld" does not match.
+    /// Comparison ignores case.
     /// </summary>
-    public bool IsOwnPath(string path) =>
-        path.StartsWith(Root, StringComparison.OrdinalIgnoreCase);
+    public bool IsOwnPath(string path)
+    {
+        var root = Path.TrimEndingDirectorySeparator(Root);
+        return path.StartsWith(root, StringComparison.OrdinalIgnoreCase) &&
+               (path.Length == root.Length || path[root.Length] is '\\' or '/');
+    }
 }
 
 public sealed record LegacyFolderMigration(string From, string To, bool Moved, string? Error)

@@ -19,6 +19,8 @@ public enum AuditActor
     Profile,
     Scheduler,
     Copilot,
+    /// <summary>The app acting on its own (background guards, vault expiry, updates).</summary>
+    Service,
 }
 
 public enum AuditOutcome
@@ -28,6 +30,8 @@ public enum AuditOutcome
     Skipped,
     DryRun,
     Partial,
+    Cancelled,
+    Warning,
 }
 
 /// <summary>One immutable audit record.</summary>
@@ -70,7 +74,7 @@ public sealed class AuditLog
     public event Action<AuditEntry>? Appended;
 
     public AuditEntry Append(string action, string? target = null, AuditOutcome outcome = AuditOutcome.Success,
-        long? bytes = null, string? details = null, AuditActor actor = AuditActor.User)
+        long? bytes = null, string? detail = null, AuditActor actor = AuditActor.User)
     {
         var e = new AuditEntry
         {
@@ -81,7 +85,7 @@ public sealed class AuditLog
             Target = target,
             Outcome = outcome,
             Bytes = bytes,
-            Details = details,
+            Details = detail,
         };
         lock (_gate)
         {

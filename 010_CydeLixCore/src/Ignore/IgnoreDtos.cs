@@ -19,7 +19,7 @@ public sealed record IgnoreEntry
     /// <summary>
     /// Defaults to Filter when not set, so entries created without a mode behave as filters.
     /// </summary>
-    public IgnoreMode Mode { get; init; } = IgnoreMode.Filter;
+    public IgnoreMode Mode { get; init; } = IgnoreMode.Ignore;
     public string? Note { get; init; }
     public DateTime CreatedUtc { get; init; }
     public string? Source { get; init; }

@@ -588,6 +588,17 @@ internal sealed class IgnoreRuleSet
         return MatchPrepared(s, isDirectory);
     }
 
+    /// <summary>
+    /// The directory walker's form: the parent folder and the entry's name, joined with a
+    /// separator unless the parent already ends in one.
+    /// </summary>
+    public IgnoreEntry? Match(ReadOnlySpan<char> parent, ReadOnlySpan<char> name, bool isDirectory)
+    {
+        if (IsEmpty || parent.IsEmpty && name.IsEmpty) return null;
+        bool joined = parent.IsEmpty || parent[^1] is '\\' or '/';
+        return Match(joined ? string.Concat(parent, name) : string.Concat(parent, "\\", name), isDirectory);
+    }
+
     public IgnoreEntry? MatchPrepared(ReadOnlySpan<char> s, bool isDirectory)
     {
         // Every containing folder, shortest first, then the exact path itself.

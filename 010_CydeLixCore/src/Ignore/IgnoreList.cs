@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using CydeLix.Core.Logging;
 using CydeLix.Core.Rpc;
-using CydeLix.Core.Scan;
 
 namespace CydeLix.Core.Ignore;
 

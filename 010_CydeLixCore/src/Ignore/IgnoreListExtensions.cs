@@ -1,4 +1,3 @@
-using CydeLix.Core.Scan;
 
 namespace CydeLix.Core.Ignore;
 
@@ -35,6 +34,16 @@ public static partial class IgnoreListExtensions
     }
 
     return false;
+  }
+
+  /// <summary>
+  /// Unchecked while the list file cannot be read, Protected when an entry lies strictly inside the
+  /// directory, else Clear.
+  /// </summary>
+  public static IgnoreInside CheckInside(this IIgnoreList list, string directory)
+  {
+    if (list is IgnoreList { LoadError: not null }) return IgnoreInside.Unchecked;
+    return list.ContainsProtectedPath(directory) ? IgnoreInside.Protected : IgnoreInside.Clear;
   }
 
   /// <summary>

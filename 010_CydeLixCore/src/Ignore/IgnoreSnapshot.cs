@@ -163,4 +163,15 @@ internal sealed partial class IgnoreSnapshot
         var name = sep < 0 ? key : key[(sep + 1)..];
         return !name.IsEmpty && NameMatches(_programNames, name);
     }
+
+    /// <summary>
+    /// Stored bare names always end in ".exe"; a process name given without an extension is
+    /// tried with it too.
+    /// </summary>
+    private static bool NameMatches(SpanMap<IgnoreEntry>? names, ReadOnlySpan<char> name)
+    {
+        if (names is null) return false;
+        if (names.TryGet(name, out _)) return true;
+        return !name.Contains('.') && names.TryGet(string.Concat(name, ".exe"), out _);
+    }
 }

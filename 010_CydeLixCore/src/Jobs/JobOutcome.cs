@@ -30,7 +30,7 @@ public sealed class JobOutcome
     }
 
     /// <summary>Counts a failure; only the first errors are kept in detail.</summary>
-    public void Fail(string path, string message, string? code = null)
+    public void Fail(string? path, string message, string? code = null)
     {
         // Failed always counts every failure, even past the cap, so totals stay exact.
         Failed++;

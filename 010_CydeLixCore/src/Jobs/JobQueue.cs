@@ -8,4 +8,4 @@ public enum JobKind { Clean, Duplicates, Archive, Debloat, Revert, RestorePoint,
 /// <summary>
 /// Running is the only status that is not final.
 /// </summary>
-public enum JobStatus { Running, Completed, Failed, Cancelled }
+public enum JobStatus { Running, Succeeded, Failed, Cancelled }

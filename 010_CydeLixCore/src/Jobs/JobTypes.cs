@@ -17,6 +17,6 @@ public sealed record JobProgress
 }
 
 /// <summary>
-/// Path is the item that failed; a crashed job reports null here despite the non-nullable type.
+/// Path is the item that failed; a crashed job reports null here.
 /// </summary>
-public sealed record JobError(string Path, string Message, string? Code = null);
+public sealed record JobError(string? Path, string Message, string? Code = null);

@@ -6,5 +6,5 @@ public interface IEventSink
     /// eventName identifies the event for the receiver, and payload is whatever object goes with
     /// it.
     /// </summary>
-    void Publish(string eventName, object payload);
+    void Publish(string eventName, object? payload);
 }

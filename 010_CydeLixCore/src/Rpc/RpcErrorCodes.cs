@@ -10,7 +10,7 @@ public static class RpcErrorCodes
     public const int InvalidRequest = -32600;
     public const int MethodNotFound = -32601;
     public const int InvalidParams = -32602;
-    public const int Internal = -32603;
+    public const int InternalError = -32603;
     /// <summary>
     /// -32000 to -32099 is the reserved server-error range. The application's own codes count down
     /// from -32000.

@@ -15,7 +15,7 @@ public interface IQuarantineVault
 
     /// <summary>Возвращает записи на прежние пути. Возвращает id восстановленных.</summary>
     Task<IReadOnlyList<string>> RestoreAsync(IEnumerable<string> ids,
-        IProgress<(int done, int total)>? progress = null, CancellationToken ct = default);
+        IProgress<(int Done, int Total)>? progress = null, CancellationToken ct = default);
 
     /// <summary>Удаляет записи карантина насовсем. Возвращает байты, освобождённые в карантине.</summary>
     Task<long> PurgeAsync(IEnumerable<string> ids, CancellationToken ct = default);

@@ -10,8 +10,8 @@ public interface IRestorePointService
     Task<IReadOnlyList<RestorePoint>> ListAsync(CancellationToken ct = default);
 
     /// <summary>Создаёт новую точку восстановления с указанным описанием.</summary>
-    Task<RestorePoint> CreateAsync(string description, CancellationToken ct = default);
+    Task<RestorePoint?> CreateAsync(string description, CancellationToken ct = default);
 
     /// <summary>Создаёт точку, только если свежей ещё нет.</summary>
-    Task<RestorePoint> EnsureRecentAsync(string description, CancellationToken ct = default);
+    Task<RestorePoint?> EnsureRecentAsync(string description, CancellationToken ct = default);
 }

@@ -16,9 +16,9 @@ public sealed record QuarantineItem
     public DateTime ExpiresUtc { get; init; }
     public QuarantineSource Source { get; init; }
     /// <summary>
-    /// An empty CategoryId means no category is recorded.
+    /// Null when no category is recorded (only Cleaner items carry one).
     /// </summary>
-    public string CategoryId { get; init; } = "";
+    public string? CategoryId { get; init; }
     public bool IsDirectory { get; init; }
     public bool Restorable { get; init; } = true;
 }

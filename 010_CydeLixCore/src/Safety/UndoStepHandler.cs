@@ -13,7 +13,7 @@ namespace CydeLix.Core.Safety;
 public delegate Task<UndoHandlerResult> UndoHandler(
     UndoEntry entry,
     IReadOnlyList<UndoStep> steps,
-    string quarantineBatchId,
+    string? quarantineBatchId,
     CancellationToken ct);
 
 /// <summary>

@@ -4,14 +4,6 @@ using CydeLix.Core.Rpc;
 
 namespace CydeLix.Core.Settings;
 
-public enum ThemeMode { Dark, Light, System }
-public enum UiDensity { Comfortable, Compact }
-public enum MotionMode { Full, Reduced, Off }
-public enum RenderQuality { Balanced, Performance, Ultra }
-public enum ColorBlindMode { Off, Protanopia, Deuteranopia, Tritanopia }
-
-public enum SafetyTier { Conservative, Balanced, Regular }
-
 public sealed record AppSettings
 {
     public ThemeMode Theme { get; init; } = ThemeMode.Dark;
@@ -20,7 +12,7 @@ public sealed record AppSettings
     public MotionMode Motion { get; init; } = MotionMode.Full;
     public RenderQuality RenderQuality { get; init; } = RenderQuality.Balanced;
     public double FontScale { get; init; } = 1.0;            // 0.85 - 1.6
-    public ColorBlindMode ColorBlindMode { get; init; } = ColorBlindMode.Off;
+    public ColorBlindMode ColorBlindMode { get; init; } = ColorBlindMode.None;
 
     public SafetyTier SafetyTier { get; init; } = SafetyTier.Balanced;
     public bool QuarantineByDefault { get; init; } = true;
