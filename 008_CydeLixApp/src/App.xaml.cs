@@ -59,10 +59,10 @@ public partial class App : Application
         _options = options;
         _instance = instance;
         _hostOptions = new HostOptions(
-            AppUrl: dev.Url,
-            WwwrootPath: Path.Combine(AppContext.BaseDirectory, "wwwroot"),
-            WebViewUserDataPath: Path.Combine(services.Paths.Cache, "webview2"),
-            WindowStatePath: Path.Combine(services.Paths.Root, "window.json"),
+            DevUrl: dev.Url,
+            WwwRoot: Path.Combine(AppContext.BaseDirectory, "wwwroot"),
+            UserDataFolder: Path.Combine(services.Paths.Cache, "webview2"),
+            PlacementPath: Path.Combine(services.Paths.Root, "window.json"),
             DevToolsPort: dev.DevToolsPort);
         _integration = new ShellIntegration(ExecutablePath);
         InitializeComponent();
@@ -190,12 +190,12 @@ public partial class App : Application
                 var recentWork = BackgroundActivity.IsBusy(
                     _background?.LastWorkMs ?? 0, Environment.TickCount64, activeJob);
                 return new BackgroundInputs(
-                    Efficiency: _services.Settings.Current.EfficiencyMode,
-                    Minimized: window.WindowState == WindowState.Minimized,
-                    Hidden: !window.IsVisible,
+                    Enabled: _services.Settings.Current.EfficiencyMode,
+                    WindowMinimized: window.WindowState == WindowState.Minimized,
+                    WindowHidden: !window.IsVisible,
                     Busy: recentWork);
             },
-            idleDelay: null);
+            delay: null);
         _background = controller;
         window.PresenceChanged += controller.Refresh;
         _bridge.WorkActivity += controller.NotifyWork;
@@ -223,15 +223,15 @@ public partial class App : Application
                 out var plainHttpAllowed);
             var options = new UpdateServiceOptions(
                 CurrentVersion: Platform.Version,
-                ManifestUrl: explicitManifest,
-                StagingRoot: UpdateStaging.Root(_services.Paths.Root, getEnv),
-                AppRoot: AppContext.BaseDirectory.TrimEnd('\\'),
+                ManifestUri: explicitManifest,
+                UpdatesRoot: UpdateStaging.Root(_services.Paths.Root, getEnv),
+                AppDirectory: AppContext.BaseDirectory.TrimEnd('\\'),
                 DisabledByEnvironment: UpdateUrls.IsDisabledByEnvironment(getEnv),
                 FirstCheckDelay: UpdateServiceOptions.DefaultFirstCheckDelay,
                 CheckInterval: UpdateServiceOptions.DefaultCheckInterval,
                 Countdown: UpdateServiceOptions.DefaultCountdown,
-                DiskSpaceMargin: 0.10,
-                UpdatedFromVersion: _options.UpdatedFrom,
+                JitterFraction: 0.10,
+                UpdatedFrom: _options.UpdatedFrom,
                 UpdateFailed: _options.UpdateFailed);
             var hooks = new UpdateHostHooks
             {
@@ -344,7 +344,7 @@ public partial class App : Application
                  "while CydeLix has administrator rights; waiting for confirmation in the window.");
         _services.Audit.Append("profiles.run", profileId, AuditOutcome.Skipped, null,
             $"Forwarded run request from a non-elevated process (pid {launch.ProcessId}) needs confirmation " +
-            "because CydeLix is elevated", AuditActor.Local);
+            "because CydeLix is elevated", AuditActor.User);
         _tray?.ShowBalloon("Confirm profile run",
             "\"" + profileId + "\" was asked to run while CydeLix has administrator rights. " +
             "Confirm it in the window.",
@@ -373,7 +373,7 @@ public partial class App : Application
                 Log.Warn($"Profile {opts.RunProfileId} skipped: profile {_options.RunProfileId} is already running.");
                 _services.Audit.Append("profiles.run", opts.RunProfileId,
                     AuditOutcome.Skipped, null,
-                    "Skipped: profile \"" + _options.RunProfileId + "\" is already running", AuditActor.ScheduledTask);
+                    "Skipped: profile \"" + _options.RunProfileId + "\" is already running", AuditActor.Scheduler);
                 break;
             default:
                 // Any other forwarded launch is kept and replayed once the headless run ends; a
@@ -564,7 +564,7 @@ public partial class App : Application
             throw new RpcException(RpcErrorCodes.InternalError,
                 "CydeLix could not be restarted as administrator: " + ex.Message);
         }
-        _services.Audit.Append("app.restartElevated", ExecutablePath, AuditOutcome.Succeeded,
+        _services.Audit.Append("app.restartElevated", ExecutablePath, AuditOutcome.Success,
             null, "Restarted with administrator rights", AuditActor.User);
         // Hand the single-instance mutex to the elevated process before this instance goes away.
         Dispatcher.Invoke(_instance.Release);

@@ -5,7 +5,7 @@ namespace CydeLix.App;
 /// virtual host; development navigates to the given live URL.
 /// </summary>
 internal sealed record HostOptions(
-    string DevUrl,
+    string? DevUrl,
     string WwwRoot,
     string UserDataFolder,
     string PlacementPath,
@@ -24,6 +24,6 @@ internal sealed record HostOptions(
     /// Trimmed DevUrl avoids navigation failing on stray spaces.
     /// </summary>
     public string StartUrl => IsDev
-        ? DevUrl.Trim()
+        ? DevUrl!.Trim()
         : $"{AppOrigin}/index.html";
 }

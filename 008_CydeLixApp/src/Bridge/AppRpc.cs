@@ -277,7 +277,7 @@ internal sealed class AppRpc
                 Platform.RequireSameUser("Changing Start with Windows");
                 _app.Integration.SetStartWithWindows(after.StartWithWindows);
                 _services.Audit.Append("app.startWithWindows", @"Software\Microsoft\Windows\CurrentVersion\Run",
-                    AuditOutcome.Modified, null, after.StartWithWindows ? "enabled" : "disabled");
+                    AuditOutcome.Success, null, after.StartWithWindows ? "enabled" : "disabled");
             }
             catch (Exception ex) { problems.Add(ex); after = _services.Settings.Update(s => s with { StartWithWindows = before.StartWithWindows }); }
         }
@@ -288,7 +288,7 @@ internal sealed class AppRpc
                 Platform.RequireSameUser("Changing the Explorer context menu");
                 _app.Integration.SetContextMenu(after.ContextMenuIntegration);
                 _services.Audit.Append("app.contextMenu", @"Software\Classes\Directory\shell\CydeLix",
-                    AuditOutcome.Modified, null, after.ContextMenuIntegration ? "installed" : "removed");
+                    AuditOutcome.Success, null, after.ContextMenuIntegration ? "installed" : "removed");
             }
             catch (Exception ex) { problems.Add(ex); after = _services.Settings.Update(s => s with { ContextMenuIntegration = before.ContextMenuIntegration }); }
         }
@@ -332,7 +332,7 @@ internal sealed class AppRpc
             {
                 Platform.RequireSameUser("Changing Start with Windows");
                 _app.Integration.SetStartWithWindows(startup);
-                _services.Audit.Append("app.startWithWindows", @"Software\Microsoft\Windows\CurrentVersion\Run", AuditOutcome.Modified, null, startup ? "enabled" : "disabled");
+                _services.Audit.Append("app.startWithWindows", @"Software\Microsoft\Windows\CurrentVersion\Run", AuditOutcome.Success, null, startup ? "enabled" : "disabled");
             }
             catch (Exception ex) { problems.Add(ex); }
         }
@@ -342,7 +342,7 @@ internal sealed class AppRpc
             {
                 Platform.RequireSameUser("Changing the Explorer context menu");
                 _app.Integration.SetContextMenu(menu);
-                _services.Audit.Append("app.contextMenu", @"Software\Classes\Directory\shell\CydeLix", AuditOutcome.Modified, null, menu ? "installed" : "removed");
+                _services.Audit.Append("app.contextMenu", @"Software\Classes\Directory\shell\CydeLix", AuditOutcome.Success, null, menu ? "installed" : "removed");
             }
             catch (Exception ex) { problems.Add(ex); }
         }
@@ -360,7 +360,7 @@ internal sealed class AppRpc
                     var removed = _app.Integration.RemoveForeignStartupEntry();
                     if (removed != null)
                         _services.Audit.Append("app.startWithWindows", @"Software\Microsoft\Windows\CurrentVersion\Run",
-                            AuditOutcome.Modified, null, $"removed a startup entry CydeLix did not write ({removed.Scope}): {removed.Name} = {removed.Command}");
+                            AuditOutcome.Success, null, $"removed a startup entry CydeLix did not write ({removed.Scope}): {removed.Name} = {removed.Command}");
                 }
             }
             catch (Exception ex) { problems.Add(ex); }
@@ -421,7 +421,7 @@ internal sealed class AppRpc
 
             // The audit records the byte count of the UTF-8 text, matching the encoding just
             // written.
-            _services.Audit.Append("app.exportFile", dlg.FileName, AuditOutcome.Completed, Encoding.UTF8.GetByteCount(p.Content));
+            _services.Audit.Append("app.exportFile", dlg.FileName, AuditOutcome.Success, Encoding.UTF8.GetByteCount(p.Content));
             return new ExportFileResult(dlg.FileName, false);
         }, DispatcherPriority.Normal);
     }

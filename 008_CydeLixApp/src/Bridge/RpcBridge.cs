@@ -175,8 +175,8 @@ internal sealed class RpcBridge : IEventSink, IDisposable
             if (parsed.Id is { } badId)
             {
                 var code = parsed.Status == JsonRpcParseStatus.ParseError
-                    ? JsonRpc.ParseError
-                    : JsonRpc.InvalidRequest;
+                    ? RpcErrorCodes.ParseError
+                    : RpcErrorCodes.InvalidRequest;
                 Post(JsonRpc.Error(badId, code, parsed.Error ?? "Malformed request."));
             }
 
@@ -207,7 +207,7 @@ internal sealed class RpcBridge : IEventSink, IDisposable
             catch (Exception ex)
             {
                 var (code, message, data) = JsonRpc.MapException(ex, request.Method);
-                if (code == JsonRpc.InternalError) Log.Error("RPC " + request.Method + " failed", ex);
+                if (code == RpcErrorCodes.InternalError) Log.Error("RPC " + request.Method + " failed", ex);
                 else if (code != -32000) Log.Debug($"RPC {request.Method} → {code}: {message}");
 
                 if (request.Id is { } errorId)

@@ -6,4 +6,4 @@ namespace CydeLix.App.Host;
 /// and executable path.
 /// </summary>
 internal sealed record ForwardedLaunch(string[] Args, bool ClientElevated, int IntegrityRid,
-    uint ProcessId, string ImagePath);
+    uint ProcessId, string? ImagePath);

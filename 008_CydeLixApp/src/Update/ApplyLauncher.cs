@@ -5,16 +5,6 @@ using CydeLix.Core.Safety;
 
 namespace CydeLix.App.Update;
 
-/// <summary>Result of trying to start the applier.</summary>
-public enum ApplyStartOutcome
-{
-    /// <summary>The applier is running.</summary>
-    Started = 1,
-
-    /// <summary>Windows refused to run it.</summary>
-    Failed = 2,
-}
-
 /// <summary>
 /// Starts the applier <i>before</i> the current build exits.
 /// </summary>

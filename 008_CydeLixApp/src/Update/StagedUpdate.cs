@@ -241,7 +241,7 @@ internal static class UpdateStaging
             // Run the full decision again: the key may have moved, and an
             // older ready.json must not install a downgrade.
             var decision = UpdatePolicy.Evaluate(manifest, currentVersion, verifier);
-            if (decision.Verdict != UpdateVerdict.Available)
+            if (decision.Verdict != UpdateVerdict.Newer)
             {
                 log?.Invoke($"Staged {record.Version} is not a signed, newer update.");
                 return null;

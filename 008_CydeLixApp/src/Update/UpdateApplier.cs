@@ -241,7 +241,7 @@ internal static class UpdateApplier
             // With no readable old version, "0.0.0" is used, so any valid staged version counts as
             // newer.
             var decision = UpdatePolicy.Evaluate(manifest, oldVersion == "unknown" ? "0.0.0" : oldVersion, verifier);
-            if (decision.Verdict != UpdateVerdict.Available)
+            if (decision.Verdict != UpdateVerdict.Newer)
             {
                 string why = decision.Verdict == UpdateVerdict.Rejected
                     ? "The update record is not valid: " + decision.Reason

@@ -25,7 +25,7 @@ internal sealed class UpdateHostHooks
     /// Has no default, unlike the other hooks, so it stays null unless set in the initializer;
     /// invoking it then throws.
     /// </summary>
-    public Func<bool> NeedsElevation { get; init; }
+    public Func<bool>? NeedsElevation { get; init; }
 
     /// <summary>True when the main window is currently visible (the gate for the
     /// "visible" relaunch strategy).</summary>

@@ -37,7 +37,7 @@ internal static class UpdateRpc
             // The check task is not cancelled when the window wins; it keeps running, and its
             // result reaches the renderer through the pushed event instead of this reply. A fault
             // in it is not observed here either, since only the race is awaited.
-            await Task.WhenAny(svc.CheckNowAsync(force: true), Task.Delay(CheckReplyWindow)).ConfigureAwait(false);
+            await Task.WhenAny(svc.CheckNowAsync(manual: true), Task.Delay(CheckReplyWindow)).ConfigureAwait(false);
             // Status is read after the race either way, so a slow check returns whatever state it
             // has reached so far, not a finished result.
             return svc.Status();

@@ -172,8 +172,8 @@ internal sealed class UpdateService : IDisposable
             if (_opt.UpdatedFrom is not null)
             {
                 _services.Audit.Append("app.update.installed", _opt.CurrentVersion,
-                    AuditOutcome.Success, Details: $"Updated from {_opt.UpdatedFrom} to {_opt.CurrentVersion}",
-                    Actor: AutoActor());
+                    AuditOutcome.Success, detail: $"Updated from {_opt.UpdatedFrom} to {_opt.CurrentVersion}",
+                    actor: AutoActor());
                 UpdateLog.Info($"Running {_opt.CurrentVersion}, updated from {_opt.UpdatedFrom}.");
             }
             if (_opt.UpdateFailed is not null)
@@ -213,7 +213,7 @@ internal sealed class UpdateService : IDisposable
     /// Audit entries name the system as the actor only when auto-install is on. Otherwise the user
     /// started the action.
     /// </summary>
-    private AuditActor AutoActor() => AutoInstall ? AuditActor.Auto : AuditActor.User;
+    private AuditActor AutoActor() => AutoInstall ? AuditActor.Service : AuditActor.User;
 
     private void HandleFailedAttempt(string reason)
     {
@@ -237,7 +237,7 @@ internal sealed class UpdateService : IDisposable
                 : $"The update could not be installed and the previous version was restored: {reason}";
 
         _services.Audit.Append("app.update.failed", _opt.CurrentVersion, AuditOutcome.Failure,
-            Details: message, Actor: AuditActor.User);
+            detail: message, actor: AuditActor.User);
         lock (_gate)
         {
             _pendingFailure = reason;
@@ -1120,11 +1120,11 @@ internal sealed class UpdateService : IDisposable
             UpdateLog.Info($"Installing {staged.Version}: starting {scriptPath} to replace the files in {_opt.AppDirectory}" + (elevation ? " (administrator rights needed)" : ""));
             (ApplyStartOutcome outcome, string? error) = _hooks.StartApply(new ApplyLaunch(
                 ApplierExe: scriptPath,
-                StagedDir: staged.VersionDir,
-                AppDirectory: _opt.AppDirectory,
-                ParentPid: Environment.ProcessId,
-                ParentStartTicks: UpdateApplier.CurrentProcessStartTicks(),
-                InnerArguments: RelaunchCodec.Encode(payload),
+                SourceDir: staged.VersionDir,
+                TargetDir: _opt.AppDirectory,
+                WaitPid: Environment.ProcessId,
+                WaitStartTicks: UpdateApplier.CurrentProcessStartTicks(),
+                RelaunchPayload: RelaunchCodec.Encode(payload),
                 Elevate: elevation));
             switch (outcome)
             {
@@ -1179,7 +1179,7 @@ internal sealed class UpdateService : IDisposable
         try
         {
             _services.Audit.Append("app.update.failed", version, AuditOutcome.Failure,
-                Details: details, Actor: AutoActor());
+                detail: details, actor: AutoActor());
         }
         catch
         {
