@@ -17,7 +17,8 @@ public sealed record IgnoreEntry
 
     public string? Label { get; init; }
     /// <summary>
-    /// Defaults to Filter when not set, so entries created without a mode behave as filters.
+    /// Defaults to Ignore when not set, so entries created without a mode keep their subtree out of
+    /// scans.
     /// </summary>
     public IgnoreMode Mode { get; init; } = IgnoreMode.Ignore;
     public string? Note { get; init; }
