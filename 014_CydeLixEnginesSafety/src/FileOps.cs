@@ -57,6 +57,59 @@ internal static class FileOps
         return p.StartsWith(q, StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>
+    /// The path itself when it is the root of a drive or of a mounted volume, else null: moving
+    /// such a root would take a whole volume with it.
+    /// </summary>
+    public static string? FindMountRoot(string path)
+    {
+        string full = Normalize(path);
+        if (string.Equals(Path.GetPathRoot(full), full, StringComparison.OrdinalIgnoreCase))
+        {
+            return full;
+        }
+        try
+        {
+            // Volumes mounted into a folder are listed as drives with that folder as their root.
+            return DriveInfo.GetDrives().Any(d => string.Equals(Normalize(d.RootDirectory.FullName), full,
+                StringComparison.OrdinalIgnoreCase)) ? full : null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>The entry's attributes, or 0 (not recorded) when they cannot be read.</summary>
+    public static FileAttributes TryGetAttributes(string path)
+    {
+        try
+        {
+            return File.GetAttributes(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return 0;
+        }
+    }
+
+    /// <summary>
+    /// The entry's UTC timestamps; a value that cannot be read is DateTime.MinValue, which
+    /// <see cref="SetTimestamps"/> skips.
+    /// </summary>
+    public static (DateTime CreatedUtc, DateTime ModifiedUtc, DateTime AccessedUtc) TryGetTimestamps(string path)
+    {
+        try
+        {
+            FileSystemInfo info = Directory.Exists(path) ? new DirectoryInfo(path) : new FileInfo(path);
+            return (info.CreationTimeUtc, info.LastWriteTimeUtc, info.LastAccessTimeUtc);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return (DateTime.MinValue, DateTime.MinValue, DateTime.MinValue);
+        }
+    }
+
     /// <summary>True when both paths live on the same volume (case-insensitive drive root).</summary>
     public static bool SameVolume(string a, string b)
     {
@@ -735,6 +788,12 @@ public sealed class PartialMoveException : IOException
 
     /// <summary>The destination holding the kept copy.</summary>
     public string DestinationPath { get; }
+
+    /// <summary>
+    /// True while part of the source is still in place, so the item can be rescued from there
+    /// as well as from the kept copy.
+    /// </summary>
+    public bool Recoverable => Directory.Exists(SourcePath) || File.Exists(SourcePath);
 
     /// <summary>
     /// The inner exception is the failure to remove the source. The put-back failure appears only

@@ -27,3 +27,38 @@ public sealed record GuideDetection(
     IReadOnlyList<GuideFolder> Folders,
     IReadOnlyList<GuideFileKind> FileKinds,
     string? ScanId = null);
+
+/// <summary>
+/// What kind of program a guide row is. The order is the order the guide lists the groups in.
+/// </summary>
+public enum GuideAppCategory
+{
+    Security,
+    Game,
+    Virtualization,
+    Productivity,
+    Creative,
+    Developer,
+    Cloud,
+    Browser,
+    Communication,
+    Media,
+    Utility,
+    Other,
+}
+
+/// <summary>Which discovery source found a guide folder.</summary>
+public enum GuideFolderKind
+{
+    Documents,
+    Pictures,
+    Videos,
+    Music,
+    Desktop,
+    Downloads,
+    Games,
+    Vms,
+    Projects,
+    Onedrive,
+    Other,
+}

@@ -68,17 +68,17 @@ public static partial class IgnoreGuideDetector
 
     private static (IgnoreMode? Mode, string Reason) AppAdvice(GuideAppCategory c) => c switch
     {
-        GuideAppCategory.Security => (IgnoreMode.Protected,
+        GuideAppCategory.Security => (IgnoreMode.Protect,
             "Security software must keep working. CydeLix will never close, trim or disable it."),
-        GuideAppCategory.Game => (IgnoreMode.Protected,
+        GuideAppCategory.Game => (IgnoreMode.Protect,
             "Games are large, and closing or trimming one mid-session can lose progress."),
-        GuideAppCategory.Creative => (IgnoreMode.Protected,
+        GuideAppCategory.Creative => (IgnoreMode.Protect,
             "Creative tools hold unsaved work and big caches that are easy to mistake for junk."),
-        GuideAppCategory.Developer => (IgnoreMode.Protected,
+        GuideAppCategory.Developer => (IgnoreMode.Protect,
             "Developer tools keep builds, indexes and local services running that you would not want interrupted."),
-        GuideAppCategory.Virtualization => (IgnoreMode.Protected,
+        GuideAppCategory.Virtualization => (IgnoreMode.Protect,
             "Virtual machines and containers break when their host program or disks are touched."),
-        GuideAppCategory.Cloud => (IgnoreMode.Protected,
+        GuideAppCategory.Cloud => (IgnoreMode.Protect,
             "Cloud sync tools keep files in step across devices, so stopping them or removing their files has side effects."),
         GuideAppCategory.Browser => (null, "Browsers hold open tabs. Leave it alone if you rely on session restore."),
         GuideAppCategory.Communication => (null, "Chat and meeting apps are better left running while you are reachable."),
@@ -207,6 +207,11 @@ public static partial class IgnoreGuideDetector
             Publisher = keep.Publisher ?? other.Publisher
         };
     }
+
+    /// <summary>How much a registry row tells about its program: one point per detail it carries.</summary>
+    private static int Weight(GuideApp a) =>
+        (a.InstallFolder is null ? 0 : 1) + (a.Exe is null ? 0 : 1) + (a.SizeBytes is null ? 0 : 1)
+        + (string.IsNullOrWhiteSpace(a.Publisher) ? 0 : 1);
 
     /// <summary>
     /// This turns a DisplayIcon value into an exe path, or returns null. For example,
@@ -342,15 +347,15 @@ public static partial class IgnoreGuideDetector
         }
 
         Add(p, list, found, p.KnownFolder(Documents), "Documents", GuideFolderKind.Documents,
-            IgnoreMode.Protected, "Your own documents. Nothing here is junk, so keep every utility away from it.");
+            IgnoreMode.Protect, "Your own documents. Nothing here is junk, so keep every utility away from it.");
         Add(p, list, found, p.KnownFolder(Pictures), "Pictures", GuideFolderKind.Pictures,
-            IgnoreMode.Protected, "Your photos are not junk. Protect them so no utility offers to remove or move them.");
+            IgnoreMode.Protect, "Your photos are not junk. Protect them so no utility offers to remove or move them.");
         Add(p, list, found, p.KnownFolder(Videos), "Videos", GuideFolderKind.Videos,
-            IgnoreMode.Protected, "Your videos are large and irreplaceable. Protect them.");
+            IgnoreMode.Protect, "Your videos are large and irreplaceable. Protect them.");
         Add(p, list, found, p.KnownFolder(Music), "Music", GuideFolderKind.Music,
-            IgnoreMode.Protected, "Your music library is not junk. Protect it.");
+            IgnoreMode.Protect, "Your music library is not junk. Protect it.");
         Add(p, list, found, p.KnownFolder(Desktop), "Desktop", GuideFolderKind.Desktop,
-            IgnoreMode.Protected, "Whatever you keep on the desktop is something you are working with.");
+            IgnoreMode.Protect, "Whatever you keep on the desktop is something you are working with.");
         // Downloads is suggested without a mode because it is where the cleaner finds old
         // installers.
         Add(p, list, found, p.KnownFolder(Downloads), "Downloads", GuideFolderKind.Downloads,
@@ -360,7 +365,7 @@ public static partial class IgnoreGuideDetector
         {
             var kind = KindOf(s);
             Add(p, list, found, s.Value, s.Label, kind,
-                kind == GuideFolderKind.Other ? null : IgnoreMode.Protected, s.Reason);
+                kind == GuideFolderKind.Other ? null : IgnoreMode.Protect, s.Reason);
         }
 
         return found;
@@ -397,31 +402,31 @@ public static partial class IgnoreGuideDetector
         new GuideFileKind
         {
             Category = "image",
-            SuggestedMode = IgnoreMode.Protected,
+            SuggestedMode = IgnoreMode.Protect,
             Reason = "Photos and pictures are rarely junk and cannot be recreated."
         },
         new GuideFileKind
         {
             Category = "video",
-            SuggestedMode = IgnoreMode.Protected,
+            SuggestedMode = IgnoreMode.Protect,
             Reason = "Videos are large and often the only copy."
         },
         new GuideFileKind
         {
             Category = "document",
-            SuggestedMode = IgnoreMode.Protected,
+            SuggestedMode = IgnoreMode.Protect,
             Reason = "Documents are your own work."
         },
         new GuideFileKind
         {
             Category = "code",
-            SuggestedMode = IgnoreMode.Protected,
+            SuggestedMode = IgnoreMode.Protect,
             Reason = "Source files and project folders may hold work that is not saved anywhere else."
         },
         new GuideFileKind
         {
             Category = "disk",
-            SuggestedMode = IgnoreMode.Protected,
+            SuggestedMode = IgnoreMode.Protect,
             Reason = "Disk images and virtual disks (ISO, VHDX, VMDK) are big, and a wrong move can break a virtual machine."
         },
         new GuideFileKind

@@ -75,7 +75,7 @@ public sealed class IgnoreRpc
             // The null-forgiving operator passes a null request on to the list, which decides how
             // to reject it.
             var (entry, created) = _list.Add(p!);
-            _services.Audit.Append("ignore.add", Describe(entry), AuditOutcome.Ok,
+            _services.Audit.Append("ignore.add", Describe(entry), AuditOutcome.Success,
                 detail: $"{(created ? "Added" : "Updated")} ({entry.Mode.ToString().ToLowerInvariant()}, {entry.Kind.ToString().ToLowerInvariant()})" +
                         (string.IsNullOrWhiteSpace(p?.Source) ? "" : $" from {p!.Source}"));
             return entry;
@@ -84,7 +84,7 @@ public sealed class IgnoreRpc
         {
             // A rejected entry is still worth a trace: a pattern refused for being
             // too broad sounds broken with no record behind it.
-            _services.Audit.Append("ignore.add", p?.Value, AuditOutcome.Failed, detail: ex.Message);
+            _services.Audit.Append("ignore.add", p?.Value, AuditOutcome.Failure, detail: ex.Message);
             throw;
         }
     }
@@ -97,13 +97,13 @@ public sealed class IgnoreRpc
         try
         {
             var entry = _list.Update(p.Id, p.Mode, p.Note, p.Label);
-            _services.Audit.Append("ignore.update", Describe(entry), AuditOutcome.Ok,
+            _services.Audit.Append("ignore.update", Describe(entry), AuditOutcome.Success,
                 detail: $"Now {entry.Mode.ToString().ToLowerInvariant()}");
             return entry;
         }
         catch (RpcException ex)
         {
-            _services.Audit.Append("ignore.update", p.Id, AuditOutcome.Failed, detail: ex.Message);
+            _services.Audit.Append("ignore.update", p.Id, AuditOutcome.Failure, detail: ex.Message);
             throw;
         }
     }
@@ -118,7 +118,7 @@ public sealed class IgnoreRpc
         if (removed.Count > 0)
             _services.Audit.Append("ignore.remove",
                 removed.Count == 1 ? Describe(removed[0]) : $"{removed.Count} entries",
-                AuditOutcome.Ok,
+                AuditOutcome.Success,
                 detail: removed.Count == 1
                     ? "Removed from the ignore list"
                     : string.Join("; ", removed.Take(5).Select(Describe)) +
@@ -133,7 +133,7 @@ public sealed class IgnoreRpc
     private static string Describe(IgnoreEntry e) => e.Kind switch
     {
         IgnoreKind.Extension => "." + e.Value,
-        IgnoreKind.StartupItem => e.Label ?? $"{e.Namespace?.ToString().ToLowerInvariant()}:{e.Value}",
+        IgnoreKind.Item => e.Label ?? $"{e.Namespace?.ToString().ToLowerInvariant()}:{e.Value}",
         _ => e.Value
     };
 
@@ -161,11 +161,11 @@ public sealed class IgnoreRpc
             foreach (var entry in entries)
             {
                 IgnoreMatches? matches = null;
-                if (entry.Kind is IgnoreKind.Folder or IgnoreKind.Extension or IgnoreKind.Category)
+                if (entry.Kind is IgnoreKind.Path or IgnoreKind.Extension or IgnoreKind.Category)
                 {
                     // Folders are measured with a node lookup, so the summary is fetched only when
                     // an extension or category entry appears, and then at most once.
-                    if (entry.Kind != IgnoreKind.Folder && summary is null)
+                    if (entry.Kind != IgnoreKind.Path && summary is null)
                         summary = await CallAsync("storage.summary", new { scanId = scan }, cts.Token).ConfigureAwait(false);
                     var (count, bytes, _, measured) = await MeasureAsync(entry.Kind, entry.Value, scan, summary, cts.Token).ConfigureAwait(false);
                     // An entry that could not be measured keeps no Matches at all, rather than
@@ -220,9 +220,9 @@ public sealed class IgnoreRpc
 
         // Running programs and startup items do not map onto anything a scan measured.
         // Say that instead of printing zero.
-        if (req.Kind is IgnoreKind.RunningApp or IgnoreKind.StartupItem)
+        if (req.Kind is IgnoreKind.Program or IgnoreKind.Item)
             return new IgnorePreview(0, 0, [], null,
-                req.Kind == IgnoreKind.RunningApp
+                req.Kind == IgnoreKind.Program
                     ? "CydeLix will never suspend, close, trim, disable or flag this program."
                     : "CydeLix will leave this item alone in that utility.");
 
@@ -300,7 +300,7 @@ public sealed class IgnoreRpc
     {
         switch (kind)
         {
-            case IgnoreKind.Folder:
+            case IgnoreKind.Path:
                 // Every kind of file beneath it, the way a folder ignore covers it.
                 var node = await CallAsync("storage.getNode",
                     new { scanId = scan, path = value, depth = 1, sortBy = 3 }, ct
@@ -361,9 +361,9 @@ public sealed class IgnoreRpc
 
         var probe = IgnoreList.InMemory();
         // The probe is a throwaway in-memory list holding just this rule, forced to
-        // SkipPermanently so ShouldSkipPath answers for the rule itself whatever mode was
+        // Ignore so ShouldSkipPath answers for the rule itself whatever mode was
         // requested.
-        probe.Add(req with { Mode = IgnoreMode.SkipPermanently });
+        probe.Add(req with { Mode = IgnoreMode.Ignore });
 
         long entries = 0, bytes = 0;
         var sample = new List<string>();
@@ -536,7 +536,7 @@ public sealed class IgnoreRpc
         // their original order.
         var folders = await Task.WhenAll(d.Folders.Take(24).Select(async f =>
         {
-            var (_, bytes, _, measured) = await MeasureAsync(IgnoreKind.Folder, f.Path, scan, null, ct).ConfigureAwait(false);
+            var (_, bytes, _, measured) = await MeasureAsync(IgnoreKind.Path, f.Path, scan, null, ct).ConfigureAwait(false);
             // Only a measured, non-empty size replaces what the probe found.
             return measured && bytes > 0 ? f with { Bytes = bytes } : f;
         })).ConfigureAwait(false);
@@ -638,7 +638,7 @@ public sealed class IgnoreRpc
             }
             catch (RpcException ex)
             {
-                _services.Audit.Append("ignore.addMany", $"{entries.Count} entries", AuditOutcome.Failed, detail: ex.Message);
+                _services.Audit.Append("ignore.addMany", $"{entries.Count} entries", AuditOutcome.Failure, detail: ex.Message);
                 throw;
             }
 
@@ -646,10 +646,10 @@ public sealed class IgnoreRpc
             // Only keys not already on the list count toward the size limit; existing ones are
             // updates.
             var added = order.Count(k => !existing.Contains(k));
-            if (_list.Entries.Count + added > SearchLimit)
+            if (_list.Entries.Count + added > IgnoreList.MaxEntries)
             {
-                var msg = $"The ignore list is full ({SearchLimit:N0} entries). Remove some entries or use a pattern to cover several at once.";
-                _services.Audit.Append("ignore.addMany", $"{entries.Count} entries", AuditOutcome.Failed, detail: msg);
+                var msg = $"The ignore list is full ({IgnoreList.MaxEntries:N0} entries). Remove some entries or use a pattern to cover several at once.";
+                _services.Audit.Append("ignore.addMany", $"{entries.Count} entries", AuditOutcome.Failure, detail: msg);
                 throw RpcException.InvalidParams(msg);
             }
 
@@ -678,7 +678,7 @@ public sealed class IgnoreRpc
                         ? known.Message
                         : $"The ignore list could not be updated: {ex.Message}";
                     _services.Audit.Append("ignore.addMany", $"{entries.Count} entries",
-                        AuditOutcome.Failed, detail: message);
+                        AuditOutcome.Failure, detail: message);
                     if (ex is RpcException) throw;
                     // Unexpected failures, such as I/O errors, are turned into an internal-error
                     // reply carrying the sentence, while RpcExceptions keep their own code.
@@ -692,7 +692,7 @@ public sealed class IgnoreRpc
             var detail = $"{batch.Created.Count} added, {batch.Updated.Count} updated from {source}: " +
                          string.Join("; ", added_entries.Take(5).Select(Describe)) +
                          (added_entries.Count > 5 ? $"; and {added_entries.Count - 5} more" : "");
-            _services.Audit.Append("ignore.addMany", $"{added_entries.Count} entries", AuditOutcome.Ok, detail: detail);
+            _services.Audit.Append("ignore.addMany", $"{added_entries.Count} entries", AuditOutcome.Success, detail: detail);
 
             return new IgnoreAddManyResult(added_entries, batch.Id);
         }
@@ -728,7 +728,7 @@ public sealed class IgnoreRpc
                 var message = ex is RpcException known
                     ? known.Message
                     : $"The ignore list could not be updated: {ex.Message}";
-                _services.Audit.Append("ignore.removeBatch", batch.Id, AuditOutcome.Failed,
+                _services.Audit.Append("ignore.removeBatch", batch.Id, AuditOutcome.Failure,
                     detail: "Could not undo an ignore guide run: " + message);
                 if (ex is RpcException) throw;
                 throw new RpcException(InternalError, message);
@@ -738,7 +738,7 @@ public sealed class IgnoreRpc
             // failed undo can be tried again.
             Batches().Remove(batch);
             SaveBatches();
-            _services.Audit.Append("ignore.removeBatch", $"{removed + restored} entries", AuditOutcome.Ok,
+            _services.Audit.Append("ignore.removeBatch", $"{removed + restored} entries", AuditOutcome.Success,
                 detail: $"Undid an ignore guide run: {removed} removed, {restored} put back as they were");
             return new IgnoreRemoveBatchResult(removed, restored);
         }

@@ -106,7 +106,7 @@ public sealed class QuarantineVault : IQuarantineVault
             var vaultFull = FileOps.Normalize(_root);
             // This refuses both the vault folder itself and any ancestor of it, since moving an
             // ancestor would move the vault into itself.
-            if (FileOps.IsSameOrWithin(vaultFull, full))   // the file itself or a folder it sits in
+            if (FileOps.IsUnder(vaultFull, full))   // the file itself or a folder it sits in
                 throw new ArgumentException($"Refusing to quarantine part of the vault ({full} holds {vaultFull}).");
         }
 
@@ -118,7 +118,7 @@ public sealed class QuarantineVault : IQuarantineVault
         ct.ThrowIfCancellationRequested();
 
         // Measure before anything moves (a recursive walk for a folder).
-        long size = isDirectory ? FileOps.MeasureTree(full).Bytes
+        long size = isDirectory ? FileOps.DirectorySize(full, ct, out _)
             : new FileInfo(full).Length;
         // Sequence numbers are unique within a batch even under concurrent quarantines, so two
         // files with the same name get distinct vault names, for example 0003_a.txt and
@@ -134,7 +134,8 @@ public sealed class QuarantineVault : IQuarantineVault
         {
             // The move runs before any manifest line exists, so a move that throws outright leaves
             // no entry. Only a partial move records one, and its Present flag is false when
-            // pm.Recoverable is true.
+            // pm.Recoverable is true. The batch folder must exist before anything is moved into it.
+            Directory.CreateDirectory(batch.Dir);
             await MoveCore(full, target, isDirectory, ct).ConfigureAwait(false);
         }
         catch (PartialMoveException pm)
@@ -148,6 +149,12 @@ public sealed class QuarantineVault : IQuarantineVault
             _entries[entry.Id] = new VaultEntry { Manifest = entry, Batch = batch, Present = !pm.Recoverable };
             throw;
         }
+        catch
+        {
+            // A move that failed outright leaves no item behind, so a batch folder it opened goes.
+            FileOps.TryDeleteIfEmpty(batch.Dir);
+            throw;
+        }
 
         entry = NewEntry();
         AppendManifestLine(batch, entry);
@@ -155,7 +162,7 @@ public sealed class QuarantineVault : IQuarantineVault
         _entries[entry.Id] = vaultEntry;
 
         _audit?.Append("safety.quarantine", $"{(isDirectory ? "folder" : "file")} -> {batch.Dir}",
-            AuditOutcome.Ok, size, default, AuditActor.Service);
+            AuditOutcome.Success, size, default, AuditActor.Service);
         return ToItem(vaultEntry);
 
         QuarantineManifestEntry NewEntry()
@@ -412,7 +419,7 @@ public sealed class QuarantineVault : IQuarantineVault
             if (purged > 0)
             {
                 Log.Info($"Quarantine: purged {Words.Count(purged, "expired item")}, {ByteSize.Format(freed)}.");
-                _audit?.Append("safety.quarantine.expire", _root, AuditOutcome.Ok, freed,
+                _audit?.Append("safety.quarantine.expire", _root, AuditOutcome.Success, freed,
                     $"{Words.Count(purged, "expired item")} removed from the vault", AuditActor.Service);
             }
         }
@@ -485,7 +492,7 @@ public sealed class QuarantineVault : IQuarantineVault
             created = new Batch { Id = id, Dir = dir };
             _batches[id] = created;
         }
-        _audit?.Append("safety.quarantine.batch", id, AuditOutcome.Ok, actor: AuditActor.User,
+        _audit?.Append("safety.quarantine.batch", id, AuditOutcome.Success, actor: AuditActor.User,
             detail: $"Quarantine batch opened by {SourceName(source)}");
         return created;
     }
@@ -495,15 +502,15 @@ public sealed class QuarantineVault : IQuarantineVault
         QuarantineSource.Cleaner => "the cleaner",
         QuarantineSource.Duplicates => "the duplicate finder",
         QuarantineSource.LargeFiles => "the large-file review",
-        QuarantineSource.Uninstall => "a profile run",
+        QuarantineSource.Profile => "a profile run",
         _ => "the user",
     };
 
     /// <summary>Appends one entry to the batch's manifest.</summary>
     private void AppendManifestLine(Batch batch, QuarantineManifestEntry entry)
     {
-        // The folder is created on the first append, not when the batch is opened, so a batch that
-        // never receives an item leaves no folder.
+        // The folder is created on the first move, not when the batch is opened, and a failed move
+        // removes it again, so a batch that never receives an item leaves no folder.
         Directory.CreateDirectory(batch.Dir);
         // The write is append-only. A crash mid-write can leave a torn last line, which LoadIndex
         // skips.

@@ -157,7 +157,20 @@ public sealed class RestorePointService : IRestorePointService
             }
         }
 
-        var raw = await Task.Run(_api.ListRestorePoints, ct).ConfigureAwait(false);
+        IReadOnlyList<RawRestorePoint> raw;
+        try
+        {
+            raw = await Task.Run(_api.ListRestorePoints, ct).ConfigureAwait(false);
+        }
+        // WMI refusals become the app's own errors, so status can show them as the blocker.
+        catch (Exception ex) when (IsAccessDenied(ex))
+        {
+            throw RpcException.NeedsElevation("Reading the restore points");
+        }
+        catch (Exception ex) when (IsNotFound(ex))
+        {
+            throw RpcException.Unsupported("System Restore is not available on this PC.");
+        }
         // Newest first, so callers see the most recent point at the head of the list.
         var list = raw.Select(ToRestorePoint).OrderByDescending(p => p.CreatedUtc).ToList();
         // Concurrent readers can each enumerate and write the cache; whichever writes last wins.
@@ -193,8 +206,20 @@ public sealed class RestorePointService : IRestorePointService
                 .Select(p => (long)p.Sequence).DefaultIfEmpty(-1).Max();
             var desc = NormalizeDescription(description);
 
-            var code = await Task.Run(() => _api.CreateRestorePoint(desc, RestorePointTypeModifySettings, EventBeginSystemChange), ct)
-                .ConfigureAwait(false);
+            // Windows skips a point asked for within its creation frequency (24 h by default) while
+            // still answering success, so the frequency is lifted for this call and then put back.
+            var frequency = _api.GetCreationFrequencyMinutes();
+            _api.SetCreationFrequencyMinutes(0);
+            uint code;
+            try
+            {
+                code = await Task.Run(() => _api.CreateRestorePoint(desc, RestorePointTypeModifySettings, EventBeginSystemChange), ct)
+                    .ConfigureAwait(false);
+            }
+            finally
+            {
+                _api.SetCreationFrequencyMinutes(frequency);
+            }
 
             // A nonzero code means Windows refused the create; the code goes into the exception so
             // callers can tell the reason apart.
@@ -240,13 +265,9 @@ public sealed class RestorePointService : IRestorePointService
             // survive up to the TTL and hide the new point.
             InvalidateCache(); // the list just gained a point
 
-            _audit?.Record(new AuditEntry
-            {
-                Category = OperationCategory.SystemRestore,
-                Operation = "create-restore-point",
-                Detail = $"\"{desc}\" created through Windows System Restore (sequence {created?.Sequence.ToString() ?? "pending"})." +
-                         (created is null ? " The point has not appeared in the listing yet — Windows may still be writing it." : ""),
-            });
+            _audit?.Append("safety.createRestorePoint", desc, AuditOutcome.Success,
+                detail: $"\"{desc}\" created through Windows System Restore (sequence {created?.Sequence.ToString() ?? "pending"})." +
+                        (created is null ? " The point has not appeared in the listing yet — Windows may still be writing it." : ""));
 
             // Null means Windows accepted the create call but the point did not appear within the
             // polling budget; it is not a failure.

@@ -43,10 +43,10 @@ public sealed class SafetyModule : IRpcModule
         // The vault is given the retention setting as a delegate, so a changed setting applies at
         // the next pass without rebuilding the vault.
         Vault = new QuarantineVault(
-            vaultRoot: services.Paths.Quarantine,
+            vaultPath: services.Paths.Quarantine,
             retentionDays: () => services.Settings.Current.QuarantineRetentionDays,
             audit: services.Audit,
-            refuses: path => services.Paths.IsOwnPath(path));
+            isProtectedPath: path => services.Paths.IsOwnPath(path));
         Journal = new UndoJournal(services.Paths.Journal, Vault, services.Audit);
         RestorePoints = new RestorePointService(services);
 
@@ -144,7 +144,7 @@ public sealed class SafetyModule : IRpcModule
         Platform.RequireElevation("Creating a restore point");
         string description = RestorePointService.NormalizeDescription(p?.Description);
 
-        return _services.Jobs.Start(JobKind.SnapshotTake, async ctx =>
+        return _services.Jobs.Start(JobKind.RestorePoint, async ctx =>
         {
             ctx.Report(percent: -1, "Asking Windows to create a restore point…", 0, 0, 0, force: true);
             try
@@ -155,7 +155,7 @@ public sealed class SafetyModule : IRpcModule
                 // Protection being off.
                 if (point is null)
                 {
-                    ctx.Outcome.Fail(code: "protectionOff",
+                    ctx.Outcome.Fail(path: null, code: "protectionOff",
                         message: "System Protection is turned off for this PC, so no restore point could be "
                                  + "created. Turn it on in Windows Settings > System > About > System protection.");
                 }
@@ -168,7 +168,7 @@ public sealed class SafetyModule : IRpcModule
             }
             catch (RpcException ex)
             {
-                ctx.Outcome.Fail(message: ex.Message, code: ex.Code.ToString());
+                ctx.Outcome.Fail(path: null, message: ex.Message, code: ex.Code.ToString());
             }
 
             return ctx.Outcome;
@@ -229,11 +229,11 @@ public sealed class SafetyModule : IRpcModule
             };
 
             _services.Audit.Append("safety.quarantine.restore", Vault.VaultPath,
-                outcome: ctx.Outcome.Failed == 0 ? AuditOutcome.Ok
-                         : ctx.Outcome.Succeeded == 0 ? AuditOutcome.Failed
+                outcome: ctx.Outcome.Failed == 0 ? AuditOutcome.Success
+                         : ctx.Outcome.Succeeded == 0 ? AuditOutcome.Failure
                          : AuditOutcome.Partial,
                 bytes: restoredBytes,
-                summary: $"{ctx.Outcome.Succeeded:N0} of {Words.Count(ids.Length, "item")} restored"
+                detail: $"{ctx.Outcome.Succeeded:N0} of {Words.Count(ids.Length, "item")} restored"
                          + (renamed.Length > 0 ? $", {renamed.Length} renamed to avoid overwriting newer files" : "")
                          + (ctx.Outcome.Failed > 0 ? $", {ctx.Outcome.Failed} failed" : ""));
 
@@ -271,11 +271,11 @@ public sealed class SafetyModule : IRpcModule
             }
 
             _services.Audit.Append("safety.quarantine.purge", Vault.VaultPath,
-                outcome: ctx.Outcome.Failed == 0 ? AuditOutcome.Ok
-                         : ctx.Outcome.Succeeded == 0 && results.Count > 0 ? AuditOutcome.Failed
+                outcome: ctx.Outcome.Failed == 0 ? AuditOutcome.Success
+                         : ctx.Outcome.Succeeded == 0 && results.Count > 0 ? AuditOutcome.Failure
                          : AuditOutcome.Partial,
                 bytes: removedBytes,
-                summary: (ids is null ? "Expired items purged: " : "Purged: ")
+                detail: (ids is null ? "Expired items purged: " : "Purged: ")
                          + $"{Words.Count(ctx.Outcome.Succeeded, "item")}, {ByteSize.Format(removedBytes)}"
                          + (ctx.Outcome.Failed > 0 ? $", {ctx.Outcome.Failed} failed" : ""));
 
@@ -298,7 +298,7 @@ public sealed class SafetyModule : IRpcModule
         // of the same entry is reported to the caller.
         if (entry.Reverted) throw RpcException.InvalidParams("This change has already been undone.");
 
-        return _services.Jobs.Start(JobKind.Undo, async ctx =>
+        return _services.Jobs.Start(JobKind.Revert, async ctx =>
         {
             ctx.Report(-1, $"Undoing \"{entry.Description}\"…", 0, entry.ItemCount, 0, force: true);
             try
@@ -329,7 +329,7 @@ public sealed class SafetyModule : IRpcModule
             }
             catch (RpcException ex)
             {
-                ctx.Outcome.Fail(message: ex.Message, code: ex.Code.ToString());
+                ctx.Outcome.Fail(path: null, message: ex.Message, code: ex.Code.ToString());
             }
             return ctx.Outcome;
         });
@@ -374,7 +374,7 @@ public sealed class SafetyModule : IRpcModule
         if (!result.Cancelled)
         {
             _services.Audit.Append("safety.audit.export", result.Path,
-                summary: $"Audit log exported as {format.ToUpperInvariant()}");
+                detail: $"Audit log exported as {format.ToUpperInvariant()}");
         }
         return result;
     }

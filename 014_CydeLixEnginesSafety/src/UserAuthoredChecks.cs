@@ -1,4 +1,3 @@
-using CydeLix.Core.Engines;
 using CydeLix.Core.Ignore;
 using Microsoft.Win32;
 

@@ -58,7 +58,7 @@ internal sealed class WmiSystemRestoreApi : ISystemRestoreApi
                 // A missing SequenceNumber or RestorePointType reads as 0. CreationTime is kept as
                 // the raw WMI string, and parsing is left to the caller.
                 list.Add(new RawRestorePoint(
-                    Sequence: Convert.ToUInt32(row["SequenceNumber"] ?? 0u, CultureInfo.InvariantCulture),
+                    SequenceNumber: Convert.ToUInt32(row["SequenceNumber"] ?? 0u, CultureInfo.InvariantCulture),
                     Description: row["Description"] as string,
                     CreationTime: row["CreationTime"] as string,
                     RestorePointType: Convert.ToUInt32(row["RestorePointType"] ?? 0u, CultureInfo.InvariantCulture)));
