@@ -30,7 +30,7 @@ public sealed record QuarantineManifestEntry
     /// </summary>
     public int Sequence { get; init; }
 
-    /// <summary>Total content size for files, recursive aggregate for directories (see QuarantineManager).</summary>
+    /// <summary>Total content size for files, recursive aggregate for directories (see QuarantineVault).</summary>
     public long SizeBytes { get; init; }
 
     /// <summary>True when the vaulted item was a directory (frame is a tar).</summary>
@@ -45,7 +45,7 @@ public sealed record QuarantineManifestEntry
     /// <summary>Producing engine.</summary>
     public QuarantineSource Source { get; init; }
 
-    /// <summary>Stable provenance key (<see cref="QuarantineSourceIds"/>), e.g. a CategoryId.</summary>
+    /// <summary>Stable provenance key, e.g. the Cleaner's CategoryId.</summary>
     public string? CategoryId { get; init; }
 
     /// <summary>
@@ -95,7 +95,7 @@ public sealed record QuarantinePurgeResult(
     public bool Ok => Error is null;
 }
 
-/// <summary>Outcome of <see cref="QuarantineManager.RunMaintenanceAsync"/>.</summary>
+/// <summary>Outcome of <see cref="QuarantineVault.RunMaintenanceAsync"/>.</summary>
 public sealed record VaultMaintenanceResult(
     int ExpiredCount,
     long ExpiredBytes,

@@ -356,7 +356,7 @@ public sealed class RestorePointService : IRestorePointService
     /// and "CydeLix" both count as ours) instead of stamping a second "CydeLix:"
     /// prefix onto either spelling.
     /// </summary>
-    public static string NormalizeDescription(string description)
+    public static string NormalizeDescription(string? description)
     {
         var desc = (description ?? "").Trim();
         if (desc.Length == 0)
@@ -541,4 +541,4 @@ public sealed class RestorePointService : IRestorePointService
 }
 
 /// <summary>Raw WMI <c>RestorePointInfo</c> projection (pure; DMTF date kept as text).</summary>
-internal sealed record RawRestorePoint(uint SequenceNumber, string Description, string CreationTime, uint RestorePointType);
+internal sealed record RawRestorePoint(uint SequenceNumber, string? Description, string? CreationTime, uint RestorePointType);

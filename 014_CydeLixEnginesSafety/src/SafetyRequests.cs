@@ -24,5 +24,5 @@ public sealed record ExportFileRequest(
 /// When Cancelled is true the user dismissed the file picker, so Path does not name a written file.
 /// </summary>
 public sealed record ExportFileResult(
-    string Path,
+    string? Path,
     bool Cancelled);
