@@ -107,7 +107,7 @@ internal sealed class DiagnosticsProvider
     }
 
     // Event 2004: the biggest consumers of virtual memory, parsed from the rendered text.
-    internal static string? LowMemorySummary(string? text)
+    internal static string LowMemorySummary(string? text)
     {
         // Only the first three matches are kept, in the order they appear in the text, and they
         // are not sorted by size. A byte count too large for a long makes long.Parse throw. Read
@@ -161,7 +161,7 @@ internal sealed class DiagnosticsProvider
                 var file = e.Properties.Count > 1 ? e.Properties[1].Value?.ToString() : null;
                 // The code is formatted as eight lowercase hex digits. For example, 0x1a becomes
                 // "0x0000001a".
-                return new BugCheckInfo(e.TimeCreated?.ToUniversalTime() ?? DateTime.UtcNow, "0x" + code.Value.Code.ToString("x8"), BugCheckNames.NameOf(code.Value.Code), BugCheckNames.IsMemoryRelated(code.Value.Code), BugCheckNames.IsDriverRelated(code.Value.Code), code.Value.Params.Length > 0 ? code.Value.Params : null,
+                return new BugCheckInfo(e.TimeCreated?.ToUniversalTime() ?? DateTime.UtcNow, "0x" + code.Value.Code.ToString("x8"), BugCheckNames.NameOf(code.Value.Code), BugCheckNames.IsMemoryRelated(code.Value.Code), BugCheckNames.IsDriverRelated(code.Value.Code), code.Value.Parameters.Length > 0 ? code.Value.Parameters : null,
                     string.IsNullOrWhiteSpace(file) || !file.Contains(".dmp", StringComparison.OrdinalIgnoreCase) ? null : file.Trim());
             },
             notes, "stop error", ct);

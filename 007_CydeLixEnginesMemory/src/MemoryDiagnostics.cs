@@ -9,5 +9,5 @@ namespace CydeLix.Engines.Memory;
 public sealed record SystemCheck(string Id, CheckSeverity Severity, string Title, string Detail, string? View = null);
 
 /// <summary>One recorded bug check.</summary>
-public sealed record BugCheckInfo(DateTime Utc, string Code, string Name,
+public sealed record BugCheckInfo(DateTime Utc, string Code, string? Name,
     bool MemoryRelated, bool DriverRelated, string[]? Parameters = null, string? DumpPath = null);

@@ -22,3 +22,27 @@ public sealed record MemoryHardware
     public IReadOnlyList<NumaNodeInfo> NumaNodes { get; init; } = Array.Empty<NumaNodeInfo>();
     public IReadOnlyList<string> Notes { get; init; } = Array.Empty<string>();
 }
+
+/// <summary>
+/// One installed memory module as Win32_PhysicalMemory reports it. Speeds are in MT/s and the
+/// voltage in millivolts; a field Windows left unknown stays null.
+/// </summary>
+public sealed record MemoryModuleInfo
+{
+    public string Slot { get; init; } = "";
+    public string? Bank { get; init; }
+    public long CapacityBytes { get; init; }
+    public string? Type { get; init; }
+    public string? FormFactor { get; init; }
+    public int? RatedSpeedMTs { get; init; }
+    public int? ConfiguredSpeedMTs { get; init; }
+    public string? Manufacturer { get; init; }
+    public string? PartNumber { get; init; }
+    public string? SerialNumber { get; init; }
+    public int? VoltageMv { get; init; }
+    public bool? Ecc { get; init; }
+    public int? Rank { get; init; }
+}
+
+/// <summary>One NUMA node and the memory still available on it; null when Windows did not say.</summary>
+public sealed record NumaNodeInfo(int Node, long? AvailableBytes);

@@ -180,14 +180,14 @@ internal sealed class MemoryLists
     }
 
     /// <summary>
-    /// This returns true only when at least one MemoryCompare ignore entry exists and a running
+    /// This returns true only when at least one program ignore entry exists and a running
     /// process matches the ignore list. With no such entries it skips reading the process table
     /// altogether.
     /// </summary>
     private bool AnyProtectedProgramRunning()
     {
         var ignore = _services.Ignore;
-        if (!ignore.Entries.Any(e => e.Kind == IgnoreKind.MemoryCompare))
+        if (!ignore.Entries.Any(e => e.Kind == IgnoreKind.Program))
         {
             return false;
         }
@@ -262,7 +262,7 @@ internal sealed class MemoryLists
                 _services.Audit.Append(
                     "memory.optimize",
                     command.ToString(),
-                    AuditOutcome.Failed,
+                    AuditOutcome.Failure,
                     detail: reason);
                 return new MemoryOptimizeResult(
                     command,
@@ -290,7 +290,7 @@ internal sealed class MemoryLists
                 "memory.optimize",
                 command.ToString(),
                 AuditOutcome.Success,
-                bytesChanged: freed > 0 ? freed : null,
+                bytes: freed > 0 ? freed : null,
                 detail: machineMessage);
             return new MemoryOptimizeResult(
                 command,

@@ -157,7 +157,7 @@ public sealed class MemoryModule : IRpcModule, IDisposable
         // Settings.
         _guard.Apply(next.StandbyGuard);
         var guard = next.StandbyGuard;
-        _services.Audit.Append("memory.settings.set", "standby guard", AuditOutcome.Ok, null,
+        _services.Audit.Append("memory.settings.set", "standby guard", AuditOutcome.Success, null,
             $"{(guard.Enabled ? "On" : "Off")}: purge standby above {guard.StandbyAboveMb} MB when free is below {guard.FreeBelowMb} MB, checked every {guard.IntervalSec} s.");
         return next;
     }
@@ -176,7 +176,7 @@ public sealed class MemoryModule : IRpcModule, IDisposable
             // Only the launch is awaited. The process handle is released at once and its exit is
             // never observed.
             Process.Start(startInfo)?.Dispose();
-            _services.Audit.Append("memory.scheduleMemoryTest", "mdsched.exe", AuditOutcome.Ok, null, "Opened Windows Memory Diagnostic.");
+            _services.Audit.Append("memory.scheduleMemoryTest", "mdsched.exe", AuditOutcome.Success, null, "Opened Windows Memory Diagnostic.");
             return new ScheduleTestResult
             {
                 Started = true,
@@ -185,12 +185,12 @@ public sealed class MemoryModule : IRpcModule, IDisposable
         }
         catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
         {
-            _services.Audit.Append("memory.scheduleMemoryTest", "mdsched.exe", AuditOutcome.Fail, null, "The administrator prompt was declined.");
+            _services.Audit.Append("memory.scheduleMemoryTest", "mdsched.exe", AuditOutcome.Failure, null, "The administrator prompt was declined.");
             return new ScheduleTestResult { Started = false, Message = "The administrator prompt was declined, so no memory test was scheduled." };
         }
         catch (Exception ex)
         {
-            _services.Audit.Append("memory.scheduleMemoryTest", "mdsched.exe", AuditOutcome.Error, null, ex.Message);
+            _services.Audit.Append("memory.scheduleMemoryTest", "mdsched.exe", AuditOutcome.Failure, null, ex.Message);
             return new ScheduleTestResult { Started = false, Message = "Windows Memory Diagnostic could not be started: " + ex.Message };
         }
     }

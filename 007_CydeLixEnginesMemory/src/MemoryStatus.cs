@@ -51,6 +51,6 @@ public sealed record MemoryStatus
     /// compares this list by reference.
     /// </summary>
     public IReadOnlyList<SystemCheck> Checks { get; init; } = Array.Empty<SystemCheck>();
-    public StandbyGuardStatus StandbyGuard { get; init; }
-    public CommitForecast CommitForecast { get; init; }
+    public StandbyGuardStatus StandbyGuard { get; init; } = new(false, 0, null);
+    public CommitForecast? CommitForecast { get; init; }
 }

@@ -33,8 +33,8 @@ internal sealed class MemoryUndo(AppServices services, MemoryAgent agent)
         if (_registered || journal is null)
             return;
 
-        journal.RegisterHandler(UndoKind.MemoryConfiguration, UndoAsync);
-        journal.RegisterExpiryProbe(UndoKind.MemoryConfiguration, ExpiryReason);
+        journal.RegisterHandler(UndoKind.Memory, UndoAsync);
+        journal.RegisterExpiryProbe(UndoKind.Memory, ExpiryReason);
         _registered = true;
     }
 
@@ -51,8 +51,8 @@ internal sealed class MemoryUndo(AppServices services, MemoryAgent agent)
             // CancellationToken.None is passed on purpose: once the changes are made, a cancelled
             // caller must not leave them without an entry that can reverse them.
             UndoEntry entry = await services.Undo.RecordAsync(
-                UndoKind.MemoryConfiguration, description, steps,
-                cancellationToken: CancellationToken.None).ConfigureAwait(false);
+                UndoKind.Memory, description, steps,
+                ct: CancellationToken.None).ConfigureAwait(false);
             return entry.Id;
         }
         catch (Exception ex)
@@ -208,7 +208,7 @@ internal sealed class MemoryUndo(AppServices services, MemoryAgent agent)
         // with TryParse.
         services.Audit.Append(
             "memory.undo", entry.Description,
-            done == total ? AuditOutcome.Succeeded : AuditOutcome.Failed,
+            done == total ? AuditOutcome.Success : AuditOutcome.Failure,
             null,
             $"Restored {done} of {total} setting(s)." +
                 (mine.Any(s => s.Action == "registry.restore"
@@ -297,7 +297,7 @@ internal sealed class MemoryUndo(AppServices services, MemoryAgent agent)
         if (result == MemoryPriorityApi.Result.Ok)
         {
             services.Audit.Append("memory.setProcessPriority", $"{name} ({pid})",
-                AuditOutcome.Succeeded, null, $"Undo: memory priority back to {priority}.");
+                AuditOutcome.Success, null, $"Undo: memory priority back to {priority}.");
             return PriorityRevert.Done;
         }
         // Access denied only asks for elevation when not already elevated. An elevated denial is

@@ -341,7 +341,7 @@ internal sealed class MemoryAgent
 
         if (!ok)
         {
-            _services.Audit.Append("memory.setAgent", label, AuditOutcome.Failed, null, warn, AuditActor.Human);
+            _services.Audit.Append("memory.setAgent", label, AuditOutcome.Failure, null, warn, AuditActor.User);
             return new SystemChangeResult(false, $"{Cap(label)} could not be changed: {warn}");
         }
 
@@ -353,7 +353,7 @@ internal sealed class MemoryAgent
             ct).ConfigureAwait(false);
 
         var restart = MmAgentMath.NeedsRestart(req.Feature);
-        _services.Audit.Append("memory.setAgent", label, AuditOutcome.Applied, null, $"{(req.Enabled ? "On" : "Off")}; previously {(previous.Value ? "on" : "off")}.{(restart ? " Applies after a restart." : "")}", AuditActor.Human);
+        _services.Audit.Append("memory.setAgent", label, AuditOutcome.Success, null, $"{(req.Enabled ? "On" : "Off")}; previously {(previous.Value ? "on" : "off")}.{(restart ? " Applies after a restart." : "")}", AuditActor.User);
         return new SystemChangeResult(true,
             $"{Cap(label)} is now {(req.Enabled ? "on" : "off")}.{(restart ? " Windows applies this after a restart." : "")}",
             undo, restart ? true : null);

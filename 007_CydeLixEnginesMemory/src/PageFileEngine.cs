@@ -197,14 +197,14 @@ internal sealed class PageFileEngine {
             // the failed attempt is only audited.
             MemoryRegistry.WriteMulti("MemoryManagement", PagingFilesValue, value);
         } catch (Exception ex) {
-            _services.Audit.Append("memory.setPageFile", summary, AuditOutcome.Failed, errorMessage: ex.Message);
+            _services.Audit.Append("memory.setPageFile", summary, AuditOutcome.Failure, detail: ex.Message);
             return new SystemChangeResult(false, "The page file settings could not be saved: " + ex.Message);
         }
-        string undoId = await RecordAsync("Page file: " + summary, new[] {
+        string? undoId = await RecordAsync("Page file: " + summary, new[] {
             new UndoStep("memory", "registry.restore", RegistryUndo.Target("MemoryManagement", PagingFilesValue), RegistryUndo.EncodeMulti(previous), "Page file configuration")
         }, ct).ConfigureAwait(false);
-        _services.Audit.Append("memory.setPageFile", summary, AuditOutcome.Ok, errorMessage: "Previous: " + (previous is null ? "none" : string.Join("; ", previous)));
-        return new SystemChangeResult(true, "Page file saved as " + summary + ". Restart Windows to apply it.", undoId, RestartRequired: true);
+        _services.Audit.Append("memory.setPageFile", summary, AuditOutcome.Success, detail: "Previous: " + (previous is null ? "none" : string.Join("; ", previous)));
+        return new SystemChangeResult(true, "Page file saved as " + summary + ". Restart Windows to apply it.", undoId, RebootRequired: true);
     }
 
     private static string Describe(PageFileEntry e) =>
@@ -263,21 +263,21 @@ internal sealed class PageFileEngine {
             if (type is CrashDumpType.Complete or CrashDumpType.Active || prevFilter is not null)
                 MemoryRegistry.WriteDword("CrashControl", "FilterPages", filter);
         } catch (Exception ex) {
-            _services.Audit.Append("memory.setCrashDump", type.ToString(), AuditOutcome.Failed, errorMessage: ex.Message);
+            _services.Audit.Append("memory.setCrashDump", type.ToString(), AuditOutcome.Failure, detail: ex.Message);
             return new SystemChangeResult(false, "The crash dump type could not be saved: " + ex.Message);
         }
-        string undoId = await RecordAsync("Crash dump type: " + type.ToString().ToLowerInvariant(), new[] {
+        string? undoId = await RecordAsync("Crash dump type: " + type.ToString().ToLowerInvariant(), new[] {
             new UndoStep("memory", "registry.restore", RegistryUndo.Target("CrashControl", "CrashDumpEnabled"), RegistryUndo.EncodeDword(prevEnabled), "Crash dump type"),
             new UndoStep("memory", "registry.restore", RegistryUndo.Target("CrashControl", "FilterPages"), RegistryUndo.EncodeDword(prevFilter), "Active dump filter")
         }, ct).ConfigureAwait(false);
-        _services.Audit.Append("memory.setCrashDump", type.ToString(), AuditOutcome.Ok,
-            errorMessage: $"Previous type: {CrashDump.FromRegistry(prevEnabled, prevFilter)}.");
+        _services.Audit.Append("memory.setCrashDump", type.ToString(), AuditOutcome.Success,
+            detail: $"Previous type: {CrashDump.FromRegistry(prevEnabled, prevFilter)}.");
         // Re-derive the warning from the current page file configuration.
         PagingFiles.Parsed registry = PagingFiles.Parse(MemoryRegistry.ReadMulti("MemoryManagement", PagingFilesValue));
         string? warning = CrashDump.Warning(type, PagingFiles.HasSystemDrivePageFile(registry, SystemDrive), SystemDrive);
         string base_ = type == CrashDumpType.None ? "Crash dumps are turned off. Restart Windows to apply this."
             : $"Crash dump type set to {type.ToString().ToLowerInvariant()}. Restart Windows to apply it.";
-        return new SystemChangeResult(true, warning is null ? base_ : base_ + " " + warning, undoId, RestartRequired: true);
+        return new SystemChangeResult(true, warning is null ? base_ : base_ + " " + warning, undoId, RebootRequired: true);
     }
 
     /// <summary>Wipe the page file at shutdown. Opt in only: it slows every shutdown noticeably.</summary>
@@ -287,19 +287,19 @@ internal sealed class PageFileEngine {
         try {
             MemoryRegistry.WriteDword("MemoryManagement", "ClearPageFileAtShutdown", enabled ? 1 : 0);
         } catch (Exception ex) {
-            _services.Audit.Append("memory.setClearPageFileAtShutdown", enabled.ToString(), AuditOutcome.Failed, errorMessage: ex.Message);
+            _services.Audit.Append("memory.setClearPageFileAtShutdown", enabled.ToString(), AuditOutcome.Failure, detail: ex.Message);
             return new SystemChangeResult(false, "The setting could not be saved: " + ex.Message);
         }
-        string undoId = await RecordAsync("Clear page file at shutdown: " + (enabled ? "on" : "off"), new[] {
+        string? undoId = await RecordAsync("Clear page file at shutdown: " + (enabled ? "on" : "off"), new[] {
             new UndoStep("memory", "registry.restore", RegistryUndo.Target("MemoryManagement", "ClearPageFileAtShutdown"), RegistryUndo.EncodeDword(prev), "Clear page file at shutdown")
         }, ct).ConfigureAwait(false);
-        _services.Audit.Append("memory.setClearPageFileAtShutdown", enabled.ToString(), AuditOutcome.Ok,
-            errorMessage: "Previous: " + (prev is null ? "not set" : prev.ToString()) + ".");
+        _services.Audit.Append("memory.setClearPageFileAtShutdown", enabled.ToString(), AuditOutcome.Success,
+            detail: "Previous: " + (prev is null ? "not set" : prev.ToString()) + ".");
         return new SystemChangeResult(true, enabled
             ? "Windows will wipe the page file at every shutdown. This can make shutdown take noticeably longer."
-            : "Windows will keep the page file contents at shutdown.", undoId, RestartRequired: true);
+            : "Windows will keep the page file contents at shutdown.", undoId, RebootRequired: true);
     }
 
-    private Task<string> RecordAsync(string description, IReadOnlyList<UndoStep> steps, CancellationToken ct) =>
+    private Task<string?> RecordAsync(string description, IReadOnlyList<UndoStep> steps, CancellationToken ct) =>
         _undo.RecordAsync(description, steps, ct);
 }

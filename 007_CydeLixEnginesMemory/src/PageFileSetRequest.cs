@@ -12,7 +12,7 @@ public sealed class PageFileSetRequest
     /// Has no initializer, so it is null unless the caller assigns it; check before reading when
     /// Automatic is false.
     /// </summary>
-    public List<PageFileEntry> Entries { get; set; }
+    public List<PageFileEntry>? Entries { get; set; }
 
     /// <summary>Confirms that no page file entries are intended.</summary>
     public bool AcknowledgeNoPageFile { get; set; }

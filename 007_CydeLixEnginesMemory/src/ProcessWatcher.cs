@@ -112,7 +112,7 @@ internal sealed class ProcessWatcher
         // could not read it: say so, and keep the series we already have.
         if (rows is null)
         {
-            Logging.Log.Warn("Process list failed: Windows refused the process query.");
+            CydeLix.Core.Logging.Log.Warn("Process list failed: Windows refused the process query.");
             return result;
         }
 
@@ -236,7 +236,7 @@ internal sealed class ProcessWatcher
     }
 
     /// <summary>Trims one process' working set via <c>SetProcessWorkingSetSizeEx</c>.</summary>
-    public TrimProcessResult Trim(int pid, string expectedName)
+    public TrimProcessResult Trim(int pid, string? expectedName)
     {
         Process found;
         try { found = Process.GetProcessById(pid); }
@@ -311,7 +311,7 @@ internal sealed class ProcessWatcher
     {
         // Every refusal is audited with a null byte count, so audit entries can be told apart from
         // successful trims by outcome.
-        _services.Audit.Append("memory.trimProcess", shown + " (" + pid + ")", AuditOutcome.Refused, null, message);
+        _services.Audit.Append("memory.trimProcess", shown + " (" + pid + ")", AuditOutcome.Skipped, null, message);
         return new TrimProcessResult { Ok = false, Message = message };
     }
 
@@ -392,7 +392,7 @@ internal sealed class ProcessWatcher
 
     private SystemChangeResult RefusePriority(string target, string message)
     {
-        _services.Audit.Append("memory.setProcessPriority", target, AuditOutcome.Refused, null, message);
+        _services.Audit.Append("memory.setProcessPriority", target, AuditOutcome.Skipped, null, message);
         return new SystemChangeResult(false, message);
     }
 

@@ -187,12 +187,12 @@ internal sealed class StandbyGuard : IDisposable
         _services.Audit.Append(
             "memory.standbyGuard",
             "standby list",
-            result == 0 ? AuditOutcome.Success : AuditOutcome.Failed,
-            bytesChanged: result == 0 ? standby : null,
+            result == 0 ? AuditOutcome.Success : AuditOutcome.Failure,
+            bytes: result == 0 ? standby : null,
             detail: result == 0
                 ? $"Purged {HealthEvaluator.Fmt(standby.Value)} of standby memory with {HealthEvaluator.Fmt(free.Value)} free."
                 : $"Purge failed (status 0x{result:X8}).",
-            actor: AuditActor.Background);
+            actor: AuditActor.Service);
     }
 
     public void Dispose() => Stop();

@@ -4,7 +4,7 @@ namespace CydeLix.Engines.Memory;
 internal sealed class StandbyProbe : IDisposable {
     private readonly object _gate = new();
     private PdhQuery? _q;
-    public (long? standbyNormal, long? free) Read() {
+    public (long? StandbyBytes, long? FreeBytes) Read() {
         lock (_gate) {
             // The query opens and collects once, so the next collect has a previous sample to
             // compare against.

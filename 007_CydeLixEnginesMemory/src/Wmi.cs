@@ -11,7 +11,7 @@ internal static class Wmi {
         try {
             // A forward-only, immediate enumeration; the timeout bounds each wait for the next
             // object.
-            var options = new EnumerationOptions { Timeout = TimeSpan.FromSeconds(timeoutSec), ReturnImmediately = true, Rewindable = false };
+            var options = new System.Management.EnumerationOptions { Timeout = TimeSpan.FromSeconds(timeoutSec), ReturnImmediately = true, Rewindable = false };
             using var searcher = new ManagementObjectSearcher(new ManagementScope(scope), new ObjectQuery(wql), options);
             foreach (ManagementBaseObject o in searcher.Get()) {
                 // Each object is disposed right after its properties are copied, so rows hold only

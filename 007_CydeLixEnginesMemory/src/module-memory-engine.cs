@@ -1,5 +1,3 @@
-using CydeLix.Core.Contracts;
-using CydeLix.Core.Contracts.Models;
 using CydeLix.Core.Settings;
 using Microsoft.Win32;
 using System;
