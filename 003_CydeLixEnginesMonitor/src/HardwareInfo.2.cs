@@ -1,5 +1,4 @@
 using CydeLix.Core;
-using CydeLix.Core.Hardware;
 
 namespace CydeLix.Engines.Monitor;
 
@@ -27,5 +26,5 @@ public sealed record HardwareInfo
     public HardwareOs Os { get; init; } = new();
 
     /// <summary>Rough device class — see <see cref="HardwareTier"/>.</summary>
-    public HardwareTier Tier { get; init; } = HardwareTier.Desktop;
+    public HardwareTier Tier { get; init; } = HardwareTier.Mid;
 }

@@ -5,12 +5,6 @@ namespace CydeLix.Engines.Monitor;
 
 // ── Process actions ──────────────────────────────────────────────────────────
 
-/// <summary>Actions available against a running process.</summary>
-public enum ProcessAction { Suspend, Resume, SetPriority, Kill }
-
-/// <summary>Priority levels applicable to <see cref="ProcessAction.SetPriority"/>.</summary>
-public enum ProcessPriority { Idle, BelowNormal, Normal, AboveNormal, High }
-
 /// <summary>
 /// Request to act on a process.
 /// <para>
@@ -39,9 +33,6 @@ public sealed record ProcessActionResult(bool Ok, string? Message = null);
 
 // ── Alerts ───────────────────────────────────────────────────────────────────
 
-/// <summary>Metrics an alert rule threshold can be matched against.</summary>
-public enum AlertMetric { CpuPercent, RamPercent, GpuPercent, DiskPercent, TempC, DiskTempC, NetRateBytes }
-
 /// <summary>Alert rule: a threshold on a metric that must hold for a sustained period.</summary>
 public sealed record AlertRule
 {
@@ -56,7 +47,7 @@ public sealed record AlertRule
     /// </summary>
     public int SustainedSeconds { get; init; }
     public bool Enabled { get; init; } = true;
-    /// <summary>Optional drive letter filter for <see cref="AlertMetric.DiskPercent"/>.</summary>
+    /// <summary>Optional drive letter filter for <see cref="AlertMetric.FreeSpace"/>.</summary>
     public string? Drive { get; init; }
     public bool NotifySystem { get; init; }
 }

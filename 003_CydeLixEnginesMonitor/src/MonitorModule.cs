@@ -2,10 +2,8 @@ using System.Diagnostics;
 using CydeLix.Core;
 using CydeLix.Core.Audit;
 using CydeLix.Core.Logging;
-using CydeLix.Core.Modules;
 using CydeLix.Core.Rpc;
 using CydeLix.Core.Settings;
-using CydeLix.Core.Utilities;
 using CydeLix.Engines.Monitor.Alerts;
 using CydeLix.Engines.Monitor.Hardware;
 using CydeLix.Engines.Monitor.Processes;
@@ -117,7 +115,7 @@ public sealed class MonitorModule : IRpcModule, IDisposable
                 AlertRules.Save(_alertsPath, normalized);
                 _alerts.SetRules(normalized);
             }
-            _services.Audit.Append("monitor.alerts.set", _alertsPath, AuditOutcome.Succeeded,
+            _services.Audit.Append("monitor.alerts.set", _alertsPath, AuditOutcome.Success,
                 detail: $"{normalized.Count} rule(s): " +
                         string.Join(", ", normalized.Select(r => $"{r.Metric} {r.Op} {r.Threshold}{(r.Enabled ? "" : " (off)")}")));
             // Runs outside the lock because Rules takes the same lock; only enabled rules with

@@ -3,6 +3,49 @@ using System.Collections.Generic;
 
 namespace CydeLix.Engines.Monitor
 {
+    public sealed record CpuStats
+    {
+        public double TotalPercent { get; init; }
+        public IReadOnlyList<double> PerCore { get; init; } = Array.Empty<double>();
+        /// <summary>Null when the base clock is unknown.</summary>
+        public double? FrequencyMhz { get; init; }
+        public string Name { get; init; } = "";
+        public int Processes { get; init; }
+        public int Threads { get; init; }
+        public int Handles { get; init; }
+    }
+
+    public sealed record MemoryStats
+    {
+        public long TotalBytes { get; init; }
+        public long AvailableBytes { get; init; }
+        public long UsedBytes { get; init; }
+        public long CommitBytes { get; init; }
+        public long CommitLimitBytes { get; init; }
+        public long CachedBytes { get; init; }
+        public double? PageFaultsPerSec { get; init; }
+    }
+
+    /// <summary>Null fields were not read, which differs from a real zero.</summary>
+    public sealed record GpuStats
+    {
+        public string Name { get; init; } = "";
+        public double? UsagePercent { get; init; }
+        public long? MemoryUsedBytes { get; init; }
+        public long? MemoryTotalBytes { get; init; }
+        public double? TemperatureC { get; init; }
+        public int AdapterIndex { get; init; }
+    }
+
+    /// <summary>One physical disk; ActivePercent is the time it was busy, 0-100.</summary>
+    public sealed record DiskStats
+    {
+        public string Name { get; init; } = "";
+        public double ReadBytesPerSec { get; init; }
+        public double WriteBytesPerSec { get; init; }
+        public double ActivePercent { get; init; }
+    }
+
     public sealed record NetStats
     {
         public string Name { get; init; } = "";

@@ -23,7 +23,7 @@ public static class ProcessKnowledge
 
     public static int Count => Table.Count;
 
-    public static ProcessKnowledgeEntry Lookup(string imageName)
+    public static ProcessKnowledgeEntry? Lookup(string imageName)
     {
         if (string.IsNullOrWhiteSpace(imageName))
         {
@@ -31,7 +31,7 @@ public static class ProcessKnowledge
         }
 
         string key = Normalize(imageName);
-        return Table.TryGetValue(key, out ProcessKnowledgeEntry entry) ? entry : null;
+        return Table.TryGetValue(key, out ProcessKnowledgeEntry? entry) ? entry : null;
     }
 
     /// <summary>
@@ -425,26 +425,26 @@ public static class ProcessKnowledge
         string busy,
         bool protected_ = false)
     {
-        table[name] = new ProcessKnowledgeEntry(text, ProcessCategory.System, busy, Safe: true, Protected: protected_);
+        table[name] = new ProcessKnowledgeEntry(text, ProcessCategory.System, busy, IsSystem: true, Protected: protected_);
     }
 
     private static void PutSvc(Dictionary<string, ProcessKnowledgeEntry> table, string name, string text, string busy)
     {
-        table[name] = new ProcessKnowledgeEntry(text, ProcessCategory.Service, busy, Safe: true, Protected: false);
+        table[name] = new ProcessKnowledgeEntry(text, ProcessCategory.Service, busy, IsSystem: true, Protected: false);
     }
 
     private static void PutBg(Dictionary<string, ProcessKnowledgeEntry> table, string name, string text, string busy)
     {
-        table[name] = new ProcessKnowledgeEntry(text, ProcessCategory.Background, busy, Safe: false, Protected: false);
+        table[name] = new ProcessKnowledgeEntry(text, ProcessCategory.Background, busy, IsSystem: false, Protected: false);
     }
 
     private static void PutApp(Dictionary<string, ProcessKnowledgeEntry> table, string name, string text, string busy)
     {
-        table[name] = new ProcessKnowledgeEntry(text, ProcessCategory.App, busy, Safe: false, Protected: false);
+        table[name] = new ProcessKnowledgeEntry(text, ProcessCategory.App, busy, IsSystem: false, Protected: false);
     }
 
     private static void PutBrowser(Dictionary<string, ProcessKnowledgeEntry> table, string name, string text)
     {
-        table[name] = new ProcessKnowledgeEntry(text, ProcessCategory.Browser, "a heavy tab, extension or video is running", Safe: false, Protected: false);
+        table[name] = new ProcessKnowledgeEntry(text, ProcessCategory.Browser, "a heavy tab, extension or video is running", IsSystem: false, Protected: false);
     }
 }

@@ -93,30 +93,30 @@ internal sealed class HardwareInfoProvider
     /// <summary>
     /// Adapts the raw <see cref="HardwareTierDetector"/> result with machine-specific signals.
     /// Machines with a strong discrete GPU (dedicated VRAM &gt;= 6 GiB) and a reasonable CPU are
-    /// promoted past their RAM-only tier; machines without a discrete GPU (&gt;= 2 GiB) are never rated above Normal.
+    /// promoted past their RAM-only tier; machines without a discrete GPU (&gt;= 2 GiB) are never rated above Mid.
     /// </summary>
     internal static HardwareTier RefineTier(HardwareTier baseTier, HardwareCpu cpu, IReadOnlyList<HardwareGpu> gpus)
     {
         // A card counts as discrete only if it is NVIDIA or AMD with at least 2 GiB of VRAM; other
-        // vendors never promote the tier or block the Strong cap.
+        // vendors never promote the tier or block the High cap.
         var discrete = gpus.Where(g => g.Vendor is GpuVendor.Nvidia or GpuVendor.Amd && g.VramBytes >= 2L * 1024 * 1024 * 1024).ToList();
         var strongGpu = discrete.Any(g => g.VramBytes >= 6L * 1024 * 1024 * 1024);
-        // Promotion is one step at most: Normal becomes Strong with 8+ logical CPUs, Low becomes
-        // Normal with 6+. A 6 GiB card with 6 logical CPUs lifts Low to Normal but leaves Normal
+        // Promotion is one step at most: Mid becomes High with 8+ logical CPUs, Low becomes
+        // Mid with 6+. A 6 GiB card with 6 logical CPUs lifts Low to Mid but leaves Mid
         // as it is.
-        if (strongGpu && cpu.Logical >= 8 && baseTier == HardwareTier.Normal)
+        if (strongGpu && cpu.Logical >= 8 && baseTier == HardwareTier.Mid)
         {
-            return HardwareTier.Strong;
+            return HardwareTier.High;
         }
         if (strongGpu && cpu.Logical >= 6 && baseTier == HardwareTier.Low)
         {
-            return HardwareTier.Normal;
+            return HardwareTier.Mid;
         }
-        // This cap runs only when the base tier is already Strong, so a promoted result can never
+        // This cap runs only when the base tier is already High, so a promoted result can never
         // be lowered again.
-        if (discrete.Count == 0 && baseTier == HardwareTier.Strong)
+        if (discrete.Count == 0 && baseTier == HardwareTier.High)
         {
-            return HardwareTier.Normal;
+            return HardwareTier.Mid;
         }
         return baseTier;
     }

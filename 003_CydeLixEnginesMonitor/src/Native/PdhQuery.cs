@@ -31,7 +31,10 @@ namespace CydeLix.Engines.Monitor.Native
 
         public PdhQuery()
         {
-            var status = NativeMethods.PdhOpenQueryW(null, IntPtr.Zero, out _query);
+            uint status;
+            // A pdh.dll that cannot be loaded is a PDH failure too, and is not rethrown.
+            try { status = NativeMethods.PdhOpenQueryW(null, IntPtr.Zero, out _query); }
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { status = uint.MaxValue; }
             if (status != NativeMethods.ERROR_SUCCESS)
             {
                 // A zero query marks the object as unavailable, so Add, Collect, Value and Array

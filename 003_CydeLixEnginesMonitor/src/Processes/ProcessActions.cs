@@ -73,8 +73,8 @@ internal sealed class ProcessActions
         }
 
         _undoRegistered = true;
-        journal.RegisterHandler(UndoKind.ProcessState, UndoAsync);
-        journal.RegisterExpiryProbe(UndoKind.ProcessState, ExpiryReason);
+        journal.RegisterHandler(UndoKind.Monitor, UndoAsync);
+        journal.RegisterExpiryProbe(UndoKind.Monitor, ExpiryReason);
     }
 
     // --- expiry ----------------------------------------------------------
@@ -149,7 +149,7 @@ internal sealed class ProcessActions
     // --- undo --------------------------------------------------------------
 
     internal async Task<UndoHandlerResult> UndoAsync(
-        UndoEntry entry, IReadOnlyList<UndoStep> steps, string batchId, CancellationToken ct)
+        UndoEntry entry, IReadOnlyList<UndoStep> steps, string? batchId, CancellationToken ct)
     {
         var attempted = 0;
         var reverted = 0;
@@ -281,7 +281,7 @@ internal sealed class ProcessActions
             var step = new UndoStep("monitor", action, raw.Pid.ToString(CultureInfo.InvariantCulture), previous,
                 JournalIdentity(raw));
             await journal.RecordAsync(
-                    UndoKind.ProcessState,
+                    UndoKind.Monitor,
                     description,
                     [step],
                     ct: ct)
@@ -422,13 +422,13 @@ internal sealed class ProcessActions
         }
         catch (Win32Exception ex) when (ex.NativeErrorCode == Win32Error.AccessDenied)
         {
-            _services.Audit.Append("monitor.process." + ActionName(req.Action), target, AuditOutcome.Failed,
+            _services.Audit.Append("monitor.process." + ActionName(req.Action), target, AuditOutcome.Failure,
                 detail: "Access denied", actor: AuditActor.User);
             throw RpcException.NeedsElevation("Controlling " + name);
         }
         catch (UnauthorizedAccessException)
         {
-            _services.Audit.Append("monitor.process." + ActionName(req.Action), target, AuditOutcome.Failed,
+            _services.Audit.Append("monitor.process." + ActionName(req.Action), target, AuditOutcome.Failure,
                 detail: "Access denied", actor: AuditActor.User);
             throw RpcException.NeedsElevation("Controlling " + name);
         }
@@ -441,7 +441,7 @@ internal sealed class ProcessActions
             // the process exited between the resolve above and the handle open
             // inside OpenVerified, or the native call failed.
             Log.Debug($"Process action {req.Action} on {target} failed: {ex.Message}");
-            _services.Audit.Append("monitor.process." + ActionName(req.Action), target, AuditOutcome.Failed,
+            _services.Audit.Append("monitor.process." + ActionName(req.Action), target, AuditOutcome.Failure,
                 detail: ex.Message, actor: AuditActor.User);
             return new ProcessActionResult(false, $"{name} has already exited.");
         }

@@ -1,4 +1,3 @@
-using CydeLix.Core.Models;
 using CydeLix.Engines.Monitor.Explanations;
 
 namespace CydeLix.Engines.Monitor.Processes;

@@ -3,7 +3,6 @@ using CydeLix.Core;
 using CydeLix.Core.Ignore;
 using CydeLix.Core.Logging;
 using CydeLix.Core.Rpc;
-using CydeLix.Core.Terminate;
 using CydeLix.Engines.Monitor.Explanations;
 using CydeLix.Engines.Monitor.Sampling;
 

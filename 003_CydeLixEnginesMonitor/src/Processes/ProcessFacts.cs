@@ -1,6 +1,3 @@
-using CydeLix.Core.Models;
-using CydeLix.Engines.Monitor.Discovery;
-
 namespace CydeLix.Engines.Monitor.Processes;
 
 /// <summary>

@@ -64,7 +64,7 @@ internal sealed class GpuSampler
         var engines = new List<(GpuEngineInstance Instance, double Value)>();
         if (EngineCountersAvailable)
         {
-            foreach (var (name, value) in _pdh.Array(Engine, format: true))
+            foreach (var (name, value) in _pdh.Array(Engine, noCap100: true))
             {
                 if (GpuInstanceParser.TryParseEngine(name, out var inst))
                     engines.Add((inst, value));
@@ -271,7 +271,7 @@ internal sealed class GpuSampler
     {
         var result = new Dictionary<(ulong, int), double>();
         if (!MemoryCountersAvailable || !_pdh.Has(counter)) return result;
-        foreach (var (name, value) in _pdh.Array(counter, format: true))
+        foreach (var (name, value) in _pdh.Array(counter, noCap100: true))
         {
             if (GpuInstanceParser.TryParseAdapter(name, out var inst))
                 result[(inst.Luid, inst.Phys)] = value;

@@ -808,7 +808,7 @@ internal sealed class MonitorSampler : IDisposable
         try
         {
             var title = e.Severity == AlertSeverity.Critical ? "CydeLix: critical alert" : "CydeLix alert";
-            await _services.Router.InvokeAsync<object>("app.notify", new { title, message = e.Message }).ConfigureAwait(false);
+            await _services.Router.InvokeAsync<object>("app.notify", new { title, body = e.Message }).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
