@@ -2,7 +2,10 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using CydeLix.Core;
 using CydeLix.Core.Rpc;
+using CydeLix.Core.Safety;
 using CydeLix.Engines.Monitor;
+using CydeLix.Engines.Monitor.Processes;
+using CydeLix.Engines.Safety;
 
 namespace CydeLix.Tests.Monitor;
 
@@ -111,5 +114,23 @@ public class MonitorModuleTests
         var ex = await Assert.ThrowsAsync<RpcException>(() =>
             services.Router.InvokeAsync<ProcessActionResult>("monitor.processAction", new { pid, action = "kill" }));
         Assert.Equal(code, ex.Code);
+    }
+
+    [Fact]
+    public async Task A_priority_change_whose_process_has_exited_is_listed_as_expired_and_undoes_nothing()
+    {
+        var services = AppServices.CreateForTests();
+        new SafetyModule(services).Register(services.Router);
+        var (_, module) = Start(services);
+        using var _ = module;
+        var gone = new RawProcess { Pid = int.MaxValue, Name = "notepad.exe", CreateTime = 133_000_000_000_000_000 };
+        var entry = await services.Undo!.RecordAsync(UndoKind.Monitor, "Set notepad.exe priority to High",
+            [new UndoStep("monitor", "setPriority", gone.Pid.ToString(), "Normal", ProcessActions.JournalIdentity(gone))]);
+
+        var listed = await services.Router.InvokeAsync<IReadOnlyList<UndoEntry>>("safety.undo.list");
+        var shown = Assert.Single(listed!);
+        Assert.False(shown.Reversible);
+        Assert.Equal("notepad.exe has exited; there is nothing left to undo.", shown.LastError);
+        Assert.Equal(0, await services.Undo.ApplyAsync(entry.Id));
     }
 }
