@@ -1,10 +1,5 @@
 using System.Text.Json.Serialization;
-using CydeLix.Engines.AutoBeast.Guard;
-using CydeLix.Engines.AutoBeast.Locks;
 using CydeLix.Engines.AutoBeast.Planning;
-using CydeLix.Engines.AutoBeast.Preview;
-using CydeLix.Engines.AutoBeast.Reporting;
-using CydeLix.Engines.AutoBeast.Runtime;
 using CydeLix.Engines.AutoBeast.Scanning;
 using CydeLix.Engines.AutoBeast.Store;
 

@@ -16,7 +16,6 @@ using CydeLix.Engines.AutoBeast.Infrastructure;
 using CydeLix.Engines.AutoBeast.Planning;
 using CydeLix.Engines.AutoBeast.Platform;
 using CydeLix.Engines.AutoBeast.Scanning;
-using CydeLix.Engines.AutoBeast.Scoring;
 using CydeLix.Engines.AutoBeast.Store;
 
 namespace CydeLix.Engines.AutoBeast;
@@ -462,7 +461,7 @@ public sealed class AutoBeastEngine
             // atomically with admission; a second Run or Execute sees it as busy at once.
             _activeRunJobId = jobId;
             Log.Info($"AutoBeast run {jobId}: profile {profile.Id} ({VectorDefinition.Wire(profile.Aggressiveness)}, quick={quick}) by {actor}");
-            return _services.Jobs.Start(JobKind.AutoBeastRun,
+            return _services.Jobs.Start(JobKind.AutoBeast,
                 ctx => RunProfileAsync(ctx, session, profile, actor, runOptions), jobId);
         }
     }
@@ -538,7 +537,7 @@ public sealed class AutoBeastEngine
         if (!_byId.TryGetValue(request.VectorId ?? "", out var v))
             throw RpcException.NotFound("Vector '" + request.VectorId + "'");
 
-        if (v.Mode != BloatMode.Automatic)
+        if (v.Mode != BloatMode.Auto)
         {
             if (v.Guide != null) return v.Guide.ToDto();
             var steps = new List<string> { v.Description };
@@ -610,7 +609,7 @@ public sealed class AutoBeastEngine
             // Findings counts any entry with bytes or items, whatever its status.
             if (f.Bytes > 0 || f.Count > 0) findings++;
             if (f.Status == FindingStatus.Guided) { guided += f.Bytes; continue; }
-            if (f.Status != FindingStatus.Available) continue;
+            if (f.Status != FindingStatus.Ready) continue;
             if (!_byId.TryGetValue(f.VectorId, out var v)) continue;
             if (!v.IsAutomatic || v.RequiresAcknowledgement) continue;
             if (settings.LockedVectorIds.Contains(v.Id, StringComparer.OrdinalIgnoreCase)) continue;

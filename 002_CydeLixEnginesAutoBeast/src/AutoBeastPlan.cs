@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CydeLix.Core.Scanning;
 using CydeLix.Core.Settings;
-using CydeLix.Core.Spine;
 
 namespace CydeLix.Engines.AutoBeast;
 
@@ -15,7 +13,7 @@ public sealed record AutoBeastPlanRequest
     public string ScanId { get; init; } = "";
 
     /// <summary>The tier ceiling for auto-selection in Apply.</summary>
-    public SafetyTier Aggressiveness { get; init; } = SafetyTier.Safe;
+    public SafetyTier Aggressiveness { get; init; } = SafetyTier.Conservative;
 
     /// <summary>Explicit allow-list (beyond max Safe, still requires acknowledgement).</summary>
     public string[]? Include { get; init; }

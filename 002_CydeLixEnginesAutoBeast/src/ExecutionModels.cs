@@ -28,7 +28,7 @@ public sealed record ExecutionPlan
     public DateTime CreatedUtc { get; init; }
     [System.Text.Json.Serialization.JsonIgnore]
     public IReadOnlyList<string> ExplicitlyIncluded { get; init; } = Array.Empty<string>();
-    public CydeLix.Core.Settings.SafetyTier Aggressiveness { get; init; } = CydeLix.Core.Settings.SafetyTier.Default;
+    public CydeLix.Core.Settings.SafetyTier Aggressiveness { get; init; } = CydeLix.Core.Settings.SafetyTier.Balanced;
     public IReadOnlyList<PlanStep> Steps { get; init; } = Array.Empty<PlanStep>();
     public IReadOnlyList<PlanSkip> Skipped { get; init; } = Array.Empty<PlanSkip>();
     public ImpactPreview Impact { get; init; } = new();

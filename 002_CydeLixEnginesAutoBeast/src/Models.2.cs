@@ -92,3 +92,47 @@ public sealed record AutoBeastOptions
     public bool? Quarantine { get; init; }
     public bool? CreateRestorePoint { get; init; }
 }
+
+/// <summary>What one vector found on this machine, as the map and the plan see it.</summary>
+public sealed record BloatFinding
+{
+    public required string VectorId { get; init; }
+    public FindingStatus Status { get; init; }
+    public long Bytes { get; init; }
+    public long Count { get; init; }
+    public bool Estimated { get; init; }
+    /// <summary>0-100: the vector's base confidence moved by what the detector saw.</summary>
+    public int Confidence { get; init; }
+    public string? Reason { get; init; }
+    public string? Detail { get; init; }
+    public string? Drive { get; init; }
+    public IReadOnlyList<BloatEvidence> Evidence { get; init; } = Array.Empty<BloatEvidence>();
+    /// <summary>Locked in the AutoBeast settings or protected by the ignore list.</summary>
+    public bool LockedByUser { get; init; }
+    /// <summary>True when the ignore list hides the vector; null otherwise, so it stays off the wire.</summary>
+    public bool? Ignored { get; init; }
+    public string? CleanerAnalysisId { get; init; }
+    /// <summary>Set after construction, and only for guided vectors.</summary>
+    public BloatGuide? Guide { get; set; }
+}
+
+/// <summary>Automatic bytes a plan could reclaim at each aggressiveness, cumulative upward.</summary>
+public sealed record AutoBytes(long Conservative, long Balanced, long Aggressive);
+
+/// <summary>One drive's used space split into ordered segments.</summary>
+public sealed record DriveAttribution
+{
+    public required string Drive { get; init; }
+    public required string Label { get; init; }
+    public long TotalBytes { get; init; }
+    public long FreeBytes { get; init; }
+    public long UsedBytes { get; init; }
+    public IReadOnlyList<AttributionSegment> Segments { get; init; } = Array.Empty<AttributionSegment>();
+    public long UnaccountedBytes { get; init; }
+    /// <summary>The storage scan the "other files" segment comes from; null without one.</summary>
+    public string? ScanId { get; init; }
+    public bool IsSystemDrive { get; init; }
+}
+
+/// <summary>One bar segment of a drive's breakdown.</summary>
+public sealed record AttributionSegment(string Id, string Label, long Bytes, AttributionKind Kind, string? Note = null);

@@ -58,7 +58,7 @@ public sealed record AutoBeastProfile
 /// </summary>
 public sealed record AutoBeastSettings
 {
-    public SafetyTier Aggressiveness { get; init; } = SafetyTier.Recommended;
+    public SafetyTier Aggressiveness { get; init; } = SafetyTier.Balanced;
     /// <summary>
     /// Sanitized drops blank ids, trims the rest and keeps the first of any case-insensitive
     /// duplicates, so " Foo" and "foo" collapse to "Foo".

@@ -57,3 +57,14 @@ public sealed record BloatEvidence(
     long? Count = null,
     DateTime? ModifiedUtc = null,
     string? Detail = null);
+
+/// <summary>The manual steps for one vector, as the guide card shows them.</summary>
+public sealed record BloatGuide
+{
+    public required string Summary { get; init; }
+    public IReadOnlyList<string> Steps { get; init; } = System.Array.Empty<string>();
+    public IReadOnlyList<string>? Commands { get; init; }
+    public string? SettingsUri { get; init; }
+    public string? DocsUrl { get; init; }
+    public string? Warning { get; init; }
+}

@@ -32,25 +32,25 @@ internal static class BrowserVectors
         // This targets Cache\\Cache_Data rather than Cache itself, so the Cache folder stays in
         // place. The edge-case rules require the empty Cache, Code Cache and GPUCache skeleton to
         // survive, because CEF hosts check for it at startup.
-        yield return new PathSpec(root + "\\Cache\\Cache_Data", Remove: true);
-        yield return new PathSpec(root + "\\Code Cache", Remove: true);
-        yield return new PathSpec(root + "\\GPUCache", Remove: true);
+        yield return new PathSpec(root + "\\Cache\\Cache_Data", Recursive: true);
+        yield return new PathSpec(root + "\\Code Cache", Recursive: true);
+        yield return new PathSpec(root + "\\GPUCache", Recursive: true);
         // The three Dawn*Cache folders appear only with Chromium 118 and later, as the OsVersions
         // text notes. On older apps these paths simply do not exist.
-        yield return new PathSpec(root + "\\DawnCache", Remove: true);
-        yield return new PathSpec(root + "\\DawnGraphiteCache", Remove: true);
-        yield return new PathSpec(root + "\\DawnWebGPUCache", Remove: true);
+        yield return new PathSpec(root + "\\DawnCache", Recursive: true);
+        yield return new PathSpec(root + "\\DawnGraphiteCache", Recursive: true);
+        yield return new PathSpec(root + "\\DawnWebGPUCache", Recursive: true);
         // Only VS Code forks keep a CachedData folder at the root, so other Electron apps do not
         // get this path.
-        if (vsCodeFork) yield return new PathSpec(root + "\\CachedData", Remove: true);
+        if (vsCodeFork) yield return new PathSpec(root + "\\CachedData", Recursive: true);
         if (partitions)
         {
             // Apps with partitions keep separate Chromium sessions under Partitions\\<name>. The
             // single star matches each partition name at one level. Only the cache parts of each
             // partition are listed; its storage folders are never yielded here.
-            yield return new PathSpec(root + "\\Partitions\\*\\Cache\\Cache_Data", Remove: true);
-            yield return new PathSpec(root + "\\Partitions\\*\\Code Cache", Remove: true);
-            yield return new PathSpec(root + "\\Partitions\\*\\GPUCache", Remove: true);
+            yield return new PathSpec(root + "\\Partitions\\*\\Cache\\Cache_Data", Recursive: true);
+            yield return new PathSpec(root + "\\Partitions\\*\\Code Cache", Recursive: true);
+            yield return new PathSpec(root + "\\Partitions\\*\\GPUCache", Recursive: true);
         }
     }
 
@@ -78,7 +78,7 @@ internal static class BrowserVectors
             // Every spec carries the same exclusion array, so a Packages or Teams match is dropped
             // whichever subfolder matched. For example, prefix "%APPDATA%\\*" with "ShaderCache"
             // gives "%APPDATA%\\*\\EBWebView\\ShaderCache".
-            yield return new PathSpec(ebWebView + "\\" + sub, Remove: true, Excludes: EbWebViewExcludes);
+            yield return new PathSpec(ebWebView + "\\" + sub, Recursive: true, ExcludePatterns: EbWebViewExcludes);
         }
     }
 
@@ -93,15 +93,15 @@ internal static class BrowserVectors
         // IndexedDB and File System hold real application state (WhatsApp Web message keys, Figma and Notion offline
         // documents) and are measure-only in the site-data component. Local Storage holds session tokens for web apps;
         // reported here, never auto-removed.
-        yield return new PathSpec(userData + "\\*\\IndexedDB", Remove: true);
+        yield return new PathSpec(userData + "\\*\\IndexedDB", Recursive: true);
         // This is the partitioned storage layout that Chrome has used since version 115. Each
         // storage key gets its own folder under WebStorage, with its own IndexedDB inside.
-        yield return new PathSpec(userData + "\\*\\WebStorage\\*\\IndexedDB", Remove: true);
+        yield return new PathSpec(userData + "\\*\\WebStorage\\*\\IndexedDB", Recursive: true);
         // The folder name contains a space; it is written exactly as Chromium names it on disk.
-        yield return new PathSpec(userData + "\\*\\File System", Remove: true);
+        yield return new PathSpec(userData + "\\*\\File System", Recursive: true);
         // Only the leveldb subfolder is listed, so anything else directly under Local Storage is
         // not matched.
-        yield return new PathSpec(userData + "\\*\\Local Storage\\leveldb", Remove: true);
+        yield return new PathSpec(userData + "\\*\\Local Storage\\leveldb", Recursive: true);
     }
 
     /// <summary>
@@ -114,10 +114,10 @@ internal static class BrowserVectors
         // matching *-delta.nupkg are candidates. RELEASES and every *-full.nupkg stay, because
         // future delta updates are built on the current full package. The 1d argument goes with
         // the 24-hour age rule stated in this vector's description.
-        yield return new PathSpec(root + "\\packages", Remove: false, 1d, Files: new[] { "*-delta.nupkg" });
+        yield return new PathSpec(root + "\\packages", Recursive: false, 1d, IncludePatterns: new[] { "*-delta.nupkg" });
         // Extraction temp under packages is taken as a whole folder, subject to the same 1d age
         // value, so a temp tree from an update still running is left alone.
-        yield return new PathSpec(root + "\\packages\\SquirrelTemp", Remove: true, 1d);
+        yield return new PathSpec(root + "\\packages\\SquirrelTemp", Recursive: true, 1d);
     }
 
     /// <summary>
@@ -171,10 +171,10 @@ internal static class BrowserVectors
             Detector = Paths(
                 new[]
                 {
-                    new PathSpec("%APPDATA%\\Telegram Desktop\\tdata\\user_data*\\cache", Remove: true),
-                    new PathSpec("%APPDATA%\\Telegram Desktop\\tdata\\user_data*\\media_cache", Remove: true),
-                    new PathSpec("%LOCALAPPDATA%\\Packages\\TelegramMessengerLLP.TelegramDesktop_t4vj0pshhgkwm\\LocalCache\\Roaming\\Telegram Desktop UWP\\tdata\\user_data*\\cache", Remove: true),
-                    new PathSpec("%LOCALAPPDATA%\\Packages\\TelegramMessengerLLP.TelegramDesktop_t4vj0pshhgkwm\\LocalCache\\Roaming\\Telegram Desktop UWP\\tdata\\user_data*\\media_cache", Remove: true),
+                    new PathSpec("%APPDATA%\\Telegram Desktop\\tdata\\user_data*\\cache", Recursive: true),
+                    new PathSpec("%APPDATA%\\Telegram Desktop\\tdata\\user_data*\\media_cache", Recursive: true),
+                    new PathSpec("%LOCALAPPDATA%\\Packages\\TelegramMessengerLLP.TelegramDesktop_t4vj0pshhgkwm\\LocalCache\\Roaming\\Telegram Desktop UWP\\tdata\\user_data*\\cache", Recursive: true),
+                    new PathSpec("%LOCALAPPDATA%\\Packages\\TelegramMessengerLLP.TelegramDesktop_t4vj0pshhgkwm\\LocalCache\\Roaming\\Telegram Desktop UWP\\tdata\\user_data*\\media_cache", Recursive: true),
                 }),
             Remediator = null,
             Guide = new GuideSpec(
@@ -186,8 +186,8 @@ internal static class BrowserVectors
                     "Set Limit local storage to a size such as 5 GB so Telegram trims the cache by itself from now on.",
                     "Media from secret chats and from messages already deleted on the server exists only in this cache: download anything you want to keep first.",
                 },
-                Source: "https://t.me/TelegramTips/206",
-                Caveat: "Secret-chat media and media of deleted messages cannot be downloaded again once cleared."),
+                DocsUrl: "https://t.me/TelegramTips/206",
+                Warning: "Secret-chat media and media of deleted messages cannot be downloaded again once cleared."),
             LockingProcesses = ["telegram"],
             BaseConfidence = 60,
             EdgeCases = new[]
@@ -232,8 +232,8 @@ internal static class BrowserVectors
             Detector = Paths(
                 new[]
                 {
-                    new PathSpec("%LOCALAPPDATA%\\Packages\\5319275A.WhatsAppDesktop_*\\LocalState\\shared\\transfers", Remove: true),
-                    new PathSpec("%LOCALAPPDATA%\\Packages\\5319275A.WhatsAppDesktop_*\\LocalState\\sessions", Remove: true),
+                    new PathSpec("%LOCALAPPDATA%\\Packages\\5319275A.WhatsAppDesktop_*\\LocalState\\shared\\transfers", Recursive: true),
+                    new PathSpec("%LOCALAPPDATA%\\Packages\\5319275A.WhatsAppDesktop_*\\LocalState\\sessions", Recursive: true),
                 }),
             Remediator = null,
             Guide = new GuideSpec(
@@ -244,9 +244,9 @@ internal static class BrowserVectors
                     "Review the largest files and the chats that use the most space; delete what you no longer need. Media your phone no longer holds cannot be downloaded again.",
                     "Under Settings > Storage and data turn off automatic media download for photos, videos and documents.",
                 },
-                OpenCommands: ["explorer.exe whatsapp:"],
-                Source: "https://faq.whatsapp.com/",
-                Caveat: "Never delete files under LocalState by hand: WhatsApp's database would no longer match its media, and Windows' app Reset wipes every local chat and requires re-linking the phone."),
+                Commands: ["explorer.exe whatsapp:"],
+                DocsUrl: "https://faq.whatsapp.com/",
+                Warning: "Never delete files under LocalState by hand: WhatsApp's database would no longer match its media, and Windows' app Reset wipes every local chat and requires re-linking the phone."),
             LockingProcesses = ["whatsapp"],
             BaseConfidence = 60,
             EdgeCases = new[]
@@ -304,10 +304,10 @@ internal static class BrowserVectors
                 SiteData("%LOCALAPPDATA%\\Vivaldi\\User Data"),
                 new[]
                 {
-                    new PathSpec("%APPDATA%\\Opera Software\\Opera Stable\\IndexedDB", Remove: true),
-                    new PathSpec("%APPDATA%\\Opera Software\\Opera GX Stable\\IndexedDB", Remove: true),
-                    new PathSpec("%APPDATA%\\Opera Software\\Opera Stable\\Local Storage\\leveldb", Remove: true),
-                    new PathSpec("%APPDATA%\\Opera Software\\Opera GX Stable\\Local Storage\\leveldb", Remove: true),
+                    new PathSpec("%APPDATA%\\Opera Software\\Opera Stable\\IndexedDB", Recursive: true),
+                    new PathSpec("%APPDATA%\\Opera Software\\Opera GX Stable\\IndexedDB", Recursive: true),
+                    new PathSpec("%APPDATA%\\Opera Software\\Opera Stable\\Local Storage\\leveldb", Recursive: true),
+                    new PathSpec("%APPDATA%\\Opera Software\\Opera GX Stable\\Local Storage\\leveldb", Recursive: true),
                 }),
             Remediator = null,
             Guide = new GuideSpec(
@@ -319,14 +319,14 @@ internal static class BrowserVectors
                     "Pick the site, sign out of it in another tab first, then press Clear data. Cookies, sign-in and offline data of that site are removed together.",
                     "Installed web apps (WhatsApp Web, Figma, Notion, Google Docs offline) may hold unsynced work here: let them sync before clearing.",
                 },
-                OpenCommands:
+                Commands:
                 [
                     "\"%PROGRAMFILES%\\Google\\Chrome\\Application\\chrome.exe\" \"chrome://settings/content/all\"",
                     "\"%PROGRAMFILES(X86)%\\Microsoft\\Edge\\Application\\msedge.exe\" \"edge://settings/content/all\"",
                     "\"%PROGRAMFILES%\\BraveSoftware\\Brave-Browser\\Application\\brave.exe\" \"brave://settings/content/all\"",
                 ],
-                Source: "https://support.google.com/chrome/answer/95647",
-                Caveat: "Clearing a site signs you out of it and discards its offline data and unsynced edits. Losing WhatsApp Web keys forces re-linking the phone."),
+                DocsUrl: "https://support.google.com/chrome/answer/95647",
+                Warning: "Clearing a site signs you out of it and discards its offline data and unsynced edits. Losing WhatsApp Web keys forces re-linking the phone."),
             LockingProcesses = ["chrome", "msedge", "brave", "vivaldi", "opera"],
             BaseConfidence = 60,
             EdgeCases = new[]
@@ -387,13 +387,13 @@ internal static class BrowserVectors
                 ChromiumCaches("%APPDATA%\\GDevelop 5"),
                 new[]
                 {
-                    new PathSpec("%APPDATA%\\obs-studio\\plugin_config\\obs-browser\\Cache", Remove: true),
-                    new PathSpec("%APPDATA%\\obs-studio\\plugin_config\\obs-browser\\GPUCache", Remove: true),
+                    new PathSpec("%APPDATA%\\obs-studio\\plugin_config\\obs-browser\\Cache", Recursive: true),
+                    new PathSpec("%APPDATA%\\obs-studio\\plugin_config\\obs-browser\\GPUCache", Recursive: true),
                 }),
-            Remediator = new QuarantineRemediator(SpareEditorProfiles: false,
-                LockNames: ["cursor", "windsurf", "vscodium", "obsidian", "notion", "figma", "figma_agent",
+            Remediator = new QuarantineRemediator(PruneEmptyDirs: false,
+                LockingProcesses: ["cursor", "windsurf", "vscodium", "obsidian", "notion", "figma", "figma_agent",
                     "postman", "githubdesktop", "signal", "lghub", "lghub_agent", "gdevelop", "obs64", "obs32"],
-                Temporal: true),
+                AllowPermanentDelete: true),
             LockingProcesses = ["cursor", "windsurf", "vscodium", "obsidian", "notion", "figma", "figma_agent",
                 "postman", "githubdesktop", "signal", "lghub", "lghub_agent", "gdevelop", "obs64", "obs32"],
             BaseConfidence = 80,
@@ -731,7 +731,7 @@ internal static class BrowserVectors
                 EbWebView("%LOCALAPPDATA%\\*\\*"),
                 EbWebView("%LOCALAPPDATA%\\*\\*\\*"),
                 EbWebView("%APPDATA%\\*")),
-            Remediator = new QuarantineRemediator(false, null, ["msedgewebview2"], Temporal: true),
+            Remediator = new QuarantineRemediator(false, null, ["msedgewebview2"], AllowPermanentDelete: true),
             LockingProcesses = ["msedgewebview2"],
             BaseConfidence = 80,
             EdgeCases = new[]
@@ -835,13 +835,13 @@ internal static class BrowserVectors
             Detector = Paths(
                 new[]
                 {
-                    new PathSpec("%LOCALAPPDATA%\\Mozilla\\Firefox\\Profiles\\*\\remote-settings", Remove: false,
-                        Files: new[] { "quicksuggest-amp.sql*", "quicksuggest-other.sql*" }),
-                    new PathSpec("%LOCALAPPDATA%\\Packages\\Mozilla.Firefox_*\\LocalCache\\Local\\Mozilla\\Firefox\\Profiles\\*\\remote-settings", Remove: false,
-                        Files: new[] { "quicksuggest-amp.sql*", "quicksuggest-other.sql*" }),
+                    new PathSpec("%LOCALAPPDATA%\\Mozilla\\Firefox\\Profiles\\*\\remote-settings", Recursive: false,
+                        IncludePatterns: new[] { "quicksuggest-amp.sql*", "quicksuggest-other.sql*" }),
+                    new PathSpec("%LOCALAPPDATA%\\Packages\\Mozilla.Firefox_*\\LocalCache\\Local\\Mozilla\\Firefox\\Profiles\\*\\remote-settings", Recursive: false,
+                        IncludePatterns: new[] { "quicksuggest-amp.sql*", "quicksuggest-other.sql*" }),
                 }),
-            Remediator = new QuarantineRemediator(SpareEditorProfiles: false,
-                LockNames: ["firefox"], Temporal: true),
+            Remediator = new QuarantineRemediator(PruneEmptyDirs: false,
+                LockingProcesses: ["firefox"], AllowPermanentDelete: true),
             LockingProcesses = ["firefox"],
             BaseConfidence = 80,
             EdgeCases = new[]
@@ -947,11 +947,11 @@ internal static class BrowserVectors
                 SquirrelPackages("%LOCALAPPDATA%\\Microsoft\\Teams"),
                 new[]
                 {
-                    new PathSpec("%LOCALAPPDATA%\\SquirrelTemp\\tempa", Remove: true, 1d),
-                    new PathSpec("%LOCALAPPDATA%\\SquirrelTemp\\tempb", Remove: true, 1d),
-                    new PathSpec("%LOCALAPPDATA%\\SquirrelTemp", Remove: false, 1d, Extensions: new[] { "nupkg" }),
+                    new PathSpec("%LOCALAPPDATA%\\SquirrelTemp\\tempa", Recursive: true, 1d),
+                    new PathSpec("%LOCALAPPDATA%\\SquirrelTemp\\tempb", Recursive: true, 1d),
+                    new PathSpec("%LOCALAPPDATA%\\SquirrelTemp", Recursive: false, 1d, Extensions: new[] { "nupkg" }),
                 }),
-            Remediator = new QuarantineRemediator(false, null, ["update", "setup"], Temporal: false),
+            Remediator = new QuarantineRemediator(false, null, ["update", "setup"], AllowPermanentDelete: false),
             LockingProcesses = ["update", "setup"],
             BaseConfidence = 80,
             EdgeCases = new[]

@@ -174,7 +174,7 @@ public static class CatalogRules
         // Modes other than the three listed fall through with no mode-specific checks.
         switch (v.Mode)
         {
-            case BloatMode.Automatic:
+            case BloatMode.Auto:
                 if (v.Remediator is null)
                 {
                     Bad("an automatic vector needs a remediator.");
@@ -219,7 +219,7 @@ public static class CatalogRules
 
         if (v.SurfaceWhenUnmeasured)
         {
-            if (v.Mode == BloatMode.Automatic)
+            if (v.Mode == BloatMode.Auto)
             {
                 Bad("SurfaceWhenUnmeasured is for guided/informational vectors only (an automatic step is never planned from a typical size).");
             }
@@ -257,7 +257,7 @@ public static class CatalogRules
         {
             // Reversible steps may use any restore-point setting; only irreversible ones need
             // Fresh.
-            if (!v.Reversible && v.RestorePoint != RestorePointRequirement.Fresh)
+            if (!v.Reversible && v.RestorePoint != RestorePointMode.Fresh)
             {
                 Bad("an irreversible automatic step must be gated by a fresh restore point (RestorePoint == Fresh).");
             }
@@ -501,7 +501,7 @@ public static class CatalogRules
                     break;
 
                 case ProbeDetector probe:
-                    if (AttributionOnly.Contains(probe.Kind) && v.Mode == BloatMode.Automatic)
+                    if (AttributionOnly.Contains(probe.Kind) && v.Mode == BloatMode.Auto)
                     {
                         Bad($"{probe.Kind} is attribution-only (it reports no bytes) and cannot detect an automatic vector.");
                     }

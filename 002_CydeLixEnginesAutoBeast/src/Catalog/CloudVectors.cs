@@ -52,7 +52,7 @@ internal static class CloudVectors
             Icon = "cloud-download",
             Detector = new ProbeDetector(ProbeKind.OneDriveOnDemand),
             Guide = new GuideSpec(
-                WhatToDo: "Make downloaded OneDrive files online-only so they take no local space; OneDrive fetches them again the moment you open them. Files marked Always keep on this device are left alone.",
+                Summary: "Make downloaded OneDrive files online-only so they take no local space; OneDrive fetches them again the moment you open them. Files marked Always keep on this device are left alone.",
                 Steps: new[]
                 {
                     "Check the OneDrive tray icon: it must say Up to date, not paused, with no sync errors and no 'storage full' warning. If any of these is wrong, fix it first; freeing a file whose cloud copy is stale discards your only good copy.",
@@ -64,8 +64,8 @@ internal static class CloudVectors
                 },
                 Commands: new[] { "attrib +U \"<file>\"", "attrib +P \"<file>\" && attrib -P \"<file>\"" },
                 SettingsUri: "ms-settings:storagepolicies",
-                DocUrl: "https://learn.microsoft.com/en-us/sharepoint/files-on-demand-windows",
-                Caveat: "Free up space only while OneDrive reports Up to date. A file with a stale or missing cloud copy (sync error, paused sync, quota exceeded) would lose its only good copy."),
+                DocsUrl: "https://learn.microsoft.com/en-us/sharepoint/files-on-demand-windows",
+                Warning: "Free up space only while OneDrive reports Up to date. A file with a stale or missing cloud copy (sync error, paused sync, quota exceeded) would lose its only good copy."),
             LockingProcesses = Array.Empty<string>(),
             BaseConfidence = 60,
             Frequency = Frequency.VeryCommon,
@@ -122,7 +122,7 @@ internal static class CloudVectors
             Icon = "download",
             Detector = new ProbeDetector(ProbeKind.DownloadsAging),
             Guide = new GuideSpec(
-                WhatToDo: "Review what has been sitting in Downloads for months, move what you no longer need to the vault, and optionally let Storage Sense keep the folder tidy from now on.",
+                Summary: "Review what has been sitting in Downloads for months, move what you no longer need to the vault, and optionally let Storage Sense keep the folder tidy from now on.",
                 Steps: new[]
                 {
                     "Go through the buckets (30, 90 and 365 days) starting with the largest files; each entry shows its type and last-write date.",
@@ -131,8 +131,8 @@ internal static class CloudVectors
                     "For the future, turn on the Storage Sense rule for Downloads (it is off by default) and pick how long an unopened download may stay."
                 },
                 SettingsUri: "ms-settings:storagepolicies",
-                DocUrl: "https://support.microsoft.com/windows/manage-drive-space-with-storage-sense-654f6ada-7bfc-45e5-966b-e24aded96ad5",
-                Caveat: "Downloads often hold the only copy of a purchased file, a tax document or a licence key. Check before you select."),
+                DocsUrl: "https://support.microsoft.com/windows/manage-drive-space-with-storage-sense-654f6ada-7bfc-45e5-966b-e24aded96ad5",
+                Warning: "Downloads often hold the only copy of a purchased file, a tax document or a licence key. Check before you select."),
             LockingProcesses = Array.Empty<string>(),
             BaseConfidence = 60,
             Frequency = Frequency.VeryCommon,
@@ -179,9 +179,9 @@ internal static class CloudVectors
                 "https://learn.microsoft.com/en-us/windows-server/administration/windows-commands/wbadmin-get-versions"
             },
             Icon = "hard-drive",
-            Detector = new ProbeDetector(ProbeKind.Backups, SubKind: "imagebackup"),
+            Detector = new ProbeDetector(ProbeKind.Backups, Argument: "imagebackup"),
             Guide = new GuideSpec(
-                WhatToDo: "Remove old system images and file-backup periods with the Backup and Restore tool's own Manage space dialog, keeping the newest one you still trust.",
+                Summary: "Remove old system images and file-backup periods with the Backup and Restore tool's own Manage space dialog, keeping the newest one you still trust.",
                 Steps: new[]
                 {
                     "Check the list: each backup set and image shows its date, drive, size, whether wbadmin still catalogues it, and whether the scheduled task is still enabled.",
@@ -192,8 +192,8 @@ internal static class CloudVectors
                 },
                 Commands: new[] { "sdclt.exe", "control.exe /name Microsoft.BackupAndRestore", "wbadmin get versions" },
                 SettingsUri: "ms-settings:backup",
-                DocUrl: "https://learn.microsoft.com/en-us/windows-server/administration/windows-commands/wbadmin",
-                Caveat: "The last full system image is what a bare-metal recovery needs. Keep at least one image you trust until you have a newer backup."),
+                DocsUrl: "https://learn.microsoft.com/en-us/windows-server/administration/windows-commands/wbadmin",
+                Warning: "The last full system image is what a bare-metal recovery needs. Keep at least one image you trust until you have a newer backup."),
             LockingProcesses = new[] { "wbengine" },
             BaseConfidence = 50,
             Frequency = Frequency.Occasional,
@@ -246,10 +246,10 @@ internal static class CloudVectors
             Detector = new PathsDetector(new[]
             {
                 new PathSpec("%LOCALAPPDATA%\\Google\\DriveFS\\*\\content_cache", true, 0,
-                    ExcludeGlobs: new[] { "metadata_sqlite_db", "*.db-wal", "*.db-shm" })
+                    ExcludePatterns: new[] { "metadata_sqlite_db", "*.db-wal", "*.db-shm" })
             }),
             Guide = new GuideSpec(
-                WhatToDo: "Either move the Drive cache to a larger drive, or wait until Drive is fully synced, quit it and clear the cache folder's contents. Pending uploads live in the same folder, so the order matters.",
+                Summary: "Either move the Drive cache to a larger drive, or wait until Drive is fully synced, quit it and clear the cache folder's contents. Pending uploads live in the same folder, so the order matters.",
                 Steps: new[]
                 {
                     "Look at the Drive tray icon: wait until it shows Up to date, not Syncing. A file created or edited offline that has not finished uploading would be lost with the cache.",
@@ -259,8 +259,8 @@ internal static class CloudVectors
                     "Optionally bound the cache with the ContentCacheMaxKbytes policy under HKLM\\SOFTWARE\\Policies\\Google\\DriveFS; this needs an elevated prompt and applies to every account on the PC."
                 },
                 Commands: new[] { "reg add HKLM\\SOFTWARE\\Policies\\Google\\DriveFS /v ContentCacheMaxKbytes /t REG_QWORD /d <kb>" },
-                DocUrl: "https://support.google.com/drive/answer/2565956",
-                Caveat: "Only clear the cache while Drive shows Up to date and is fully quit. An upload that had not finished is not recoverable."),
+                DocsUrl: "https://support.google.com/drive/answer/2565956",
+                Warning: "Only clear the cache while Drive shows Up to date and is fully quit. An upload that had not finished is not recoverable."),
             LockingProcesses = new[] { "googledrivefs" },
             BaseConfidence = 50,
             Frequency = Frequency.Common,
@@ -308,9 +308,9 @@ internal static class CloudVectors
                 "https://learn.microsoft.com/en-us/windows/apps/develop/launch/launch-settings"
             },
             Icon = "history",
-            Detector = new ProbeDetector(ProbeKind.Backups, SubKind: "filehistory"),
+            Detector = new ProbeDetector(ProbeKind.Backups, Argument: "filehistory"),
             Guide = new GuideSpec(
-                WhatToDo: "Delete superseded File History versions older than a chosen age with Microsoft's own cleanup tool. The newest version of every file stays.",
+                Summary: "Delete superseded File History versions older than a chosen age with Microsoft's own cleanup tool. The newest version of every file stays.",
                 Steps: new[]
                 {
                     "Check the target path, the service state, the total size of versions and how much is older than 30, 90 and 365 days.",
@@ -321,8 +321,8 @@ internal static class CloudVectors
                 },
                 Commands: new[] { "FhManagew.exe -cleanup 365 -quiet", "control.exe /name Microsoft.FileHistory" },
                 SettingsUri: "ms-settings:backup",
-                DocUrl: "https://learn.microsoft.com/en-us/windows/win32/devnotes/fhmanagew-exe",
-                Caveat: "An older version of a document you later need (the current one corrupted or overwritten) is no longer available after cleanup."),
+                DocsUrl: "https://learn.microsoft.com/en-us/windows/win32/devnotes/fhmanagew-exe",
+                Warning: "An older version of a document you later need (the current one corrupted or overwritten) is no longer available after cleanup."),
             LockingProcesses = new[] { "filehistory" },
             BaseConfidence = 50,
             Frequency = Frequency.Occasional,
@@ -372,9 +372,9 @@ internal static class CloudVectors
                 "https://support.microsoft.com/office/introduction-to-outlook-data-files-pst-and-ost-222eaf92-a995-45d9-bd24-9f6a3d1b1adc"
             },
             Icon = "mail",
-            Detector = new ProbeDetector(ProbeKind.MailStores, SubKind: "outlook"),
+            Detector = new ProbeDetector(ProbeKind.MailStores, Argument: "outlook"),
             Guide = new GuideSpec(
-                WhatToDo: "Shrink the Outlook offline file by syncing less mail and compacting it, or rebuild it from the server. Nothing here touches .pst files.",
+                Summary: "Shrink the Outlook offline file by syncing less mail and compacting it, or rebuild it from the server. Nothing here touches .pst files.",
                 Steps: new[]
                 {
                     "Check each .ost/.nst listed with its size, profile, account type and current sync window.",
@@ -385,8 +385,8 @@ internal static class CloudVectors
                     "New Outlook (olk.exe): same empty-Outbox precondition, then Settings > Apps > Installed apps > Outlook > Advanced options > Reset; this also discards local drafts and unsent items."
                 },
                 SettingsUri: "ms-settings:appsfeatures",
-                DocUrl: "https://support.microsoft.com/office/introduction-to-outlook-data-files-pst-and-ost-222eaf92-a995-45d9-bd24-9f6a3d1b1adc",
-                Caveat: "Never rename or delete a .pst file. Unsent mail, drafts and offline edits that have not synced are lost when the .ost is rebuilt."),
+                DocsUrl: "https://support.microsoft.com/office/introduction-to-outlook-data-files-pst-and-ost-222eaf92-a995-45d9-bd24-9f6a3d1b1adc",
+                Warning: "Never rename or delete a .pst file. Unsent mail, drafts and offline edits that have not synced are lost when the .ost is rebuilt."),
             LockingProcesses = new[] { "outlook", "olk" },
             BaseConfidence = 55,
             Frequency = Frequency.Common,
@@ -435,7 +435,7 @@ internal static class CloudVectors
             Icon = "gamepad-2",
             Detector = new ProbeDetector(ProbeKind.GameCaptures),
             Guide = new GuideSpec(
-                WhatToDo: "Review your Game Bar clips and screenshots by game and age, vault the ones you do not want, and stop background recording if you never use it.",
+                Summary: "Review your Game Bar clips and screenshots by game and age, vault the ones you do not want, and stop background recording if you never use it.",
                 Steps: new[]
                 {
                     "Go through the clips grouped by game and age; each shows its size and date.",
@@ -445,8 +445,8 @@ internal static class CloudVectors
                     "NVIDIA app / ShadowPlay and AMD ReLive save to their own folders under Videos; those are listed as vendor defaults, unverified."
                 },
                 SettingsUri: "ms-settings:gaming-gamedvr",
-                DocUrl: "https://support.xbox.com/help/games-apps/game-setup-and-play/capture-game-clips-and-screenshots-on-windows",
-                Caveat: "Gameplay recordings that exist nowhere else are gone once the vault retention runs out."),
+                DocsUrl: "https://support.xbox.com/help/games-apps/game-setup-and-play/capture-game-clips-and-screenshots-on-windows",
+                Warning: "Gameplay recordings that exist nowhere else are gone once the vault retention runs out."),
             LockingProcesses = new[] { "gamebar", "bcastdvr" },
             BaseConfidence = 60,
             Frequency = Frequency.Common,
@@ -489,7 +489,7 @@ internal static class CloudVectors
             Icon = "smartphone",
             Detector = new ProbeDetector(ProbeKind.MobileSyncBackups),
             Guide = new GuideSpec(
-                WhatToDo: "Delete old iPhone and iPad backups from inside the Apple Devices app or iTunes, keeping the newest complete backup of every device you still own.",
+                Summary: "Delete old iPhone and iPad backups from inside the Apple Devices app or iTunes, keeping the newest complete backup of every device you still own.",
                 Steps: new[]
                 {
                     "Check the list: device name, iOS version, date, size, whether the backup is complete or an archived copy, and whether it is encrypted.",
@@ -498,8 +498,8 @@ internal static class CloudVectors
                     "Apple Devices app: select the device > General > Manage Backups > right-click the backup > Delete. iTunes: Edit > Preferences > Devices > select the backup > Delete Backup.",
                     "Never delete or move the folders by hand; the hashed layout plus Manifest.db makes a partial restore unreliable."
                 },
-                DocUrl: "https://support.apple.com/en-us/108809",
-                Caveat: "A backup of a phone you no longer have is the only remaining copy of its photos, messages and app data."),
+                DocsUrl: "https://support.apple.com/en-us/108809",
+                Warning: "A backup of a phone you no longer have is the only remaining copy of its photos, messages and app data."),
             LockingProcesses = new[] { "applemobiledeviceprocess", "applemobilebackup", "itunes" },
             BaseConfidence = 50,
             Frequency = Frequency.Occasional,
@@ -550,11 +550,11 @@ internal static class CloudVectors
             Detector = new PathsDetector(new[]
             {
                 new PathSpec("%USERPROFILE%\\iCloudDrive", true, 0),
-                new PathSpec("%USERPROFILE%\\iCloudPhotos", true, 0, ExcludeGlobs: new[] { "*\\.thumbnails\\*" }),
-                new PathSpec("%PICTURES%\\iCloud Photos", true, 0, ExcludeGlobs: new[] { "*\\.thumbnails\\*" })
+                new PathSpec("%USERPROFILE%\\iCloudPhotos", true, 0, ExcludePatterns: new[] { "*\\.thumbnails\\*" }),
+                new PathSpec("%PICTURES%\\iCloud Photos", true, 0, ExcludePatterns: new[] { "*\\.thumbnails\\*" })
             }),
             Guide = new GuideSpec(
-                WhatToDo: "Make downloaded iCloud Drive and iCloud Photos items online-only from File Explorer, and review the legacy full-resolution photo downloads separately.",
+                Summary: "Make downloaded iCloud Drive and iCloud Photos items online-only from File Explorer, and review the legacy full-resolution photo downloads separately.",
                 Steps: new[]
                 {
                     "Downloaded bytes per Cloud Files root and plain-file bytes in the legacy Downloads folder are listed separately; only the first group can be freed without loss.",
@@ -562,8 +562,8 @@ internal static class CloudVectors
                     "For Pictures\\iCloud Photos\\Downloads (older layout): these are full copies that may no longer exist in iCloud. Check icloud.com/photos first; if you then decide to remove them, move them to the vault (90 days) rather than deleting.",
                     "Open the iCloud for Windows app > Photos > Options to stop new photos being downloaded as full copies."
                 },
-                DocUrl: "https://support.apple.com/guide/icloud-windows/icw55f49dfab/icloud",
-                Caveat: "A full-resolution photo in the legacy Downloads folder may no longer exist in iCloud. Never delete those directly; the vault with 90-day retention is the only acceptable path."),
+                DocsUrl: "https://support.apple.com/guide/icloud-windows/icw55f49dfab/icloud",
+                Warning: "A full-resolution photo in the legacy Downloads folder may no longer exist in iCloud. Never delete those directly; the vault with 90-day retention is the only acceptable path."),
             LockingProcesses = new[] { "icloudservices", "icloudphotos", "iclouddrive" },
             BaseConfidence = 45,
             Frequency = Frequency.Occasional,
@@ -610,12 +610,12 @@ internal static class CloudVectors
             Icon = "music",
             Detector = new PathsDetector(new[]
             {
-                new PathSpec("%LOCALAPPDATA%\\Spotify\\Storage", true, 0, ExcludeGlobs: new[] { "index.dat" }),
+                new PathSpec("%LOCALAPPDATA%\\Spotify\\Storage", true, 0, ExcludePatterns: new[] { "index.dat" }),
                 new PathSpec("%LOCALAPPDATA%\\Packages\\SpotifyAB.SpotifyMusic_*\\LocalCache\\Spotify\\Storage", true, 0,
-                    ExcludeGlobs: new[] { "index.dat" })
+                    ExcludePatterns: new[] { "index.dat" })
             }),
             Guide = new GuideSpec(
-                WhatToDo: "Clear Spotify's cache or remove offline downloads from inside Spotify, or move its storage to a larger drive.",
+                Summary: "Clear Spotify's cache or remove offline downloads from inside Spotify, or move its storage to a larger drive.",
                 Steps: new[]
                 {
                     "Check the cache bytes, the offline download bytes and the configured storage location CydeLix found.",
@@ -623,8 +623,8 @@ internal static class CloudVectors
                     "Downloads: Spotify > Settings > Storage > Remove all downloads, or switch off the download toggle on individual playlists.",
                     "To keep Spotify off the system drive, change 'Offline storage location' to a folder on a larger drive; Spotify moves the store itself."
                 },
-                DocUrl: "https://support.spotify.com/article/clear-cache/",
-                Caveat: "Offline playlists have to be downloaded again before the next flight or offline session."),
+                DocsUrl: "https://support.spotify.com/article/clear-cache/",
+                Warning: "Offline playlists have to be downloaded again before the next flight or offline session."),
             LockingProcesses = new[] { "spotify" },
             BaseConfidence = 60,
             Frequency = Frequency.Occasional,
@@ -671,11 +671,11 @@ internal static class CloudVectors
             Detector = new PathsDetector(new[]
             {
                 new PathSpec("%USERPROFILE%\\*Dropbox\\.dropbox.cache", true, MinAgeDays: 3,
-                    ExcludeGlobs: new[] { "*.db", "*.db-*", "*.tmp" })
+                    ExcludePatterns: new[] { "*.db", "*.db-*", "*.tmp" })
             }),
-            Remediator = new QuarantineRemediator(requireAging: false, quarantineSubDir: null, runningProcessesThatBlock: new[] { "dropbox" }),
+            Remediator = new QuarantineRemediator(PruneEmptyDirs: false, StopService: null, LockingProcesses: new[] { "dropbox" }),
             Guide = new GuideSpec(
-                WhatToDo: "Clear the Dropbox cache the way Dropbox documents it: fully quit the app, empty the hidden .dropbox.cache folder, start Dropbox again.",
+                Summary: "Clear the Dropbox cache the way Dropbox documents it: fully quit the app, empty the hidden .dropbox.cache folder, start Dropbox again.",
                 Steps: new[]
                 {
                     "Wait until the Dropbox tray icon shows Up to date; a cache file younger than 72 hours means a transfer is still in flight.",
@@ -683,8 +683,8 @@ internal static class CloudVectors
                     "Open the hidden .dropbox.cache folder inside your Dropbox folder (for a team folder: '<Org> Dropbox') and delete its contents, not the folder itself.",
                     "Start Dropbox again; the tray icon should return to Up to date with no errors."
                 },
-                DocUrl: "https://help.dropbox.com/delete-restore/cache-folder",
-                Caveat: "Only clear the cache with Dropbox fully closed. A chunk set for a large interrupted upload is removed and Dropbox re-chunks from the source, which fails if the source was un-checked from selective sync or replaced."),
+                DocsUrl: "https://help.dropbox.com/delete-restore/cache-folder",
+                Warning: "Only clear the cache with Dropbox fully closed. A chunk set for a large interrupted upload is removed and Dropbox re-chunks from the source, which fails if the source was un-checked from selective sync or replaced."),
             LockingProcesses = new[] { "dropbox" },
             BaseConfidence = 60,
             Frequency = Frequency.Occasional,
@@ -736,9 +736,9 @@ internal static class CloudVectors
                 "https://learn.microsoft.com/en-us/windows/application-management/per-user-services-in-windows"
             },
             Icon = "mail",
-            Detector = new ProbeDetector(ProbeKind.MailStores, SubKind: "unistore"),
+            Detector = new ProbeDetector(ProbeKind.MailStores, Argument: "unistore"),
             Guide = new GuideSpec(
-                WhatToDo: "Shrink the Mail and Calendar store by resetting the app, or, if the app is gone and nothing else uses the store, move the whole Comms tree to the vault with its services stopped.",
+                Summary: "Shrink the Mail and Calendar store by resetting the app, or, if the app is gone and nothing else uses the store, move the whole Comms tree to the vault with its services stopped.",
                 Steps: new[]
                 {
                     "Check the mail-data size, the store.vol size, and whether Mail and Calendar, People and Phone Link contact sync are still present.",
@@ -749,8 +749,8 @@ internal static class CloudVectors
                 },
                 Commands: new[] { "sc query UnistoreSvc_<hex>", "sc stop UnistoreSvc_<hex>", "sc stop UserDataSvc_<hex>", "sc stop OneSyncSvc_<hex>", "sc stop PimIndexMaintenanceSvc_<hex>" },
                 SettingsUri: "ms-settings:appsfeatures",
-                DocUrl: "https://learn.microsoft.com/en-us/windows/application-management/per-user-services-in-windows",
-                Caveat: "Mail from a POP account that only ever lived in the Mail app, and contacts that exist only locally, are gone once the vaulted tree is removed. Microsoft documents that stopping the per-user services breaks the apps that use the data."),
+                DocsUrl: "https://learn.microsoft.com/en-us/windows/application-management/per-user-services-in-windows",
+                Warning: "Mail from a POP account that only ever lived in the Mail app, and contacts that exist only locally, are gone once the vaulted tree is removed. Microsoft documents that stopping the per-user services breaks the apps that use the data."),
             LockingProcesses = new[] { "hxtsr", "hxoutlook", "phoneexperiencehost" },
             BaseConfidence = 50,
             Frequency = Frequency.Occasional,
@@ -806,7 +806,7 @@ internal static class CloudVectors
                 new PathSpec("%DOCUMENTS%\\LG Bridge", true, 0)
             }),
             Guide = new GuideSpec(
-                WhatToDo: "Delete old phone backups from inside the vendor's own tool, keeping the newest backup of every phone you still use.",
+                Summary: "Delete old phone backups from inside the vendor's own tool, keeping the newest backup of every phone you still use.",
                 Steps: new[]
                 {
                     "Check the list per vendor: date and size of each backup. Xperia Companion and LG Bridge paths are community-known.",
@@ -814,7 +814,7 @@ internal static class CloudVectors
                     "Samsung: open Smart Switch > More > Preferences > Backup items and delete the backups you no longer need. Huawei: HiSuite > Backup > manage.",
                     "Do not delete the folders by hand; the vendor tool keeps its own index."
                 },
-                Caveat: "The only backup of an old phone's messages, photos and app data is gone once deleted."),
+                Warning: "The only backup of an old phone's messages, photos and app data is gone once deleted."),
             LockingProcesses = new[] { "smartswitchpc", "hisuite", "xperia companion" },
             BaseConfidence = 40,
             Frequency = Frequency.Rare,

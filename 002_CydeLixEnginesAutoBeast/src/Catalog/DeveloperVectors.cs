@@ -1,9 +1,7 @@
 namespace CydeLix.Engines.AutoBeast.Catalog
 {
     using System.Collections.Generic;
-    using CydeLix.Core.Irregularities;
     using CydeLix.Core.Settings;
-    using CydeLix.Engines.AutoBeast.Remediators;
 
     /// <summary>
     /// Developer Vectors Domain: folders that are correct to leave alone exactly
@@ -284,26 +282,26 @@ namespace CydeLix.Engines.AutoBeast.Catalog
                 Frequency = Frequency.Common,
                 OsVersions = "Version-independent; .vs\\*\\v16 (VS 2019), v17 (VS 2022), v18 (VS 2026); Dev Drive volumes on Windows 11 23H2+",
                 Detector = new PathsDetector(
-                    new PathSpec("%USERPROFILE%\\source\\repos\\*\\node_modules", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\source\\repos\\*\\bin", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\source\\repos\\*\\obj", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\source\\repos\\*\\.vs", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\source\\repos\\*\\target", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\node_modules", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\*\\node_modules", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\target", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\*\\target", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\.vs", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\*\\.vs", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\obj", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\*\\obj", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\.venv", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\*\\.venv", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\*\\DerivedDataCache", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\*\\Intermediate", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\*\\.angular\\cache", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\*\\.next\\cache", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\*\\*\\.dart_tool", underProfile: true)),
+                    new PathSpec("%USERPROFILE%\\source\\repos\\*\\node_modules", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\source\\repos\\*\\bin", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\source\\repos\\*\\obj", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\source\\repos\\*\\.vs", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\source\\repos\\*\\target", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\node_modules", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\*\\node_modules", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\target", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\*\\target", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\.vs", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\*\\.vs", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\obj", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\*\\obj", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\.venv", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\*\\.venv", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\*\\DerivedDataCache", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\*\\Intermediate", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\*\\.angular\\cache", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\*\\.next\\cache", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\*\\*\\.dart_tool", WholeDir: true)),
                 Remediator = null,
                 Guide = new GuideSpec(
                     "Review the build folders of projects you have not touched in months and move the ones you no longer need to the vault; every one of them is recreated by the next build or install.",
@@ -529,8 +527,8 @@ namespace CydeLix.Engines.AutoBeast.Catalog
                 Quick = false,
                 Frequency = Frequency.Common,
                 OsVersions = "Windows 10 22H2 and Windows 11 with .NET SDK 6 to 10 or NuGet 4.8+",
-                Detector = new PathsDetector(new PathSpec("%USERPROFILE%\\.nuget\\packages\\*\\*", underProfile: true)),
-                Remediator = new QuarantineRemediator(true, processes: NuGetProcesses),
+                Detector = new PathsDetector(new PathSpec("%USERPROFILE%\\.nuget\\packages\\*\\*", WholeDir: true)),
+                Remediator = new QuarantineRemediator(true, LockingProcesses: NuGetProcesses),
                 LockingProcesses = NuGetProcesses,
                 BaseConfidence = 60,
                 EdgeCases = new[]
@@ -638,7 +636,7 @@ namespace CydeLix.Engines.AutoBeast.Catalog
                     new PathSpec("%LOCALAPPDATA%\\Google\\AndroidStudio*\\tmp"),
                     new PathSpec("%LOCALAPPDATA%\\Google\\AndroidStudio*\\log", true, 7, null, null, null, 0, false),
                     new PathSpec("%LOCALAPPDATA%\\JetBrains\\Toolbox\\logs", true, 7, null, null, null, 0, false)),
-                Remediator = new QuarantineRemediator(true, processes: JetBrainsProcesses, onlyIdleAfterDays: true),
+                Remediator = new QuarantineRemediator(true, LockingProcesses: JetBrainsProcesses, AllowPermanentDelete: true),
                 LockingProcesses = JetBrainsProcesses,
                 BaseConfidence = 75,
                 EdgeCases = new[]
@@ -736,10 +734,10 @@ namespace CydeLix.Engines.AutoBeast.Catalog
                 Frequency = Frequency.Common,
                 OsVersions = "Version-independent; Gradle 8.x/9.x layout; Maven 3.x resolver writes _remote.repositories",
                 Detector = new PathsDetector(
-                    new PathSpec("%USERPROFILE%\\.gradle\\wrapper\\dists\\gradle-*", underProfile: true),
+                    new PathSpec("%USERPROFILE%\\.gradle\\wrapper\\dists\\gradle-*", WholeDir: true),
                     new PathSpec("%USERPROFILE%\\.gradle\\daemon\\*", false, 7, new[] { "log" }, null, null, 0, false),
                     new PathSpec("%USERPROFILE%\\.gradle\\kotlin-profile", true, 7, null, null, null, 0, false)),
-                Remediator = new QuarantineRemediator(true, processes: GradleProcesses, onlyIdleAfterDays: true),
+                Remediator = new QuarantineRemediator(true, LockingProcesses: GradleProcesses, AllowPermanentDelete: true),
                 LockingProcesses = GradleProcesses,
                 BaseConfidence = 65,
                 EdgeCases = new[]
@@ -834,12 +832,12 @@ namespace CydeLix.Engines.AutoBeast.Catalog
                 Frequency = Frequency.Occasional,
                 OsVersions = "Version-independent; emulator 27.x+ qcow2 overlays; Android Studio Hedgehog+ and cmdline-tools 11+ syntax",
                 Detector = new PathsDetector(
-                    new PathSpec("%USERPROFILE%\\.android\\avd\\*.avd", underProfile: true),
+                    new PathSpec("%USERPROFILE%\\.android\\avd\\*.avd", WholeDir: true),
                     new PathSpec("%LOCALAPPDATA%\\Android\\Sdk\\system-images\\android-*\\*\\*"),
                     new PathSpec("%LOCALAPPDATA%\\Android\\Sdk\\ndk\\*"),
                     new PathSpec("%LOCALAPPDATA%\\Android\\Sdk\\build-tools\\*"),
                     new PathSpec("%LOCALAPPDATA%\\Android\\Sdk\\.temp"),
-                    new PathSpec("%USERPROFILE%\\.android\\cache", underProfile: true)),
+                    new PathSpec("%USERPROFILE%\\.android\\cache", WholeDir: true)),
                 Remediator = null,
                 Guide = new GuideSpec(
                     "Review your emulators and SDK components in Android Studio and remove the ones no project needs; quick-boot snapshots are the low-risk first step.",
@@ -910,11 +908,11 @@ namespace CydeLix.Engines.AutoBeast.Catalog
                 Frequency = Frequency.Occasional,
                 OsVersions = "Version-independent; automatic cache GC needs Cargo 1.88+; sparse index default since 1.70; cargo clean gc remains nightly-only",
                 Detector = new PathsDetector(
-                    new PathSpec("%USERPROFILE%\\.cargo\\registry\\src\\*", underProfile: true),
-                    new PathSpec("%USERPROFILE%\\.cargo\\git\\checkouts\\*", underProfile: true),
+                    new PathSpec("%USERPROFILE%\\.cargo\\registry\\src\\*", WholeDir: true),
+                    new PathSpec("%USERPROFILE%\\.cargo\\git\\checkouts\\*", WholeDir: true),
                     new PathSpec("%USERPROFILE%\\.rustup\\downloads", true, 0, null, null, null, 0, false),
                     new PathSpec("%USERPROFILE%\\.rustup\\tmp", true, 0, null, null, null, 0, false)),
-                Remediator = new QuarantineRemediator(true, processes: RustProcesses, onlyIdleAfterDays: true),
+                Remediator = new QuarantineRemediator(true, LockingProcesses: RustProcesses, AllowPermanentDelete: true),
                 LockingProcesses = RustProcesses,
                 BaseConfidence = 70,
                 EdgeCases = new[]
@@ -967,7 +965,7 @@ namespace CydeLix.Engines.AutoBeast.Catalog
                     new PathSpec("%LOCALAPPDATA%\\Microsoft\\VisualStudio\\1?.0_*\\ProjectTemplatesCache"),
                     new PathSpec("%LOCALAPPDATA%\\Microsoft\\VisualStudio\\1?.0_*\\ItemTemplatesCache"),
                     new PathSpec("%LOCALAPPDATA%\\Microsoft\\VSApplicationInsights", true, 1, null, null, null, 0, false)),
-                Remediator = new QuarantineRemediator(true, processes: VisualStudioProcesses, onlyIdleAfterDays: true),
+                Remediator = new QuarantineRemediator(true, LockingProcesses: VisualStudioProcesses, AllowPermanentDelete: true),
                 LockingProcesses = VisualStudioProcesses,
                 BaseConfidence = 75,
                 EdgeCases = new[]
@@ -1013,7 +1011,7 @@ namespace CydeLix.Engines.AutoBeast.Catalog
                 Frequency = Frequency.Occasional,
                 OsVersions = "Version-independent; toolchain downloads exist from Go 1.21",
                 Detector = new ProbeDetector(ProbeKind.DevToolCaches, "go"),
-                Remediator = new QuarantineRemediator(true, processes: GoProcesses),
+                Remediator = new QuarantineRemediator(true, LockingProcesses: GoProcesses),
                 LockingProcesses = GoProcesses,
                 BaseConfidence = 60,
                 EdgeCases = new[]

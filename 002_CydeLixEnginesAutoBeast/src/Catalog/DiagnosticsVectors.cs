@@ -1,6 +1,3 @@
-using CydeLix.Core.Bloat;
-using CydeLix.Core.Bloat.Probes;
-using CydeLix.Core.Bloat.Remediators;
 using CydeLix.Core.Settings;
 
 namespace CydeLix.Engines.AutoBeast.Catalog;
@@ -109,7 +106,7 @@ internal static class DiagnosticsVectors
             {
                 new PathSpec(@"%LOCALAPPDATA%\Microsoft\Windows\TaskManager\LiveKernelDumps", false, 30, new[] { "dmp" }),
             }),
-            Remediator = new QuarantineRemediator(false, lockingProcesses: new[] { "werfault", "werfaultsecure" }),
+            Remediator = new QuarantineRemediator(false, LockingProcesses: new[] { "werfault", "werfaultsecure" }),
             LockingProcesses = new[] { "werfault", "werfaultsecure" },
             BaseConfidence = 75,
             Frequency = Frequency.Common,
@@ -236,13 +233,13 @@ internal static class DiagnosticsVectors
             Detector = new PathsDetector(new[]
             {
                 new PathSpec(@"%WINDIR%\ServiceProfiles\LocalService\AppData\Local\Temp", true, MinAgeDays: 7,
-                    ExcludeNamePatterns: new[] { "*.lic", "*.dat", "*.db", "*.json" }),
+                    ExcludePatterns: new[] { "*.lic", "*.dat", "*.db", "*.json" }),
                 new PathSpec(@"%WINDIR%\ServiceProfiles\NetworkService\AppData\Local\Temp", true, MinAgeDays: 7,
-                    ExcludeNamePatterns: new[] { "*.lic", "*.dat", "*.db", "*.json" }),
+                    ExcludePatterns: new[] { "*.lic", "*.dat", "*.db", "*.json" }),
                 new PathSpec(@"%WINDIR%\SystemTemp", true, MinAgeDays: 7,
-                    ExcludeNamePatterns: new[] { "*.lic", "*.dat", "*.db", "*.json" }),
+                    ExcludePatterns: new[] { "*.lic", "*.dat", "*.db", "*.json" }),
             }),
-            Remediator = new QuarantineRemediator(true, lockingProcesses: new[] { "msiexec", "spoolsv" }),
+            Remediator = new QuarantineRemediator(true, LockingProcesses: new[] { "msiexec", "spoolsv" }),
             LockingProcesses = new[] { "msiexec", "spoolsv" },
             BaseConfidence = 70,
             Frequency = Frequency.VeryCommon,
@@ -291,13 +288,13 @@ internal static class DiagnosticsVectors
             Detector = new PathsDetector(new[]
             {
                 new PathSpec(@"%SYSTEMDRIVE%\inetpub\logs\LogFiles\W3SVC*", false, 30,
-                    IncludeNamePatterns: new[] { "u_ex*.log", "in*.log", "nc*.log" }),
+                    IncludePatterns: new[] { "u_ex*.log", "in*.log", "nc*.log" }),
                 new PathSpec(@"%SYSTEMDRIVE%\inetpub\logs\FailedReqLogFiles\W3SVC*", false, 30,
-                    IncludeExtensions: new[] { "xml", "xsl" }),
+                    Extensions: new[] { "xml", "xsl" }),
                 new PathSpec(@"%PROGRAMFILES%\Microsoft SQL Server\MSSQL*.*\MSSQL\Log", false, 0,
-                    IncludeNamePatterns: new[] { "ERRORLOG.*", "SQLAGENT.*", "system_health_*.xel" }),
+                    IncludePatterns: new[] { "ERRORLOG.*", "SQLAGENT.*", "system_health_*.xel" }),
                 new PathSpec(@"%LOCALAPPDATA%\Microsoft\Microsoft SQL Server Local DB\Instances\*", false, 0,
-                    IncludeNamePatterns: new[] { "error.log" }),
+                    IncludePatterns: new[] { "error.log" }),
             }),
             Remediator = null,
             Guide = new GuideSpec(
@@ -423,7 +420,7 @@ internal static class DiagnosticsVectors
             Icon = "archive",
             Detector = new PathsDetector(new[]
             {
-                new PathSpec(@"%WINDIR%\System32\winevt\Logs", false, 0, IncludeNamePatterns: new[] { "Archive-*.evtx" }),
+                new PathSpec(@"%WINDIR%\System32\winevt\Logs", false, 0, IncludePatterns: new[] { "Archive-*.evtx" }),
             }),
             Remediator = null,
             Guide = new GuideSpec(
@@ -486,9 +483,9 @@ internal static class DiagnosticsVectors
             Icon = "file-clock",
             Detector = new PathsDetector(new[]
             {
-                new PathSpec(@"%WINDIR%\inf", false, 1, IncludeNamePatterns: new[] { "setupapi.dev.????????_??????.log", "setupapi.app.????????_??????.log" }),
+                new PathSpec(@"%WINDIR%\inf", false, 1, IncludePatterns: new[] { "setupapi.dev.????????_??????.log", "setupapi.app.????????_??????.log" }),
             }),
-            Remediator = new QuarantineRemediator(false, lockingProcesses: new[] { "drvinst" }),
+            Remediator = new QuarantineRemediator(false, LockingProcesses: new[] { "drvinst" }),
             LockingProcesses = new[] { "drvinst" },
             BaseConfidence = 85,
             Frequency = Frequency.Common,
@@ -529,13 +526,13 @@ internal static class DiagnosticsVectors
                 new PathSpec(@"%LOCALAPPDATA%\Packages\MSTeams_8wekyb3d8bbwe\LocalCache\Microsoft\MSTeams\Logs", false, 7, new[] { "log" }),
                 new PathSpec(@"%LOCALAPPDATA%\Packages\MSTeams_8wekyb3d8bbwe\LocalCache\Microsoft\MSTeams\PerfLogs", false, 7, new[] { "log", "etl", "txt" }),
                 new PathSpec(@"%LOCALAPPDATA%\Packages\MicrosoftTeams_8wekyb3d8bbwe\LocalCache\Microsoft\MSTeams\Logs", false, 7, new[] { "log" }),
-                new PathSpec(@"%APPDATA%\Microsoft\Teams", false, 7, IncludeNamePatterns: new[] { "logs.txt", "old_logs_*.txt" }),
-                new PathSpec(@"%APPDATA%\Microsoft\Teams\media-stack", false, 7, IncludeExtensions: new[] { "blog" }),
-                new PathSpec(@"%APPDATA%\Microsoft\Teams\skylib", false, 7, IncludeExtensions: new[] { "blog" }),
-                new PathSpec(@"%LOCALAPPDATA%\Microsoft\Teams", false, 30, IncludeNamePatterns: new[] { "SquirrelSetup.log" }),
+                new PathSpec(@"%APPDATA%\Microsoft\Teams", false, 7, IncludePatterns: new[] { "logs.txt", "old_logs_*.txt" }),
+                new PathSpec(@"%APPDATA%\Microsoft\Teams\media-stack", false, 7, Extensions: new[] { "blog" }),
+                new PathSpec(@"%APPDATA%\Microsoft\Teams\skylib", false, 7, Extensions: new[] { "blog" }),
+                new PathSpec(@"%LOCALAPPDATA%\Microsoft\Teams", false, 30, IncludePatterns: new[] { "SquirrelSetup.log" }),
                 new PathSpec(@"%LOCALAPPDATA%\SquirrelTemp\SquirrelSetup.log", false, 30),
             }),
-            Remediator = new QuarantineRemediator(false, lockingProcesses: new[] { "ms-teams", "teams" }),
+            Remediator = new QuarantineRemediator(false, LockingProcesses: new[] { "ms-teams", "teams" }),
             LockingProcesses = new[] { "ms-teams", "teams" },
             BaseConfidence = 85,
             Frequency = Frequency.Common,

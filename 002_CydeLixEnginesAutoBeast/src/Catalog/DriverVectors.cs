@@ -117,8 +117,8 @@ internal static class DriverVectors
             Detector = new PathsDetector(
                 new PathSpec(@"%SYSTEMDRIVE%\NVIDIA\DisplayDriver\???.??*", true, 1.0 / 24, null, null, null, 0, true, false)),
             Remediator = new QuarantineRemediator(
-                scope: true,
-                lockingProcesses: ["setup"]),
+                PruneEmptyDirs: true,
+                LockingProcesses: ["setup"]),
             LockingProcesses = ["setup"],
             BaseConfidence = 85,
             Frequency = Frequency.VeryCommon,
@@ -169,9 +169,9 @@ internal static class DriverVectors
                 new PathSpec(@"%PROGRAMDATA%\NVIDIA Corporation\Downloader\" + new string('?', 32), true, 1.0 / 24, null, null, null, 0, true, false),
                 new PathSpec(@"%PROGRAMDATA%\NVIDIA Corporation\Downloader\latest", true, 1.0 / 24, null, null, null, 0, true, false)),
             Remediator = new QuarantineRemediator(
-                scope: false,
-                lockingProcesses: ["setup"],
-                perFileLockSkip: true),
+                PruneEmptyDirs: false,
+                LockingProcesses: ["setup"],
+                AllowPermanentDelete: true),
             LockingProcesses = ["setup"],
             BaseConfidence = 85,
             Frequency = Frequency.VeryCommon,
@@ -288,9 +288,9 @@ internal static class DriverVectors
                 new PathSpec(@"%PROGRAMDATA%\NVIDIA Corporation\NV_Cache", true, 0, null, null, null, 0, false, false)
             ),
             Remediator = new QuarantineRemediator(
-                scope: false,
-                lockingProcesses: ["nvidia app", "nvidia geforce experience", "nvidia share"],
-                perFileLockSkip: true),
+                PruneEmptyDirs: false,
+                LockingProcesses: ["nvidia app", "nvidia geforce experience", "nvidia share"],
+                AllowPermanentDelete: true),
             LockingProcesses = ["nvidia app", "nvidia geforce experience", "nvidia share"],
             BaseConfidence = 85,
             Frequency = Frequency.VeryCommon,
@@ -490,8 +490,8 @@ internal static class DriverVectors
                 new PathSpec(@"%PROGRAMDATA%\Intel\DSA", false, 7, ["log", "txt", "etl"], null, null, 0, false, false)
             ),
             Remediator = new QuarantineRemediator(
-                scope: false,
-                lockingProcesses: ["installer"]),
+                PruneEmptyDirs: false,
+                LockingProcesses: ["installer"]),
             LockingProcesses = ["installer"],
             BaseConfidence = 65,
             Frequency = Frequency.Common,
@@ -540,9 +540,9 @@ internal static class DriverVectors
                 new PathSpec(@"%LOCALAPPDATA%\LGHUB", false, 7, null, ["*.log", "*.log.*", "*.log.bak"], null, 0, false, false)
             ),
             Remediator = new QuarantineRemediator(
-                scope: false,
-                lockingProcesses: ["lghub_updater"],
-                perFileLockSkip: true),
+                PruneEmptyDirs: false,
+                LockingProcesses: ["lghub_updater"],
+                AllowPermanentDelete: true),
             LockingProcesses = ["lghub_updater"],
             BaseConfidence = 75,
             Frequency = Frequency.Common,
@@ -603,9 +603,9 @@ internal static class DriverVectors
                 new PathSpec(@"%LOCALAPPDATA%\Razer\Razer Cortex", false, 7, ["log"], null, null, 0, false, false)
             ),
             Remediator = new QuarantineRemediator(
-                scope: false,
-                lockingProcesses: ["razerinstaller"],
-                perFileLockSkip: true),
+                PruneEmptyDirs: false,
+                LockingProcesses: ["razerinstaller"],
+                AllowPermanentDelete: true),
             LockingProcesses = ["razerinstaller"],
             BaseConfidence = 75,
             Frequency = Frequency.Common,
@@ -660,8 +660,8 @@ internal static class DriverVectors
                 new PathSpec(@"%PROGRAMDATA%\SteelSeries\GG\apps\*\Updates", true, 7, ["exe", "msi", "zip"], null, null, 0, false, false)
             ),
             Remediator = new QuarantineRemediator(
-                scope: false,
-                perFileLockSkip: true),
+                PruneEmptyDirs: false,
+                AllowPermanentDelete: true),
             BaseConfidence = 70,
             Frequency = Frequency.Occasional,
             OsVersions = "Windows 10 and 11",
@@ -710,7 +710,7 @@ internal static class DriverVectors
                 "powershell.exe",
                 "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command \"$u=@(Get-Printer -ErrorAction SilentlyContinue|ForEach-Object{$_.DriverName});$s=New-Object 'System.Collections.Generic.HashSet[string]';$b=0L;foreach($d in @(Get-PrinterDriver -ErrorAction SilentlyContinue)){if($d.MajorVersion -eq 4 -or $d.Manufacturer -eq 'Microsoft' -or $u -contains $d.Name){continue};foreach($p in @($d.DriverPath,$d.DataFile,$d.ConfigFile,$d.HelpFile)+@($d.DependentFiles)){if($p -and $s.Add($p.ToLowerInvariant()) -and (Test-Path -LiteralPath $p -PathType Leaf)){$b+=(Get-Item -LiteralPath $p).Length}};if($d.InfPath){$f=Split-Path -Parent $d.InfPath;if($f -and $f -like '*\\FileRepository\\*' -and $s.Add($f.ToLowerInvariant()) -and (Test-Path -LiteralPath $f)){$b+=[long]((Get-ChildItem -LiteralPath $f -Recurse -File -ErrorAction SilentlyContinue|Measure-Object Length -Sum).Sum)}}};'bytes='+$b\"",
                 "bytes=(?<bytes>\\d+)",
-                timeoutSeconds: 120),
+                TimeoutSeconds: 120),
             Remediator = null,
             Guide = new GuideSpec(
                 "Printer drivers that no printer on this PC uses can be removed with the Print Management cmdlets after exporting the package so it can be restored.",
@@ -724,7 +724,7 @@ internal static class DriverVectors
                     "Or use the Print Server Properties dialog instead: rundll32 printui.dll,PrintUIEntry /s /t2, Drivers tab, Remove, 'Remove driver and driver package'.",
                     "To put a driver back: pnputil /add-driver \"<vault>\\printers\\oemNN\\<original>.inf\" then Add-PrinterDriver -Name \"<driver>\" -InfPath \"<vault>\\printers\\oemNN\\<original>.inf\"."
                 },
-                commandTable: new[]
+                Commands: new[]
                 {
                     "Get-PrinterDriver | Where-Object { $_.MajorVersion -ne 4 -and $_.Manufacturer -ne 'Microsoft' } | Select-Object Name, PrinterEnvironment, InfPath",
                     "Get-Printer | Select-Object Name, DriverName",
@@ -735,9 +735,9 @@ internal static class DriverVectors
                     "pnputil /add-driver \"<vault>\\printers\\oemNN\\<original>.inf\"",
                     "Add-PrinterDriver -Name \"<driver>\" -InfPath \"<vault>\\printers\\oemNN\\<original>.inf\""
                 },
-                settingsUri: "ms-settings:printers",
-                docUrl: "https://learn.microsoft.com/powershell/module/printmanagement/remove-printerdriver",
-                caveat: "The list counts only printers of the signed-in account. Other accounts on this PC may connect to shared printers that use these drivers; check their printers before removing a driver. The Print Spooler must be running, and a Spooler restart interrupts a job being printed."),
+                SettingsUri: "ms-settings:printers",
+                DocsUrl: "https://learn.microsoft.com/powershell/module/printmanagement/remove-printerdriver",
+                Warning: "The list counts only printers of the signed-in account. Other accounts on this PC may connect to shared printers that use these drivers; check their printers before removing a driver. The Print Spooler must be running, and a Spooler restart interrupts a job being printed."),
             LockingProcesses = ["printisolationhost"],
             BaseConfidence = 60,
             Frequency = Frequency.Occasional,

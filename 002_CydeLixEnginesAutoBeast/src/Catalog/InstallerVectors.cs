@@ -101,10 +101,10 @@ internal static class InstallerVectors
                 new ProbeDetector(ProbeKind.PackageCache),
                 new PathsDetector(new PathSpec(
                     @"%LOCALAPPDATA%\Package Cache",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 0))),
+                    Recursive: true,
+                    MinAgeDays: 0))),
             Guide = new GuideSpec(
-                WhenToUse: "Package Cache shrinks only when the bundles that own its entries are " +
+                Summary: "Package Cache shrinks only when the bundles that own its entries are " +
                            "uninstalled, or by redirecting future caches to another drive.",
                 Steps:
                 [
@@ -121,9 +121,9 @@ internal static class InstallerVectors
                 [
                     "reg add HKLM\\SOFTWARE\\Policies\\WiX\\Burn /v PackageCache /t REG_SZ /d D:\\PackageCache"
                 ],
-                SettingsPage: "ms-settings:appsfeatures",
-                Source: "https://devblogs.microsoft.com/setup/packaging-caching-in-burn/",
-                Risk: "Deleting a cached bundle or payload by hand breaks Modify, Repair and " +
+                SettingsUri: "ms-settings:appsfeatures",
+                DocsUrl: "https://devblogs.microsoft.com/setup/packaging-caching-in-burn/",
+                Warning: "Deleting a cached bundle or payload by hand breaks Modify, Repair and " +
                       "Uninstall of that product and makes future patches ask for the original " +
                       "source."),
             LockingProcesses = ["msiexec", "setup"],
@@ -167,7 +167,7 @@ internal static class InstallerVectors
             Domain = BloatDomain.Installers,
             Mode = BloatMode.Auto,
             Tier = RiskTier.Medium,
-            MinAggressiveness = SafetyTier.Recommended,
+            MinAggressiveness = SafetyTier.Balanced,
             Remediation = BloatRemediation.Quarantine,
             Tool = null,
             RequiresElevation = false,
@@ -190,17 +190,17 @@ internal static class InstallerVectors
             Detector = new PathsDetector(
                 new PathSpec(
                     @"%DOWNLOADS%",
-                    directories: false,
-                    onlySubfoldersOlderThanDays: 30,
-                    includeExtensions: ["iso", "esd", "wim", "appinstaller"],
-                    minimumBytes: 1_048_576L),
+                    Recursive: false,
+                    MinAgeDays: 30,
+                    Extensions: ["iso", "esd", "wim", "appinstaller"],
+                    MinSizeBytes: 1_048_576L),
                 new PathSpec(
                     @"%DOWNLOADS%\Windows Kits\*",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 30,
-                    locationIsContainer: true)),
+                    Recursive: true,
+                    MinAgeDays: 30,
+                    WholeDir: true)),
             Remediator = new QuarantineRemediator(
-                RequiresElevation: false,
+                PruneEmptyDirs: false,
                 // Virtual Machine Manager (vmms) and the per-VM worker (vmwp) hold installation
                 // media and .iso files open while a DVD drive references one; moving such an
                 // image leaves the VM configuration pointing at a path that no longer exists.
@@ -277,12 +277,12 @@ internal static class InstallerVectors
             Icon = "layers",
             Detector = new PathsDetector(new PathSpec(
                 @"%PROGRAMDATA%\Microsoft\VisualStudio\Packages",
-                directories: true,
-                onlySubfoldersOlderThanDays: 0,
+                Recursive: true,
+                MinAgeDays: 0,
                 // _Instances and _bootstrapper must stay protected, never reclaimable.
-                excludePatterns: ["*\\Packages\\_Instances\\*", "*\\Packages\\_bootstrapper\\*"])),
+                ExcludePatterns: ["*\\Packages\\_Instances\\*", "*\\Packages\\_bootstrapper\\*"])),
             Guide = new GuideSpec(
-                WhenToUse: "Let the Visual Studio Installer drop its package cache with the " +
+                Summary: "Let the Visual Studio Installer drop its package cache with the " +
                            "documented --nocache switch, one instance at a time.",
                 Steps:
                 [
@@ -308,8 +308,8 @@ internal static class InstallerVectors
                     "\\Installer\\vs_installer.exe\" repair --installPath " +
                     "\"<installationPath>\" --passive --norestart --cache"
                 ],
-                Source: "https://learn.microsoft.com/en-us/visualstudio/install/disable-or-move-the-package-cache",
-                Risk: "Never delete inside the Packages folder by hand: the installer's state.json " +
+                DocsUrl: "https://learn.microsoft.com/en-us/visualstudio/install/disable-or-move-the-package-cache",
+                Warning: "Never delete inside the Packages folder by hand: the installer's state.json " +
                       "under _Instances and the bootstrapper are required."),
             LockingProcesses = ["vs_installer", "devenv"],
             BaseConfidence = 60,
@@ -372,7 +372,7 @@ internal static class InstallerVectors
             Icon = "folder-x",
             Detector = new ProbeDetector(ProbeKind.OrphanAppData),
             Guide = new GuideSpec(
-                WhenToUse:
+                Summary:
                     "Review each candidate folder and move only the ones you are sure about to " +
                     "the vault.",
                 Steps:
@@ -388,9 +388,9 @@ internal static class InstallerVectors
                     "If a program you still use recreates its folder within a day, restore it " +
                     "from the vault and exclude it."
                 ],
-                SettingsPage: "ms-settings:appsfeatures",
-                Source: "https://learn.microsoft.com/en-us/windows/win32/msi/uninstall-registry-key",
-                Risk:
+                SettingsUri: "ms-settings:appsfeatures",
+                DocsUrl: "https://learn.microsoft.com/en-us/windows/win32/msi/uninstall-registry-key",
+                Warning:
                     "Age does not prove disuse: settings that are only read are never rewritten, " +
                     "and licences or saves in a folder are lost once the vault entry is purged."),
             LockingProcesses = [],
@@ -468,7 +468,7 @@ internal static class InstallerVectors
             Icon = "archive",
             Detector = new ProbeDetector(ProbeKind.WindowsInstaller),
             Guide = new GuideSpec(
-                WhenToUse: "The Windows Installer cache shrinks only when products are uninstalled " +
+                Summary: "The Windows Installer cache shrinks only when products are uninstalled " +
                            "through Windows Installer itself.",
                 Steps:
                 [
@@ -485,9 +485,9 @@ internal static class InstallerVectors
                     "corrupt registrations on modern Windows."
                 ],
                 Commands: ["msiexec /x {ProductCode} /qn"],
-                SettingsPage: "ms-settings:appsfeatures",
-                Source: "https://support.microsoft.com/en-us/topic/fix-problems-that-block-programs-from-being-installed-or-removed-cca7d1b6-65a9-3d98-426b-e9f927e1eb4d",
-                Risk: "Deleting a cached .msi or .msp by hand breaks uninstall, repair and " +
+                SettingsUri: "ms-settings:appsfeatures",
+                DocsUrl: "https://support.microsoft.com/en-us/topic/fix-problems-that-block-programs-from-being-installed-or-removed-cca7d1b6-65a9-3d98-426b-e9f927e1eb4d",
+                Warning: "Deleting a cached .msi or .msp by hand breaks uninstall, repair and " +
                       "patching of that product (error 1612/1714, installation source not " +
                       "available)."),
             LockingProcesses = ["msiexec"],
@@ -537,7 +537,7 @@ internal static class InstallerVectors
             Domain = BloatDomain.Installers,
             Mode = BloatMode.Auto,
             Tier = RiskTier.Low,
-            MinAggressiveness = SafetyTier.Thorough,
+            MinAggressiveness = SafetyTier.Aggressive,
             Remediation = BloatRemediation.Quarantine,
             Tool = null,
             RequiresElevation = true,
@@ -560,78 +560,78 @@ internal static class InstallerVectors
             Detector = new PathsDetector(
                 new PathSpec(
                     @"%TEMP%\{*}",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%TEMP%\is-*.tmp",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%TEMP%\ns*.tmp",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%TEMP%\~nsu*.tmp",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%TEMP%\7zS*",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%TEMP%\7zE*",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%TEMP%\RarSFX*",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%TEMP%\_ir_sf*_temp_*",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%TEMP%\_is*",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%TEMP%\MSI*.tmp",
-                    directories: false,
-                    onlySubfoldersOlderThanDays: 7),
+                    Recursive: false,
+                    MinAgeDays: 7),
                 new PathSpec(
                     @"%WINDIR%\Temp\{*}",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%WINDIR%\Temp\7zS*",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%WINDIR%\Temp\is-*.tmp",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%WINDIR%\Temp\*.msi",
-                    directories: false,
-                    onlySubfoldersOlderThanDays: 7),
+                    Recursive: false,
+                    MinAgeDays: 7),
                 new PathSpec(
                     @"%WINDIR%\Temp\*.msp",
-                    directories: false,
-                    onlySubfoldersOlderThanDays: 7)),
+                    Recursive: false,
+                    MinAgeDays: 7)),
             Remediator = new QuarantineRemediator(
-                RequiresElevation: true,
+                PruneEmptyDirs: true,
                 LockingProcesses: ["msiexec", "setup"]),
             LockingProcesses = ["msiexec", "setup"],
             BaseConfidence = 70,
@@ -707,7 +707,7 @@ internal static class InstallerVectors
                 180,
                 true),
             Guide = new GuideSpec(
-                WhenToUse: "Stop the baseline cache from growing with the documented " +
+                Summary: "Stop the baseline cache from growing with the documented " +
                            "MaxPatchCacheSize policy; existing files stay where they are.",
                 Steps:
                 [
@@ -725,8 +725,8 @@ internal static class InstallerVectors
                     "reg add HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows\\Installer /v MaxPatchCacheSize /t REG_DWORD /d 0 /f",
                     "reg delete HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows\\Installer /v MaxPatchCacheSize /f"
                 ],
-                Source: "https://learn.microsoft.com/en-us/windows/win32/msi/maxpatchcachesize",
-                Risk: "Microsoft documents no supported purge of $PatchCache$; the policy only " +
+                DocsUrl: "https://learn.microsoft.com/en-us/windows/win32/msi/maxpatchcachesize",
+                Warning: "Microsoft documents no supported purge of $PatchCache$; the policy only " +
                       "stops future growth and this entry never deletes inside " +
                       "Windows\\Installer."),
             LockingProcesses = ["msiexec"],
@@ -767,7 +767,7 @@ internal static class InstallerVectors
             Domain = BloatDomain.Installers,
             Mode = BloatMode.Auto,
             Tier = RiskTier.Medium,
-            MinAggressiveness = SafetyTier.Recommended,
+            MinAggressiveness = SafetyTier.Balanced,
             Remediation = BloatRemediation.Service,
             Tool = "sc stop ClickToRunSvc -> vault -> sc start ClickToRunSvc",
             RequiresElevation = true,
@@ -789,17 +789,17 @@ internal static class InstallerVectors
             Detector = new PathsDetector(
                 new PathSpec(
                     @"%PROGRAMFILES%\Microsoft Office\Updates\Download\PackageFiles",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 14,
-                    wholeScansOnly: true),
+                    Recursive: true,
+                    MinAgeDays: 14,
+                    WholeDir: true),
                 new PathSpec(
                     @"%PROGRAMFILES(X86)%\Microsoft Office\Updates\Download\PackageFiles",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 14,
-                    wholeScansOnly: true)),
+                    Recursive: true,
+                    MinAgeDays: 14,
+                    WholeDir: true)),
             Remediator = new QuarantineRemediator(
-                RequiresElevation: true,
-                ServiceName: "ClickToRunSvc",
+                PruneEmptyDirs: true,
+                StopService: "ClickToRunSvc",
                 LockingProcesses: OfficeProcesses),
             LockingProcesses = OfficeProcesses,
             BaseConfidence = 60,
@@ -849,7 +849,7 @@ internal static class InstallerVectors
             Domain = BloatDomain.Installers,
             Mode = BloatMode.Auto,
             Tier = RiskTier.Medium,
-            MinAggressiveness = SafetyTier.Recommended,
+            MinAggressiveness = SafetyTier.Balanced,
             Remediation = BloatRemediation.Quarantine,
             Tool = "choco cache remove --expired / scoop cache rm *",
             RequiresElevation = true,
@@ -873,38 +873,38 @@ internal static class InstallerVectors
             Detector = new PathsDetector(
                 new PathSpec(
                     @"%TEMP%\WinGet\*",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%WINDIR%\Temp\WinGet\*",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 7,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 7,
+                    WholeDir: true),
                 new PathSpec(
                     @"%TEMP%\chocolatey",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1),
+                    Recursive: true,
+                    MinAgeDays: 1),
                 new PathSpec(
                     @"%WINDIR%\Temp\chocolatey",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1),
+                    Recursive: true,
+                    MinAgeDays: 1),
                 new PathSpec(
                     @"%PROGRAMDATA%\chocolatey\lib-bad\*",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 30,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 30,
+                    WholeDir: true),
                 new PathSpec(
                     @"%PROGRAMDATA%\chocolatey\lib-bkp\*",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 30,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 30,
+                    WholeDir: true),
                 new PathSpec(
                     @"%USERPROFILE%\scoop\cache",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1)),
+                    Recursive: true,
+                    MinAgeDays: 1)),
             Remediator = new QuarantineRemediator(
-                RequiresElevation: true,
+                PruneEmptyDirs: true,
                 LockingProcesses: ["winget", "appinstallercli", "choco", "chocolatey"]),
             LockingProcesses = ["winget", "appinstallercli", "choco", "chocolatey"],
             BaseConfidence = 60,
@@ -949,7 +949,7 @@ internal static class InstallerVectors
             Domain = BloatDomain.Installers,
             Mode = BloatMode.Auto,
             Tier = RiskTier.Safe,
-            MinAggressiveness = SafetyTier.Thorough,
+            MinAggressiveness = SafetyTier.Aggressive,
             Remediation = BloatRemediation.Quarantine,
             Tool = null,
             RequiresElevation = true,
@@ -971,67 +971,67 @@ internal static class InstallerVectors
             Detector = new PathsDetector(
                 new PathSpec(
                     @"%PROGRAMFILES(X86)%\Microsoft\EdgeUpdate\Download\{*}",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 1,
+                    WholeDir: true),
                 new PathSpec(
                     @"%PROGRAMFILES(X86)%\Microsoft\EdgeUpdate\Install\{*}",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 1,
+                    WholeDir: true),
                 new PathSpec(
                     @"%LOCALAPPDATA%\Microsoft\EdgeUpdate\Download\{*}",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 1,
+                    WholeDir: true),
                 new PathSpec(
                     @"%PROGRAMFILES(X86)%\Microsoft\Temp\EU*.tmp",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 1,
+                    WholeDir: true),
                 new PathSpec(
                     @"%PROGRAMFILES(X86)%\Google\Update\Download\{*}",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 1,
+                    WholeDir: true),
                 new PathSpec(
                     @"%PROGRAMFILES(X86)%\Google\Update\Install\{*}",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 1,
+                    WholeDir: true),
                 new PathSpec(
                     @"%LOCALAPPDATA%\Google\Update\Download\{*}",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 1,
+                    WholeDir: true),
                 new PathSpec(
                     @"%LOCALAPPDATA%\Google\Update\Install\{*}",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 1,
+                    WholeDir: true),
                 new PathSpec(
                     @"%PROGRAMFILES(X86)%\Google\Temp\GUM*.tmp",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 1,
+                    WholeDir: true),
                 new PathSpec(
                     @"%PROGRAMFILES(X86)%\Google\Temp\scoped_dir*",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 1,
+                    WholeDir: true),
                 new PathSpec(
                     @"%LOCALAPPDATA%\Google\Temp\GUM*.tmp",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1,
-                    locationIsContainer: true),
+                    Recursive: true,
+                    MinAgeDays: 1,
+                    WholeDir: true),
                 new PathSpec(
                     @"%LOCALAPPDATA%\Google\Temp\scoped_dir*",
-                    directories: true,
-                    onlySubfoldersOlderThanDays: 1,
-                    locationIsContainer: true)),
+                    Recursive: true,
+                    MinAgeDays: 1,
+                    WholeDir: true)),
             Remediator = new QuarantineRemediator(
-                RequiresElevation: true,
-                ServiceName: null,
+                PruneEmptyDirs: true,
+                StopService: null,
                 LockingProcesses:
                 [
                     "microsoftedgeupdate",
@@ -1100,7 +1100,7 @@ internal static class InstallerVectors
             Domain = BloatDomain.Installers,
             Mode = BloatMode.Auto,
             Tier = RiskTier.Medium,
-            MinAggressiveness = SafetyTier.Recommended,
+            MinAggressiveness = SafetyTier.Balanced,
             Remediation = BloatRemediation.Command,
             Tool = "rundll32.exe dfshim.dll,CleanOnlineAppCache",
             RequiresElevation = false,

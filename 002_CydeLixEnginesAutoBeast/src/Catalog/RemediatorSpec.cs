@@ -1,4 +1,3 @@
-using CydeLix.Core.AutoBeast;
 using Microsoft.Win32;
 
 namespace CydeLix.Engines.AutoBeast.Catalog;

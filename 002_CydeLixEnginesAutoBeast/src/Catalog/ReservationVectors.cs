@@ -13,7 +13,7 @@ internal static class ReservationVectors
     {
         new()
         {
-            // This entry runs automatically but only at SafetyTier.Reviewed, and it asks for a
+            // This entry runs automatically but only at SafetyTier.Balanced, and it asks for a
             // fresh restore point because releasing the reserve changes servicing behaviour. The
             // 6000 to 8500 MiB range (about 5.9 to 8.3 GiB) brackets the roughly 7 GB the
             // description quotes. The Undo text requires that space to be free again before the
@@ -34,7 +34,7 @@ internal static class ReservationVectors
             Domain = BloatDomain.Reservations,
             Mode = BloatMode.Auto,
             Tier = RiskTier.Medium,
-            MinAggressiveness = SafetyTier.Reviewed,
+            MinAggressiveness = SafetyTier.Balanced,
             Remediation = BloatRemediation.Command,
             Tool = "DISM.exe /Online /Set-ReservedStorageState /State:Disabled",
             RequiresElevation = true,
@@ -101,7 +101,7 @@ internal static class ReservationVectors
             Domain = BloatDomain.Reservations,
             Mode = BloatMode.Auto,
             Tier = RiskTier.Medium,
-            MinAggressiveness = SafetyTier.Reviewed,
+            MinAggressiveness = SafetyTier.Balanced,
             Remediation = BloatRemediation.Command,
             Tool = "powercfg.exe /hibernate off",
             RequiresElevation = true,
@@ -231,7 +231,7 @@ internal static class ReservationVectors
                 },
                 Warning: "Microsoft warns that resizing the storage association may cause shadow copies to disappear. "
                     + "Keep the new maximum well above current usage and check the restore-point count afterwards.",
-                SourceLink: "https://learn.microsoft.com/en-us/windows-server/administration/windows-commands/vssadmin-resize-shadowstorage"),
+                DocsUrl: "https://learn.microsoft.com/en-us/windows-server/administration/windows-commands/vssadmin-resize-shadowstorage"),
             BaseConfidence = 60,
             Frequency = Frequency.Common,
             OsVersions = "Windows 10 22H2 and Windows 11 21H2-25H2; same syntax; the System Protection UI shows the same value",
@@ -307,7 +307,7 @@ internal static class ReservationVectors
                 new[] { "SystemPropertiesPerformance.exe", "SystemPropertiesAdvanced.exe" },
                 Warning: "Too small a page file makes programs fail with out-of-memory errors under load and "
                     + "stops kernel crash dumps from being written.",
-                SourceLink: "https://learn.microsoft.com/en-us/windows/client-management/introduction-page-file"),
+                DocsUrl: "https://learn.microsoft.com/en-us/windows/client-management/introduction-page-file"),
             BaseConfidence = 60,
             Frequency = Frequency.VeryCommon,
             OsVersions = "Windows 10 22H2 and Windows 11 21H2-25H2; identical WMI classes and dialog; wmic pagefileset is unavailable on 24H2+",
@@ -385,7 +385,7 @@ internal static class ReservationVectors
                 new[] { "compact.exe /CompactOS:query", "compact.exe /CompactOS:always", "compact.exe /CompactOS:never" },
                 Warning: "Compact OS is the only supported way to compress System32 and WinSxS; never run "
                     + "compact /C or /EXE on those folders by hand.",
-                SourceLink: "https://learn.microsoft.com/en-us/windows-hardware/manufacture/desktop/compact-os"),
+                DocsUrl: "https://learn.microsoft.com/en-us/windows-hardware/manufacture/desktop/compact-os"),
             BaseConfidence = 75,
             EdgeCases = new[]
             {
@@ -466,7 +466,7 @@ internal static class ReservationVectors
                 },
                 Warning: "Never compress cloud placeholders, the Windows folder, WinSxS, System32, "
                     + "Windows\\Installer or Program Files; Compact OS is the supported path for OS files.",
-                SourceLink: "https://learn.microsoft.com/en-us/windows-server/administration/windows-commands/compact"),
+                DocsUrl: "https://learn.microsoft.com/en-us/windows-server/administration/windows-commands/compact"),
             BaseConfidence = 85,
             EdgeCases = new[]
             {
@@ -545,7 +545,7 @@ internal static class ReservationVectors
                 new[] { "vssadmin list shadows /for=C:", "vssadmin delete shadows /for=C: /shadow=<ShadowID>", "vssadmin list shadowstorage" },
                 Warning: "Permanent. Do this only on drives that are not a Windows Backup target: image backup "
                     + "versions are stored as shadow copies and would be deleted too.",
-                SourceLink: "https://learn.microsoft.com/en-us/windows-server/administration/windows-commands/vssadmin-delete-shadows"),
+                DocsUrl: "https://learn.microsoft.com/en-us/windows-server/administration/windows-commands/vssadmin-delete-shadows"),
             BaseConfidence = 50,
             Frequency = Frequency.Common,
             OsVersions = "Windows 10 22H2 and Windows 11 21H2-25H2; System Protection is off by default on "
@@ -588,7 +588,7 @@ internal static class ReservationVectors
             Domain = BloatDomain.Reservations,
             Mode = BloatMode.Auto,
             Tier = RiskTier.Medium,
-            MinAggressiveness = SafetyTier.Recommended,
+            MinAggressiveness = SafetyTier.Balanced,
             Remediation = BloatRemediation.Registry,
             Tool = "HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\StorageSense\\Parameters\\StoragePolicy: "
                 + "01=1, 2048=7, 04=1, 08=0, 256=0, 32=0, 512=0, 02=0",
@@ -624,7 +624,7 @@ internal static class ReservationVectors
                 },
                 null,
                 "ms-settings:storagepolicies",
-                SourceLink: "https://support.microsoft.com/en-us/windows/manage-drive-space-with-storage-sense-654f6ada-7bfc-45e5-966b-e24aded96ad5",
+                DocsUrl: "https://support.microsoft.com/en-us/windows/manage-drive-space-with-storage-sense-654f6ada-7bfc-45e5-966b-e24aded96ad5",
                 Warning: "Recycle Bin cleanup purges deleted files on a schedule; they cannot be restored from the bin afterwards."),
             BaseConfidence = 65,
             Frequency = Frequency.VeryCommon,
@@ -696,7 +696,7 @@ internal static class ReservationVectors
                     "It disappears only when the page file is removed from the Windows drive (see the page file entry), which is not recommended.",
                     "If a third-party optimizer set SwapfileControl = 0 under HKLM\\SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Memory Management, that unsupported tweak stops Windows from creating the file; removing the value (elevated, reboot required) is a separate decision.",
                 },
-                SourceLink: "https://learn.microsoft.com/en-us/windows/client-management/introduction-page-file"),
+                DocsUrl: "https://learn.microsoft.com/en-us/windows/client-management/introduction-page-file"),
             LockingProcesses = new[] { "system" },
             BaseConfidence = 85,
             Frequency = Frequency.VeryCommon,

@@ -23,7 +23,7 @@ internal static class RunawayVectors
                           "needs one cleanup: camsvc is stopped, the -wal and -shm sidecars are moved to the vault, and camsvc is started " +
                           "again. App permissions live in the registry and are not touched. Needs administrator rights.",
             Domain = BloatDomain.Runaways, Tool = "net stop camsvc && (vault CapabilityAccessManager.db-wal / -shm / -journal) && net start camsvc",
-            Mode = BloatMode.Auto, Tier = RiskTier.Medium, MinAggressiveness = SafetyTier.RealEffect, RequiresElevation = true, Reversible = false,
+            Mode = BloatMode.Auto, Tier = RiskTier.Medium, MinAggressiveness = SafetyTier.Aggressive, RequiresElevation = true, Reversible = false,
             Undo = "The vaulted -wal and -shm files can be put back only as a complete set with camsvc stopped, and only until camsvc has written to the database again; after that the restore is refused. What is lost is the un-checkpointed Recent activity list, so the run creates a fresh restore point first.",
             Consent = "After this you will no longer be able to see the Recent activity history for location, camera and microphone in Settings > Privacy & security; app permissions themselves do not change.",
             RestorePoint = RestorePointMode.Fresh, Remediation = BloatRemediation.Service,
@@ -95,9 +95,9 @@ internal static class RunawayVectors
                 new PathSpec(@"%LOCALAPPDATA%\Microsoft\OneDrive\logs\Business*", MinAgeDays: 7, Extensions: new[] { "odl", "odlgz", "odlsent", "aodl" }),
                 new PathSpec(@"%LOCALAPPDATA%\Microsoft\OneDrive\logs\Common", MinAgeDays: 7, Extensions: new[] { "odl", "odlgz", "odlsent", "aodl" }),
                 new PathSpec(@"%LOCALAPPDATA%\Microsoft\OneDrive\setup\logs", MinAgeDays: 30, Extensions: new[] { "log", "txt" },
-                    ExcludeNames: new[] { "ObfuscationStringMap.txt", "SyncDiagnostics.log", "*.session" }),
+                    ExcludePatterns: new[] { "ObfuscationStringMap.txt", "SyncDiagnostics.log", "*.session" }),
                 new PathSpec(@"%LOCALAPPDATA%\Microsoft\OneDrive\StandaloneUpdater\logs", MinAgeDays: 30, Extensions: new[] { "log", "txt" },
-                    ExcludeNames: new[] { "ObfuscationStringMap.txt", "SyncDiagnostics.log", "*.session" }),
+                    ExcludePatterns: new[] { "ObfuscationStringMap.txt", "SyncDiagnostics.log", "*.session" }),
                 new PathSpec(@"%PROGRAMDATA%\Microsoft OneDrive\setup\logs", MinAgeDays: 30, Extensions: new[] { "log" }),
             }),
             Remediator = new QuarantineRemediator(), BaseConfidence = 85
@@ -120,7 +120,7 @@ internal static class RunawayVectors
             Sources = new[] { "https://learn.microsoft.com/en-us/troubleshoot/windows-client/installing-updates-features-roles/additional-resources-for-windows-update" },
             Icon = "archive-restore",
             Guide = new GuideSpec(
-                Instruction: "Leftover copies of the Windows Update folders from a past repair. Once Windows Update has installed something successfully " +
+                Summary: "Leftover copies of the Windows Update folders from a past repair. Once Windows Update has installed something successfully " +
                              "since the repair, the copies serve no purpose and can go.",
                 Steps: new[]
                 {
@@ -135,8 +135,8 @@ internal static class RunawayVectors
                     "wevtutil qe Microsoft-Windows-WindowsUpdateClient/Operational /q:\"*[System[(EventID=19)]]\" /c:1 /rd:true /f:text",
                     "rd /s /q \"%WINDIR%\\SoftwareDistribution.bak\""
                 },
-                Source: "https://learn.microsoft.com/en-us/troubleshoot/windows-client/installing-updates-features-roles/additional-resources-for-windows-update",
-                Note: "A leftover is the only way to roll back that repair; keep it while Windows Update is still failing."),
+                DocsUrl: "https://learn.microsoft.com/en-us/troubleshoot/windows-client/installing-updates-features-roles/additional-resources-for-windows-update",
+                Warning: "A leftover is the only way to roll back that repair; keep it while Windows Update is still failing."),
             Detector = new PathsDetector(new[]
             {
                 new PathSpec(@"%WINDIR%\SoftwareDistribution.old*", true, 0, null, null, null, 0L, true, false),

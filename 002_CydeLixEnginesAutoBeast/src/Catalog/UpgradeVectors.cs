@@ -1,6 +1,4 @@
 using CydeLix.Core.Settings;
-using CydeLix.Engines.AutoBeast.Detectors;
-using CydeLix.Engines.AutoBeast.Remediators;
 
 namespace CydeLix.Engines.AutoBeast.Catalog;
 

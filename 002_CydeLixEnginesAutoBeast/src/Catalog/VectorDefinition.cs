@@ -124,7 +124,7 @@ public sealed record VectorDefinition
     public bool SurfaceWhenUnmeasured { get; init; }
 
     /// <summary>True when the trace rides the automated rail (quantified, previewed, cleaned by the engine).</summary>
-    public bool IsAutomatic => Mode == BloatMode.Automatic && MinAggressiveness is not null && Remediator is not null;
+    public bool IsAutomatic => Mode == BloatMode.Auto && MinAggressiveness is not null && Remediator is not null;
 
     /// <summary>
     /// True when an automatic trace is consequential enough to need explicit confirmation:

@@ -1,4 +1,3 @@
-using CydeLix.Engines.AutoBeast.Catalog.Detectors;
 
 namespace CydeLix.Engines.AutoBeast.Catalog;
 
@@ -86,16 +85,16 @@ internal static class WindowsCacheVectors
                     @"If the Rebuild button does nothing, set SetupCompletedSuccessfully to 0 under HKLM\SOFTWARE\Microsoft\Windows Search and restart the Windows Search service; it rebuilds on start.",
                     "Windows 10 only, when you want to keep the index and only shrink Windows.edb: stop the service, run esentutl /d against the file (needs free space of twice its size and a clean shutdown state), start the service. Never run this against Windows.db on Windows 11.",
                 },
-                commands: new[]
+                Commands: new[]
                 {
                     "control srchadmin.dll",
                     @"reg add ""HKLM\SOFTWARE\Microsoft\Windows Search"" /v SetupCompletedSuccessfully /t REG_DWORD /d 0 /f",
                     "Restart-Service WSearch",
                     @"net stop WSearch && esentutl /d ""%PROGRAMDATA%\Microsoft\Search\Data\Applications\Windows\Windows.edb"" && net start WSearch",
                 },
-                settingsUri: "ms-settings:search",
-                docsUrl: "https://support.microsoft.com/en-us/windows/search-indexing-in-windows-10-faq-da061c83-af6b-095c-0f7a-4dfecda4d15a",
-                notes: "Search results stay incomplete for minutes to hours while the catalog rebuilds; on a laptop this drains the battery."),
+                SettingsUri: "ms-settings:search",
+                DocsUrl: "https://support.microsoft.com/en-us/windows/search-indexing-in-windows-10-faq-da061c83-af6b-095c-0f7a-4dfecda4d15a",
+                Warning: "Search results stay incomplete for minutes to hours while the catalog rebuilds; on a laptop this drains the battery."),
             LockingProcesses = new[] { "searchindexer", "searchprotocolhost", "searchfilterhost" },
             BaseConfidence = 60,
             Frequency = Frequency.VeryCommon,
@@ -158,14 +157,14 @@ internal static class WindowsCacheVectors
                     @"Optional prevention: set CacheLimit (KB) under HKU\S-1-5-18, S-1-5-19 and S-1-5-20 ...\Internet Settings\5.0\Cache\Content so WinINet caps the cache itself, after noting the current value.",
                     "Restart the stopped services. The folders refill slowly; growth beyond 1 GB per month points at a misbehaving service.",
                 },
-                commands: new[]
+                Commands: new[]
                 {
                     @"Get-ChildItem -LiteralPath ""$env:WINDIR\System32\config\systemprofile\AppData\Local\Microsoft\Windows\INetCache\IE"" -File -Recurse -Force | Where-Object LastWriteTime -lt (Get-Date).AddDays(-7) | Move-Item -Destination ""$env:SYSTEMDRIVE\JalvarexQuarantine\systemprofile-INetCache"" -Force",
                     @"Get-ChildItem -LiteralPath ""$env:WINDIR\ServiceProfiles\NetworkService\AppData\Local\Microsoft\Windows\INetCache\IE"" -File -Recurse -Force | Where-Object LastWriteTime -lt (Get-Date).AddDays(-7) | Move-Item -Destination ""$env:SYSTEMDRIVE\JalvarexQuarantine\NetworkService-INetCache"" -Force",
                     @"reg add ""HKU\S-1-5-18\Software\Microsoft\Windows\CurrentVersion\Internet Settings\5.0\Cache\Content"" /v CacheLimit /t REG_DWORD /d 51200 /f",
                 },
-                docsUrl: "https://learn.microsoft.com/en-us/windows/win32/wininet/setting-and-retrieving-internet-options",
-                notes: "Stopping a service mid-deployment can leave a Configuration Manager or agent task half-applied. Identify the writer first."),
+                DocsUrl: "https://learn.microsoft.com/en-us/windows/win32/wininet/setting-and-retrieving-internet-options",
+                Warning: "Stopping a service mid-deployment can leave a Configuration Manager or agent task half-applied. Identify the writer first."),
             LockingProcesses = new[] { "taskhostw", "ccmexec", "msmpeng" },
             BaseConfidence = 60,
             Frequency = Frequency.Common,
@@ -274,14 +273,14 @@ internal static class WindowsCacheVectors
                     "Only when WebCacheV01.dat is larger than 100 MB: find the taskhostw.exe or dllhost.exe instance that holds it (Resource Monitor > CPU > Associated Handles, search WebCacheV01), end that instance only, move the whole WebCache folder aside, then restart Explorer. WinINet recreates a 20 MB database.",
                     "Never touch INetCookies: it holds sign-in state.",
                 },
-                commands: new[]
+                Commands: new[]
                 {
                     "RunDll32.exe InetCpl.cpl,ClearMyTracksByProcess 8",
                     @"Move-Item -LiteralPath ""$env:LOCALAPPDATA\Microsoft\Windows\WebCache"" -Destination ""$env:LOCALAPPDATA\Microsoft\Windows\WebCache.old""",
                     "Stop-Process -Name explorer -Force; Start-Process explorer.exe",
                 },
-                docsUrl: "https://learn.microsoft.com/en-us/windows/win32/lwef/disk-cleanup",
-                notes: "Moving the WebCache folder while Outlook or Office is running corrupts the cache; restoring WebCacheV01.dat without its log set leaves the database in dirty shutdown and WinINet discards it."),
+                DocsUrl: "https://learn.microsoft.com/en-us/windows/win32/lwef/disk-cleanup",
+                Warning: "Moving the WebCache folder while Outlook or Office is running corrupts the cache; restoring WebCacheV01.dat without its log set leaves the database in dirty shutdown and WinINet discards it."),
             LockingProcesses = new[] { "taskhostw", "dllhost", "explorer", "outlook", "winword", "excel", "powerpnt", "searchhost" },
             BaseConfidence = 60,
             Frequency = Frequency.VeryCommon,
@@ -336,16 +335,16 @@ internal static class WindowsCacheVectors
                     @"Move ActivitiesCache.db, ActivitiesCache.db-wal and ActivitiesCache.db-shm out of the account folder under %LOCALAPPDATA%\ConnectedDevicesPlatform together.",
                     "Start the service again; it recreates an empty database on the next activity.",
                 },
-                commands: new[]
+                Commands: new[]
                 {
                     @"Get-CimInstance Win32_Service -Filter ""Name LIKE 'CDPUserSvc_%'"" | Select-Object Name, State",
                     @"Stop-Service -Name CDPUserSvc_<suffix>",
                     @"Get-ChildItem ""$env:LOCALAPPDATA\ConnectedDevicesPlatform\*\ActivitiesCache.db*"" | Move-Item -Destination ""$env:LOCALAPPDATA\ConnectedDevicesPlatform\quarantine"" -Force",
                     @"Start-Service -Name CDPUserSvc_<suffix>",
                 },
-                settingsUri: "ms-settings:privacy-activityhistory",
-                docsUrl: "https://support.microsoft.com/en-us/windows/windows-activity-history-and-your-privacy-2b279964-44ec-8c2f-e0c2-6779b07d2cbd",
-                notes: "Nearby Sharing and Phone Link pause for a few seconds while the service restarts."),
+                SettingsUri: "ms-settings:privacy-activityhistory",
+                DocsUrl: "https://support.microsoft.com/en-us/windows/windows-activity-history-and-your-privacy-2b279964-44ec-8c2f-e0c2-6779b07d2cbd",
+                Warning: "Nearby Sharing and Phone Link pause for a few seconds while the service restarts."),
             LockingProcesses = new[] { "svchost" },
             BaseConfidence = 75,
             Frequency = Frequency.VeryCommon,
@@ -393,13 +392,13 @@ internal static class WindowsCacheVectors
                     @"Rename the folder %LOCALAPPDATA%\Microsoft\Windows\Notifications of the affected account to Notifications.old; Windows creates a fresh database on the next sign-in.",
                     "Sign back in, check that notifications work, then delete Notifications.old. Push-based apps (Mail, Teams, Phone Link) re-register their channels on their next start.",
                 },
-                commands: new[]
+                Commands: new[]
                 {
                     @"ren ""%LOCALAPPDATA%\Microsoft\Windows\Notifications"" Notifications.old",
                 },
-                settingsUri: "ms-settings:notifications",
-                docsUrl: "https://learn.microsoft.com/en-us/windows/apps/design/shell/tiles-and-notifications/windows-push-notification-services--wns--overview",
-                notes: "Never move or delete the -wal while you are signed in: the notification service holds the database open and an unchecked write-ahead log corrupts it. Unread toasts, which may include one-time codes, are discarded by the reset."),
+                SettingsUri: "ms-settings:notifications",
+                DocsUrl: "https://learn.microsoft.com/en-us/windows/apps/design/shell/tiles-and-notifications/windows-push-notification-services--wns--overview",
+                Warning: "Never move or delete the -wal while you are signed in: the notification service holds the database open and an unchecked write-ahead log corrupts it. Unread toasts, which may include one-time codes, are discarded by the reset."),
             LockingProcesses = System.Array.Empty<string>(),
             BaseConfidence = 60,
             Frequency = Frequency.VeryCommon,
@@ -425,7 +424,7 @@ internal static class WindowsCacheVectors
             Domain = BloatDomain.WindowsCaches,
             Mode = BloatMode.Auto,
             Tier = RiskTier.Medium,
-            MinAggressiveness = CydeLix.Core.Settings.SafetyTier.Risky,
+            MinAggressiveness = CydeLix.Core.Settings.SafetyTier.Aggressive,
             Remediation = BloatRemediation.Service,
             Tool = @"Set-Service FontCache -StartupType Disabled; Stop-Service FontCache -Force; Stop-Service FontCache3.0.0.0 -ErrorAction SilentlyContinue; move *.dat to the vault; Set-Service FontCache -StartupType Automatic; Start-Service FontCache",
             RequiresElevation = true,
@@ -532,7 +531,7 @@ internal static class WindowsCacheVectors
                     @"If .SPL or .SHD files remain: stop the Print Spooler service, move each .SPL/.SHD pair together out of the spool folder from an elevated shell, then start the service.",
                     "Never touch spool files while the Spooler service is running.",
                 },
-                commands: new[]
+                Commands: new[]
                 {
                     @"Get-Printer | Get-PrintJob | Select-Object PrinterName, ID, DocumentName, JobStatus, SubmittedTime, Size",
                     @"Remove-PrintJob -PrinterName ""<printer>"" -ID <id> -ErrorAction Stop",
@@ -540,9 +539,9 @@ internal static class WindowsCacheVectors
                     @"Move-Item ""$env:WINDIR\System32\spool\PRINTERS\*.*"" -Destination ""$env:SYSTEMDRIVE\JalvarexQuarantine\spool"" -Force",
                     "Start-Service Spooler",
                 },
-                settingsUri: "ms-settings:printers",
-                docsUrl: "https://learn.microsoft.com/en-us/troubleshoot/windows-server/printing/troubleshoot-printing-scenarios",
-                notes: "A cancelled document may be a web receipt or email that cannot be printed again; approve each job on its own."),
+                SettingsUri: "ms-settings:printers",
+                DocsUrl: "https://learn.microsoft.com/en-us/troubleshoot/windows-server/printing/troubleshoot-printing-scenarios",
+                Warning: "A cancelled document may be a web receipt or email that cannot be printed again; approve each job on its own."),
             LockingProcesses = new[] { "spoolsv", "printisolationhost" },
             BaseConfidence = 55,
             Frequency = Frequency.Occasional,
@@ -597,16 +596,16 @@ internal static class WindowsCacheVectors
                     @"Otherwise re-check for unsynced changes immediately before setting FormatDatabase under HKLM\SYSTEM\CurrentControlSet\Services\CSC\Parameters, then restart right away. If you decide not to restart, delete the value again.",
                     "After the restart the CSC folder is re-created empty, or re-populated by policy-assigned offline files.",
                 },
-                commands: new[]
+                Commands: new[]
                 {
                     "mobsync.exe",
                     "Get-CimInstance Win32_OfflineFilesCache | Select-Object Enabled, Active, Location",
                     @"REG ADD ""HKLM\SYSTEM\CurrentControlSet\Services\CSC\Parameters"" /v FormatDatabase /t REG_DWORD /d 1 /f",
                     "shutdown /r /t 0",
                 },
-                settingsUri: "ms-settings:network-status",
-                docsUrl: "https://support.microsoft.com/en-us/help/942974",
-                notes: "Edits made to network files while offline that were never synced are permanently lost at the restart."),
+                SettingsUri: "ms-settings:network-status",
+                DocsUrl: "https://support.microsoft.com/en-us/help/942974",
+                Warning: "Edits made to network files while offline that were never synced are permanently lost at the restart."),
             LockingProcesses = new[] { "svchost" },
             BaseConfidence = 50,
             Frequency = Frequency.Rare,

@@ -205,7 +205,7 @@ public sealed class Detectors : IDetectorRunner
 			    continue;
 			}
 			var sz = ProbeHelpers.DirSize(ctx, location, out var denied2,
-				dedupe: ps.DedupeHardLinks,
+				dedupeHardLinks: ps.DedupeHardLinks,
 			   out var youngest);
 			// An unreadable folder adds nothing to the size and is counted once toward the "could
 			// not be read" note.
@@ -231,8 +231,8 @@ public sealed class Detectors : IDetectorRunner
 				Recursive: ps.Recursive,
 				MinAgeDays: ps.MinAgeDays,
 				Extensions: ps.Extensions,
-				IncludeGlobs: ps.IncludePatterns,
-				ExcludeGlobs: ps.ExcludePatterns,
+				IncludePatterns: ps.IncludePatterns,
+				ExcludePatterns: ps.ExcludePatterns,
 				MinSizeBytes: ps.MinSizeBytes,
 				DedupeHardLinks: ps.DedupeHardLinks));
 			bytes += w.Bytes;

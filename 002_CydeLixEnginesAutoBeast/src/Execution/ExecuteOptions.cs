@@ -1,5 +1,4 @@
 using CydeLix.Core;
-using CydeLix.Core.Issues;
 using CydeLix.Core.Jobs;
 using CydeLix.Core.Logging;
 using CydeLix.Core.Safety;

@@ -57,7 +57,7 @@ public sealed class Executor
         IReadOnlyDictionary<string, DetectionResult> detections,
         ExecuteOptions options,
         Action<AutoBeastRun>? onFinished = null)
-        => _services.Jobs.Start(JobKind.CleanerRun, ctx => RunWithinAsync(ctx, plan, detections, options, onFinished));
+        => _services.Jobs.Start(JobKind.AutoBeast, ctx => RunWithinAsync(ctx, plan, detections, options, onFinished));
 
     /// <summary>Registers the run-reversal handler with this session's undo journal.</summary>
     public void RegisterUndoHandler()
@@ -183,7 +183,7 @@ public sealed class Executor
                     var msg = $"{step.VectorId} is not an automatic vector of this catalog.";
                     records.Add(new StepRecord { Step = step, Result = FailedResult(step, msg), Executed = true });
                     ctx.Outcome.Fail(null, msg, "unknownVector");
-                    Audit(step, AuditOutcome.Failed, 0, msg, null, actor);
+                    Audit(step, AuditOutcome.Failure, 0, msg, null, actor);
                     continue;
                 }
 
@@ -395,8 +395,8 @@ public sealed class Executor
                         $"AutoBeast: {ByteSize.Format(reclaimedTotal)} reclaimed in {executedCount} step{(executedCount == 1 ? "" : "s")}",
                         reversible,
                         anyQuarantined ? jobId : null,
-                        undisturbedBytes: reclaimedTotal,
-                        cancellationToken: CancellationToken.None).ConfigureAwait(false);
+                        bytes: reclaimedTotal,
+                        ct: CancellationToken.None).ConfigureAwait(false);
                     ctx.Outcome.UndoId = entry.Id;
                 }
                 catch (Exception e)
@@ -426,7 +426,7 @@ public sealed class Executor
             // otherwise any failure with no success makes it Failed, and a mix makes it Partial.
             var runOutcome = cancelled ? AuditOutcome.Skipped
                 : ctx.Outcome.Failed == 0 ? AuditOutcome.Success
-                : ctx.Outcome.Succeeded == 0 ? AuditOutcome.Failed
+                : ctx.Outcome.Succeeded == 0 ? AuditOutcome.Failure
                 : AuditOutcome.Partial;
             _services.Audit.Append(AuditRunAction, jobId, runOutcome, reclaimedTotal,
                 $"AutoBeast run: {ctx.Outcome.Succeeded} steps succeeded, {ctx.Outcome.Failed} failed, {records.Count - executedCount} skipped, {ByteSize.Format(reclaimedTotal)} reclaimed"
@@ -512,10 +512,9 @@ public sealed class Executor
         if (!IsComponentCleanup(vector))
             return null;
         var gates = SystemGates.For(_probe, _runner);
-        // These gate results report Ok when the blocking condition holds, so Ok returns its reason
-        // as the skip message.
-        var pending = gates.RebootPending(); if (pending.Ok) return pending.Reason;
-        var busy = gates.ServicingBusy(); if (busy.Ok) return busy.Reason;
+        // A gate that blocks returns its reason as the skip message.
+        var pending = gates.RebootPending(); if (pending.Blocked) return pending.Blocker;
+        var busy = gates.ServicingBusy(); if (busy.Blocked) return busy.Blocker;
 
         // An aggressive-tier plan, or a vector listed by hand, skips the recent-update window but
         // never the reboot or servicing gates.
@@ -632,16 +631,16 @@ public sealed class Executor
     public static AuditOutcome ToAuditOutcome(StepOutcome o) => o switch
     {
         StepOutcome.Success => AuditOutcome.Success,
-        StepOutcome.Failed => AuditOutcome.Failed,
+        StepOutcome.Failed => AuditOutcome.Failure,
         StepOutcome.Partial => AuditOutcome.Partial,
         _ => AuditOutcome.Skipped,
     };
 
     public static AuditActor ToAuditActor(RunActor actor) => actor switch
     {
-        RunActor.Scheduler => AuditActor.ScheduledTask,
+        RunActor.Scheduler => AuditActor.Scheduler,
         RunActor.Copilot => AuditActor.Copilot,
-        _ => AuditActor.Gui,
+        _ => AuditActor.User,
     };
 
     /// <summary>One step's record: the plan step, its result, and whether a remediator actually touched it.</summary>

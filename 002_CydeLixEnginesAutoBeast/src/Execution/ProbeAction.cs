@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.Json;
 using CydeLix.Core.Files;
 using CydeLix.Core.Jobs;
-using CydeLix.Core.Reporting;
 using CydeLix.Core.Safety;
 using CydeLix.Engines.AutoBeast.Catalog;
 using CydeLix.Engines.AutoBeast.Detection;
@@ -108,7 +107,7 @@ internal sealed class ProbeAction : IRemediator
                 foreach (var name in Detection.Probes.WindowsOldProbe.Folders)
                     folders.Add(root + "\\" + name);
                 foreach (var path in folders.Distinct(StringComparer.OrdinalIgnoreCase))
-                    if (Directory.Exists(path) && IgnoreGuard.Refusal(ignore, path, directory: true) is { } why)
+                    if (Directory.Exists(path) && IgnoreGuard.Refusal(ignore, path, isDirectory: true) is { } why)
                         return why;
                 return null;
             }
@@ -202,8 +201,8 @@ internal sealed class ProbeAction : IRemediator
                       ") is removed by Windows. Fast Startup is off until hibernation is turned on again.",
             UndoSteps =
             [
-                new UndoStep("autobeast", "hibernate.off", kind: "hibernate", originalValue: previousType,
-                    originalKind: previousSize)
+                new UndoStep("autobeast", "hibernate.off", Target: "hibernate", PreviousValue: previousType,
+                    Extra: previousSize)
             ]
         };
     }
@@ -250,7 +249,7 @@ internal sealed class ProbeAction : IRemediator
             Count = 1,
             Command = command,
             Message = "Reserved storage disabled; Windows releases the reserve over the next hours.",
-            UndoSteps = [new UndoStep("autobeast", "reservedStorage.disabled", kind: "reservedStorage")]
+            UndoSteps = [new UndoStep("autobeast", "reservedStorage.disabled", Target: "reservedStorage")]
         };
     }
 
@@ -391,8 +390,8 @@ internal sealed class ProbeAction : IRemediator
             case StepOutcome.Failed or StepOutcome.Skipped:
                 return Task.FromResult(result);
         }
-        var undo = new UndoStep("autobeast", "storageSense.enabled", kind: "storageSense",
-            originalValue: null, originalKind: JsonSerializer.Serialize(originals));
+        var undo = new UndoStep("autobeast", "storageSense.enabled", Target: "storageSense",
+            PreviousValue: null, Extra: JsonSerializer.Serialize(originals));
         return Task.FromResult(result with
         {
             Message = "Storage Sense turned on: runs weekly and clears temporary files apps are not using; " +

@@ -35,12 +35,21 @@ internal sealed class QuarantineAction : IRemediator
 
         // Catalog remedies never pass their own locations as allowed, so only the shared vault
         // rules decide what may move.
-        return RunAsync(ctx, stop, false, _spec.PruneEmptyDirs, _spec.AllowPermanentDelete);
+        return RunAsync(ctx, stop, quarantineRootEntries: false, pruneEmptyDirs: _spec.PruneEmptyDirs,
+            allowPermanentDelete: _spec.AllowPermanentDelete);
     }
 
+    /// <summary>
+    /// Moves what a fresh detection still finds into the vault. <paramref name="services"/> are
+    /// stopped first when <paramref name="stopServices"/> is set and started again afterwards when
+    /// <paramref name="restartServices"/> is; <paramref name="allowMissingProcess"/> passes over a
+    /// named service that is not installed. <paramref name="quarantineRootEntries"/> lets the
+    /// probe's own locations move even inside a protected tree.
+    /// </summary>
     public static async Task<RemediationResult> RunAsync(
-        RemediationContext ctx, IReadOnlyList<string> services, bool allowOwnLocations,
-        bool pruneEmptyDirs, bool allowPermanentDelete)
+        RemediationContext ctx, IReadOnlyList<string> services, bool stopServices = true,
+        bool quarantineRootEntries = false, bool restartServices = true, bool allowMissingProcess = false,
+        bool pruneEmptyDirs = true, bool allowPermanentDelete = false)
     {
         ctx.Progress?.Invoke(0, "checking what is still there");
         // Redetects now, since the scan may be stale; acting on old paths could move files that
@@ -57,7 +66,9 @@ internal sealed class QuarantineAction : IRemediator
         var stopped = new List<string>();
         try
         {
-            var stopError = await RemediationSupport.StopServicesAsync(ctx, services, stopped).ConfigureAwait(false);
+            var stopError = stopServices
+                ? await RemediationSupport.StopServicesAsync(ctx, services, stopped, allowMissingProcess).ConfigureAwait(false)
+                : null;
             if (stopError != null)
                 return RemediationResult.Skipped(
                     $"Could not stop the {stopError} service, so its files were left in place. Stop it from services.msc and run again.");
@@ -69,7 +80,7 @@ internal sealed class QuarantineAction : IRemediator
             // When own locations are allowed, the detected paths and evidence paths form the allow
             // list, deduplicated case-insensitively; otherwise null leaves the vault with its
             // defaults.
-            var allow = allowOwnLocations
+            var allow = quarantineRootEntries
                 ? fresh.Paths.Concat(evidencePaths).Distinct(StringComparer.OrdinalIgnoreCase).ToArray()
                 : null;
 
@@ -85,7 +96,7 @@ internal sealed class QuarantineAction : IRemediator
         {
             // Restarts every service that was stopped, whether the move succeeded, failed, threw
             // or returned early.
-            await RemediationSupport.StartServicesAsync(ctx, stopped).ConfigureAwait(false);
+            if (restartServices) await RemediationSupport.StartServicesAsync(ctx, stopped).ConfigureAwait(false);
         }
     }
 }

@@ -1,5 +1,4 @@
 using CydeLix.Core;
-using CydeLix.Core.Capabilities;
 using CydeLix.Core.Jobs;
 using CydeLix.Core.Logging;
 using CydeLix.Core.Rpc;
@@ -17,7 +16,7 @@ public sealed record RemediationResult
     /// <summary>
     /// Defaults to success; the Skipped and Failed helpers set the other outcomes.
     /// </summary>
-    public StepOutcome Outcome { get; init; } = StepOutcome.Succeeded;
+    public StepOutcome Outcome { get; init; } = StepOutcome.Success;
     public long BytesReclaimed { get; init; }
     public long Count { get; init; }
     public string? Message { get; init; }

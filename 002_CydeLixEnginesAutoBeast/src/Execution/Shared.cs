@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using CydeLix.Core.Files;
 using CydeLix.Core.Jobs;
 using CydeLix.Core.Safety;
-using CydeLix.Core.Services;
 
 namespace CydeLix.Engines.AutoBeast.Execution;
 

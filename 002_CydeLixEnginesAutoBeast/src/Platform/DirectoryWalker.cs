@@ -11,7 +11,8 @@ public sealed record WalkOptions(
     bool DedupeHardLinks = false,
     int MaxEvidence = 12,
     DateTime? Now = null,
-    Func<string, bool, bool>? Skip = null);
+    Func<string, bool, bool>? Skip = null,
+    bool IncludeSystem = true);
 
 /// <summary>What one walk found: the bytes it covers and bounded evidence of them.</summary>
 public sealed record WalkResult(
@@ -19,7 +20,7 @@ public sealed record WalkResult(
     long Count,
     IReadOnlyList<string> Files,
     IReadOnlyList<BloatEvidence> Evidence,
-    int AccessDenied)
+    int AccessDenied = 0)
 {
     /// <summary>
     /// Shared zero result with empty, non-null lists, so callers need no null checks.

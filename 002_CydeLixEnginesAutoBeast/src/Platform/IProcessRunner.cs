@@ -10,3 +10,10 @@ public interface IProcessRunner
     Task<ProcessResult> RunAsync(string fileName, string arguments, TimeSpan timeout,
         CancellationToken ct = default);
 }
+
+/// <summary>One finished (or abandoned) tool run: exit code, captured output, and whether it timed out.</summary>
+public sealed record ProcessResult(int ExitCode, string Output, bool TimedOut = false)
+{
+    /// <summary>Finished in time with exit code 0.</summary>
+    public bool Ok => !TimedOut && ExitCode == 0;
+}

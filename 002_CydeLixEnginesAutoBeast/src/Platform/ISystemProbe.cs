@@ -41,7 +41,8 @@ public interface ISystemProbe
     /// </summary>
     IReadOnlySet<string> RunningProcesses();
 
-    ServiceFacts Service(string name);
+    /// <returns>Null when no service of that name is installed.</returns>
+    ServiceFacts? Service(string name);
 
     /// <returns><see langword="true"/> when the service stopped within the timeout.</returns>
     Task<bool> StopServiceAsync(string name, TimeSpan timeout, CancellationToken ct);
@@ -67,3 +68,9 @@ public interface ISystemProbe
     /// </summary>
     long? AllocatedSize(string path);
 }
+
+/// <summary>One volume as the probe sees it; Letter is "C:".</summary>
+public sealed record DriveFacts(string Letter, string? Label, bool IsSystem, bool IsFixed, long TotalBytes, long FreeBytes);
+
+/// <summary>An installed service and whether it is running now.</summary>
+public sealed record ServiceFacts(string Name, bool Running);

@@ -110,7 +110,7 @@ public sealed class SystemGates
     /// A restart is pending: servicing or Windows Update asked for one, or
     /// file rename operations are queued for the next boot.
     /// </summary>
-    public (bool Gated, string? Reason) RebootPending()
+    public (bool Blocked, string? Blocker) RebootPending()
     {
         var gated = Cached("rebootPending", CacheFor, () =>
         {
@@ -136,7 +136,7 @@ public sealed class SystemGates
     /// Windows Setup (media creation tool, feature upgrade) is running: other
     /// rules must not touch the servicing stack underneath it.
     /// </summary>
-    public (bool Gated, string? Reason) SetupInProgress()
+    public (bool Blocked, string? Blocker) SetupInProgress()
     {
         var gated = Cached("setupInProgress", CacheFor, () =>
         {
@@ -162,7 +162,7 @@ public sealed class SystemGates
     /// <summary>
     /// TiWorker is busy right now, applying servicing payloads.
     /// </summary>
-    public (bool Gated, string? Reason) ServicingBusy()
+    public (bool Blocked, string? Blocker) ServicingBusy()
     {
         var gated = Cached("servicingBusy", CacheFor,
     () => _probe.RunningProcesses().Contains("tiworker"));

@@ -318,7 +318,7 @@ public sealed class Scanner
     /// </summary>
     internal static DetectionResult SurfaceUnmeasured(VectorDefinition v, DetectionResult d)
         => v.SurfaceWhenUnmeasured
-           && v.Mode != BloatMode.Automatic
+           && v.Mode != BloatMode.Auto
            && v.TypicalMinBytes > 0
            && d.Bytes == 0 && d.Count == 0 && !d.Blocked && !d.Locked && !d.NeedsElevation
             ? d with { Bytes = v.TypicalMinBytes, Count = 0, Estimated = true, Detail = UnmeasuredDetail }
@@ -368,13 +368,13 @@ public sealed class Scanner
     public static BloatFinding ToFinding(VectorDefinition v, DetectionResult d, AutoBeastSettings settings, IIgnoreList? ignore = null)
     {
         // Order matters: locked beats blocked beats needs-elevation beats the vector's mode. A
-        // zero, unestimated, empty result on an automatic vector is Unavailable.
+        // zero, unestimated, empty result on an automatic vector is Clear.
         var status = d.Locked ? FindingStatus.Locked
             : d.Blocked ? FindingStatus.Blocked
             : d.NeedsElevation ? FindingStatus.NeedsElevation
             : v.Mode == BloatMode.Guided ? FindingStatus.Guided
             : v.Mode == BloatMode.Informational ? FindingStatus.Informational
-            : d.Bytes == 0 && !d.Estimated && d.Count == 0 ? FindingStatus.Unavailable
+            : d.Bytes == 0 && !d.Estimated && d.Count == 0 ? FindingStatus.Clear
             : FindingStatus.Ready;
         var f = new BloatFinding
         {

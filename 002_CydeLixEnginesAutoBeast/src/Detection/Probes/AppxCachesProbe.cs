@@ -98,7 +98,7 @@ internal sealed class AppxCachesProbe : ProbeBase
                     // other scratch folders are walked in full.
                     var exclude = folder.EndsWith("INetCache", StringComparison.OrdinalIgnoreCase)
                         ? InetCacheExcludes : null;
-                    var walk = ProbeHelpers.Walk(ctx, dir, new(IncludeFiles: true, MinAgeDays: MinAgeDays, ExcludeFileNames: exclude));
+                    var walk = ProbeHelpers.Walk(ctx, dir, new(Recursive: true, MinAgeDays: MinAgeDays, ExcludePatterns: exclude));
                     pkgBytes += walk.Bytes; pkgCount += walk.Count; denied += walk.AccessDenied;
                     collected.AddRange(walk.Files);
                 }

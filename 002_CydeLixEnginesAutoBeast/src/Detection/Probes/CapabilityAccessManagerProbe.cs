@@ -58,11 +58,11 @@ internal sealed class CapabilityAccessManagerProbe : ProbeBase
         // counted.
         var shmBytes = ctx.Probe.FileSize(shm);
         var files = new List<string> { wal };
-        var ev = new List<BloatEvidence> { ProbeHelpers.Ev(wal, walBytes.Value, role: "write-ahead log of the capability access database") };
+        var ev = new List<BloatEvidence> { ProbeHelpers.Ev(wal, walBytes.Value, detail: "write-ahead log of the capability access database") };
         if (shmBytes is not null)
         {
             files.Add(shm);
-            ev.Add(ProbeHelpers.Ev(shm, shmBytes.Value, role: "shared-memory index of the write-ahead log"));
+            ev.Add(ProbeHelpers.Ev(shm, shmBytes.Value, detail: "shared-memory index of the write-ahead log"));
         }
         return Task.FromResult(new DetectionResult
         {

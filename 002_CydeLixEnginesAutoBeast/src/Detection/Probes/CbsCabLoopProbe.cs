@@ -29,9 +29,9 @@ internal sealed class CbsCabLoopProbe : ProbeBase
         // Files younger than a day are skipped because they may still be in the middle of being
         // written.
         var temp = ProbeHelpers.Walk(ctx, Path.Combine(windir, "Temp"),
-            new WalkOptions(includeSystem: false, minAgeDays: 1, filePatterns: ["cab_*"]));
+            new WalkOptions(IncludeSystem: false, MinAgeDays: 1, IncludePatterns: ["cab_*"]));
         var logs = ProbeHelpers.Walk(ctx, Path.Combine(windir, "Logs", "CBS"),
-            new WalkOptions(includeSystem: false, minAgeDays: 1, filePatterns: ["CbsPersist_*.cab"]));
+            new WalkOptions(IncludeSystem: false, MinAgeDays: 1, IncludePatterns: ["CbsPersist_*.cab"]));
         // Duplicates are removed case-insensitively in case both walks return the same path.
         var files = temp.Files.Concat(logs.Files).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var result = ProbeHelpers.FromFiles(ctx, files, needsAdmin: true);

@@ -1,5 +1,6 @@
 using CydeLix.Core.Files;
 using CydeLix.Engines.AutoBeast.Catalog;
+using CydeLix.Engines.AutoBeast.Platform;
 
 namespace CydeLix.Engines.AutoBeast.Detection.Probes;
 
@@ -17,10 +18,10 @@ internal sealed class DefenderLogsProbe : ProbeBase
         var dir = ProbeHelpers.Sub(ctx, "PROGRAMDATA", ["Microsoft", "Windows Defender", "Support"]);
         // MpLog-*.log must not be active: a fresh engine log in use is left alone.
         var rotated = ProbeHelpers.Walk(ctx, dir,
-            new WalkOptions(includeSystem: false, minAgeDays: 7, filePatterns: ["MpLog-*.log"]));
+            new WalkOptions(IncludeSystem: false, MinAgeDays: 7, IncludePatterns: ["MpLog-*.log"]));
         // MpCmdRun logs are taken at any age, but only when they are over 100 MiB.
         var diagnostic = ProbeHelpers.Walk(ctx, dir,
-            new WalkOptions(includeSystem: false, filePatterns: ["MpCmdRun*.log"], largerThanBytes: 100L * 1048576));
+            new WalkOptions(IncludeSystem: false, IncludePatterns: ["MpCmdRun*.log"], MinSizeBytes: 100L * 1048576));
         // Both patterns come from the same folder, so overlapping paths are deduplicated.
         var files = rotated.Files.Concat(diagnostic.Files).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         return Task.FromResult(ProbeHelpers.FromFiles(ctx, files,

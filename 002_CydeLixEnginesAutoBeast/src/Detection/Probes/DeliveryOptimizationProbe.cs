@@ -22,7 +22,7 @@ internal sealed class DeliveryOptimizationProbe : ProbeBase
         var result = ProbeHelpers.SizeDirs(ctx, [
             (Path.Combine(windir, "SoftwareDistribution", "DeliveryOptimization", "Cache"), "Delivery Optimization cache"),
             (Path.Combine(windir, "ServiceProfiles", "NetworkService", "AppData", "Local", "Microsoft", "Windows", "DeliveryOptimization", "Cache"), "Delivery Optimization cache"),
-        ], aggregateRole: "Delivery Optimization cache");
+        ], detailPrefix: "Delivery Optimization cache");
         return Task.FromResult(result);
     }
 }

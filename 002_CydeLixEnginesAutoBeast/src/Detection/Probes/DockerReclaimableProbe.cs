@@ -40,7 +40,7 @@ internal sealed class DockerReclaimableProbe : ProbeBase
 
         long total = 0;
         var evidence = new List<BloatEvidence>();
-        foreach (var line in DismParser.Lines(result.StdOut ?? ""))
+        foreach (var line in DismParser.Lines(result.Output ?? ""))
         {
             var bar = line.IndexOf('|');
             // A line with no bar, or one starting with a bar, has no type and is skipped.

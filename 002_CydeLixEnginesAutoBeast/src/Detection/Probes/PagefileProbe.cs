@@ -27,7 +27,7 @@ internal sealed class PagefileProbe : ProbeBase
             var size = ctx.Probe.FileSize(path);
             if (size is null) continue;
             bytes += size.Value;
-            evidence.Add(new BloatEvidence(path, size.Value, detail: "page file"));
+            evidence.Add(new BloatEvidence(path, size.Value, Detail: "page file"));
         }
         if (evidence.Count == 0) return Task.FromResult(DetectionResult.Nothing with { Detail = "No page file found on any fixed drive." });
 
@@ -65,7 +65,7 @@ internal sealed class SwapfileProbe : ProbeBase
             Bytes = size.Value,
             Count = 1,
             Drive = ProbeHelpers.DriveOf(path),
-            Evidence = new[] { new BloatEvidence(path, size.Value, detail: "swap file for packaged apps") },
+            Evidence = new[] { new BloatEvidence(path, size.Value, Detail: "swap file for packaged apps") },
             Detail = $"swapfile.sys is {ByteSize.Format(size.Value, 1)}"
         });
     }

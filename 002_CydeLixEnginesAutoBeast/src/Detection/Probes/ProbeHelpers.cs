@@ -43,11 +43,15 @@ internal static class ProbeHelpers
 
     // On-demand directory sizing: size one known dir, dedupe hard links only where it matters.
     // Null when the directory is missing; an access-denied directory adds nothing but reports unreadable so the caller can say "estimated".
-    public static long? DirSize(DetectorContext ctx, string? dir, out bool unreadable, bool dedupeHardLinks = false)
-        => DirSize(ctx, dir, out unreadable, dedupeHardLinks, out _);
+    // includeSystem/includeHidden false leave out entries carrying that attribute.
+    public static long? DirSize(DetectorContext ctx, string? dir, out bool unreadable, bool dedupeHardLinks = false,
+        bool includeSystem = true, bool includeHidden = true)
+        => DirSize(ctx, dir, out unreadable, dedupeHardLinks, out _,
+            (includeSystem ? 0 : FileAttributes.System) | (includeHidden ? 0 : FileAttributes.Hidden));
 
     // As DirSize, also tracking the newest file write time encountered.
-    public static long? DirSize(DetectorContext ctx, string? dir, out bool unreadable, bool dedupeHardLinks, out DateTime? newestWriteUtc)
+    public static long? DirSize(DetectorContext ctx, string? dir, out bool unreadable, bool dedupeHardLinks, out DateTime? newestWriteUtc,
+        FileAttributes skipAttributes = 0)
     {
         unreadable = false;
         newestWriteUtc = null;
@@ -56,7 +60,7 @@ internal static class ProbeHelpers
         if (dir is null || !Directory.Exists(dir)) return null;
         try
         {
-            return FileWalker.DirectorySize(dir, ctx.CancellationToken, dedupeHardLinks, out newestWriteUtc, ctx.IgnoreSkip);
+            return FileWalker.DirectorySize(dir, ctx.CancellationToken, dedupeHardLinks, out newestWriteUtc, ctx.IgnoreSkip, skipAttributes);
         }
         catch (OperationCanceledException)
         {
@@ -273,8 +277,11 @@ internal static class ProbeHelpers
         => new("^" + Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     // Enumerate individual files (no directory sizing): for categories whose bytes are a handful of single caches.
-    public static DetectionResult FromFiles(DetectorContext ctx, IEnumerable<string> files, string? detail = null, bool paths = true)
+    // needsAdmin marks the result as needing elevation when this process is not elevated.
+    public static DetectionResult FromFiles(DetectorContext ctx, IEnumerable<string> files, string? detail = null, bool paths = true,
+        bool needsAdmin = false)
     {
+        var needsElevation = needsAdmin && !ctx.Probe.IsElevated;
         long bytes = 0, count = 0;
         var list = new List<string>();
         var evidence = new List<BloatEvidence>();
@@ -292,8 +299,8 @@ internal static class ProbeHelpers
         }
 
         // The caller's detail is kept even on an empty result.
-        if (count == 0) return DetectionResult.Nothing with { Detail = detail };
+        if (count == 0) return DetectionResult.Nothing with { Detail = detail, NeedsElevation = needsElevation };
         // list[0] is safe here because count > 0 means at least one file was added.
-        return new DetectionResult { Bytes = bytes, Count = count, Paths = paths ? list : Array.Empty<string>(), Evidence = Top(ctx, evidence), Detail = detail, Drive = DriveOf(list[0]) };
+        return new DetectionResult { Bytes = bytes, Count = count, Paths = paths ? list : Array.Empty<string>(), Evidence = Top(ctx, evidence), Detail = detail, Drive = DriveOf(list[0]), NeedsElevation = needsElevation };
     }
 }

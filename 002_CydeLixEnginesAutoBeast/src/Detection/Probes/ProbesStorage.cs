@@ -34,7 +34,7 @@ internal sealed class DriverStoreProbe : ProbeBase
         if (!ctx.Probe.IsElevated) return DetectionResult.NeedsAdmin("Listing driver packages needs administrator rights.");
 
         // A pending restart means a just-installed driver is not yet in the in-use set.
-        if (SystemGates.For(ctx).RebootPending().Pending) return DetectionResult.BlockedBy(RebootPendingReason);
+        if (SystemGates.For(ctx).RebootPending().Blocked) return DetectionResult.BlockedBy(RebootPendingReason);
 
         var drivers = await ProbeHelpers.RunCachedAsync(ctx, DriversCacheKey, "pnputil.exe", "/enum-drivers", TimeSpan.FromSeconds(120)).ConfigureAwait(false);
         // A timeout returns a result carrying only a reason, not the Nothing result, so it is not

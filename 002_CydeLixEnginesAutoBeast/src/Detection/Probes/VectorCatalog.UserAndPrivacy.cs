@@ -24,7 +24,7 @@ internal sealed class MailStoresProbe : ProbeBase
         // Outlook's offline mailbox is an .ost per account.
         var files = store is "" or "outlook"
             ? ProbeHelpers.Walk(ctx, ProbeHelpers.Sub(ctx, "LOCALAPPDATA", "Microsoft", "Outlook"),
-                new WalkOptions(Age: true, Extensions: ["ost"]))
+                new WalkOptions(Extensions: ["ost"]))
             : WalkResult.Empty;
 
         foreach (var f in files.Files)
@@ -181,8 +181,8 @@ internal sealed class OemSupportDownloadsProbe : ProbeBase
     {
         var drive = ProbeHelpers.SystemDrive(ctx);
         // Age walks take every extension; only the log walks filter to .log.
-        WalkOptions Age(double d) => new(Age: true, AgeDays: d);
-        WalkOptions Logs() => new(Age: true, AgeDays: LogAgeDays, Extensions: ["log"]);
+        WalkOptions Age(double d) => new(MinAgeDays: d);
+        WalkOptions Logs() => new(MinAgeDays: LogAgeDays, Extensions: ["log"]);
         // An unknown vendor gets an empty list, which the caller turns into its "unknown vendor"
         // reason.
         return vendor switch
@@ -206,9 +206,9 @@ internal sealed class OemSupportDownloadsProbe : ProbeBase
             {
                 new(Path: ProbeHelpers.Sub(ctx, "PROGRAMDATA", "Lenovo", "SystemUpdate", "sessionSE", "Repository"), Age(PackageAgeDays), "Lenovo System Update repository"),
                 new(Path: ProbeHelpers.Sub(ctx, "PROGRAMDATA", "Lenovo", "Vantage", "Downloads"),
-                    new WalkOptions(Age: true, AgeDays: PackageAgeDays, Extensions: ["exe", "zip", "cab", "msi"]), "Lenovo Vantage downloads"),
+                    new WalkOptions(MinAgeDays: PackageAgeDays, Extensions: ["exe", "zip", "cab", "msi"]), "Lenovo Vantage downloads"),
                 new(Path: ProbeHelpers.Sub(ctx, "PROGRAMDATA", "Lenovo", "Vantage", "Updates"),
-                    new WalkOptions(Age: true, AgeDays: PackageAgeDays, Extensions: ["exe", "zip", "cab", "msi"]), "Lenovo Vantage updates"),
+                    new WalkOptions(MinAgeDays: PackageAgeDays, Extensions: ["exe", "zip", "cab", "msi"]), "Lenovo Vantage updates"),
                 new(Path: ProbeHelpers.Sub(ctx, "PROGRAMDATA", "Lenovo", "SystemUpdate", "logs"), Logs(), "Lenovo System Update logs")
             },
             _ => []

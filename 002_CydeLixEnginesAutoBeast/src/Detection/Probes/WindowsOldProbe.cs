@@ -70,12 +70,12 @@ internal sealed class WindowsOldProbe : ProbeBase
             if (denied || sized is null)
             {
                 partial = true;
-                ev.Add(ProbeHelpers.Ev(path, 0, role: "could not be read completely"));
+                ev.Add(ProbeHelpers.Ev(path, 0, detail: "could not be read completely"));
                 continue;
             }
             total += sized.Value;
             ev.Add(ProbeHelpers.Ev(path, sized.Value,
-                role: name.Equals("Windows.old", StringComparison.OrdinalIgnoreCase) ? "previous Windows installation" : "Windows setup leftovers"));
+                detail: name.Equals("Windows.old", StringComparison.OrdinalIgnoreCase) ? "previous Windows installation" : "Windows setup leftovers"));
         }
         // With no folder present the reason text is informational only and no gates are consulted.
         if (hits.Count == 0)
@@ -101,7 +101,7 @@ internal sealed class WindowsOldProbe : ProbeBase
         {
             // One protected folder blocks the whole result, because the folders are removed
             // together.
-            if (IgnoreGuard.Refusal(ctx.Ignore, path, forRemoval: true) is { } refused)
+            if (IgnoreGuard.Refusal(ctx.Ignore, path, isDirectory: true) is { } refused)
             {
                 return result with { Blocked = true, Reason = refused };
             }
