@@ -75,8 +75,8 @@ internal sealed class CleanerRuleAction : IRemediator
             handle = await ctx.Services.Router.InvokeAsync<JobHandle>(Method, new
             {
                 analysisId,
-                filter = new { ruleIds = new[] { _spec.RuleId }, minConfidence = confidence },
-                options = new { quarantine = ctx.Quarantine, dryRun = false },
+                selection = new { categoryIds = new[] { _spec.RuleId }, minConfidence = confidence },
+                options = new { quarantine = ctx.Quarantine },
                 parentJobId = ctx.Job.JobId,
             }, ct).ConfigureAwait(false);
         }

@@ -120,7 +120,7 @@ internal sealed class CleanerBridge
 
     /// <summary>
     /// Run the ONE analysis backing a scan: invoke <c>cleaner.analyze</c> with
-    /// <c>{ categories: [...], cache: true }</c>, then capture <c>cleaner.complete</c>
+    /// <c>{ categoryIds: [...], background: true }</c>, then capture <c>cleaner.complete</c>
     /// for ITS analysisId. Per-category failures keep their own SkippedReason; an
     /// absent Cleaner, a failed analysis or a timeout returns an Error result and never
     /// throws. Cancellation triggers a quiet <c>cleaner.cancel</c> and propagates.
@@ -140,7 +140,7 @@ internal sealed class CleanerBridge
         try
         {
             handle = await _router.InvokeAsync<CleanerHandleMirror>(
-                AnalyzeMethod, new { categories = categoryIds, cache = true }, ct).ConfigureAwait(false);
+                AnalyzeMethod, new { categoryIds, background = true }, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex)
