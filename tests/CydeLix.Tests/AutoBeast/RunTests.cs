@@ -15,6 +15,10 @@ public class RunTests
         // Balanced only, so the conservative daily profile leaves it.
         var rdp = Write(Path.Combine(rig.Local, "Microsoft", "Terminal Server Client", "Cache"), "Cache0001.bin", 3000);
 
+        var preview = await rig.Router.InvokeAsync<ImpactPreview>("autobeast.preview", new { profileId = "daily-light" });
+        Assert.Equal((4000L, 4000L), (preview!.Bytes, preview.QuarantineEligibleBytes));
+        Assert.True(File.Exists(riot));
+
         var handle = await rig.Router.InvokeAsync<JobHandle>("autobeast.run", new { profileId = "daily-light" });
         var result = await rig.Services.Jobs.WaitAsync(handle!.JobId);
 
