@@ -46,6 +46,6 @@ public interface ISystemProbe
     /// <summary>Full path of the running executable, for scheduled-task command lines.</summary>
     string ExePath { get; }
 
-    /// <summary>Resolved path of a well-known folder, empty when unavailable.</summary>
-    string KnownFolder(string token);
+    /// <summary>Resolved path of a well-known folder, null or empty when unavailable.</summary>
+    string? KnownFolder(string token);
 }

@@ -28,6 +28,12 @@ public sealed record ReportSummary
 /// </summary>
 public sealed record ReportExportRequest(string Id, string Format);   // "Html" | "Text"
 
+/// <summary>The App's <c>app.exportFile</c> params: a save dialog for the rendered content.</summary>
+public sealed record ExportFileRequest(string SuggestedName, string Content, string Mime);
+
+/// <summary>The chosen save path; null when the dialog was cancelled.</summary>
+public sealed record ExportFileResult(string? Path, bool Cancelled);
+
 /// <summary>
 /// Point on the rolling trend timeline. Holds raw facts.
 /// </summary>

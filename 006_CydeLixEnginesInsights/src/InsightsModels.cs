@@ -70,6 +70,19 @@ namespace CydeLix.Engines.Insights
     }
 
     /// <summary>
+    /// Mirror of the memory and driver engines' SystemCheck; the severity travels as its
+    /// camel-cased name ("info", "warn", "bad").
+    /// </summary>
+    public sealed record SystemCheckDto
+    {
+        public string Id { get; init; } = "";
+        public string Severity { get; init; } = "info";
+        public string Title { get; init; } = "";
+        public string Detail { get; init; } = "";
+        public string? View { get; init; }
+    }
+
+    /// <summary>
     /// DTO for pool tag information.
     /// </summary>
     public sealed record PoolTagDto

@@ -34,7 +34,7 @@ public sealed class InsightsModule : IRpcModule
     }
 
     private readonly ConcurrentDictionary<string, JobStart> _jobStarts = new(StringComparer.Ordinal);
-    private readonly ConcurrentDictionary<string, (QueryResult Result, DateTime FetchedUtc)> _scheduleCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, (Schtasks.QueryResult Result, DateTime FetchedUtc)> _scheduleCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly SemaphoreSlim _refreshGate = new(1, 1);
     private readonly object _debounceGate = new();
     private CancellationTokenSource? _debounce;
@@ -164,14 +164,14 @@ public sealed class InsightsModule : IRpcModule
         }).ToList();
     }
 
-    private async Task<QueryResult> QueryScheduleCachedAsync(string id, CancellationToken ct)
+    private async Task<Schtasks.QueryResult?> QueryScheduleCachedAsync(string id, CancellationToken ct)
     {
-        // Entries are reused for 60 seconds; a failed query throws before the cache write, so
-        // failures are never cached and the next list retries.
+        // Entries are reused for 60 seconds; a failed query gives null and is not cached, so
+        // the next list retries.
         if (_scheduleCache.TryGetValue(id, out var hit) && DateTime.UtcNow - hit.FetchedUtc < ScheduleQueryTtl)
             return hit.Result;
         var result = await Scheduler.QueryAsync(id, ct).ConfigureAwait(false);
-        _scheduleCache[id] = (result, DateTime.UtcNow);
+        if (result is not null) _scheduleCache[id] = (result, DateTime.UtcNow);
         return result;
     }
 
@@ -208,7 +208,7 @@ public sealed class InsightsModule : IRpcModule
         var profile = Profiles.Require(RequireId(r.Id));
         if (!r.DryRun && !profile.Steps.Any(s => s.Enabled))
             throw RpcException.InvalidParams($"Profile \"{profile.Name}\" has no enabled steps.");
-        var actor = string.Equals(r.Actor, "scheduler", StringComparison.OrdinalIgnoreCase) ? AuditActor.Schedule : AuditActor.User;
+        var actor = string.Equals(r.Actor, "scheduler", StringComparison.OrdinalIgnoreCase) ? AuditActor.Scheduler : AuditActor.User;
         return Runner.Run(profile, r.DryRun, actor);
     }
 
@@ -355,7 +355,7 @@ public sealed class InsightsModule : IRpcModule
         double? cleanliness = null, performance = null;
         try
         {
-            var gathered = await Facts.GatherAsync(ct, monitorIfMissing: true).ConfigureAwait(false);
+            var gathered = await Facts.GatherAsync(ct).ConfigureAwait(false);
             var scores = DnaCalculator.Scores(FactsCollector.ToDnaInputs(gathered));
             cleanliness = scores.Cleanliness;
             performance = scores.Performance;
@@ -391,7 +391,7 @@ public sealed class InsightsModule : IRpcModule
         await _refreshGate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var facts = await Facts.GatherAsync(ct, monitorIfMissing: true).ConfigureAwait(false);
+            var facts = await Facts.GatherAsync(ct).ConfigureAwait(false);
             _recommendations = Rules.Evaluate(facts);
             _recommendationsUtc = DateTime.UtcNow;
         }
@@ -551,13 +551,9 @@ public sealed class InsightsModule : IRpcModule
         // own.
         if (DeferUntilOwnershipSettled(() => OnJobProgress(p, retry: true))) return;
         // On replay the job may already be running or finished, so a baseline taken now would
-        // describe the system mid-job or after it; only a job still pending, or unknown to the job
-        // service, gets a snapshot.
-        if (retry)
-        {
-            var known = _services.Jobs.Get(p.JobId);
-            if (known is not null && known.Status != JobStatus.Pending) return;
-        }
+        // describe the system mid-job or after it. The job service has no pending state (a job
+        // it knows has started), so only a job unknown to it gets a snapshot.
+        if (retry && _services.Jobs.Get(p.JobId) is not null) return;
         var start = new JobStart
         {
             Utc = DateTime.UtcNow,
@@ -675,7 +671,7 @@ public sealed class InsightsModule : IRpcModule
     {
         // Startup items are counted only for kinds that can change them; for other kinds the count
         // is null.
-        if (kind is not (JobKind.Disable or JobKind.DisableStartup or JobKind.Extra))
+        if (kind is not (JobKind.Debloat or JobKind.Profile))
             return Task.FromResult<int?>(null);
         return _services.Router.TryInvokeListAsync<StartupItem>("startup.list", null, TimeSpan.FromSeconds(3), _services.Shutdown).ContinueWith(
             t => t.IsCompletedSuccessfully && t.Result is { } items ? (int?)items.Count(i => i.Enabled) : null,

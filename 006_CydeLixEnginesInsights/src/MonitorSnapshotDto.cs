@@ -16,3 +16,33 @@ public sealed record MonitorSnapshotDto
     /// </summary>
     public double HealthScore { get; init; } = 100;
 }
+
+// Read-side mirrors of the monitor engine's per-device readings: only the members Insights reads.
+
+public sealed record MonitorCpu
+{
+    public int? Processes { get; init; }
+}
+
+public sealed record MonitorMemory
+{
+    public long TotalBytes { get; init; }
+    public long UsedBytes { get; init; }
+}
+
+public sealed record MonitorGpu
+{
+    /// <summary>Null when the adapter reports no temperature.</summary>
+    public double? TemperatureC { get; init; }
+}
+
+public sealed record MonitorDisk
+{
+    /// <summary>0–100.</summary>
+    public double ActivePercent { get; init; }
+}
+
+public sealed record MonitorTemp
+{
+    public double Celsius { get; init; }
+}

@@ -1,5 +1,3 @@
-using CydeLix.Core.Models;
-
 namespace CydeLix.Engines.Insights;
 
 /// <summary>

@@ -2,21 +2,6 @@ using System.Text.Json;
 
 namespace CydeLix.Engines.Insights;
 
-public enum ProfileStepKind
-{
-    Cleanup,
-    StartupConsolidate,
-    AppUninstall,
-    AppReset,
-    DriverUpdate,
-    ServicesPreset,
-    RestorePoint,
-    HealthCheck,
-    VirusScan,
-    Repair,
-    Recommendations,
-}
-
 public sealed record ProfileStep
 {
     public string Id { get; init; } = "";
@@ -28,14 +13,6 @@ public sealed record ProfileStep
     /// </summary>
     public JsonElement? Params { get; init; }
     public bool Enabled { get; init; } = true;
-}
-
-public enum ScheduleFrequency
-{
-    Daily,
-    Weekly,
-    Monthly,
-    OnIdle,
 }
 
 public sealed record ProfileSchedule
@@ -53,6 +30,22 @@ public sealed record ProfileSchedule
 }
 
 public sealed record EstimatedImpact(long Bytes, double Minutes);
+
+/// <summary>
+/// What a profile would do if run now (<c>profiles.preview</c>, and the data of a dry-run job):
+/// totals plus one entry per enabled step, in the shape the engines' own previews use.
+/// </summary>
+public sealed record ImpactPreview
+{
+    public long Bytes { get; init; }
+    public long Count { get; init; }
+    /// <summary>One entry per step (CategoryId is the step id); for an engine preview, one per category.</summary>
+    public IReadOnlyList<ImpactByCategory> ByCategory { get; init; } = Array.Empty<ImpactByCategory>();
+    /// <summary>Steps that could not be previewed, with the reason.</summary>
+    public IReadOnlyList<string> Warnings { get; init; } = Array.Empty<string>();
+}
+
+public sealed record ImpactByCategory(string CategoryId, string Name, long Bytes, long Count);
 
 public sealed record Profile
 {

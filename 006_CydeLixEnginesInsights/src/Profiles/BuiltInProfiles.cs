@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using CydeLix.Engines.Insights.Orchestration;
 
 namespace CydeLix.Engines.Insights.Profiles;
 

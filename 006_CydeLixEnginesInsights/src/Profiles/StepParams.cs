@@ -42,6 +42,33 @@ public static class StepParams
 
     public static readonly string[] OptimizeModes = ["auto", "trim", "defrag", "analyze", "slabConsolidate"];
 
+    /// <summary>
+    /// Rejects a step whose params do not bind to its kind's params type, or name a risk, tier,
+    /// keep strategy or optimize mode outside the lists above (matched exactly, like RiskRank).
+    /// </summary>
+    public static void Validate(ProfileStep step)
+    {
+        switch (step.Kind)
+        {
+            case ProfileStepKind.Clean:
+                if (Parse<CleanStepParams>(step.Params).MaxRisk is { } risk) RequireOneOf(step, "maxRisk", risk, RiskOrder);
+                break;
+            case ProfileStepKind.Duplicates: RequireOneOf(step, "keep", Parse<DuplicatesStepParams>(step.Params).Keep, KeepStrategies); break;
+            case ProfileStepKind.Debloat: RequireOneOf(step, "tier", Parse<DebloatStepParams>(step.Params).Tier, Tiers); break;
+            case ProfileStepKind.Optimize: RequireOneOf(step, "mode", Parse<OptimizeStepParams>(step.Params).Mode, OptimizeModes); break;
+            case ProfileStepKind.Startup: Parse<StartupStepParams>(step.Params); break;
+            case ProfileStepKind.Gaming: Parse<GamingStepParams>(step.Params); break;
+            case ProfileStepKind.RestorePoint: Parse<RestorePointStepParams>(step.Params); break;
+            case ProfileStepKind.LargeFiles: Parse<LargeFilesStepParams>(step.Params); break;
+            case ProfileStepKind.AutoBeast: Parse<AutoBeastStepParams>(step.Params); break;
+        }
+    }
+
+    private static void RequireOneOf(ProfileStep step, string name, string? value, string[] allowed)
+    {
+        if (!allowed.Contains(value?.Trim(), StringComparer.Ordinal))
+            throw RpcException.InvalidParams($"Step \"{step.Id}\": {name} must be one of {string.Join(", ", allowed)}.");
+    }
 }
 
 /// <summary>

@@ -146,12 +146,12 @@ public sealed class FactsCollector
         var memProcTask = _router.TryInvokeListAsync<MemoryProcessDto>(
             "memory.processes", new { limit = 15 }, TimeSpan.FromSeconds(5), ct);
         var poolsTask = _router.TryInvokeAsync<PoolSnapshotDto>(
-            "memory.pools", new { limit = 10, sortBy = "nonPaged" }, TimeSpan.FromSeconds(5), ct);
+            "memory.pools", new { limit = 10, sort = "nonPaged" }, TimeSpan.FromSeconds(5), ct);
         var pageFileTask = _router.TryInvokeAsync<PageFileConfigDto>("memory.pageFile", null, TimeSpan.FromSeconds(5), ct);
         // Too heavy for every cycle: these go through the heavy cache.
         var memDiagTask = HeavyAsync<MemoryDiagnosticsDto>("memory.diagnostics", TimeSpan.FromSeconds(10), ct);
         var driversTask = HeavyAsync<DriverHealthDto>("drivers.health", TimeSpan.FromSeconds(10), ct);
-        var thermalTask = _router.TryInvokeAsync<ThermalSnapshotDto>("thermal.sensors", new { detailed = true }, TimeSpan.FromSeconds(5), ct);
+        var thermalTask = _router.TryInvokeAsync<ThermalSnapshotDto>("thermal.sensors", new { background = true }, TimeSpan.FromSeconds(5), ct);
         // Persisted warning/critical readings, so a past roast is a remembered fact even when the
         // live gauges were clean.
         var thermalAlertsTask = _router.TryInvokeListAsync<ThermalAlertDto>(
@@ -165,7 +165,7 @@ public sealed class FactsCollector
             memoryTask, memProcTask, poolsTask, pageFileTask, memDiagTask, driversTask, thermalTask, thermalAlertsTask).ConfigureAwait(false);
 
         var monitorSnapshot = monitorTask.Result;
-        if (monitorSnapshot is not null) _observed.RecordMonitor(ToSample(monitorSnapshot, now), save: true);
+        if (monitorSnapshot is not null) _observed.RecordMonitor(ToSample(monitorSnapshot, now), force: true);
 
         var observedSnap = _observed.Snapshot;
         var probeDrives = drivesTask.Result;

@@ -1,19 +1,5 @@
-using CydeLix.Core.Analyzers;
-using CydeLix.Core.Binder;
-using CydeLix.Core.Scheduling;
 using CydeLix.Core.Ignore;
-using CydeLix.Core.State.Session;
 using CydeLix.Engines.Insights.Reports;
-using CydeLix.Engines.Insights.Performance.AutoBeast;
-using CydeLix.Engines.Cleaner.Junk;
-using CydeLix.Engines.Cleaner.Junk.SystemCache;
-using CydeLix.Engines.Cleaner.Memory;
-using CydeLix.Engines.Insights.Diagnostics.Logs;
-using CydeLix.Engines.Insights.Thermal;
-using CydeLix.Engines.Cleaner.RecycleBin;
-using CydeLix.Engines.Insights.Scanning;
-using CydeLix.Engines.Insights.Scanning.Network;
-using CydeLix.Engines.Insights.Scanning.Volume;
 
 namespace CydeLix.Engines.Insights.Recommendations;
 
@@ -60,9 +46,9 @@ public sealed record InsightsFacts
 
     public IReadOnlyList<VolumeInfo> Volumes { get; init; } = Array.Empty<VolumeInfo>();
 
-    public QuarantineSummaryDto Quarantine { get; init; } = new(false, 0, 0, null);
+    public QuarantineSummaryDto Quarantine { get; init; } = new();
 
-    public AutoBeastSummaryDto AutoBeast { get; init; } = new(AutoBeastMode.Off, 0, 0);
+    public AutoBeastSummaryDto AutoBeast { get; init; } = new();
 
     public MemoryStatusDto? Memory { get; init; }
     public IReadOnlyList<MemoryProcessDto> MemoryProcesses { get; init; } =

@@ -1,6 +1,4 @@
 using CydeLix.Core.Files;
-using CydeLix.Core.Inventory.Startup;
-using CydeLix.Core.Monitor;
 
 namespace CydeLix.Engines.Insights.Recommendations;
 
@@ -305,7 +303,7 @@ public static class Rules
                 {
                     analysisId = last.AnalysisId,
                     selection = new { categoryIds = safe.Select(c => c.Id).ToArray() },
-                    options = new { requireQuarantine = true, forceInUse = false },
+                    options = new { quarantine = true },
                 },
             },
             CreatedUtc = f.NowUtc,
@@ -353,7 +351,7 @@ public static class Rules
                 {
                     analysisId = last.AnalysisId,
                     selection = new { categoryIds = cat.Select(c => c.Id).ToArray() },
-                    options = new { requireQuarantine = true, forceInUse = false },
+                    options = new { quarantine = true },
                 },
             },
             CreatedUtc = f.NowUtc,
@@ -522,7 +520,7 @@ public static class Rules
                 Id = "hot-processes",
                 Label = "See what is running hot",
                 RpcMethod = "monitor.processes",
-                Params = new { sortBy = "cpu", limit = 25 },
+                Params = new { sort = "cpu", limit = 25 },
                 Risk = RiskTier.Safe,
             },
             CreatedUtc = f.NowUtc,
@@ -721,7 +719,7 @@ public static class Rules
                 Id = "autobeast-run",
                 Label = $"Reclaim {ByteSize.Format(bytes, 1)}",
                 RpcMethod = "autobeast.run",
-                Params = new { profile },
+                Params = new { profileId = profile },
                 Risk = RiskTier.Low,
             },
             CreatedUtc = f.NowUtc,
@@ -756,7 +754,7 @@ public static class Rules
                 Id = "autobeast-map",
                 Label = "Map the unaccounted space",
                 RpcMethod = "autobeast.scan",
-                Params = new { agent = false },
+                Params = new { background = false },
                 Risk = RiskTier.Safe,
             },
             CreatedUtc = f.NowUtc,

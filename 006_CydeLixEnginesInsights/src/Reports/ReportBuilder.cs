@@ -19,7 +19,7 @@ public static class ReportBuilder
     public static readonly IReadOnlySet<JobKind> ReportedKinds = new HashSet<JobKind>
     {
         JobKind.Clean, JobKind.Duplicates, JobKind.Archive, JobKind.Debloat, JobKind.Revert,
-        JobKind.Optimize, JobKind.Profile, JobKind.QuarantinePurge, JobKind.BloatScan,
+        JobKind.Optimize, JobKind.Profile, JobKind.QuarantinePurge, JobKind.AutoBeast,
     };
 
     /// <summary>
@@ -37,7 +37,7 @@ public static class ReportBuilder
         JobKind.Profile => "Profile",
         JobKind.QuarantineRestore => "Vault restore",
         JobKind.QuarantinePurge => "Vault purge",
-        JobKind.BloatScan => "AutoBeast",
+        JobKind.AutoBeast => "AutoBeast",
         _ => "Job",
     };
 
@@ -56,7 +56,7 @@ public static class ReportBuilder
         JobKind.QuarantinePurge => "Vault entries purged",
         JobKind.QuarantineRestore => "Vault entries restored",
         JobKind.RestorePoint => "Restore point",
-        JobKind.BloatScan => "Bloat sources remediated",
+        JobKind.AutoBeast => "Bloat sources remediated",
         _ => "Items processed",
     };
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using CydeLix.Core.Files;
+using CydeLix.Core.Jobs;
 
 namespace CydeLix.Engines.Insights.Reports;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using CydeLix.Core.Logging;
-using CydeLix.Core.Models.Json;
 using CydeLix.Core.Rpc;
 
 namespace CydeLix.Engines.Insights.Reports;

@@ -3,8 +3,6 @@ namespace CydeLix.Engines.Insights.Scheduler;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 
-public sealed record ProcessOutput(int ExitCode, string StandardOutput, string StandardError);
-
 public interface ISchtasksRunner
 {
     /// <summary>
