@@ -132,7 +132,7 @@ public static class DnaCalculator
     {
         var scores = Scores(inputs);
         var history = trend.Where(p => p.HealthScore != null || p.CleanlinessScore != null || p.PerformanceScore != null)
-            .Select(p => new DnaHistoryPoint(p.Utc, Round(p.HealthScore ?? scores.Health), Round(p.CleanlinessScore.Value), Round(p.PerformanceScore.Value)))
+            .Select(p => new DnaHistoryPoint(p.Utc, Round(p.HealthScore ?? scores.Health), Round(p.CleanlinessScore ?? scores.Cleanliness), Round(p.PerformanceScore ?? scores.Performance)))
             .ToList();
         // Keeps only the newest 90 history points, in trend order.
         if (history.Count > 90) history = history.Skip(history.Count - 90).ToList();

@@ -277,7 +277,8 @@ public sealed class ProfileRunner
         if (!p.ApplySuggestions) return Skip("suggestions are not applied by this step");
         var items = await CallAsync<List<StartupItem>>("startup.list", null, run.Ct).ConfigureAwait(false) ?? [];
         // setEnabled can only switch an entry off, so only confident "disable" suggestions apply.
-        var picks = items.Where(i => i.Enabled && i.CanToggle && i.Suggestion is { Action: "disable" } s && s.Confidence >= p.MinConfidence).ToList();
+        var picks = items.Where(i => i.Enabled && i.CanToggle && i.Suggestion is { } s
+            && string.Equals(s.Action, "disable", StringComparison.OrdinalIgnoreCase) && s.Confidence >= p.MinConfidence).ToList();
         if (run.DryRun || picks.Count == 0) return Done(picks.Count, 0, null, picks.Select(i => i.Name).ToList());
         var done = new List<string>();
         string? error = null;
