@@ -29,14 +29,6 @@ public enum DriveKind
     Unknown = 5,
 }
 
-public enum NodeKind
-{
-    Drive = 0,
-    Dir = 1,
-    File = 2,
-    Other = 3,
-}
-
 public enum ScanPhase
 {
     Enumerating = 0,

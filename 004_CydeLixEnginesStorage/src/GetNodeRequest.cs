@@ -7,7 +7,7 @@ public sealed record GetNodeRequest
     public string ScanId { get; init; } = "";
 
     /// <summary>Path under the scan roots; must match a previously-scanned directory.</summary>
-    public string Path { get; init; }
+    public string Path { get; init; } = "";
 
     /// <summary>
     /// How many levels of children to inline into the returned node. 1 = just this

@@ -11,7 +11,7 @@ public enum NodeKind
     /// numbers matter only in .NET.
     /// </summary>
     File        = 0,
-    Directory   = 1,
+    Dir         = 1,
     Junction    = 2,
     Symlink     = 3,
     MountPoint  = 4,

@@ -14,7 +14,7 @@ public sealed record ArchiveRequest
 {
     public string[] Paths { get; init; } = Array.Empty<string>();
     public string Destination { get; init; } = "";
-    public ArchiveMode Mode { get; init; } = ArchiveMode.Separate;
+    public ArchiveMode Mode { get; init; } = ArchiveMode.Move;
     /// <summary>
     /// Null leaves the choice of keeping or removing the originals to the archive job.
     /// </summary>
@@ -140,7 +140,7 @@ public sealed class StorageModule : IRpcModule
         if (_services.Undo is null || Interlocked.Exchange(ref _undoRegistered, 1) == 1) return;
         try
         {
-            _services.Undo.RegisterHandler(UndoKind.ArchiveCreate,
+            _services.Undo.RegisterHandler(UndoKind.Archive,
                 (entry, steps, _, ct) => _archive.UndoAsync(entry, steps, ct));
         }
         catch (Exception ex)

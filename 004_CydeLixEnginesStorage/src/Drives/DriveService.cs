@@ -1,4 +1,3 @@
-using CydeLix.Contracts.Storage;
 using CydeLix.Core.Logging;
 using System.IO;
 

@@ -143,7 +143,7 @@ internal sealed class WmiPhysicalDiskProvider : IPhysicalDiskProvider
         var scope = new ManagementScope(ns, new ConnectionOptions { Timeout = Timeout });
         scope.Connect();
         var q = new ObjectQuery(query);
-        var opts = new EnumerationOptions { Timeout = Timeout, ReturnImmediately = true };
+        var opts = new System.Management.EnumerationOptions { Timeout = Timeout, ReturnImmediately = true };
         using var searcher = new ManagementObjectSearcher(scope, q, opts);
         using var results = searcher.Get();
         var list = new List<ManagementBaseObject>();

@@ -21,7 +21,7 @@ internal sealed class ExcludeMatcher
     private readonly Regex[] _pathPatterns;
     private readonly Regex[] _namePatterns;
 
-    public ExcludeMatcher(IEnumerable<string> patterns)
+    public ExcludeMatcher(IEnumerable<string>? patterns)
     {
         var prefixes = new List<string>();
         var names = new List<string>();

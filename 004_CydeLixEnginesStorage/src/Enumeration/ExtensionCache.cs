@@ -15,8 +15,8 @@ internal sealed class ExtensionCache
     private readonly Dictionary<int, Node> _byHash = new();
 
     /// <summary>
-    /// Returns the pooled extension (including the dot; empty when there is none)
-    /// together with its non-General category, if any.
+    /// Returns the pooled extension (without the dot, the form the categoriser takes; empty when
+    /// there is none) together with its category other than Other, if any.
     /// </summary>
     public string Lookup(ReadOnlySpan<char> name, out FileCategory? mapped)
     {
@@ -27,8 +27,8 @@ internal sealed class ExtensionCache
             return "";
         }
 
-        var ext = name[dot..];
-        // The hash is case-insensitive, so ".JPG" and ".jpg" share a bucket; different extensions
+        var ext = name[(dot + 1)..];
+        // The hash is case-insensitive, so "JPG" and "jpg" share a bucket; different extensions
         // with the same hash are chained through Next.
         int hash = string.GetHashCode(ext, StringComparison.OrdinalIgnoreCase);
         if (_byHash.TryGetValue(hash, out var node))
@@ -48,7 +48,7 @@ internal sealed class ExtensionCache
         var cat = FileCategorizer.Categorize(lower);
         // The new node goes to the head of the chain and links to any existing one, so colliding
         // extensions stay in the bucket.
-        var fresh = new Node { Ext = lower, Mapped = cat == FileCategory.General ? null : cat, Next = node };
+        var fresh = new Node { Ext = lower, Mapped = cat == FileCategory.Other ? null : cat, Next = node };
         _byHash[hash] = fresh;
         mapped = fresh.Mapped;
         return lower;

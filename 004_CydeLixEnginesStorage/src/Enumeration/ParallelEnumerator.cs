@@ -43,7 +43,7 @@ internal sealed class ParallelEnumerator
     /// <summary>Enumerates the given roots into a scan tree.</summary>
     public async Task<ScanTree> RunAsync(
         IReadOnlyList<string> roots,
-        ScanOptions options,
+        ScanOptions? options,
         ScanCounters counters,
         CancellationToken ct)
     {
@@ -227,7 +227,6 @@ internal sealed class ParallelEnumerator
             return;
         }
 
-        var segments = batch.Segments;
         // A root such as a drive root already ends in a separator; adding another would double it.
         var basePrefix = item.Path[^1] == '\\' ? item.Path : item.Path + "\\";
         // The category implied by the directory itself is the same for every child, so it is

@@ -21,7 +21,7 @@ internal sealed class IgnoreFilter
     {
         if (list == null) return false;
         foreach (var e in list.Entries)
-            if (e.Mode == IgnoreMode.Skip && (e.Kind is not (IgnoreKind.Extension or IgnoreKind.Category)))
+            if (e.Mode == IgnoreMode.Ignore && (e.Kind is not (IgnoreKind.Extension or IgnoreKind.Category)))
                 return true;
         return false;
     }

@@ -123,7 +123,7 @@ static class SummaryBuilder
             Partitioner.Create(0, fileCount, chunk),
             new ParallelOptions { CancellationToken = ct, MaxDegreeOfParallelism = Environment.ProcessorCount },
             () => new Acc(),
-            (range, _, acc) =>
+            (range, _state, acc) =>
             {
                 for (var i = range.Item1; i < range.Item2; i++)
                 {
@@ -263,7 +263,7 @@ static class SummaryBuilder
 
     /// <summary>
     /// A non-positive mtime counts as unknown and goes into Older. Bucket edges are inclusive, so
-    /// an age of exactly 7 whole days is still Last7Days.
+    /// an age of exactly 7 whole days is still Week.
     /// </summary>
     internal static int AgeBucketOf(long nowTicks, long mtimeTicks)
     {
@@ -271,12 +271,12 @@ static class SummaryBuilder
             return (int)AgeBucket.Older;
 
         // Integer division truncates, so 7.9 days counts as 7. A future mtime gives a negative
-        // age, which lands in Last7Days.
+        // age, which lands in Week.
         var ageDays = (nowTicks - mtimeTicks) / TimeSpan.TicksPerDay;
-        return ageDays <= 7 ? (int)AgeBucket.Last7Days
-            : ageDays <= 30 ? (int)AgeBucket.Last30Days
-            : ageDays <= 90 ? (int)AgeBucket.ThreeMonths
-            : ageDays <= 365 ? (int)AgeBucket.LastYear
+        return ageDays <= 7 ? (int)AgeBucket.Week
+            : ageDays <= 30 ? (int)AgeBucket.Month
+            : ageDays <= 90 ? (int)AgeBucket.Quarter
+            : ageDays <= 365 ? (int)AgeBucket.Year
             : ageDays <= 730 ? (int)AgeBucket.TwoYears
             : (int)AgeBucket.Older;
     }

@@ -289,6 +289,12 @@ internal sealed class ScanTree
     public string FileNameString(int file) => Names.GetString(FileName[file], FileNameLen[file]);
     public string DirNameString(int dir) => Names.GetString(DirName[dir], DirNameLen[dir]);
 
+    /// <summary>Decodes a file's name into <paramref name="buffer"/> and returns its length.</summary>
+    public int NameOf(int file, Span<char> buffer) => Names.Decode(FileName[file], FileNameLen[file], buffer);
+
+    /// <summary>Renders paths inside directory <paramref name="dir"/> — requires <see cref="DirPaths"/>.</summary>
+    public DirPathBuilder DirBuilder(int dir) => new(DirPaths[dir]);
+
     /// <summary>Full path of a file — requires <see cref="DirPaths"/> to be built.</summary>
     public string FilePath(int file) => PathUtil.Join(DirPaths[FileParent[file]], FileNameString(file));
 
@@ -306,9 +312,9 @@ internal sealed class ScanTree
     {
         var name = FileNameString(file);
         var dot = PathUtil.ExtensionStart(name.AsSpan());
-        // Extension keeps the leading dot position from ExtensionStart and is lower-cased
-        // invariantly; no extension gives an empty string.
-        var ext = dot < 0 ? "" : name[dot..].ToLowerInvariant();
+        // Extension drops the dot, as core's FileEntry does, and is lower-cased invariantly; no
+        // extension gives an empty string.
+        var ext = dot < 0 ? "" : name[(dot + 1)..].ToLowerInvariant();
         return new FileEntry
         {
             Path = FilePath(file),
@@ -341,4 +347,16 @@ internal sealed class ScanTree
         // Flags set outside the named bits also give null.
         return list.Count == 0 ? null : list;
     }
+}
+
+/// <summary>Renders a file's full path into a caller's scratch buffer, so path search builds no string per file.</summary>
+internal readonly struct DirPathBuilder(string dirPath)
+{
+    /// <summary>
+    /// Writes the directory path joined with the name held in <c>buffer[..nameLength]</c> right
+    /// after that name and returns where it ends. A path that does not fit is left out and
+    /// <paramref name="nameLength"/> comes back, so only the name can match.
+    /// </summary>
+    public int Rendered(Span<char> buffer, int nameLength) =>
+        Path.TryJoin(dirPath, buffer[..nameLength], buffer[nameLength..], out var written) ? nameLength + written : nameLength;
 }

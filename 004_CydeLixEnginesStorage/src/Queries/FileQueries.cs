@@ -74,7 +74,8 @@ internal static partial class FileQueries
                 int length = t.NameOf(f, nameBuffer);
                 if (matchPath)
                 {
-                    int dirLength = t.DirBuilder(t.FileParent[f]).Rendered(nameBuffer[..length]);
+                    // The full path is rendered right after the name, so [length, dirLength) holds it.
+                    int dirLength = t.DirBuilder(t.FileParent[f]).Rendered(nameBuffer, length);
                     return Path.IsPathRooted(q)
                         ? ContainsIgnoreCase(nameBuffer[..dirLength], q)
                         : ContainsIgnoreCase(nameBuffer[..length], q)

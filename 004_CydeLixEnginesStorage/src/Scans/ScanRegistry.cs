@@ -178,9 +178,9 @@ internal sealed class ScanRegistry
 
                 var fresh = SummaryBuilder.Build(
                     tree, session.ScanId, session.Roots, old.StartedUtc,
-                    old.CompletedUtc ?? DateTime.UtcNow, old.ErrorCount, old.ElapsedMs);
+                    old.CompletedUtc ?? DateTime.UtcNow, old.ErrorCount, old.ElapsedMs, CancellationToken.None);
                 // IgnoredCount is copied by hand because the builder does not take it.
-                fresh.IgnoredCount = old.IgnoredCount;
+                fresh = fresh with { IgnoredCount = old.IgnoredCount };
                 session.Summary = fresh;
                 _history.Save(fresh);
                 Log.Info($"Storage scan {session.ScanId}: {pruned} removed path(s) pruned; " +
@@ -313,7 +313,7 @@ internal sealed class ScanRegistry
             // summary.
             summary = summary with { ElapsedMs = session.Stopwatch.ElapsedMilliseconds };
             // A zero ignored count is stored as null rather than 0.
-            summary.IgnoredCount = session.Counters.Ignored > 0 ? session.Counters.Ignored : null;
+            summary = summary with { IgnoredCount = session.Counters.Ignored > 0 ? session.Counters.Ignored : null };
             session.Summary = summary;
             session.State = ScanState.Completed;
             // State is already Completed, so the emitter would also exit on its next tick;

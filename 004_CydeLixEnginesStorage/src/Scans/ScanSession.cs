@@ -7,7 +7,7 @@ internal sealed class ScanSession
 {
     public required string ScanId { get; init; }
     public required IReadOnlyList<string> Roots { get; init; }
-    public ScanOptions Options { get; init; }
+    public ScanOptions? Options { get; init; }
     public DateTime StartedUtc { get; init; } = DateTime.UtcNow;
     public System.Diagnostics.Stopwatch Stopwatch { get; } = System.Diagnostics.Stopwatch.StartNew();
     public ScanCounters Counters { get; } = new();
