@@ -4,6 +4,7 @@ using CydeLix.Core.Files;
 using CydeLix.Core.Jobs;
 using CydeLix.Core.Rpc;
 using CydeLix.Engines.Storage;
+using CydeLix.Engines.Safety;
 using CydeLix.Engines.Storage.Drives;
 using CydeLix.Stubs.Storage;
 
@@ -42,6 +43,8 @@ public class StorageModuleTests
         File.SetLastWriteTimeUtc(Path.Combine(root, "old/ancient.log"), DateTime.UtcNow.AddYears(-3));
 
         var services = AppServices.CreateForTests();
+        // Safety first, as Program.Main does: it supplies the vault and the undo journal.
+        new SafetyModule(services).Register(services.Router);
         var module = new StorageModule(services, new ManagedDirectoryLister(), new WmiPhysicalDiskProvider(), workers: 2);
         module.Register(services.Router);
         var handle = await services.Router.InvokeAsync<ScanHandle>("storage.scan", new { roots = new[] { root } });
@@ -120,6 +123,58 @@ public class StorageModuleTests
 
         var found = await s.Router.InvokeAsync<FileEntry[]>("storage.search", new { scanId = s.ScanId, query = "P2" });
         Assert.Equal("jpg", Assert.Single(found!).Extension);
+    }
+
+    [Fact]
+    public async Task Delete_quarantines_files_prunes_them_from_the_scan_and_the_vault_restores_them()
+    {
+        var s = await ScanAsync();
+        string[] victims = [s.P("photos", "p1.jpg"), s.P("docs", "a.pdf")];
+
+        var job = await s.Router.InvokeAsync<JobHandle>("storage.delete", new { paths = victims });
+        var result = await s.Services.Jobs.WaitAsync(job!.JobId);
+
+        Assert.Equal((2, 0), (result.Succeeded, result.Failed));
+        Assert.All(victims, p => Assert.False(File.Exists(p)));
+        var summary = await s.Router.InvokeAsync<ScanSummary>("storage.summary", new { scanId = s.ScanId });
+        Assert.Equal((4L, 4500L), (summary!.FileCount, summary.TotalBytes));
+        var large = await s.Router.InvokeAsync<FileEntry[]>("storage.largeFiles", new { scanId = s.ScanId });
+        Assert.DoesNotContain(large!, f => victims.Contains(f.Path));
+
+        var ids = await s.Services.Quarantine!.IdsForBatchAsync(job.JobId);
+        Assert.Equal(2, (await s.Services.Quarantine.RestoreAsync(ids)).Count);
+        Assert.All(victims, p => Assert.True(File.Exists(p)));
+    }
+
+    [Theory]
+    [InlineData("zip")]
+    [InlineData("move")]
+    public async Task Archive_takes_files_to_the_destination_and_undo_puts_them_back(string mode)
+    {
+        var s = await ScanAsync();
+        var destination = Directory.CreateTempSubdirectory("cydelix-archive-").FullName;
+        string[] files = [s.P("big.bin"), s.P("old", "ancient.log")];
+
+        var job = await s.Router.InvokeAsync<JobHandle>("storage.archive",
+            new { paths = files, destination, mode, deleteOriginals = true });
+        var result = await s.Services.Jobs.WaitAsync(job!.JobId);
+
+        Assert.Equal((2, 0), (result.Succeeded, result.Failed));
+        Assert.All(files, p => Assert.False(File.Exists(p)));
+        var archived = Directory.GetFiles(destination, "*", SearchOption.AllDirectories);
+        if (mode == "zip")
+        {
+            using var zip = System.IO.Compression.ZipFile.OpenRead(Assert.Single(archived));
+            Assert.Equal(2, zip.Entries.Count);
+        }
+        else Assert.Equal(["ancient.log", "big.bin"], archived.Select(Path.GetFileName).Order());
+        var summary = await s.Router.InvokeAsync<ScanSummary>("storage.summary", new { scanId = s.ScanId });
+        Assert.Equal(4, summary!.FileCount);
+
+        Assert.Equal(2, await s.Services.Undo!.ApplyAsync(result.UndoId!));
+        Assert.All(files, p => Assert.True(File.Exists(p)));
+        Assert.Equal(200, new FileInfo(files[1]).Length);
+        Assert.Empty(Directory.GetFiles(destination, "*", SearchOption.AllDirectories));
     }
 
     [Fact]
