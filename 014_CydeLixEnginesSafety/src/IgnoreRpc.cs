@@ -356,7 +356,7 @@ public sealed class IgnoreRpc
         // pattern is reported as not measured instead.
         if (needle.Length < 2) return (0, 0, [], false);
 
-        var hits = await CallAsync("storage.search", new { scanId = scan, query = needle, max = SearchLimit }, ct).ConfigureAwait(false);
+        var hits = await CallAsync("storage.search", new { scanId = scan, query = needle, limit = SearchLimit }, ct).ConfigureAwait(false);
         if (hits is not { ValueKind: JsonValueKind.Array }) return (0, 0, [], false);
 
         var probe = IgnoreList.InMemory();
