@@ -7,6 +7,12 @@ using CydeLix.Core.Jobs;
 using CydeLix.Core.Logging;
 using CydeLix.Core.Rpc;
 using CydeLix.Core.Settings;
+using CydeLix.Engines.AutoBeast;
+using CydeLix.Engines.Insights;
+using CydeLix.Engines.Memory;
+using CydeLix.Engines.Monitor;
+using CydeLix.Engines.Safety;
+using CydeLix.Engines.Storage;
 
 namespace CydeLix.App;
 
@@ -60,8 +66,16 @@ internal static class Program
             Shutdown = shutdown.Token
         };
 
+        // Safety comes first: its constructor sets services.Quarantine, Undo and RestorePoints,
+        // which the other modules read when they are built or registered.
         IRpcModule[] modules =
         [
+            new SafetyModule(services),
+            new AutoBeastModule(services),
+            new MonitorModule(services),
+            new StorageModule(services),
+            new InsightsModule(services),
+            new MemoryModule(services),
         ];
         foreach (var module in modules) module.Register(router);
 
