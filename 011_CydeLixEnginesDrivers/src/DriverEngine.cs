@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using CydeLix.Core.Models;
 
 namespace CydeLix.Engines.Drivers;
 

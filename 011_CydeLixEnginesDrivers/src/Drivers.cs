@@ -1,5 +1,4 @@
 using CydeLix.Core;
-using CydeLix.Core.Execution;
 using CydeLix.Core.Logging;
 using CydeLix.Core.Safety;
 

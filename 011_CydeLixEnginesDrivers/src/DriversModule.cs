@@ -142,7 +142,7 @@ public sealed class DriversModule : IRpcModule
         }
 
         var entry = _services.Ignore.Entries.FirstOrDefault(e =>
-            e.Kind == IgnoreKind.Device && e.Namespace == IgnoreNamespace.DeviceId &&
+            e.Kind == IgnoreKind.Item && e.Namespace == IgnoreNamespace.Device &&
             string.Equals(e.Value, instanceId, StringComparison.OrdinalIgnoreCase));
         // The entry's label is added in brackets when there is one. Otherwise the shared refusal
         // stands alone.
@@ -240,12 +240,12 @@ public sealed class DriversModule : IRpcModule
         }
         catch (RpcException ex) when (ex.Code != -32001)
         {
-            _services.Audit.Append("drivers.deviceAction", info.Name, AuditOutcome.Failed, null,
+            _services.Audit.Append("drivers.deviceAction", info.Name, AuditOutcome.Failure, null,
                 $"{req.Action}: {ex.Message}");
             throw;
         }
 
-        _services.Audit.Append("drivers.deviceAction", info.Name, changeResult.Ok ? AuditOutcome.Ok : AuditOutcome.Failed, null,
+        _services.Audit.Append("drivers.deviceAction", info.Name, changeResult.Ok ? AuditOutcome.Success : AuditOutcome.Failure, null,
             $"{req.Action} ({info.InstanceId}): {changeResult.Message}{(changeResult.RebootRequired == true ? " Restart needed." : "")}");
         // Runs only after a result was returned. A thrown error leaves the caches alone.
         InvalidateAll();
@@ -265,7 +265,7 @@ public sealed class DriversModule : IRpcModule
         {
             case DeviceAction.Enable:
             {
-                if (info.Status == DeviceStatus.Enabled)
+                if (info.Status == DeviceStatus.Ok)
                 {
                     return new SystemChangeResult { Ok = true, Message = $"{info.Name} is already enabled." };
                 }
@@ -430,7 +430,7 @@ public sealed class DriversModule : IRpcModule
                 throw RpcException.NeedsElevation("Scanning for hardware changes");
             }
             bool ok = rootStatus == Native.CR_SUCCESS;
-            _services.Audit.Append("drivers.scanHardware", "Device tree", ok ? AuditOutcome.Ok : AuditOutcome.Failed, null,
+            _services.Audit.Append("drivers.scanHardware", "Device tree", ok ? AuditOutcome.Success : AuditOutcome.Failure, null,
                 ok ? "Rescan requested." : $"Configuration manager returned {rootStatus}.");
             // Invalidated even when the rescan failed to start, so the next page load reads again
             // either way.
@@ -487,15 +487,15 @@ public sealed class DriversModule : IRpcModule
         var security = securityT.Result with { KnownVulnerableLoaded = VulnerableLoaded(kernel), BlockedByWindows = blockedT.Result };
         var facts = new HealthChecks.Facts(
             Devices: devices,
-            ThirdPartyPackages: filtered.Packages.Count,
+            ThirdParty: filtered.Packages.Count,
             SupersededPackages: filtered.Packages.Count(p => p.Superseded && !ignore.IsProtectedItem("driverPackage", p.PublishedName)),
             SupersededBytes: filtered.SupersededBytes,
             OrphanedServices: kernel.Count(k => k.Orphaned),
-            BadFilters: filtersT.Result,
+            FilterIssues: filtersT.Result,
             DisplayResets30d: displayT.Result,
             BugChecks: bugCheckT.Result,
             Security: security,
-            LoadedDrivers: kernel,
+            Kernel: kernel,
             liveKernelT.Result,
             null);
         var (score, checks) = HealthChecks.Evaluate(facts);
@@ -652,7 +652,7 @@ public sealed class DriversModule : IRpcModule
             // Progress is reported before each package. With 4 packages, the second one (i = 1)
             // shows 25%.
             ctx.Report(100.0 * i / plan.Count, $"Removing {p.PublishedName}",
-                doneItems: i, totalItems: plan.Count, doneBytes: bytes, indeterminate: false);
+                processed: i, total: plan.Count, bytes: bytes);
 
             // A protected package is refused here too: pnputil is never asked about it.
             if (_services.Ignore.IsProtectedItem("driverPackage", p.PublishedName))
@@ -714,7 +714,7 @@ public sealed class DriversModule : IRpcModule
             bytes += p.SizeBytes;
             outcome.Ok();
             results.Add(new DriverJobPackage(p.PublishedName, PackageOutcome.Done, remove.RebootRequired ? "Removed. Restart to finish." : "Removed. A copy is saved for undo."));
-            _services.Audit.Append("drivers.deletePackage", p.PublishedName, AuditOutcome.Ok, 0,
+            _services.Audit.Append("drivers.deletePackage", p.PublishedName, AuditOutcome.Success, 0,
                 $"{p.Provider} {p.OriginalName} {p.Version}; {HealthChecks.FormatBytes(p.SizeBytes)} moved to an undo copy at {dir}, so no space is freed until the copy is purged. {rpNote}");
         }
 
@@ -764,7 +764,7 @@ public sealed class DriversModule : IRpcModule
         return _services.Jobs.Start(JobKind.Drivers, async ctx =>
         {
             var outcome = ctx.Outcome;
-            ctx.Report(-1, "Exporting third-party drivers", 0, 0, 0, indeterminate: true);
+            ctx.Report(-1, "Exporting third-party drivers");
             var packages = new List<DriverJobPackage>();
             try
             {
@@ -792,14 +792,14 @@ public sealed class DriversModule : IRpcModule
                     outcome.Fail(folder, detail);
                     packages.Add(new DriverJobPackage("Backup", PackageOutcome.Failed, detail));
                 }
-                _services.Audit.Append("drivers.backup", folder, result.Succeeded ? AuditOutcome.Ok : AuditOutcome.Failed, null,
+                _services.Audit.Append("drivers.backup", folder, result.Succeeded ? AuditOutcome.Success : AuditOutcome.Failure, null,
                     $"{exported.Count} package folder(s); exit code {result.ExitCode}");
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 outcome.Fail(folder, ex.Message);
                 packages.Add(new DriverJobPackage("Backup", PackageOutcome.Failed, ex.Message));
-                _services.Audit.Append("drivers.backup", folder, AuditOutcome.Failed, null, ex.Message);
+                _services.Audit.Append("drivers.backup", folder, AuditOutcome.Failure, null, ex.Message);
             }
             outcome.Data = new DriverJobData { Folder = folder, Packages = packages };
             return outcome;
@@ -826,7 +826,7 @@ public sealed class DriversModule : IRpcModule
         return _services.Jobs.Start(JobKind.Drivers, async ctx =>
         {
             var outcome = ctx.Outcome;
-            ctx.Report(-1, "Adding drivers from the backup", 0, 0, 0, indeterminate: true);
+            ctx.Report(-1, "Adding drivers from the backup");
             var packages = new List<DriverJobPackage>();
             string rpNote = "";
             try
@@ -845,7 +845,7 @@ public sealed class DriversModule : IRpcModule
                 // While a device is on the ignore list, the drivers are only added to the store, so Windows
                 // cannot install one on a device the User asked to leave alone.
                 var stageOnly = _services.Ignore.Entries.Any(e =>
-                    e.Kind == IgnoreKind.Device && e.Namespace == IgnoreNamespace.DeviceId);
+                    e.Kind == IgnoreKind.Item && e.Namespace == IgnoreNamespace.Device);
                 // /subdirs makes the wildcard descend into the folders the backup exported into. Windows
                 // matches the hardware IDs inside, so the right driver takes each device.
                 var result = await Tools.RunAsync("pnputil.exe",
@@ -878,13 +878,13 @@ public sealed class DriversModule : IRpcModule
                         packages.Add(new DriverJobPackage(Path.GetFileName(inf), PackageOutcome.Failed, detail));
                     }
                 }
-                _services.Audit.Append("drivers.restoreBackup", folder, result.Succeeded ? AuditOutcome.Ok : AuditOutcome.Failed, null,
+                _services.Audit.Append("drivers.restoreBackup", folder, result.Succeeded ? AuditOutcome.Success : AuditOutcome.Failure, null,
                     $"{infs.Count} driver file(s); exit code {result.ExitCode}. {rpNote}");
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 outcome.Fail(folder, ex.Message);
-                _services.Audit.Append("drivers.restoreBackup", folder, AuditOutcome.Failed, null, ex.Message);
+                _services.Audit.Append("drivers.restoreBackup", folder, AuditOutcome.Failure, null, ex.Message);
             }
             outcome.Data = new DriverJobData { Folder = folder, Packages = packages };
             InvalidateAll();
@@ -931,7 +931,7 @@ public sealed class DriversModule : IRpcModule
             }
             catch (Exception ex) when (ex is KeyNotFoundException or System.Security.SecurityException or System.IO.IOException)
             {
-                _services.Audit.Append("drivers.fixFilter", $"{req.ClassGuid} {filter}", AuditOutcome.Failed, null, ex.Message);
+                _services.Audit.Append("drivers.fixFilter", $"{req.ClassGuid} {filter}", AuditOutcome.Failure, null, ex.Message);
                 return new SystemChangeResult { Ok = false, Message = $"Could not change the filter list: {ex.Message}" };
             }
             // Nothing was there to remove. This is reported as success with no audit row and no
@@ -941,7 +941,7 @@ public sealed class DriversModule : IRpcModule
                 return new SystemChangeResult { Ok = true, Message = $"{filter} is no longer listed as a {req.Kind.ToString().ToLowerInvariant()} filter." };
             }
 
-            _services.Audit.Append("drivers.fixFilter", $"{req.ClassGuid} {filter}", AuditOutcome.Ok, null,
+            _services.Audit.Append("drivers.fixFilter", $"{req.ClassGuid} {filter}", AuditOutcome.Success, null,
                 $"Removed {filter} from {req.Kind}Filters. Previous value: {string.Join(", ", removed.before ?? Array.Empty<string>())}");
             // Target is "classGuid|Kind", which is split on '|' when undone. PreviousValue holds
             // the whole earlier list as JSON, and Extra holds the filter name.
@@ -973,13 +973,13 @@ public sealed class DriversModule : IRpcModule
         }
 
         // Read the settings first so the audit says what was being verified.
-        var before = VerifierSettings.Read();
+        var before = SecurityReader.Read().Verifier;
         var result = await Tools.RunAsync("verifier.exe", "/reset", TimeSpan.FromSeconds(60), ct).ConfigureAwait(false);
         // Exit code 2 also counts as success. A timeout is always a failure, whatever exit code
         // comes with it.
         var ok = !result.TimedOut && result.ExitCode is 0 or 2; // 2 is "no settings", which is also clear
-        _services.Audit.Append("drivers.resetVerifier", "Driver Verifier", ok ? AuditOutcome.Ok : AuditOutcome.Failed, null,
-            $"verifier /reset exit code {result.ExitCode}; was verifying {before.Drivers ?? "nothing"}");
+        _services.Audit.Append("drivers.resetVerifier", "Driver Verifier", ok ? AuditOutcome.Success : AuditOutcome.Failure, null,
+            $"verifier /reset exit code {result.ExitCode}; was verifying {string.Join(", ", before.Drivers.DefaultIfEmpty("nothing"))}");
         InvalidateAll();
         return new SystemChangeResult
         {
@@ -1037,7 +1037,7 @@ public sealed class DriversModule : IRpcModule
         // A good exit code is not enough. The readback must also show the verifier is on before it
         // counts as success.
         var ok = VerifierExitOk(result) && SecurityReader.Read().Verifier.Enabled;
-        _services.Audit.Append("drivers.enableVerifier", string.Join(", ", drivers), ok ? AuditOutcome.Ok : AuditOutcome.Failed, null,
+        _services.Audit.Append("drivers.enableVerifier", string.Join(", ", drivers), ok ? AuditOutcome.Success : AuditOutcome.Failure, null,
             $"verifier /standard exit code {result.ExitCode}; inbox drivers: {string.Join(", ", drivers.Where(n => VerifierRules.IsMicrosoftDriver(installed[n])).DefaultIfEmpty("none"))}. {undoId}");
         // Invalidated whether the enable worked or not, since the verifier state may have changed
         // either way.
@@ -1099,13 +1099,13 @@ public sealed class DriversModule : IRpcModule
             ?? new ExportFileResult(null, Cancelled: true);
         if (!saved.Cancelled)
         {
-            _services.Audit.Append("drivers.exportInventory", saved.Path, AuditOutcome.Ok, null,
+            _services.Audit.Append("drivers.exportInventory", saved.Path, AuditOutcome.Success, null,
                 $"{format}: {devices.Count} devices, {store.Packages.Count} packages, {kernel.Count} kernel drivers");
         }
         return saved;
     }
 
-    private async Task<UndoHandlerResult> UndoAsync(UndoEntry entry, IReadOnlyList<UndoStep> steps, string batchId, CancellationToken ct)
+    private async Task<UndoHandlerResult> UndoAsync(UndoEntry entry, IReadOnlyList<UndoStep> steps, string? batchId, CancellationToken ct)
     {
         // Reversing a driver change is itself a driver change: check elevation first rather than failing
         // step by step below.
@@ -1133,9 +1133,9 @@ public sealed class DriversModule : IRpcModule
                         var change = dev.ChangeState(string.Equals(s.PreviousValue, "enable", StringComparison.OrdinalIgnoreCase)
                             ? Native.DICS_ENABLE
                             : Native.DICS_DISABLE);
-                        if (!change.Ok)
+                        if (!change.ok)
                         {
-                            throw new System.ComponentModel.Win32Exception(change.ErrorCode);
+                            throw new System.ComponentModel.Win32Exception(change.code);
                         }
                         break;
                     }
@@ -1202,14 +1202,14 @@ public sealed class DriversModule : IRpcModule
                         continue;
                 }
                 done++;
-                _services.Audit.Append("drivers.undo", s.Extra ?? s.Target, AuditOutcome.Ok, null, s.Action);
+                _services.Audit.Append("drivers.undo", s.Extra ?? s.Target, AuditOutcome.Success, null, s.Action);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // Only the last failure is kept for the result. Every failure still gets its own
                 // audit row.
                 lastError = $"{s.Extra ?? s.Target}: {ex.Message}";
-                _services.Audit.Append("drivers.undo", s.Extra ?? s.Target, AuditOutcome.Failed, null, ex.Message);
+                _services.Audit.Append("drivers.undo", s.Extra ?? s.Target, AuditOutcome.Failure, null, ex.Message);
             }
         }
         // Runs after every batch, even when each step failed, because a partial undo may still
@@ -1282,6 +1282,6 @@ public sealed class DriversModule : IRpcModule
     {
         outcome.Fail(p.PublishedName, message);
         results.Add(new DriverJobPackage(p.PublishedName, PackageOutcome.Failed, message));
-        _services.Audit.Append("drivers.deletePackage", p.PublishedName, AuditOutcome.Failed, null, message);
+        _services.Audit.Append("drivers.deletePackage", p.PublishedName, AuditOutcome.Failure, null, message);
     }
 }

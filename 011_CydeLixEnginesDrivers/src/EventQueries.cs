@@ -447,7 +447,7 @@ internal static class EventQueries
         return new DriverTimelineEntry
         {
             Utc = e.TimeCreated!.Value.ToUniversalTime(),
-            Kind = ok ? (upgrade ? TimelineKind.DriverUpdated : TimelineKind.DriverInstalled) : TimelineKind.Problem,
+            Kind = ok ? (upgrade ? TimelineKind.Updated : TimelineKind.Installed) : TimelineKind.Problem,
             Title = ok
                 ? friendly + " driver " + (upgrade ? "updated" : "installed") + (string.IsNullOrEmpty(version) ? "" : " (" + version + ")")
                 : "Driver install failed for " + friendly,

@@ -188,7 +188,7 @@ internal static class HealthChecks
         // match already shows up in KnownVulnerableLoaded, so this list holds installed drivers
         // that can be loaded again. A null Kernel means none.
         var matchedHashes = (f.Kernel ?? System.Array.Empty<KernelDriverInfo>())
-            .Where(k => k.KnownVulnerable?.Match == VulnerableMatch.Hash && k.State != KernelState.Running)
+            .Where(k => k.KnownVulnerable?.Match == VulnerableMatch.Hash && k.State != DriverState.Running)
             .Select(k => k.Name).ToList();
         string blocklist = f.Security.VulnerableDriverBlocklist switch
         {
@@ -259,7 +259,7 @@ internal static class HealthChecks
         if (f.Security.MemoryIntegrity == Tri.Off && f.Kernel is not null)
         {
             var incompatible = f.Kernel
-                .Where(k => k.State == KernelState.Running && k.HvciCompatible == false)
+                .Where(k => k.State == DriverState.Running && k.HvciCompatible == false)
                 .Select(k => k.DisplayName ?? k.Name).ToList();
             if (incompatible.Count > 0)
             {

@@ -103,12 +103,12 @@ internal static class InventoryExport
                 k.FileVersion,
                 null,
                 k.ImagePath,
-                (k.State == DriverState.Running ? "Running" : k.State == DriverState.Stopped ? "Stopped" : "Other") + ", starts " + k.Start.ToString().ToLowerInvariant(),
+                (k.State == DriverState.Running ? "Running" : k.State == DriverState.Inactive ? "Stopped" : "Other") + ", starts " + k.Start.ToString().ToLowerInvariant(),
                 k.Signer ?? k.Signature.ToString(),
                 Join(
                     k.Name,
                     k.Orphaned ? "File missing" : null,
-                    k.KnownVulnerable is { } v ? v.Match == VulnerableDriverMatch.Name ? "On Microsoft's list of known vulnerable drivers" : "Possible match on Microsoft's list of known vulnerable drivers" : null,
+                    k.KnownVulnerable is { } v ? v.Match == VulnerableMatch.Hash ? "On Microsoft's list of known vulnerable drivers" : "Possible match on Microsoft's list of known vulnerable drivers" : null,
                     k.HvciCompatible == false ? "Looks incompatible with memory integrity (heuristic)" : null));
         }
 

@@ -63,6 +63,17 @@ internal static class Native
     public const uint CR_NO_SUCH_DEVINST = 0x0000000D;
 
     public const uint ROLLBACK_FLAG_NO_UI = 0x00000001;
+    /// <summary>CM_PROB_DISABLED: the problem code of a device the user turned off.</summary>
+    public const uint CM_PROB_DISABLED = 22;
+    /// <summary>sizeof(SP_CLASSINSTALL_HEADER): cbSize plus InstallFunction, the first two fields of SP_PROPCHANGE_PARAMS.</summary>
+    public const uint SP_CLASSINSTALL_HEADERSIZE = 8;
+    public const uint SC_MANAGER_ENUMERATE_SERVICE = 0x0004;
+    /// <summary>SC_ENUM_PROCESS_INFO, the only info level EnumServicesStatusExW has: ENUM_SERVICE_STATUS_PROCESS rows.</summary>
+    public const int SC_ENUM_PROCESS_INFO = 0;
+    /// <summary>SERVICE_DRIVER = SERVICE_KERNEL_DRIVER | SERVICE_FILE_SYSTEM_DRIVER | SERVICE_RECOGNIZER_DRIVER.</summary>
+    public const uint SERVICE_DRIVER = 0x0000000B;
+    public const uint SERVICE_STATE_ALL = 0x00000003;
+    public const uint CERT_NAME_SIMPLE_DISPLAY_TYPE = 4;
     public const uint CR_ACCESS_DENIED = 0x00000033;
     public const uint SPDRP_DRIVER = 0x00000009;
     /// <summary>

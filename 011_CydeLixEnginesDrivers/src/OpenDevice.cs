@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using CydeLix.Core;
-using CydeLix.Core.Execution;
 using CydeLix.Core.Logging;
 
 namespace CydeLix.Engines.Drivers;
@@ -82,7 +81,7 @@ internal sealed class OpenDevice : IDisposable
     public (bool ok, int code, bool reboot) Rollback()
     {
         // NO_UI keeps rollback from showing any dialog.
-        bool ok = Native.DiRollbackDriver(Set, ref Data, IntPtr.Zero, Native.DIROLLBACK_FLAG_NO_UI, out bool reboot);
+        bool ok = Native.DiRollbackDriver(Set, ref Data, IntPtr.Zero, Native.ROLLBACK_FLAG_NO_UI, out bool reboot);
         return (ok, ok ? 0 : Marshal.GetLastWin32Error(), reboot);
     }
 

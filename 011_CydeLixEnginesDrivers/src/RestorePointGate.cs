@@ -21,7 +21,7 @@ internal static class RestorePointGate
     /// made, this throws unless acknowledged is true, and then the note says none was made. A null
     /// service counts as restore points being unavailable.
     /// </summary>
-    public static async Task<string> RequireAsync(IRestorePointService service, string description, bool acknowledged, CancellationToken ct)
+    public static async Task<string> RequireAsync(IRestorePointService? service, string description, bool acknowledged, CancellationToken ct)
     {
         RestorePoint? point = null;
         string? failure = null;
