@@ -51,9 +51,11 @@ internal static class AuthenticodeHash
         if (reader.ReadUInt16() != PkcsSignedData || length <= 8)
             return (null, null);
         var blob = reader.ReadBytes(length - 8);
+        // dwLength counts the padding to an 8-byte boundary; the PKCS#7 value ends before it.
+        AsnDecoder.ReadEncodedValue(blob, AsnEncodingRules.BER, out _, out _, out int used);
 
         var cms = new SignedCms();
-        cms.Decode(blob);
+        cms.Decode(blob.AsSpan(0, used));
         var leaf = cms.SignerInfos.Count > 0 ? cms.SignerInfos[0].Certificate : null;
         if (leaf is null)
             return (null, null);

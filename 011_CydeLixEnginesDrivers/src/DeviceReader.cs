@@ -124,7 +124,7 @@ internal static class DeviceReader
                 // The raw code is kept for both Disabled and Problem, so callers can still show
                 // its text.
                 problem = (int)code;
-                status = code == Native.CM_PROB_DISABLED ? DeviceStatus.Disabled : DeviceStatus.Problem;
+                status = code == ProblemCodes.Disabled ? DeviceStatus.Disabled : DeviceStatus.Problem;
             }
         }
 

@@ -63,8 +63,6 @@ internal static class Native
     public const uint CR_NO_SUCH_DEVINST = 0x0000000D;
 
     public const uint ROLLBACK_FLAG_NO_UI = 0x00000001;
-    /// <summary>CM_PROB_DISABLED: the problem code of a device the user turned off.</summary>
-    public const uint CM_PROB_DISABLED = 22;
     /// <summary>sizeof(SP_CLASSINSTALL_HEADER): cbSize plus InstallFunction, the first two fields of SP_PROPCHANGE_PARAMS.</summary>
     public const uint SP_CLASSINSTALL_HEADERSIZE = 8;
     public const uint SC_MANAGER_ENUMERATE_SERVICE = 0x0004;

@@ -1,6 +1,6 @@
 using CydeLix.Engines.Drivers;
 
-namespace CydeLix.Tests.Unit.Engines.Drivers;
+namespace CydeLix.Tests.Drivers;
 
 /// <summary>
 /// Pins the defaults of the model types the driver-inventory engine
