@@ -10,4 +10,4 @@ public enum CopilotRole { User, Assistant }
 public enum CopilotFeedback { Up, Down }
 
 /// <summary>Status of the local-model connection.</summary>
-public enum CopilotStatus { Connected, Unavailable, Disabled }
+public enum CopilotStatus { Connected, Unavailable, Disabled, Ready, Offline }

@@ -20,7 +20,7 @@ public sealed record GameProfile
     public IReadOnlyList<string> SuspendList { get; init; } = Array.Empty<string>();
     public bool SetPriority { get; init; } = true;
     public ProcessPriority GamePriority { get; init; } = ProcessPriority.High;
-    public PowerPlanChoice PowerPlan { get; init; } = PowerPlanChoice.Performance;
+    public PowerPlanChoice PowerPlan { get; init; } = PowerPlanChoice.HighPerformance;
     public bool DisableNotifications { get; init; } = true;
     /// <summary>
     /// Standby memory clearing, timer resolution and GPU preference changes stay off or Keep unless
@@ -30,15 +30,6 @@ public sealed record GameProfile
     public GpuPreferenceChoice GpuPreference { get; init; } = GpuPreferenceChoice.Keep;
     public bool TimerResolution { get; init; }
 }
-
-/// <summary>
-/// Keep leaves the current power plan untouched.
-/// </summary>
-public enum PowerPlanChoice { Keep, Performance, Ultimate }
-/// <summary>
-/// Keep leaves the existing GPU preference in place.
-/// </summary>
-public enum GpuPreferenceChoice { Keep, Performance, Battery }
 
 /// <summary>A game found on this PC during auto-detection.</summary>
 public sealed record DetectedGame()

@@ -1,6 +1,6 @@
 namespace CydeLix.Engines.Tuning;
 
-public enum LlmProvider { Ollama, Lmstudio, OpenaiCompatible }
+public enum LlmProvider { Ollama, LmStudio, OpenAiCompatible }
 
 /// <summary>
 /// Ordered from least to most risky, so comparisons by declared order are meaningful.

@@ -58,7 +58,7 @@ public sealed class TuningModule : IRpcModule
         _profiles = new GameProfileStore(services.Paths.Profiles);
         _games = new GameDetector(runner);
         _boost = new BoostEngine(tweaks, state => services.Router.Emit("gaming.state", state),
-            isProtected: name => services.Ignore.IsProtectedProgram(name));
+            isIgnoreProtected: name => services.Ignore.IsProtectedProgram(name));
         _shaders = new ShaderCacheService(services);
         _optimize = new OptimizeService(services, volumes, runner);
         _facts = new FactsCollector(
@@ -135,7 +135,7 @@ public sealed class TuningModule : IRpcModule
 
         if (_services.Undo is not null)
         {
-            _services.Undo.RegisterHandler(UndoKind.GameBoost, async (entry, steps, _, ct) =>
+            _services.Undo.RegisterHandler(UndoKind.Gaming, async (entry, steps, _, ct) =>
             {
                 var sessionStep = steps.FirstOrDefault(s => s.Action == "session");
                 var sessionId = sessionStep?.Target;
@@ -172,13 +172,13 @@ public sealed class TuningModule : IRpcModule
                 // audited as a partial failure instead.
                 if (reverseResult.AccessDenied && !Platform.IsElevated)
                 {
-                    _services.Audit.Append("gaming.undo", entry.Description, AuditOutcome.Failed,
+                    _services.Audit.Append("gaming.undo", entry.Description, AuditOutcome.Failure,
                         detail: $"{reverseResult.Reverted:N0} of {Words.Count(reverseResult.Attempted, "tweak")} reversed; access denied for the rest");
                     throw RpcException.NeedsElevation(
                         $"Reversing the boost session ({reverseResult.Reverted:N0} of {Words.Count(reverseResult.Attempted, "tweak")} restored so far)");
                 }
                 _services.Audit.Append("gaming.undo", entry.Description,
-                    reverseResult.Complete ? AuditOutcome.Success : AuditOutcome.Failed,
+                    reverseResult.Complete ? AuditOutcome.Success : AuditOutcome.Failure,
                     detail: reverseResult.Complete
                         ? Words.Count(reverseResult.Reverted, "tweak") + " reversed from the journal"
                         : $"{reverseResult.Reverted:N0} of {Words.Count(reverseResult.Attempted, "tweak")} reversed from the journal: {reverseResult.LastError}");
@@ -214,11 +214,11 @@ public sealed class TuningModule : IRpcModule
         catch (RpcException) { throw; }
         catch (Exception ex)
         {
-            _services.Audit.Append("gaming.boost", profile.Name, AuditOutcome.Failed, detail: ex.Message);
+            _services.Audit.Append("gaming.boost", profile.Name, AuditOutcome.Failure, detail: ex.Message);
             throw new RpcException(-32603, "The boost could not be applied: " + ex.Message);
         }
         _services.Audit.Append("gaming.boost", profile.Name, AuditOutcome.Success,
-            freedBytes: state.FreedMemoryBytes > 0 ? state.FreedMemoryBytes : null,
+            bytes: state.FreedMemoryBytes > 0 ? state.FreedMemoryBytes : null,
             detail: string.Join("; ", state.Actions));
 
         // Journal the session so it shows up in Safety and can be reversed the same way. The session
@@ -239,7 +239,7 @@ public sealed class TuningModule : IRpcModule
                 // has nothing to reverse. With three tweak steps the list holds four entries and
                 // reversibleSteps is 3.
                 var entry = await _services.Undo.RecordAsync(
-                    UndoKind.GameBoost, "Gaming boost: " + profile.Name, undoSteps, reversibleSteps: undoSteps.Count - 1,
+                    UndoKind.Gaming, "Gaming boost: " + profile.Name, undoSteps, itemCount: undoSteps.Count - 1,
                     ct: ct).ConfigureAwait(false);
 
                 // The marker is what recovers the un-ended boost after THIS process is terminated
@@ -364,7 +364,7 @@ public sealed class TuningModule : IRpcModule
         catch (Exception ex)
         {
             Log.Warn("Interrupted boost " + marker.SessionId + " could not be reversed: " + ex.Message);
-            _services.Audit.Append("gaming.boost.recover", marker.ProfileName, AuditOutcome.Failed, detail: ex.Message);
+            _services.Audit.Append("gaming.boost.recover", marker.ProfileName, AuditOutcome.Failure, detail: ex.Message);
             Toast("Gaming boost not restored", $"CydeLix exited unexpectedly during '{marker.ProfileName}' and its tweaks could not be reversed automatically: {ex.Message}. Open Safety > Undo to reverse them.", "warning");
             return;
         }

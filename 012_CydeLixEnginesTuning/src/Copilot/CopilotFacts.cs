@@ -1,6 +1,5 @@
 namespace CydeLix.Engines.Tuning.Copilot
 {
-    public sealed record FactCpu(string Model = "", int LogicalProcessors = 0, double AvgTemperatureC = 0.0, double BoostPercent = 0.0);
     public sealed record FactMemory(long TotalBytes = 0, long UsedBytes = 0, long AvailableBytes = 0, long CommitBytes = 0, long CommitLimitBytes = 0, long CachedBytes = 0);
     /// <summary>
     /// Null GPU fields mean the value was not read, which differs from a real zero.

@@ -72,7 +72,7 @@ public sealed class CopilotService : IDisposable
         _clock = clock ?? (static () => DateTime.UtcNow);
         _sessions = new SessionStore(
             services.Paths.Root,
-            remember: () => _settings.Current.RememberSessions,
+            persist: () => _settings.Current.RememberSessions,
             clock: _clock);
         _notices = new NoticeStore(services.Paths.Root, _clock);
         _understander = new Understander(new Lexicon(), null);
@@ -157,7 +157,7 @@ public sealed class CopilotService : IDisposable
             action: "copilot.settings.set",
             target: null,
             outcome: AuditOutcome.Success,
-            bytesFreed: null,
+            bytes: null,
             detail: $"enabled {before.Enabled}→{after.Enabled}, localLlm {before.UseLocalLlm}→{after.UseLocalLlm}, endpoint {after.LocalEndpoint ?? "none"}, model {after.Model ?? "default"}, streaming {after.Streaming}, remember {after.RememberSessions}");
 
         return await GetSettingsAsync(ct).ConfigureAwait(false);
@@ -627,8 +627,8 @@ public sealed class CopilotService : IDisposable
                     ScanId: context?.ScanId,
                     AnalysisId: context?.AnalysisId,
                     FolderPath: folder is null ? null : SkillBase.FolderPath(folder),
-                    Drive: drive,
-                    Days: window is null ? null : (int)Math.Max(1, window.Value.TotalDays)),
+                    DriveLetter: drive,
+                    OlderThanDays: window is null ? null : (int)Math.Max(1, window.Value.TotalDays)),
                 ct).ConfigureAwait(false);
 
             // Now the answers are in, the lexicon can be taught the names of the things actually
@@ -650,7 +650,7 @@ public sealed class CopilotService : IDisposable
                     // When the user stressed that nothing may be removed, state it plainly.
                     if (Regex.IsMatch(a.Normalized, @"\b(?:do not|dont|never) (?:remove|delete|erase|clean|touch|change|wipe) (?:anything|something|any files|files|stuff|nothing)\b"))
                     {
-                        draft.P("And nothing is removed: it only reads and counts, so your files stay exactly where they are until you confirm a separate step.", 90, structure: true);
+                        draft.P("And nothing is removed: it only reads and counts, so your files stay exactly where they are until you confirm a separate step.", 90, mustKeep: true);
                     }
                     draft.P("Ask again in a minute and I will use the fresh numbers.", 50);
                     // The first offered action was the one just run. Up to three of the rest are
@@ -976,7 +976,7 @@ public sealed class CopilotService : IDisposable
                 action: action.RpcMethod,
                 target: action.Label,
                 outcome: AuditOutcome.Success,
-                bytesFreed: null,
+                bytes: null,
                 detail: "started from Jalvarex after a confirmation",
                 actor: AuditActor.Copilot);
             

@@ -42,33 +42,41 @@ public sealed class Draft
         return this;
     }
 
-    public Draft P(string text, int priority = 50, bool required = false)
+    public Draft P(string text, int priority = 50, bool mustKeep = false)
     {
-        if (!string.IsNullOrWhiteSpace(text)) { Blocks.Add(new Paragraph(Composer.Plain(text), priority, required)); }
+        if (!string.IsNullOrWhiteSpace(text)) { Blocks.Add(new Paragraph(Composer.Plain(text), priority, mustKeep)); }
         return this;
     }
 
-    public Draft List(IEnumerable<string> items, int priority = 60, int minItems = 2, string? title = null, bool required = false)
+    /// <param name="maxItems">At most this many items are shown.</param>
+    /// <param name="maxChars">Each item is cut to this many characters.</param>
+    public Draft List(IEnumerable<string> items, int priority = 60, int minItems = 2, string? heading = null, bool mustKeep = false,
+        int? maxItems = null, int? maxChars = null)
     {
-        var clean = items.Where(i => !string.IsNullOrWhiteSpace(i)).Select(Composer.Plain).ToList();
+        var clean = items.Where(i => !string.IsNullOrWhiteSpace(i)).Select(Composer.Plain)
+            .Select(i => maxChars is { } m && i.Length > m ? i[..Math.Max(1, m - 1)].TrimEnd() + "…" : i)
+            .Take(maxItems ?? int.MaxValue).ToList();
         // The minimum is capped at the item count, so a one-item list with the default of 2 asks
         // for just 1.
-        if (clean.Count > 0) { Blocks.Add(new Bullets(clean, priority, false, Math.Min(minItems, clean.Count), required) { Title = title }); }
+        if (clean.Count > 0) { Blocks.Add(new Bullets(clean, priority, false, Math.Min(minItems, clean.Count), mustKeep) { Title = heading }); }
         return this;
     }
 
-    public Draft Steps(IEnumerable<string> items, int priority = 60, string? title = null, bool required = false)
+    public Draft Steps(IEnumerable<string> items, int priority = 60, string? heading = null, bool mustKeep = false)
     {
         var clean = items.Where(i => !string.IsNullOrWhiteSpace(i)).Select(Composer.Plain).ToList();
         // A single step is shown as a paragraph, with the title joined once, so "Fix:" and "a"
         // give "Fix: a".
-        if (clean.Count == 1) { Blocks.Add(new Paragraph((title == null ? "" : title.TrimEnd(':') + ": ") + clean[0], priority, required)); }
-        else if (clean.Count > 0) { Blocks.Add(new Bullets(clean, priority, true, Math.Min(3, clean.Count), required) { Title = title }); }
+        if (clean.Count == 1) { Blocks.Add(new Paragraph((heading == null ? "" : heading.TrimEnd(':') + ": ") + clean[0], priority, mustKeep)); }
+        else if (clean.Count > 0) { Blocks.Add(new Bullets(clean, priority, true, Math.Min(3, clean.Count), mustKeep) { Title = heading }); }
         return this;
     }
 
-    public Draft Tbl(IReadOnlyList<string> header, IReadOnlyList<IReadOnlyList<string>> rows, int priority = 55)
+    /// <param name="trimTo">Each cell is cut to this many characters.</param>
+    public Draft Tbl(IReadOnlyList<string> header, IReadOnlyList<IReadOnlyList<string>> rows, int priority = 55, int? trimTo = null)
     {
+        if (trimTo is { } t)
+            rows = rows.Select(r => (IReadOnlyList<string>)r.Select(c => c.Length > t ? c[..Math.Max(1, t - 1)].TrimEnd() + "…" : c).ToList()).ToList();
         // A table with no rows is skipped even when it has a header.
         if (rows.Count > 0) { Blocks.Add(new Table(header, rows, priority)); }
         return this;
@@ -106,7 +114,7 @@ public sealed class Draft
     /// <summary>
     /// Adds an action (deduplicated by method+params) and returns it so the command can promote/close it.
     /// </summary>
-    public SuggestedAction Action(string label, string method, object? @params, RiskTier risk = RiskTier.Safe, bool? elevation = null)
+    public SuggestedAction Action(string label, string method, object? @params = null, RiskTier risk = RiskTier.Safe, bool? needsAdmin = null)
     {
         var p = RpcJson.Serialize(@params);
         // Actions match on method plus serialized params, so the same call with equal arguments is
@@ -121,7 +129,7 @@ public sealed class Draft
             RpcMethod = method,
             Params = @params ?? new { },
             Risk = risk,
-            RequiresElevation = elevation,
+            RequiresElevation = needsAdmin,
         };
         Actions.Add(a);
         return a;

@@ -1,9 +1,5 @@
 using System.Collections.Concurrent;
 using System.Runtime.Versioning;
-using CydeLix.Core.Common;
-using CydeLix.Core.Contracts;
-using CydeLix.Core.Events;
-using CydeLix.Core.Models;
 using Microsoft.Win32;
 
 namespace CydeLix.Engines.Tuning.Copilot;

@@ -1,4 +1,3 @@
-using CydeLix.Core.Rpc.Dto;
 
 namespace CydeLix.Engines.Tuning.Copilot;
 

@@ -1,8 +1,4 @@
 using System.Runtime.Versioning;
-using CydeLix.Core.Common;
-using CydeLix.Core.Contracts;
-using CydeLix.Core.Events;
-using CydeLix.Core.Models;
 
 namespace CydeLix.Engines.Tuning.Copilot;
 

@@ -2,8 +2,6 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using CydeLix.Core.Hardware;
-using CydeLix.Core.Utilities;
 
 namespace CydeLix.Engines.Tuning.Copilot;
 
@@ -55,13 +53,13 @@ public static class LlmResponseParser
     /// <summary>
     /// Drains a streaming buffer for display: completed lines release immediately with whole ACTION lines
     /// removed, while an in-progress partial that starts like "ACTION:" waits in the buffer so it is never
-    /// flashed. On <paramref name="final"/> the whole buffer is released with ACTION lines removed.
+    /// flashed. On <paramref name="finished"/> the whole buffer is released with ACTION lines removed.
     /// What's released is gone from the buffer.
     /// </summary>
-    public static string Release(StringBuilder pending, bool final)
+    public static string Release(StringBuilder pending, bool finished)
     {
         var buffered = pending.ToString();
-        if (final)
+        if (finished)
         {
             pending.Clear();
             // On the final call an unterminated last line still matches, because $ also matches at

@@ -192,7 +192,7 @@ public sealed class BoostEngine
     /// and reverted, the last error, and whether access was denied. Priority and suspend steps
     /// are only reversed while their process is still the one the boost touched.
     /// </summary>
-    public async Task<BoostReverseResult> ReverseStepsAsync(IReadOnlyList<BoostStep> steps, List<string>? notes, CancellationToken ct)
+    public async Task<BoostReverseResult> ReverseStepsAsync(IReadOnlyList<BoostStep> steps, List<string>? notes = null, CancellationToken ct = default)
     {
         int attempted = 0, reverted = 0;
         string? lastError = null;
@@ -410,7 +410,7 @@ public sealed class BoostEngine
 
     private void ApplyGpuPreference(Session s)
     {
-        if (s.Profile.GpuPreference != GpuPreference.HighPerformance) return;
+        if (s.Profile.GpuPreference != GpuPreferenceChoice.HighPerformance) return;
         var exe = s.Profile.GamePath;
         if (string.IsNullOrWhiteSpace(exe)) { s.Actions.Add("GPU preference not set: choose a game executable in the profile"); return; }
         try

@@ -1,4 +1,3 @@
-using CydeLix.Core.Models;
 
 namespace CydeLix.Engines.Tuning.Gaming;
 
@@ -7,7 +6,7 @@ public interface ISystemTweaks
 {
     bool IsElevated { get; }
     int CurrentPid { get; }
-    Task<PowerScheme> GetActivePowerSchemeAsync(CancellationToken ct);
+    Task<PowerScheme?> GetActivePowerSchemeAsync(CancellationToken ct);
     Task<IReadOnlyList<PowerScheme>> ListPowerSchemesAsync(CancellationToken ct);
     /// <summary>
     /// Returns false instead of throwing when the scheme cannot be set.
@@ -29,7 +28,7 @@ public interface ISystemTweaks
     /// </summary>
     bool BeginTimerPeriod();
     void EndTimerPeriod();
-    (bool ok, string message) PurgeStandbyList();
+    (bool Purged, string? Reason) PurgeStandbyList();
     string? ReadGpuPreference(string exePath);
     void WriteGpuPreference(string exePath, string? value);
     /// <summary>

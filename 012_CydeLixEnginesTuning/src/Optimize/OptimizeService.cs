@@ -403,14 +403,14 @@ public sealed class OptimizeService
             // A retrim is worth flagging on a TRIM-capable drive that has never been
             // optimized or not for 30 days.
             DriveKind.Ssd => trimSupported && (last is null || nowUtc - last.Utc > TimeSpan.FromDays(30))
-                ? OptimizeRecommendation.Retrim
+                ? OptimizeRecommendation.Trim
                 : OptimizeRecommendation.None,
-            DriveKind.Hdd => fragmentation is > 10 ? OptimizeRecommendation.Defragment
+            DriveKind.Hdd => fragmentation is > 10 ? OptimizeRecommendation.Defrag
                 : fragmentation is not null ? OptimizeRecommendation.None
-                : OptimizeRecommendation.Unknown,
+                : OptimizeRecommendation.Analyze,
             DriveKind.Unknown => fragmentation is > 10
-                ? OptimizeRecommendation.Defragment
-                : OptimizeRecommendation.Unknown,
+                ? OptimizeRecommendation.Defrag
+                : OptimizeRecommendation.Analyze,
             _ => OptimizeRecommendation.None,
         };
 
@@ -700,7 +700,7 @@ public sealed class OptimizeService
         var kind = volume.Kind;
 
         return _services.Jobs.Start(
-            JobKind.DriveOptimize,
+            JobKind.Optimize,
             async ctx =>
             {
                 try
@@ -785,14 +785,14 @@ public sealed class OptimizeService
                                 : "optimization completed",
                         };
                         _services.Audit.Append(
-                            "optimize.run", letter + ":", AuditOutcome.Succeeded, null, $"{mode}: {summary}");
+                            "optimize.run", letter + ":", AuditOutcome.Success, null, $"{mode}: {summary}");
                         ctx.Report(100, $"{letter}: {summary}", 1, 1);
                     }
                     else
                     {
                         var error = outcome.Error ?? "defrag did not report success";
                         ctx.Outcome.Fail(letter + ":", error, "defrag");
-                        _services.Audit.Append("optimize.run", letter + ":", AuditOutcome.Failed, null, $"{mode}: {error}");
+                        _services.Audit.Append("optimize.run", letter + ":", AuditOutcome.Failure, null, $"{mode}: {error}");
                     }
                     ctx.Outcome.Data = new OptimizeResult(letter, mode, before, after, logTail);
 
@@ -802,9 +802,7 @@ public sealed class OptimizeService
                 {
                     Interlocked.Exchange(ref _running, 0);
                 }
-            },
-            idempotencyKey: null,
-            scope: null);
+            });
     }
 
     /// <summary>

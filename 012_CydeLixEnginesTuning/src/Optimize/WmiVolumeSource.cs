@@ -159,7 +159,7 @@ public sealed class WmiVolumeSource : IVolumeSource
             }
 
             // Volumes stay in the order WMI returned them.
-            return new VolumeSnapshot(volumes, perLetterPhysical, perLetterReliability, UsedWmi: true);
+            return new VolumeSnapshot(volumes, perLetterPhysical, perLetterReliability, FromWmi: true);
     }
 
     private static VolumeSnapshot Fallback()
@@ -197,7 +197,7 @@ public sealed class WmiVolumeSource : IVolumeSource
             }
             catch { /* skip unreadable drive */ }
         }
-        return new VolumeSnapshot(volumes, physical, new Dictionary<string, ReliabilityInfo>(), UsedWmi: false);
+        return new VolumeSnapshot(volumes, physical, new Dictionary<string, ReliabilityInfo>(), FromWmi: false);
     }
 
     /// <summary>MediaType (MSFT_PhysicalDisk): 0 Unspecified, 3 HDD, 4 SSD, 5 SCM.  BusType: 7 USB, 15 VirtualFileBacked, 16 Spaces.</summary>

@@ -5,12 +5,6 @@ using System.Linq;
 namespace CydeLix.Engines.Tuning.Copilot.Knowledge;
 
 /// <summary>
-/// A problem code a device entry reports in Device Manager, with the text Windows
-/// shows, what it means and what to try.
-/// </summary>
-public sealed record ProblemCode(int Code, string Windows, string Meaning, string Try);
-
-/// <summary>
 /// Static reference tables for the troubleshooting assistant: device problem codes looked up by
 /// number, and stop codes looked up by name or hex. Both lists are built once at type load and
 /// exposed read-only, so callers share the same instances and nothing here mutates them.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CydeLix.Core.Tuning;
 
 namespace CydeLix.Engines.Tuning.Copilot.Knowledge;
 

@@ -537,7 +537,7 @@ public sealed class AppHelpSkill : SkillBase
         var personal = Regex.IsMatch(q, @"\b(?:photos|pictures|documents|my files|personal|school|homework|my stuff)\b");
         // This is the size of the safe junk in the last analysis. It is quoted only in the clean
         // answer, and only when it is above zero.
-        var cleanable = SafeJunk(f.Clean).Bytes;
+        var cleanable = SafeJunk(f.Clean).bytes;
         // Words such as "safe" or "risky" turn the question into the yes/no safety form.
         var amSure = Regex.IsMatch(q, @"\b(?:safe|ok|okay|fine|harmless|dangerous|risky)\b");
         // This only changes the lead, appending "it deletes nothing" when the user literally asked

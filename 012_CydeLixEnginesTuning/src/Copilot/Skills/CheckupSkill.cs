@@ -1,9 +1,6 @@
 using System.Text.RegularExpressions;
-using CydeLix.Engines.Tuning.Copilot.Core;
 using CydeLix.Engines.Tuning.Copilot.Understanding;
 using CydeLix.Engines.Tuning.Gaming;
-using CydeLix.Engines.Tuning.Licensing;
-using CydeLix.Engines.Tuning.Storage;
 
 namespace CydeLix.Engines.Tuning.Copilot.Skills;
 

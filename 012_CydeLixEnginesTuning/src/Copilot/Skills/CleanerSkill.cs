@@ -144,7 +144,7 @@ public sealed class CleanerSkill : SkillBase
         AddCleanActions(req, d, planFirst: true, excluded: req.E.Excluded);
         // The duplicate scan is offered only when no duplicate facts exist at all; a scan that
         // found nothing still counts as a result.
-        if (f.Duplicates is null) AddDuplicateScan(d, cleanFirst: false);
+        if (f.Duplicates is null) AddDuplicateScan(d, scanFirst: false);
         d.Follow("Why is my drive filling up?", "Do I have duplicate files?",
                  r is null ? "Does the cleaner touch my photos?" : "What did the last clean remove?");
     }
@@ -186,7 +186,7 @@ public sealed class CleanerSkill : SkillBase
             d.Lead(
                 $"**No.** {(zone.Count > 0 ? "Your " + SafetySkill.JoinAnd(zone) : "node_modules folders inside your projects and the NuGet global packages folder (~/.nuget/packages)")} {(zone.Count == 1 && !zone[0].Contains(" and ") && !zone[0].EndsWith("s") ? "is" : "are")} never touched. The only developer paths the cleaner can remove are download caches, and only when you tick the **{dev.Name}** category ({TierWord(dev.Risk)}; pre-selected only at the {dev.TierNote} safety tier).",
                 $"No: {dev.NeverTouches}: none of that is on the list. What the cleaner can remove is the package download caches, as a {TierWord(dev.Risk)} category you tick yourself.");
-            d.P($"Those paths, exactly: {string.Join(", ", dev.Paths)} ({dev.AgeNote}).", 85, emphasis: true);
+            d.P($"Those paths, exactly: {string.Join(", ", dev.Paths)} ({dev.AgeNote}).", 85, mustKeep: true);
             if (f.Clean?.Categories is { } all)
             {
                 var devCats = all.Where(c => c.Id.StartsWith(dev.IdPrefix, StringComparison.OrdinalIgnoreCase)).ToList();
@@ -259,7 +259,7 @@ public sealed class CleanerSkill : SkillBase
             d.List((f.Categories ?? [])
                 .Take(8)
                 .Select(c => "**" + c.Name + "** — " + TierWord(c.RiskTier))
-                .DefaultIfEmpty("browser caches, temp files, thumbnails, logs, crash dumps, update leftovers, installers, shader caches, the Recycle Bin"), maxText: 60, maxItems: 2);
+                .DefaultIfEmpty("browser caches, temp files, thumbnails, logs, crash dumps, update leftovers, installers, shader caches, the Recycle Bin"), maxChars: 60, maxItems: 2);
             d.Quick("Browser cache", "what is the browser cache category?").Quick("Temp files", "what are temporary files?").Quick("Windows.old", "what is Windows.old?").Quick("Shader cache", "what is the shader cache?");
             d.Follow("What can I clean safely?", "Is it safe to delete temp files?");
             return;
@@ -282,7 +282,7 @@ public sealed class CleanerSkill : SkillBase
         // Paths are shown when the question asks for folders or locations. The dev-cache category
         // always shows them, because its exact paths are the answer users need.
         if (info.Paths.Length > 0 && (wantsPaths || info.Key == "apps.dev.caches"))
-            d.P("Folders it covers: " + string.Join(", ", info.Paths) + (info.AgeNote is { Length: > 0 } age ? " (" + age + ")" : "") + ".", 83, emphasis: wantsPaths);
+            d.P("Folders it covers: " + string.Join(", ", info.Paths) + (info.AgeNote is { Length: > 0 } age ? " (" + age + ")" : "") + ".", 83, mustKeep: wantsPaths);
         if (info.NeverTouches is { Length: > 0 } never) d.P("Not touched, ever: " + never + ".", 78);
         if (info.WhatHappens.Length > 0) d.P(info.WhatHappens, 55);
         if (live?.RequiresElevation == true && !req.IsElevated) d.P("Cleaning it needs administrator rights.", 50);
@@ -292,7 +292,7 @@ public sealed class CleanerSkill : SkillBase
             d.Action($"Clean {info.Name} ({Fmt.B(bytes)}, quarantined)", "cleaner.execute",
                      new { analysisId = f.Clean.AnalysisId, categories = results.Select(c => c.Id).ToArray(), quarantine = true, confirmHighRisk = info.Risk == "high" },
                      RiskTier.Safe,
-                     requiresElevation: live?.RequiresElevation == true && !req.IsElevated ? true : null);
+                     needsAdmin: live?.RequiresElevation == true && !req.IsElevated ? true : null);
         else if (f.Clean is null) d.Action("Analyze junk with the cleaner", "cleaner.analyze", new { }, RiskTier.Safe);
         // The link appears only when no action was added, so the answer always ends with something
         // the user can act on.
@@ -371,7 +371,7 @@ public sealed class CleanerSkill : SkillBase
             "**Safe**: browser and app caches, temp files, thumbnails, logs, crash reports, the Recycle Bin. Programs rebuild them.",
             "**Look first**: old installers, leftovers of uninstalled programs, shader caches (files games keep to start faster; games rebuild them), a previous Windows installation (you lose the option to roll back).",
             "**Never**: anything in Documents, Pictures, Desktop or Downloads, installed programs, or Windows' own folders."
-        }, maxText: 80, maxItems: 3);
+        }, maxChars: 80, maxItems: 3);
         d.P("Name the thing and I will give you a straight answer; everything the cleaner removes waits in the vault for 30 days anyway, so a wrong pick comes straight back.", 50);
         AddCleanActions(req, d, planFirst: true);
         d.Quick("Temp files", "is it safe to delete temp files?").Quick("Windows.old", "is it safe to delete Windows.old?").Quick("Browser cache", "is it safe to clear the browser cache?").Quick("Downloads", "can I delete everything in Downloads?");
@@ -509,7 +509,7 @@ public sealed class CleanerSkill : SkillBase
         if (f.Quarantine is { Count: > 0 } q) d.P($"The vault currently holds **{Fmt.Count(q.Count, "item")} ({Fmt.B(q.TotalBytes)})**; anything from that clean can be restored from there.", 55);
         // Undo is offered only for a reversible clean that has not already been reverted.
         if (lastUndo is { Reversible: true, Reverted: false })
-            d.Action("Undo: " + SafetySkill.UndoTitle(lastUndo), "safety.undo.apply", new { actionId = lastUndo.Id }, RiskTier.Low);
+            d.Action("Undo: " + SafetySkill.UndoTitle(lastUndo), "safety.undo.apply", new { id = lastUndo.Id }, RiskTier.Low);
         d.P(RouteLink("Open the vault", "vault") + " to see every item by name.", 30);
         d.Follow("Can I undo that?", "What is in the vault?", "What can I clean safely?");
     }
@@ -557,7 +557,7 @@ public sealed class CleanerSkill : SkillBase
                 d.Promote(d.Action($"Clean {info.Name.ToLowerInvariant()} ({Fmt.B(bytes)}, quarantined)", "cleaner.execute",
                     new { analysisId = f.Clean.AnalysisId, categories = results.Select(c => c.Id).ToArray(), quarantine = true, confirmHighRisk = info.Risk == "high" },
                     info.Risk is "safe" or "low" ? RiskTier.Safe : RiskTier.Low,
-                    requiresElevation: results.Any(c => c.RequiresElevation) && !req.IsElevated ? true : null));
+                    needsAdmin: results.Any(c => c.RequiresElevation) && !req.IsElevated ? true : null));
             }
             else
             {
@@ -583,7 +583,7 @@ public sealed class CleanerSkill : SkillBase
             d.P("It is quarantined, not deleted: 30 days to restore anything, and every run is in the audit log.", 50);
             SuggestedAction safeAct = d.Action("Clean " + Fmt.B(safeBytes) + " of safe junk now (quarantined)", "cleaner.execute",
                 new { analysisId = f.Clean.AnalysisId, categories = safeCats.Select(c => c.Id).ToArray(), quarantine = true, confirmHighRisk = false },
-                RiskTier.Safe, requiresElevation: safeCats.Any(c => c.RequiresElevation) && !req.IsElevated ? true : null);
+                RiskTier.Safe, needsAdmin: safeCats.Any(c => c.RequiresElevation) && !req.IsElevated ? true : null);
             d.Promote(safeAct);
             // Medium-risk bytes are mentioned but never added to safeAct's category list.
             var risky = RiskyJunk(f.Clean);

@@ -1,5 +1,3 @@
-using CydeLix.Core.Contracts;
-using CydeLix.Engines.Tuning.Skills;
 
 namespace CydeLix.Engines.Tuning.Copilot.Skills;
 

@@ -1,7 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
-using CydeLix.Core.Models;
-using CydeLix.Core.Services;
 using CydeLix.Engines.Tuning.Copilot.Knowledge;
 using CydeLix.Engines.Tuning.Copilot.Understanding;
 using CydeLix.Engines.Tuning.Gaming;
@@ -307,13 +305,13 @@ public sealed partial class GamingSkill : SkillBase
         if (keepsChat)
         {
             // Priority 92 with lead set puts this recommendation ahead of the cause lead.
-            d.P((asksPick ? "My pick: " : "") + "**Streaming**, since Discord has to stay open: it pauses cloud sync and updaters and switches to High performance, and Discord and OBS keep running. Competitive would pause Discord (paused, not closed) for a few frames more.", 92, lead: true);
+            d.P((asksPick ? "My pick: " : "") + "**Streaming**, since Discord has to stay open: it pauses cloud sync and updaters and switches to High performance, and Discord and OBS keep running. Competitive would pause Discord (paused, not closed) for a few frames more.", 92, mustKeep: true);
             d.Promote(d.Action("Start a Streaming boost (keeps Discord)", "gaming.boost", new { profile = "streaming" }, RiskTier.Low));
         }
         else
         {
             if (asksPick)
-                d.P("My pick: **Competitive**, the most aggressive profile; it pauses Discord too, so say so if you need voice chat and I will point you at Streaming instead.", 92, lead: true);
+                d.P("My pick: **Competitive**, the most aggressive profile; it pauses Discord too, so say so if you need voice chat and I will point you at Streaming instead.", 92, mustKeep: true);
             d.Action("Start a Competitive boost", "gaming.boost", new { profile = "competitive" }, RiskTier.Low);
             // When the user asked for a pick only Competitive is offered, so the answer stays a
             // single choice.
@@ -436,7 +434,7 @@ public sealed partial class GamingSkill : SkillBase
         }
         // A byte target from the previous turn takes precedence over the low-space note.
         if (amount && req.Context?.LastBytes is long gone && total > 0)
-            d.P($"Since you want {Fmt.B(gone)} back: clearing them gives **{Fmt.B(total)}** straight away; the cost is a slower first start of each game.", 88, lead: true);
+            d.P($"Since you want {Fmt.B(gone)} back: clearing them gives **{Fmt.B(total)}** straight away; the cost is a slower first start of each game.", 88, mustKeep: true);
         else if (low && total > 0 && !why)
             d.P($"With {drive!.Letter}: at {Fmt.B(drive.FreeBytes)} free, clearing them is a sensible trade: {Fmt.B(total)} back now, a slower first start per game later.", 80);
         // The when-to-clear list is suppressed for break questions, which get a direct yes

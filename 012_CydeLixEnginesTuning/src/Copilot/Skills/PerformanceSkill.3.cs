@@ -139,13 +139,13 @@ public sealed partial class PerformanceSkill : SkillBase
             if (membership && chartIndex >= 0)
             {
                 // Index is zero-based: index 0 says "at the top", index 2 says "in position 3".
-                d.P($"**It is on the list**, {(chartIndex == 0 ? "at the top" : $"in position {chartIndex + 1}")}: {shown} shows as one line with its {procs.Count} processes added together ({Fmt.B(mem)}), the way Task Manager's Apps group does; the row for a single tab would be far smaller.", 96, sources: true);
+                d.P($"**It is on the list**, {(chartIndex == 0 ? "at the top" : $"in position {chartIndex + 1}")}: {shown} shows as one line with its {procs.Count} processes added together ({Fmt.B(mem)}), the way Task Manager's Apps group does; the row for a single tab would be far smaller.", 96, mustKeep: true);
             }
             else if (membership && chart.Count > 0 && !tmClaim)
             {
                 // The "not on the list" explanation is skipped when the user also disputes a
                 // number. The memory-figure paragraph below covers that case instead.
-                d.P($"It was not in the top {chart.Count} because its total ({Fmt.B(mem)}) is below theirs; \"tell me more\" after a list shows the longer version.", 96, sources: true);
+                d.P($"It was not in the top {chart.Count} because its total ({Fmt.B(mem)}) is below theirs; \"tell me more\" after a list shows the longer version.", 96, mustKeep: true);
             }
 
             var summary = (entry?.What ?? (string.IsNullOrWhiteSpace(what) ? "" : what)).Trim();
@@ -308,7 +308,7 @@ public sealed partial class PerformanceSkill : SkillBase
             d.P(string.Join(" · ", explainParts) + ".", 85);
             if (tmClaim)
             {
-                d.P($"About the number: I show private memory, what {shown} holds for itself, which is the figure in Task Manager's Memory column (Processes tab). The Details tab's Working set and PowerShell's WS add shared pages and cached files on top, so they run higher for the same process; the private figure is what closing it would give back.", 92, sources: true);
+                d.P($"About the number: I show private memory, what {shown} holds for itself, which is the figure in Task Manager's Memory column (Processes tab). The Details tab's Working set and PowerShell's WS add shared pages and cached files on top, so they run higher for the same process; the private figure is what closing it would give back.", 92, mustKeep: true);
             }
             // These three branches cannot all fire together. A trusted app gets reassurance, an
             // untrusted one gets a scan suggestion, and a suspicion with no "unknown" wording gets
@@ -316,11 +316,11 @@ public sealed partial class PerformanceSkill : SkillBase
             if (unknown && cls && !suspicion)
             {
                 d.P(trusted ? $"It looks legitimate: {ask}, not malware.{(cat ? "" : " If nobody in your home uses it, uninstall it from Settings, Apps, Installed apps rather than ending it here.")}"
-                    : "I cannot vouch for it from here: no publisher and an unusual location. A Defender scan (Windows Security, Scan options) settles it.", 82, sources: true);
+                    : "I cannot vouch for it from here: no publisher and an unusual location. A Defender scan (Windows Security, Scan options) settles it.", 82, mustKeep: true);
             }
             else if (unknown && cls && suspicion && !trusted)
             {
-                d.P("I cannot vouch for it from here: no publisher and an unusual location. A Defender scan (Windows Security, Scan options) settles it.", 82, sources: true);
+                d.P("I cannot vouch for it from here: no publisher and an unusual location. A Defender scan (Windows Security, Scan options) settles it.", 82, mustKeep: true);
             }
             else if (suspicion && cls && trusted && !cat && !Regex.IsMatch(summary, @"\bnot (?:malware|a virus)\b", RegexOptions.IgnoreCase) && !unknown)
             {
@@ -352,7 +352,7 @@ public sealed partial class PerformanceSkill : SkillBase
                     var ek = ProcessKnowledge.Find(on);
                     return $"**{ExeName(pp[0].Name)}**: {(pp.Count > 1 ? $"{pp.Count} processes, " : "")}{Fmt.B(pp.Sum(p => p.MemoryBytes))} and {Fmt.Pct(pp.Sum(p => p.CpuPercent))} CPU" +
                            (ek?.What is { Length: > 0 } w ? "; " + Fmt.FirstClause(w, 160).TrimEnd('.') : "") + ".";
-                })), 84, sources: true);
+                })), 84, mustKeep: true);
             }
 
             // With no topic, the detail view falls back to a per-instance table of at most 5
@@ -370,7 +370,7 @@ public sealed partial class PerformanceSkill : SkillBase
                 d.Detail = true;
                 d.List(procs.Take(5).Select(p => $"pid {p.Pid} — {Fmt.Pct(p.CpuPercent)} CPU, {Fmt.B(p.MemoryBytes)} RAM, {Fmt.Rate(p.IoBytesPerSec)} disk" +
                                                  (p.StartedUtc is { } t ? $", started {Fmt.Ago(t, f.NowUtc)}" : "") +
-                                                 (p.Threads > 0 ? $", {p.Threads} threads" : "")), 60, priority: 1, heading: null, false);
+                                                 (p.Threads > 0 ? $", {p.Threads} threads" : "")), 60, minItems: 1, heading: null, false);
                 d.P(unsafePrimary
                     ? "That is everything I hold on it: what it is, what it costs right now and where it runs from. The Processes page shows its threads, handles and the services it hosts."
                     : "That is everything I hold on it: what it is, what it costs right now and where it runs from. The Processes page shows its threads, handles and start time live.", 50);
@@ -398,7 +398,7 @@ public sealed partial class PerformanceSkill : SkillBase
                         .OrderByDescending(g => g.Memory).Take(4).ToList();
                     if (others2.Count > 0)
                     {
-                        d.List(others2.Select(g => $"**{g.Name}**{(g.Count > 1 ? $" ({g.Count} processes)" : "")} — {Fmt.B(g.Memory)}{(IsEditor(g.Biggest) ? ", save your work first" : IsBrowser(g.Name) ? ", closes its tabs" : "")}"), 83, priority: 1,
+                        d.List(others2.Select(g => $"**{g.Name}**{(g.Count > 1 ? $" ({g.Count} processes)" : "")} — {Fmt.B(g.Memory)}{(IsEditor(g.Biggest) ? ", save your work first" : IsBrowser(g.Name) ? ", closes its tabs" : "")}"), 83, minItems: 1,
                                heading: "Also safe to close when you are not using them:", true);
                     }
                     d.P("Leave anything marked as a Windows component; ending those gains nothing and can log you out.", 40);

@@ -19,6 +19,8 @@ public sealed partial class PerformanceSkill : SkillBase
         // look calm" reply.
         var clear = new List<string>();                          // NOT the bottleneck
         var middling = new List<string>();                       // busy but not conclusive; mentioned on the no-cause path
+        // What was looked at and found not to be the bottleneck, said after a cause is named.
+        string RuledOutNote() => clear.Count == 0 ? "" : "Ruled out: " + string.Join(", ", clear) + ".";
 
         // ----- 1. live observations -------------------------------------------------------
         if (snap?.Cpu != null && snap.Cpu.TotalPercent > 80)
@@ -142,7 +144,7 @@ public sealed partial class PerformanceSkill : SkillBase
             // first".
             d.Lead($"**{char.ToUpperInvariant(first[0])}{first[1..]} first**, then {causes[1].star}: {firstLine}.",
                    $"Start with {first}: {firstLine}; {causes[1].star} comes second.");
-            d.List(causes.Skip(1).Select(c => c.line), 85, 1, after: "After that:");
+            d.List(causes.Skip(1).Select(c => c.line), 85, 1, heading: "After that:");
             var note = RuledOutNote();
             if (!string.IsNullOrEmpty(note)) d.P(note, 35);
         }
@@ -150,7 +152,7 @@ public sealed partial class PerformanceSkill : SkillBase
         {
             d.Lead($"{lead}" + Words(causes.Count) + $" likely {Fmt.Plural(causes.Count, "cause", "causes")}. First, {causes[0].line}.",
                    $"{lead}Something concrete stands out: {causes[0].line}; the rest is below.");
-            d.List(causes.Skip(1).Select(c => c.line), 85, 1, after: causes.Count == 2 ? "The other one:" : "The others, weaker:");
+            d.List(causes.Skip(1).Select(c => c.line), 85, 1, heading: causes.Count == 2 ? "The other one:" : "The others, weaker:");
             var note = RuledOutNote();
             if (!string.IsNullOrEmpty(note)) d.P(note, 35);
         }

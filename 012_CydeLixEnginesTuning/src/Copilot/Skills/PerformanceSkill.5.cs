@@ -1,7 +1,4 @@
 using System.Text.RegularExpressions;
-using CydeLix.Core.Hardware;
-using CydeLix.Core.Tuning.Contracts;
-using CydeLix.Core.Tuning.Monitor;
 
 namespace CydeLix.Engines.Tuning.Copilot.Skills;
 
@@ -83,7 +80,7 @@ public sealed partial class PerformanceSkill : SkillBase
                     bool alreadyAnswered = Math.Abs(owned - need) < ShaderOptionalBytes;
                     d.P(
                         $"This PC has **{Fmt.B(owned)}**{(alreadyAnswered ? "" : ", so " + Fmt.B(need) + " is not your question")}: right now {Fmt.Pct(pct)} is in use{(biggest.Count > 0 ? ", mostly because **" + biggest[0].Name + "** holds " + Fmt.B(biggest[0].MemoryBytes) : "")}.",
-                        support: 85);
+                        priority: 85);
                     // Above 90 % in use, the advice depends on whether the top consumer is a VM
                     // host, whose memory a RAM upgrade would not reclaim.
                     if (pct > 90)
@@ -91,12 +88,12 @@ public sealed partial class PerformanceSkill : SkillBase
                         d.P(biggest.Count > 0 && IsVmHost(biggest[0].Name)
                             ? "`wsl --shutdown` (or quitting Docker Desktop) releases what " + biggest[0].Name + " holds; that is the lever, not a RAM upgrade."
                             : "Closing the biggest consumers helps today; if it sits above 90 % every day, more RAM is the fix.",
-                            support: 65);
+                            priority: 65);
                     }
                 }
                 else
                 {
-                    d.P("This PC has **" + Fmt.B(owned) + "** installed.", support: 80);
+                    d.P("This PC has **" + Fmt.B(owned) + "** installed.", priority: 80);
                 }
             }
 
@@ -105,7 +102,7 @@ public sealed partial class PerformanceSkill : SkillBase
                 d.P("The board reports " + Fmt.Count(hwMem.Slots!.Value, "memory slot")
                     + (hwMem.SpeedMhz is double mhz ? $" at {mhz:0} MHz" : "")
                     + "; a matching second stick is the cheapest upgrade if you ever need one.",
-                    support: 40);
+                    priority: 40);
             }
 
             d.Source("Support guide: RAM upgrade advice");
@@ -122,7 +119,7 @@ public sealed partial class PerformanceSkill : SkillBase
                 "I could not read memory numbers just now, so here is the rule of thumb.",
                 "No live memory reading this time; the rule of thumb still applies.");
             d.P("16 GB covers everyday use and most games; 32 GB suits video editing, virtual machines and heavy multitasking; 8 GB is where Windows 11 struggles. Used memory above 90 % with a busy disk means the PC is short.",
-                support: 70);
+                priority: 70);
             d.Follow("What is eating my RAM?", "Is my PC healthy?");
             return;
         }
@@ -152,7 +149,7 @@ public sealed partial class PerformanceSkill : SkillBase
             d.P(paging || usedPct > 92
                 ? "The tell is a busy disk while memory sits above 90 %: apps stall for a second when you switch to them. Closing the biggest consumers helps now; more RAM is the fix if this is the normal state."
                 : "Paging becomes a problem only when the disk is busy while memory is above 90 %; a large reservation alone costs nothing.",
-                support: 65);
+                priority: 65);
         }
         else
         {
@@ -168,7 +165,7 @@ public sealed partial class PerformanceSkill : SkillBase
         if (biggest.Count > 0)
         {
             d.P("Biggest users: " + string.Join(", ", biggest.Select(p => "**" + p.Name + "** " + Fmt.B(p.MemoryBytes))) + ".",
-                support: 60);
+                priority: 60);
             // The names feed ListItems in the same order as shown, largest first.
             d.ListItems.AddRange(biggest.Select(p => p.Name));
         }
@@ -176,7 +173,7 @@ public sealed partial class PerformanceSkill : SkillBase
         if (biggest.Count > 0 && IsVmHost(biggest[0].Name))
         {
             d.P($"**{biggest[0].Name}** is the WSL 2 / Docker virtual machine; `wsl --shutdown` (or quitting Docker Desktop) gives that {Fmt.B(biggest[0].MemoryBytes)} back without touching anything else.",
-                support: 70);
+                priority: 70);
         }
 
         if (hwMem is { Slots: > 0 })
@@ -184,7 +181,7 @@ public sealed partial class PerformanceSkill : SkillBase
             d.P("The board reports " + Fmt.Count(hwMem.Slots!.Value, "memory slot")
                 + (hwMem.SpeedMhz is double mhz ? $" at {mhz:0} MHz" : "")
                 + "; a matching second stick is the cheapest upgrade when it is needed.",
-                support: 45);
+                priority: 45);
         }
 
         if (!asksPaging)
@@ -194,7 +191,7 @@ public sealed partial class PerformanceSkill : SkillBase
                 "short" => "Closing the biggest consumers helps today; if this is the normal state of the machine, more RAM is the upgrade that pays off, not more cleaning.",
                 "close to the limit" => "Keep an eye on it during your heaviest work; if it sits above 90 % with the disk busy, more RAM is the fix.",
                 _ => "No upgrade needed for now; if you plan video editing or virtual machines, 32 GB is the comfortable target.",
-            }, support: 65);
+            }, priority: 65);
         }
 
         // One-click assists: end the top consumer, pause background apps

@@ -79,7 +79,7 @@ public sealed partial class PerformanceSkill : SkillBase
                     d.P($"That is high: with only {Fmt.B(live.Memory.AvailableBytes)} to spare, Windows starts using the disk as spare memory and switching between apps gets sluggish. " +
                         (proc1 is null || Protected(proc1) ? "Closing the biggest consumer below helps straight away"
                                                             : $"Closing {proc1.Name}{(IsEditor(proc1) ? " (save your work first)" : "")} gives back {Fmt.B(top1!.Memory)}") +
-                        "; if it sits here every day, more RAM is the real fix.", 88, reassured: true);
+                        "; if it sits here every day, more RAM is the real fix.", 88, mustKeep: true);
                 }
                 else if (reassured)
                 {
@@ -88,7 +88,7 @@ public sealed partial class PerformanceSkill : SkillBase
                     d.P($"{(relaxedHow ? "Not bad, but on the high side" : "On the high side, though not starved")}: {Fmt.B(live.Memory.AvailableBytes)} to spare is enough for now, and Windows hands cached memory back on demand. " +
                         (proc1 is null || Protected(proc1) ? "Closing the biggest consumer below gives room back if you want it"
                                                             : $"Closing {proc1.Name}{(IsEditor(proc1) ? " (save your work first)" : "")} gives back {Fmt.B(top1!.Memory)} if you want more room") +
-                        "; trouble starts above 85 % with the disk busy.", 80, reassured: true);
+                        "; trouble starts above 85 % with the disk busy.", 80, mustKeep: true);
                 }
                 else
                 {
@@ -151,12 +151,12 @@ public sealed partial class PerformanceSkill : SkillBase
                         var gGame = procs.Where(p => (p.GpuPercent ?? 0) > 20).OrderByDescending(p => p.GpuPercent).FirstOrDefault();
                         var cpuNow = live.Cpu?.TotalPercent;
                         if (gGame is null || g.UsagePercent < 30)
-                            d.P($"**I can't tell while no game is running**: the GPU is only {(g.UsagePercent.HasValue ? Fmt.Pct(g.UsagePercent!.Value) : "lightly")} busy right now, so there is nothing to compare. Launch the game, then ask again and I will compare GPU load with CPU load: a GPU near 100 % with the CPU well below it means the GPU is the limit; the other way round means the CPU is.", 95, reassured: true);
+                            d.P($"**I can't tell while no game is running**: the GPU is only {(g.UsagePercent.HasValue ? Fmt.Pct(g.UsagePercent!.Value) : "lightly")} busy right now, so there is nothing to compare. Launch the game, then ask again and I will compare GPU load with CPU load: a GPU near 100 % with the CPU well below it means the GPU is the limit; the other way round means the CPU is.", 95, mustKeep: true);
                         else
                             d.P($"**With {gGame.Name} running: GPU {Fmt.Pct(g.UsagePercent ?? 0)}, CPU {(cpuNow is { } ncpu ? Fmt.Pct(ncpu) : "unknown")}.** " +
                                 ((g.UsagePercent ?? 0) >= 90 ? "The GPU is the limit; lower the resolution or the heaviest graphics settings."
                                  : cpuNow is { } c && c >= 85 ? "The CPU is the limit; a boost that pauses background apps and a frame cap help more than graphics settings."
-                                 : "Neither is pegged, so the limit is elsewhere: a frame cap, V-Sync, the power plan or the game's own engine."), 95, reassured: true);
+                                 : "Neither is pegged, so the limit is elsewhere: a frame cap, V-Sync, the power plan or the game's own engine."), 95, mustKeep: true);
                     }
                     // A null UsagePercent makes both comparisons false, so neither note is added.
                     if (g.UsagePercent > 30 && biggest.Count == 0)
@@ -200,7 +200,7 @@ public sealed partial class PerformanceSkill : SkillBase
                     var note = gap < 3
                         ? $"{(accounting ? "**They do add up here:** " : "")}the apps above account for almost all of the {Fmt.Pct(live.Cpu.TotalPercent)}; the remaining {Fmt.N(rest)} processes share the last few percent."
                         : $"{(accounting ? $"**Fair question: the list only shows the top {top.Count}.** " : "")}{(accounting ? "They" : "The apps above")} add up to about {Fmt.Pct(sum)}; the other {Fmt.Pct(gap)} is spread over the remaining {Fmt.N(rest)} processes and Windows itself (drivers, the kernel and interrupts), none of them big enough for a line of its own. The total is also averaged over every core, so a single busy program shows as a smaller number than its own window suggests.";
-                    d.P(note, accounting ? 96 : 70, reassured: accounting);
+                    d.P(note, accounting ? 96 : 70, mustKeep: accounting);
                 }
             }
             else if (metric == "memory" && live?.Memory is { TotalBytes: > 0 } mem)
@@ -214,7 +214,7 @@ public sealed partial class PerformanceSkill : SkillBase
                     var note = gap <= 256 * 1024 * 1024
                         ? $"{(accounting ? "**They do add up here:** " : "")}the apps above hold almost all of the {Fmt.B(mem.UsedBytes)} in use."
                         : $"{(accounting ? $"**Fair question: the list only shows the top {top.Count}.** " : "")}{(accounting ? "They" : "The apps above")} hold about {Fmt.B(sum)}; the other {Fmt.B(gap)} is spread across the remaining {Fmt.N(rest)} processes plus Windows itself, drivers, and the file cache Windows keeps in spare memory and hands back on demand.";
-                    d.P(note, accounting ? 96 : 70, reassured: accounting);
+                    d.P(note, accounting ? 96 : 70, mustKeep: accounting);
                 }
             }
 
@@ -259,7 +259,7 @@ public sealed partial class PerformanceSkill : SkillBase
         // the question.
         if (metric == "memory" && live?.Memory is { TotalBytes: > 0 } am && 100.0 * am.UsedBytes / am.TotalBytes > 85 &&
             (req.E.Game is not null || Regex.IsMatch(q, @"\b(?:game|games|gaming|play|playing|fps)\b")))
-            d.Action("Pause background apps to free memory (gaming boost, reversible)", "gaming.boost", ["competitive"]);
+            d.Action("Pause background apps to free memory (gaming boost, reversible)", "gaming.boost", new { profileId = "competitive" });
         // At most one resource aside, for the first recognised resource the user mentioned.
         foreach (var res in req.E.Resources.Where(r => r is "cpu" or "memory" or "disk" or "gpu").Take(1)) AddResourceAside(req, d, res);
         d.Follow("Is my PC healthy?", metric == "cpu" ? "What is eating my RAM?" : "What is using my CPU?");

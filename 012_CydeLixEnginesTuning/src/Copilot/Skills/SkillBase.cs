@@ -17,9 +17,9 @@ public abstract class SkillBase
     // ---- shared helpers ------------------------------------------------
 
     /// <summary>Which drive an ask refers to: named letter > role > "this/that one" (last discussed) >
-    /// system. When <paramref name="fallbackToSystem"/> is false and nothing was named or remembered,
+    /// system. When <paramref name="system"/> is false and nothing was named or remembered,
     /// returns null so the caller says "which one?" instead of silently choosing C:.</summary>
-    protected static FactDrive? PickDrive(SkillRequest req, bool fallbackToSystem = true)
+    protected static FactDrive? PickDrive(SkillRequest req, bool system = true)
     {
         var f = req.Facts;
         if (f.Drives is null || f.Drives.Length == 0) return null;
@@ -36,7 +36,7 @@ public abstract class SkillBase
                 // Only when every drive mention came from context does an unmatched letter end the
                 // search; otherwise a later explicit mention still gets its turn.
                 if (!req.E.Drives.All(x => x.Raw == "context")) continue;
-                return fallbackToSystem ? f.SystemDrive : null;
+                return system ? f.SystemDrive : null;
             }
             if (d.Role is not null)
             {
@@ -60,7 +60,7 @@ public abstract class SkillBase
             var byLast = f.DriveByLetter(last);
             if (byLast is not null) return byLast;
         }
-        return fallbackToSystem ? f.SystemDrive : null;
+        return system ? f.SystemDrive : null;
     }
 
     /// <summary>
@@ -142,7 +142,7 @@ public abstract class SkillBase
 
     /// <summary>Adds a "clean safe junk" action from the last drive scan if it found anything,
     /// a separate action for big shader caches, and an analyze hand-off when there is no recent scan.</summary>
-    protected static void AddCleanActions(SkillRequest req, Draft d, bool includeAnalyze = true,
+    protected static void AddCleanActions(SkillRequest req, Draft d, bool planFirst = true,
         IReadOnlyList<string>? excluded = null)
     {
         var f = req.Facts;
@@ -157,7 +157,7 @@ public abstract class SkillBase
                 : $"Clean {Fmt.B(junk)} of safe junk (kept in the vault, reversible)";
             d.Action(label, "cleaner.execute",
                 new { scanId = f.Clean.AnalysisId, categoryIds = safe.Select(c => c.Id).ToArray(), createRestorePoint = true, fixHibernationPatch = false },
-                elevation: safe.Any(c => c.RequiresElevation) && !req.IsElevated ? true : null);
+                needsAdmin: safe.Any(c => c.RequiresElevation) && !req.IsElevated ? true : null);
         }
         var shaders = ShaderJunk(f.Clean, excluded);
         if (f.Clean is not null && shaders.Count > 0)
@@ -165,19 +165,23 @@ public abstract class SkillBase
             d.Action($"Also clear {Fmt.B(shaders.Sum(c => c.Bytes))} of shader caches (games rebuild them; first launch is slower)",
                 "cleaner.execute",
                 new { scanId = f.Clean.AnalysisId, categoryIds = shaders.Select(c => c.Id).ToArray(), createRestorePoint = true, fixHibernationPatch = false },
-                elevation: shaders.Any(c => c.RequiresElevation) && !req.IsElevated ? true : null);
+                needsAdmin: shaders.Any(c => c.RequiresElevation) && !req.IsElevated ? true : null);
         }
         // An analyze action is offered when there is no scan or the last one finished more than 12
         // hours before the facts' time.
-        if (includeAnalyze && (f.Clean is null || f.NowUtc - f.Clean.CompletedUtc > TimeSpan.FromHours(12)))
+        if (planFirst && (f.Clean is null || f.NowUtc - f.Clean.CompletedUtc > TimeSpan.FromHours(12)))
             d.Action("Analyze junk with the cleaner", "cleaner.analyze", new { }, RiskTier.Safe);
     }
 
     /// <summary>Adds a duplicate-scan hand-off over the user's real folders - the honest
     /// "the duplicates are in your user folders" answer.</summary>
-    protected static void AddDuplicateScan(Draft d, bool nearImages = false) =>
-        d.Action("Scan your user folders for duplicates", "duplicates.scan",
-            new { folders = UserFolders(), minBytes = 1048576, nearImages });
+    /// <param name="scanFirst">The scan becomes the answer's primary action.</param>
+    protected static void AddDuplicateScan(Draft d, bool nearImages = false, bool scanFirst = false)
+    {
+        var scan = d.Action("Scan your user folders for duplicates", "duplicates.scan",
+            new { roots = UserFolders(), options = new { minBytes = 1048576, includeNearImages = nearImages } });
+        if (scanFirst) d.Promote(scan);
+    }
 
     /// <summary>The user's biggest disk consumers - where "selected" almost always lives.</summary>
     public static string[] UserFolders()
@@ -251,7 +255,7 @@ public abstract class SkillBase
     }
 
     internal static object ProcessActionParams(FactProcess p, string action) =>
-        new { pid = p.Pid, action, name = string.IsNullOrEmpty(p.Name) ? null : p.Name, startedUtc = p.StartedUtc };
+        new { pid = p.Pid, action, expectedName = string.IsNullOrEmpty(p.Name) ? null : p.Name, expectedStartedUtc = p.StartedUtc };
 
     protected static string ExeName(string name) =>
         (name is "System" or "Registry" or "Idle" or "Secure System" or "Memory Compression" || name is "System Idle Process")

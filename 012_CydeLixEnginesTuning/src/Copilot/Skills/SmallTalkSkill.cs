@@ -60,19 +60,19 @@ public sealed class SmallTalkSkill : SkillBase
                 // Exactly one of the three closing paragraphs is added per turn.
                 if (declining)
                 {
-                    d.P("Nothing on your PC has changed, and I will be here whenever you want to pick it up.", prio: 45);
+                    d.P("Nothing on your PC has changed, and I will be here whenever you want to pick it up.", priority: 45);
                 }
                 else if (deferring && pending != null)
                 {
                     // The reminder needs a pending primary action. Deferring without one falls
                     // through to the generic closing paragraph.
-                    d.P($"**{pending.Label}** will be here when you come back; nothing runs until you tap it.", prio: 45);
+                    d.P($"**{pending.Label}** will be here when you come back; nothing runs until you tap it.", priority: 45);
                 }
                 else
                 {
                     d.P(alreadyChecked
                         ? "If anything else comes up, I am here."
-                        : "If anything else comes up, I am here; the checkup is a good next step if you have not run one today.", prio: 40);
+                        : "If anything else comes up, I am here; the checkup is a good next step if you have not run one today.", priority: 40);
                 }
                 // Reads examples[0] through [2], so AppHelpSkill.Examples must return at least
                 // three entries for any page name. The same holds for the ack and default cases.
@@ -85,7 +85,7 @@ public sealed class SmallTalkSkill : SkillBase
             {
                 var lead = new[] { "Got it.", "Noted.", "Right.", "Understood." };
                 d.Lead(new[] { lead[variant % lead.Length], lead[(variant + 1) % lead.Length], lead[(variant + 2) % lead.Length] });
-                d.P("Ask whenever you are ready for the next thing.", prio: 30);
+                d.P("Ask whenever you are ready for the next thing.", priority: 30);
                 // The checkup suggestion is replaced by a third example once a checkup has already
                 // run in this context.
                 d.Follow(new[] { examples[0], examples[1], alreadyChecked ? examples[2] : "Run a checkup" });
@@ -102,7 +102,7 @@ public sealed class SmallTalkSkill : SkillBase
                     // This is the only paragraph here marked as a public source, at priority 90 so
                     // it outranks the lead's follow-up detail. The areYouAi case repeats it word
                     // for word, so the two copies must be kept in step.
-                    d.P("CydeLix makes one kind of network request: an update check against the CydeLix website (a small signed version file, no identifiers, no telemetry), and it downloads an update only when one exists. You can turn it off in Settings → Updates. Nothing about your PC is ever sent.", prio: 90, publicSource: true);
+                    d.P("CydeLix makes one kind of network request: an update check against the CydeLix website (a small signed version file, no identifiers, no telemetry), and it downloads an update only when one exists. You can turn it off in Settings → Updates. Nothing about your PC is ever sent.", priority: 90, mustKeep: true);
                     d.Follow(new[] { "Are you sending my data anywhere?", "What can you do?", "Run a checkup" });
                     break;
                 }
@@ -118,7 +118,7 @@ public sealed class SmallTalkSkill : SkillBase
                         $"I am the copilot built into CydeLix{(v is null ? "" : $" (engine {v.Major}.{v.Minor}.{v.Build})")}; the app's own version is on the {RouteLink("Settings page", "settings")} under About.",
                         $"Jalvarex, the assistant inside CydeLix{(v is null ? "" : $", engine {v.Major}.{v.Minor}.{v.Build}")}. The app version and update channel live in Settings, About.",
                     });
-                    d.P("I run locally: a rule engine plus a built-in support guide, and optionally a local model you point me at.", prio: 60);
+                    d.P("I run locally: a rule engine plus a built-in support guide, and optionally a local model you point me at.", priority: 60);
                     d.Follow(new[] { "What can you do?", "Are you sending my data anywhere?", "Run a checkup" });
                     break;
                 }
@@ -128,7 +128,7 @@ public sealed class SmallTalkSkill : SkillBase
                 {
                     d.Lead(new[] { "**No, I am not ChatGPT** or any other cloud model: I am Jalvarex, the assistant built into CydeLix, and I run entirely on this PC.",
                                    "Not ChatGPT: I am Jalvarex, software inside CydeLix, with no cloud behind me." });
-                    d.P("Out of the box I am a rule engine over the app's own scans and live monitor plus a built-in support guide; a local model (Ollama or LM Studio) can write the words if you connect one. Either way the answer is made on this PC.", prio: 60);
+                    d.P("Out of the box I am a rule engine over the app's own scans and live monitor plus a built-in support guide; a local model (Ollama or LM Studio) can write the words if you connect one. Either way the answer is made on this PC.", priority: 60);
                     d.Follow(new[] { "What can you do?", "Are you sending my data anywhere?", "Run a checkup" });
                     break;
                 }
@@ -140,7 +140,7 @@ public sealed class SmallTalkSkill : SkillBase
                     d.Lead(new[] { botQuestion ? "**Yes, in the sense that I am software**: I am Jalvarex, the assistant built into CydeLix, not a person and not a cloud service."
                                                : "**No, I am not a person.** I am Jalvarex, software built into CydeLix; there is no one typing on the other end.",
                                    "I am software, not a person: Jalvarex, the assistant inside CydeLix." });
-                    d.P("I read this PC's live monitor, scans and history, explain what I see in plain words, and offer actions you confirm.", prio: 60);
+                    d.P("I read this PC's live monitor, scans and history, explain what I see in plain words, and offer actions you confirm.", priority: 60);
                     d.Follow(new[] { "What can you do?", "Are you sending my data anywhere?", "Run a checkup" });
                     break;
                 }
@@ -149,7 +149,7 @@ public sealed class SmallTalkSkill : SkillBase
                     "I am Jalvarex, the assistant built into CydeLix.",
                     "Jalvarex here, the copilot inside CydeLix.",
                 });
-                d.P("I read this PC's live monitor, scans and history, explain what I see in plain words, and offer actions you confirm. I run locally: a rule engine plus a built-in support guide, and optionally a local model you point me at.", prio: 70);
+                d.P("I read this PC's live monitor, scans and history, explain what I see in plain words, and offer actions you confirm. I run locally: a rule engine plus a built-in support guide, and optionally a local model you point me at.", priority: 70);
                 d.Follow(new[] { "What can you do?", "Are you sending my data anywhere?", "Run a checkup" });
                 break;
             }
@@ -159,7 +159,7 @@ public sealed class SmallTalkSkill : SkillBase
                 {
                     d.Lead(new[] { "**I do not need the internet to answer you.** I am software built into CydeLix, running on this PC.",
                                    "No internet needed on my side: I answer from CydeLix's own data on this PC." });
-                    d.P("CydeLix makes one kind of network request: an update check against the CydeLix website (a small signed version file, no identifiers, no telemetry), and it downloads an update only when one exists. You can turn it off in Settings → Updates. Nothing about your PC is ever sent.", prio: 90, publicSource: true);
+                    d.P("CydeLix makes one kind of network request: an update check against the CydeLix website (a small signed version file, no identifiers, no telemetry), and it downloads an update only when one exists. You can turn it off in Settings → Updates. Nothing about your PC is ever sent.", priority: 90, mustKeep: true);
                     d.Follow(new[] { "Are you sending my data anywhere?", "What can you do?", "Run a checkup" });
                     break;
                 }
@@ -170,7 +170,7 @@ public sealed class SmallTalkSkill : SkillBase
                 {
                     d.Lead(new[] { "**No, I am not a person.** I am Jalvarex, a helper built into CydeLix: I read this PC's own numbers and explain them in plain words.",
                                    "I am software, not a person: Jalvarex, the helper inside CydeLix." });
-                    d.P("I never guess numbers; everything I say comes from this PC's scans and live monitor.", prio: 60);
+                    d.P("I never guess numbers; everything I say comes from this PC's scans and live monitor.", priority: 60);
                     d.Follow(new[] { "What can you do?", "Are you sending my data anywhere?", "Run a checkup" });
                     break;
                 }
@@ -179,7 +179,7 @@ public sealed class SmallTalkSkill : SkillBase
                 {
                     d.Lead(new[] { "**No, I am not ChatGPT** or any cloud model: I am Jalvarex, a rule engine inside CydeLix, running entirely on this PC.",
                                    "Not ChatGPT: everything I say comes from this PC's own data." });
-                    d.P("If you connect a local model (Ollama or LM Studio), it writes the words while the facts and actions still come from the app.", prio: 60);
+                    d.P("If you connect a local model (Ollama or LM Studio), it writes the words while the facts and actions still come from the app.", priority: 60);
                     d.Follow(new[] { "What can you do?", "How do I use a local model?", "Run a checkup" });
                     break;
                 }
@@ -194,7 +194,7 @@ public sealed class SmallTalkSkill : SkillBase
                 }
                 d.Lead(new[] { "**Yes, in the sense that I am software**: a local assistant built into CydeLix, not a person and not a cloud service.",
                                "I am software running on this PC, not a person and not a cloud service." });
-                d.P("Out of the box I use a rule engine over CydeLix's own data and a built-in support guide, so I never guess numbers. If you connect a local model (Ollama or LM Studio), it writes the words while the facts and actions still come from the app.", prio: 70);
+                d.P("Out of the box I use a rule engine over CydeLix's own data and a built-in support guide, so I never guess numbers. If you connect a local model (Ollama or LM Studio), it writes the words while the facts and actions still come from the app.", priority: 70);
                 d.Follow(new[] { "What can you do?", "Are you sending my data anywhere?", "How do I use a local model?" });
                 break;
             }
@@ -204,7 +204,7 @@ public sealed class SmallTalkSkill : SkillBase
                 // always different jokes while the list holds more than one.
                 int i = variant % Jokes.Length;
                 d.Lead(new[] { Jokes[i], Jokes[(i + 1) % Jokes.Length] });
-                d.P("Back to business whenever you like.", prio: 30);
+                d.P("Back to business whenever you like.", priority: 30);
                 d.Follow(new[] { "Tell me another one", "Run a checkup", examples[0] });
                 break;
             }
@@ -256,9 +256,9 @@ public sealed class SmallTalkSkill : SkillBase
                         "I remember the thread of this conversation, not you as a person: the last drive, process and topic, so follow-up questions work.",
                     });
                 }
-                d.P("Chats are saved on this PC only (Settings, Remember chats, on by default) and can be deleted one by one or all at once; nothing is learned about you and nothing is shared between PCs or sent anywhere.", prio: 60);
+                d.P("Chats are saved on this PC only (Settings, Remember chats, on by default) and can be deleted one by one or all at once; nothing is learned about you and nothing is shared between PCs or sent anywhere.", priority: 60);
                 // Priority 65 places the forget hint just above the storage paragraph at 60.
-                if (isForget) d.P($"To forget this conversation, delete it from the sessions list on the {RouteLink("Copilot page", "copilot")}, or use Clear all chats in the copilot settings drawer.", prio: 65);
+                if (isForget) d.P($"To forget this conversation, delete it from the sessions list on the {RouteLink("Copilot page", "copilot")}, or use Clear all chats in the copilot settings drawer.", priority: 65);
                 d.Follow(new[] { "Are you sending my data anywhere?", "What can you do?", "Run a checkup" });
                 break;
             }

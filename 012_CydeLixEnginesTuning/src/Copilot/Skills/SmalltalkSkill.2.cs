@@ -61,8 +61,8 @@ public sealed class MetaSkill : SkillBase
                 d.Lead(nuke ? "On it: **" + last.Label + "** is the button below; confirm it and it runs."
                             : "Confirm **" + last.Label + "** below and it starts.",
                        "Ready: confirm the button below to go ahead with **" + last.Label + "**.");
-                if (framed && ro) d.P("And nothing is removed: it only reads and counts, so your files stay exactly where they are.", 90, important: true);
-                else if (framed) d.P("Nothing is removed until you confirm that step separately; this one is the only thing that runs.", 90, important: true);
+                if (framed && ro) d.P("And nothing is removed: it only reads and counts, so your files stay exactly where they are.", 90, mustKeep: true);
+                else if (framed) d.P("Nothing is removed until you confirm that step separately; this one is the only thing that runs.", 90, mustKeep: true);
                 d.P(TierNote(last, req.IsElevated), 50);
                 d.Add(last);
                 d.Promote(last);

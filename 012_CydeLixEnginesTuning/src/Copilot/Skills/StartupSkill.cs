@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using CydeLix.Engines.Tuning.Copilot.Permissions;
 using CydeLix.Engines.Tuning.Copilot.Understanding;
 
 namespace CydeLix.Engines.Tuning.Copilot.Skills;
@@ -67,7 +66,7 @@ public sealed class StartupSkill : SkillBase
         return Task.FromResult(d);
     }
 
-    private static bool IsUpdater(string name) => Knowledge.IsUpdater(name);
+    private static bool IsUpdater(string name) => UpdaterNames.IsUpdater(name);
 
     private static void NoStartup(Draft d)
     {
@@ -396,7 +395,7 @@ public sealed class StartupSkill : SkillBase
             d.P("A sign-in to a usable desktop should take under a minute on an SSD; give it three minutes before judging, because indexing and updates settle after that.", 45);
         if (req.Ask.Mode == AskMode.Why)
         {
-            d.P("Why it matters: at sign-in every autostart program loads at the same moment, so they queue for the disk and the CPU; a high-impact one reads hundreds of MB and keeps a background process afterwards. High impact is measured from its disk and CPU cost at that moment, not from how useful the program is.", 88, honest: true);
+            d.P("Why it matters: at sign-in every autostart program loads at the same moment, so they queue for the disk and the CPU; a high-impact one reads hundreds of MB and keeps a background process afterwards. High impact is measured from its disk and CPU cost at that moment, not from how useful the program is.", 88, mustKeep: true);
             d.Detail = true;
         }
         else if (req.Ask.Mode == AskMode.More || req.Ask.WantsDetail)
@@ -406,7 +405,7 @@ public sealed class StartupSkill : SkillBase
             {
                 d.List(names.Select(i => $"**{i.Name}**" + (string.IsNullOrEmpty(i.Publisher) ? "" : " (" + i.Publisher + ")")
                                              + $" — {i.Impact} impact" + (i.Suggestion is null || i.Suggestion.Action == "keep" ? "" : ", suggestion: " + i.Suggestion.Action)), maxChars: 88, maxItems: Math.Min(names.Count, 6),
-                       lead: $"Everything that starts with Windows ({names.Count} {Fmt.Plural(names.Count, "item", "items")}, {all.Length - enabled.Count} already disabled):", true);
+                       heading: $"Everything that starts with Windows ({names.Count} {Fmt.Plural(names.Count, "item", "items")}, {all.Length - enabled.Count} already disabled):", mustKeep: true);
                 // The full list replaces anything added earlier, so the on-screen names match this
                 // ordering for follow-ups that refer to them.
                 d.ListItems.Clear();

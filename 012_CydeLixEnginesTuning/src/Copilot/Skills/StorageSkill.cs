@@ -102,7 +102,7 @@ public sealed class StorageSkill : SkillBase
                 $"This PC has no {SafetySkill.JoinAnd(missing.Select(m => m + ":"))} drive; {(only is not null ? $"{DriveLabel(only)} is the only one, with {Fmt.B(only.FreeBytes)} free of {Fmt.B(only.TotalBytes)}" : "the drives here are " + names)}.");
             // With several drives each one is listed. With exactly one, the headroom note for that
             // drive is shown instead.
-            if (drives.Count > 1) d.List(drives.Select(x => $"**{DriveLabel(x)}** — {Fmt.B(x.FreeBytes)} free of {Fmt.B(x.TotalBytes)} ({Fmt.Pct(x.TotalBytes > 0 ? 100.0 * x.UsedBytes / x.TotalBytes : 0)} used, {x.Kind.ToUpperInvariant()}{(x.IsSystem ? ", system" : "")})"), priority: 80, max: 2);
+            if (drives.Count > 1) d.List(drives.Select(x => $"**{DriveLabel(x)}** — {Fmt.B(x.FreeBytes)} free of {Fmt.B(x.TotalBytes)} ({Fmt.Pct(x.TotalBytes > 0 ? 100.0 * x.UsedBytes / x.TotalBytes : 0)} used, {x.Kind.ToUpperInvariant()}{(x.IsSystem ? ", system" : "")})"), priority: 80, maxItems: 2);
             else if (only is not null) Headroom(only, d);
             d.P($"If {missing[0]}: is an external or network drive, plug it in or map it and ask again; the Drives page lists whatever Windows can see.", priority: 40);
             // The drive letters go into ListItems so that a follow-up such as "the second one" can
@@ -126,7 +126,7 @@ public sealed class StorageSkill : SkillBase
             string beside = drives.Count == 1 ? " It is the only drive on this PC." : "";
             // Judgement or figure asks ("is 233 GB bad?", "how much space do I have?", "is that ok?"): answer with the
             // figure the question names, in plain words, not the system-drive health line.
-            if ((req.Ask.Mode == AskMode.Judgement || Regex.IsMatch(req.Normalized, @"\b(?:is that bad|is that a lot|is that ok|is that okay|is it bad|bad|altogether|in total|total|how much space do i have|what does .* mean)\b")) && drive.TotalBytes > 0)
+            if ((req.Ask.Mode == AskMode.Judgement || Regex.IsMatch(req.Normalized(), @"\b(?:is that bad|is that a lot|is that ok|is that okay|is it bad|bad|altogether|in total|total|how much space do i have|what does .* mean)\b")) && drive.TotalBytes > 0)
             {
                 double freePct = 100.0 * drive.FreeBytes / drive.TotalBytes;
                 // Turns a low free share into "1 in N". For example 8 % free gives 100/8 = 12.5,
@@ -171,7 +171,7 @@ public sealed class StorageSkill : SkillBase
                 // phrasing.
                 d.Lead($"You have **{drives.Count} drives**; {(f.SystemDrive is { } sys ? $"the system drive {DriveLabel(sys)} has **{Fmt.B(sys.FreeBytes)} free**" : "here is the free space on each")}.",
                        $"Free space across your {drives.Count} {Fmt.Plural(drives.Count, "drive", "drives")}:");
-                d.List(drives.Select(x => $"**{DriveLabel(x)}** — {Fmt.B(x.FreeBytes)} free of {Fmt.B(x.TotalBytes)} ({Fmt.Pct(x.TotalBytes > 0 ? 100.0 * x.UsedBytes / x.TotalBytes : 0)} used, {x.Kind.ToUpperInvariant()}{(x.IsSystem ? ", system" : "")})"), priority: 80, max: 2);
+                d.List(drives.Select(x => $"**{DriveLabel(x)}** — {Fmt.B(x.FreeBytes)} free of {Fmt.B(x.TotalBytes)} ({Fmt.Pct(x.TotalBytes > 0 ? 100.0 * x.UsedBytes / x.TotalBytes : 0)} used, {x.Kind.ToUpperInvariant()}{(x.IsSystem ? ", system" : "")})"), priority: 80, maxItems: 2);
                 List<FactDrive> low = drives.Where(Fmt.IsLowOnSpace).ToList();
                 // Fmt.IsLowOnSpace decides who is "low". The wording assumes its line is 10 %, the
                 // same as Headroom.
@@ -286,7 +286,7 @@ public sealed class StorageSkill : SkillBase
                $"Free space on **{DriveLabel(drive)}** is down to **{Fmt.B(drive.FreeBytes)}** of {Fmt.B(drive.TotalBytes)}.");
         // A slowness ask adds a second cause near the end (memory or a full drive), because space
         // alone may not explain slowness.
-        bool slowAsk = Regex.IsMatch(req.Normalized, @"\b(?:slow|slowly|sluggish|laggy|lagging|freezing|takes forever|very slow|so slow)\b");
+        bool slowAsk = Regex.IsMatch(req.Normalized(), @"\b(?:slow|slowly|sluggish|laggy|lagging|freezing|takes forever|very slow|so slow)\b");
         var trends = f.Trends?.Points;
         if (trends is { Length: >= 2 })
         {
@@ -326,7 +326,7 @@ public sealed class StorageSkill : SkillBase
             // ranking.
             var catList = byCat.Where(c => c.Bytes > 0).OrderByDescending(c => c.Bytes).Take(detail ? 8 : 4).ToList();
             if (catList.Count > 0)
-                d.List(catList.Select(c => $"**{Cat(c.Category)}** — {Fmt.B(c.Bytes)} ({Fmt.Pct(100.0 * c.Bytes / Math.Max(1, s.TotalBytes))}, {Fmt.Count(c.Count, "file")})"), priority: 80, header: $"Where it went, from the scan ({Fmt.Ago(s.StartedUtc, f.NowUtc)}, {Fmt.N(s.FileCount)} files):");
+                d.List(catList.Select(c => $"**{Cat(c.Category)}** — {Fmt.B(c.Bytes)} ({Fmt.Pct(100.0 * c.Bytes / Math.Max(1, s.TotalBytes))}, {Fmt.Count(c.Count, "file")})"), priority: 80, heading: $"Where it went, from the scan ({Fmt.Ago(s.StartedUtc, f.NowUtc)}, {Fmt.N(s.FileCount)} files):");
             var age = s.ByAge ?? Array.Empty<FactAge>();
             // "Two years" means the sum of the "twoYears" and "older" buckets. The other skills in
             // this class use the same definition.
@@ -337,7 +337,7 @@ public sealed class StorageSkill : SkillBase
             if (largest.Count > 0)
             {
                 if (detail)
-                    d.List(largest.Select(x => $"**{x.Name}** — {Fmt.B(x.SizeBytes)}, {Cat(x.Category).ToLowerInvariant()}, modified {Fmt.Ago(x.ModifiedUtc, f.NowUtc)} — {Fmt.Shorten(x.Path, 60)}"), priority: 70, max: 3);
+                    d.List(largest.Select(x => $"**{x.Name}** — {Fmt.B(x.SizeBytes)}, {Cat(x.Category).ToLowerInvariant()}, modified {Fmt.Ago(x.ModifiedUtc, f.NowUtc)} — {Fmt.Shorten(x.Path, 60)}"), priority: 70, maxItems: 3);
                 else d.P($"Largest single files: {string.Join("; ", largest.Select(x => $"**{x.Name}** {Fmt.B(x.SizeBytes)}"))}.", priority: 50);
                 // The listed paths go into ListItems so that follow-ups can refer to them. In the
                 // short form the paths are added too, even though only names are shown.
@@ -345,7 +345,7 @@ public sealed class StorageSkill : SkillBase
             }
             FactCategoryBytes? top = catList.FirstOrDefault();
             // A removal or update ask: name the dominant category as a concrete thing to remove.
-            if (top is not null && RemoveOrUpdate.IsMatch(req.Normalized) && top.Category is "game" or "video" or "app")
+            if (top is not null && RemoveOrUpdate.IsMatch(req.Normalized()) && top.Category is "game" or "video" or "app")
             {
                 // The suggested target for moving is the non-system drive with the most free
                 // space. It must have more free space than a quarter of the top category; for
@@ -358,7 +358,7 @@ public sealed class StorageSkill : SkillBase
                     _ => $"**Apps are the big one ({Fmt.B(top.Bytes)}).** Uninstall what is no longer used from Settings, Apps, Installed apps; sort by size to see the heavy ones first.",
                 }, priority: 90, mustKeep: true);
                 // The feature-update figure is added only when the question mentions updating.
-                if (Regex.IsMatch(req.Normalized, @"\bupdate", RegexOptions.IgnoreCase))
+                if (Regex.IsMatch(req.Normalized(), @"\bupdate", RegexOptions.IgnoreCase))
                     d.P("Windows Update needs about **20 GB free** to install a feature update (a few GB for monthly ones); once the drive has that, retry from Settings, Windows Update.", priority: 85);
                 d.P($"{RouteLink("Open the space analyzer", "analyzer")} to see the {Cat(top.Category).ToLowerInvariant()} folder by folder.", priority: 35);
             }
@@ -380,7 +380,7 @@ public sealed class StorageSkill : SkillBase
                 wins.Add($"**{Fmt.B(f.Clean.TotalBytes)} of junk** from the last analysis ({Fmt.Ago(f.Clean.CompletedUtc, f.NowUtc)}), {Fmt.B(junk)} of it safe to remove");
             if (f.Duplicates is { WastedBytes: > 0 })
                 wins.Add($"**{Fmt.B(f.Duplicates.WastedBytes)} in duplicates** ({Fmt.Count(f.Duplicates.TotalGroups, "group")})");
-            if (wins.Count > 0) d.List(wins, priority: 75, max: 1, header: "Quick wins already measured:");
+            if (wins.Count > 0) d.List(wins, priority: 75, maxItems: 1, heading: "Quick wins already measured:");
             // At most one space recommendation is shown, and dismissed ones are never repeated.
             foreach (var rec in (f.Recommendations ?? Array.Empty<FactRecommendation>()).Where(r => r.Category == "space" && r.Dismissed != true).Take(1))
                 d.Add(rec.Action);
@@ -412,7 +412,7 @@ public sealed class StorageSkill : SkillBase
             DiagnosticStatus ms = mem is not null ? CheckupSkill.MemoryStatus(mem) : DiagnosticStatus.Info;
             // With memory missing or healthy, the drive is named as the slowness cause only below
             // 10 % free.
-            string slowNote = mem is null || ms == DiagnosticStatus.Ok
+            string slowNote = mem is null || ms == DiagnosticStatus.Good
                 ? (freePct < 10 ? "On the slowness: a drive this full slows Windows itself, so freeing space is the first fix; the checkup below looks at memory, startup and temperatures too." : "On the slowness: the drive is not the cause at this level; the checkup below looks at memory, startup programs and temperatures.")
                 : $"On the slowness: memory is the likelier cause than the drive right now, {Fmt.B(mem.UsedBytes)} of {Fmt.B(mem.TotalBytes)} in use with only {Fmt.B(mem.AvailableBytes)} to spare; the checkup below ranks every cause.";
             d.P(slowNote, priority: 88, mustKeep: true);
@@ -453,7 +453,7 @@ public sealed class StorageSkill : SkillBase
         int max = req.E.Count ?? 10;
 
         // Asks about moving files to a USB stick or an external drive: say that works before the list.
-        if (Regex.IsMatch(req.Normalized, @"\b(?:memory stick|usb stick|usb drive|flash drive|thumb drive|pen drive|memory card|sd card|external drive|external)\b", RegexOptions.IgnoreCase))
+        if (Regex.IsMatch(req.Normalized(), @"\b(?:memory stick|usb stick|usb drive|flash drive|thumb drive|pen drive|memory card|sd card|external drive|external)\b", RegexOptions.IgnoreCase))
             d.P("Moving files to a USB stick or an external drive is a fine way to make room; once the biggest files are listed you can pick the ones worth moving, and the Large & old files page has a Move button for exactly that.", priority: 78, mustKeep: true);
 
         // The dedicated large-file list wins over the scan summary's largest list when both exist.
@@ -554,7 +554,7 @@ public sealed class StorageSkill : SkillBase
             var kids = (node.Children ?? Array.Empty<FactNode>()).OrderByDescending(c => c.SizeBytes).Take(6).ToList();
             if (kids.Count > 0)
             {
-                d.List(kids.Select(c => $"**{c.Name}** — {Fmt.B(c.SizeBytes)}{(c.Kind == "dir" ? ", " + Fmt.Count(c.FileCount, "file") : "")}{(c.ModifiedUtc is { } m ? ", modified " + Fmt.Ago(m, f.NowUtc) : "")}"), priority: 75, header: "Biggest items inside:");
+                d.List(kids.Select(c => $"**{c.Name}** — {Fmt.B(c.SizeBytes)}{(c.Kind == "dir" ? ", " + Fmt.Count(c.FileCount, "file") : "")}{(c.ModifiedUtc is { } m ? ", modified " + Fmt.Ago(m, f.NowUtc) : "")}"), priority: 75, heading: "Biggest items inside:");
                 d.ListItems.AddRange(kids.Select(c => c.Path));
             }
             // Exact, case-sensitive comparison. Only the default or the literally named
@@ -740,7 +740,7 @@ public sealed class StorageSkill : SkillBase
             if (steps.Count == 1)
                 d.P("The one step: " + steps[0].text + ".", priority: 90, mustKeep: true);
             else
-                d.Steps(steps.Select(s => $"{s.text} → {Fmt.B(s.bytes)}"), priority: 90, header: "In order of safety:", mustKeep: true);
+                d.Steps(steps.Select(s => $"{s.text} → {Fmt.B(s.bytes)}"), priority: 90, heading: "In order of safety:", mustKeep: true);
             if (!max)
                 d.Quick("5 GB", "how do I free 5 GB on " + (drive?.Letter ?? "C") + ":?")
                 .Quick("20 GB", "how do I free 20 GB on " + (drive?.Letter ?? "C") + ":?")
@@ -769,7 +769,7 @@ public sealed class StorageSkill : SkillBase
                 long ceiling2 = (drive?.FreeBytes ?? 0) + running;
                 // The ask is whether the user's space fits at all on the drive: answer that plainly
                 // ("about X of the Y") instead of a bullet list that never states the verdict.
-                if (drive is not null && target > ceiling2 && Regex.IsMatch(req.Normalized, @"\b(?:can (?:you|u|i|we)|is there|will it fit|enough|room for|space for|install|that much)\b"))
+                if (drive is not null && target > ceiling2 && Regex.IsMatch(req.Normalized(), @"\b(?:can (?:you|u|i|we)|is there|will it fit|enough|room for|space for|install|that much)\b"))
                     d.Lead($"**No, not {Fmt.B(target)}.** {DriveLabel(drive)} has {Fmt.B(drive.FreeBytes)} free, and everything I can see to remove adds {Fmt.B(running)}{what}, so about **{Fmt.B(ceiling2)}** is the ceiling without uninstalling programs or games of your own. Something that size needs a bigger uninstall{((f.Drives is { Length: > 1 }) ? " or another drive" : " or a second drive")}.{excludedNote}",
                            $"{Fmt.B(target)} is more than {DriveLabel(drive)} can give: {Fmt.B(drive.FreeBytes)} free plus {Fmt.B(running)} removable is about {Fmt.B(ceiling2)}, the rest would have to be your own programs or games.{excludedNote}");
                 else d.Lead($"**I can see {Fmt.B(running)} of the {Fmt.B(target)} right now**{what}{(drive is not null ? " on " + DriveLabel(drive) : "")}.{excludedNote}",
@@ -781,7 +781,7 @@ public sealed class StorageSkill : SkillBase
             if (steps.Count == 1)
                 d.P("The one step: " + steps[0].text + ".", priority: 90, mustKeep: true);
             else
-                d.Steps(steps.Select(s => { run += s.bytes; return $"{s.text} → running total **{Fmt.B(run)}**{(run >= target ? " (target reached)" : "")}"; }), priority: 90, header: "In order of safety:", mustKeep: true);
+                d.Steps(steps.Select(s => { run += s.bytes; return $"{s.text} → running total **{Fmt.B(run)}**{(run >= target ? " (target reached)" : "")}"; }), priority: 90, heading: "In order of safety:", mustKeep: true);
             // This extra hint appears only when the steps do not reach the goal. It suggests the
             // junk analysis only if none has run yet.
             if (!reached)
@@ -888,7 +888,7 @@ public sealed class StorageSkill : SkillBase
         };
         // Media goes first in the advice list when the scan found any.
         if (media > 0) advice.Insert(0, $"Media alone is **{Fmt.B(media)}** on the scanned drive.");
-        d.List(advice, priority: 70, max: 2, header: null);
+        d.List(advice, priority: 70, maxItems: 2, heading: null);
 
         var old = (f.OldFiles ?? Array.Empty<FactFile>()).Take(10).ToList();
         // The archive action needs both old files and a second drive to move them to.

@@ -116,7 +116,7 @@ namespace CydeLix.Engines.Tuning.Copilot.Skills
             // and commit is at 85% or more. Without elevation the final argument is true,
             // presumably marking the action as needing admin rights.
             if (pf != null && !pf.AutomaticManaged && pct >= 85)
-                d.Action("Let Windows manage the page file (restart needed)", "memory.setPageFile", new { automatic = true }, RiskTier.MediumConfirm, req.IsElevated ? null : true);
+                d.Action("Let Windows manage the page file (restart needed)", "memory.setPageFile", new { automatic = true }, RiskTier.Medium, req.IsElevated ? null : true);
 
             d.P(Topics.Find("commit-charge")?.Direct ?? "", 40);
             d.P("The live figures and the forecast are on the " + Link("Memory page", "overview") + ".", 25);
@@ -163,7 +163,7 @@ namespace CydeLix.Engines.Tuning.Copilot.Skills
                 // says the features need an administrator.
                 if (!string.IsNullOrWhiteSpace(a.Reason) && !a.Reason.Contains("administrator", StringComparison.OrdinalIgnoreCase))
                     d.P(Fmt.FirstSentence(a.Reason, 160), 50);
-                if (!req.IsElevated) d.Action("Reopen CydeLix as administrator", "app.restartElevated", new { }, RiskTier.ElevatedConfirm);
+                if (!req.IsElevated) d.Action("Reopen CydeLix as administrator", "app.restartElevated", new { }, RiskTier.Safe);
             }
             else
             {
@@ -204,7 +204,7 @@ namespace CydeLix.Engines.Tuning.Copilot.Skills
                 var name = which switch { "memoryCompression" => "memory compression", "pageCombining" => "page combining", "applicationPreLaunch" => "application pre-launch", _ => "launch prefetching" };
                 if (which != null)
                 {
-                    var tier = RiskTier.MediumConfirm;
+                    var tier = RiskTier.Medium;
                     d.Action($"Turn {name} {(wantOff ? "off" : "on")} (restart needed)", "memory.setAgent", new { feature = which, enabled = wantOn }, tier, req.IsElevated ? null : true);
                 }
                 else if (aboutSys) d.P("SysMain is a Windows service; change it on the " + RouteLink("Services page", "services") + ".", 55);

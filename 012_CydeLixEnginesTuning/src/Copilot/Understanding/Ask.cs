@@ -1,4 +1,3 @@
-using CydeLix.Engines.Tuning.Copilot.Transparency;
 
 namespace CydeLix.Engines.Tuning.Copilot.Understanding;
 
@@ -47,8 +46,8 @@ public sealed record Ask
     /// <summary>Typo corrections applied, as (original → corrected) pairs for the transparent “did you mean…?” preface. Empty otherwise.</summary>
     public IReadOnlyList<(string Original, string Corrected)> Corrections { get; init; } = Array.Empty<(string, string)>();
 
-    /// <summary>The answer mode the user chose (the in-chat control / hotkey) — or <see cref="AskMode.Default"/> for a plain turn.</summary>
-    public AskMode Mode { get; init; } = AskMode.Default;
+    /// <summary>The answer mode the user chose (the in-chat control / hotkey) — or <see cref="AskMode.Normal"/> for a plain turn.</summary>
+    public AskMode Mode { get; init; } = AskMode.Normal;
 
     /// <summary>The user asked a real yes/no question (the “is it recommended?” shape) — lead the answer with Yes/No/Partial.</summary>
     public bool IsYesNo { get; init; }

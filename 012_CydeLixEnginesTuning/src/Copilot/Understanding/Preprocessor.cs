@@ -230,21 +230,3 @@ public static class Preprocessor
     /// </summary>
     private static int Tokens(string s) => s.Split(new[] { ' ', '\t', '\n' }, StringSplitOptions.RemoveEmptyEntries).Count(t => t.Any(char.IsLetterOrDigit));
 }
-
-public sealed record Preprocessed(
-    string Text,
-    bool GreetingStripped,   // "hi, why is my pc slow?" — the salutation was dropped
-    bool Declined,           // "leave it alone, ..."
-    bool Negated,            // "i didn't ask you anything about the memory"
-    bool Complaint,          // "you did not answer my question"
-    bool ScaredSelf,         // "I'm scared that I may break something" — caution, not refusal
-    bool TailStripped,       // "… yes or no" / "… or not" trimmed off the end
-    bool ReassurancePhrase = false, // "without breaking anything"
-    bool PressedInChat = false,     // "Ok, I pressed it already"
-    string? Salutation = null)      // "Good morning." from the greeting
-{
-    /// <summary>
-    /// Same value as Declined under a second name.
-    /// </summary>
-    public bool Decline => Declined;
-}
