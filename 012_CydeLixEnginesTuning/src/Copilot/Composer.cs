@@ -596,7 +596,7 @@ public sealed class Composer
                 Params = new
                 {
                     roots = Skills.SkillBase.UserFolders(),
-                    minSize = new { bytes = 1 << 20 }
+                    options = new { minBytes = 1 << 20 }
                 },
                 Risk = RiskTier.Safe
             };

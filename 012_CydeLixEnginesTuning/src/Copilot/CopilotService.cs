@@ -257,7 +257,7 @@ public sealed class CopilotService : IDisposable
 
         // 2. What is busy right now.
         var snapshot = _facts.Peek<FactSnapshot>("monitor.snapshot");
-        var processes = _facts.Peek<FactProcess[]>("monitor.processes", new { sort = "cpu", top = 60, includeSystem = false });
+        var processes = _facts.Peek<FactProcess[]>("monitor.processes", new { sort = "cpu", limit = 60, includeSystem = false });
         // A busy process must be above 10% CPU. Only the busiest one becomes a chip.
         var hog = processes?.OrderByDescending(x => x.CpuPercent).FirstOrDefault(x => x.CpuPercent > 10);
         if (hog is not null && phrases.Count < 3)
@@ -699,7 +699,7 @@ public sealed class CopilotService : IDisposable
                     draft.P("A storage scan (read-only) or a fresh junk analysis gives me the numbers; ask again afterwards and I will answer that part directly.", 60);
                     // The system drive's id is used when present, else its letter with a colon.
                     // When nothing about the system drive is known, it falls back to "C:".
-                    draft.Action("Scan C: now", "storage.scan", new { scan = new[] { facts.SystemDrive is { } d ? (string.IsNullOrWhiteSpace(d.Id) ? d.Letter + ":" : d.Id) : "C:" } });
+                    draft.Action("Scan C: now", "storage.scan", new { roots = new[] { facts.SystemDrive is { } d ? (string.IsNullOrWhiteSpace(d.Id) ? d.Letter + ":" : d.Id) : "C:" } });
                     if (facts.Clean is null) draft.Action("Analyze junk with the cleaner", "cleaner.analyze", new { });
                     draft.Follow("Show me the biggest files", "What can I clean safely?", "Is my PC healthy?");
                     draft.SuppressSources = true;

@@ -116,7 +116,7 @@ public sealed class FactsCollector
         {
             var all = Wants(FactNeeds.AllProcesses);
             tasks.Add(Fetch<FactProcess[]>("monitor.processes",
-                new { sortBy = "cpu", maxCount = all ? 400 : 60, showSystem = all }, "Running processes", LiveTtl, f,
+                new { sort = "cpu", limit = all ? 400 : 60, includeSystem = all }, "Running processes", LiveTtl, f,
                 v =>
                 {
                     f.Processes = v;
@@ -203,7 +203,7 @@ public sealed class FactsCollector
             tasks.Add(Fetch<FactMemProcess[]>("memory.processes", new { limit = 25 },
                 "Process memory", LiveTtl, f, v => f.MemProcesses = v, ct));
         if (Wants(FactNeeds.MemPools))
-            tasks.Add(Fetch<FactPools>("memory.pools", new { limit = 15, sortBy = "nonPaged" },
+            tasks.Add(Fetch<FactPools>("memory.pools", new { limit = 15, sort = "nonPaged" },
                 "Kernel pools", LiveTtl, f, v => f.MemPools = v, ct));
         if (Wants(FactNeeds.MemPageFile))
             tasks.Add(Fetch<FactPageFile>("memory.pageFile", null, "Page file settings", ConfigTtl, f,
@@ -228,7 +228,7 @@ public sealed class FactsCollector
 
         // Thermals.
         if (Wants(FactNeeds.ThermalSensors))
-            tasks.Add(Fetch<FactThermalSnapshot>("thermal.sensors", new { refreshFresh = true },
+            tasks.Add(Fetch<FactThermalSnapshot>("thermal.sensors", null,
                 "Temperature sensors", LiveTtl, f, v => f.Thermal = v, ct, v => v?.SampledUtc));
         if (Wants(FactNeeds.ThermalAlerts))
             tasks.Add(Fetch<FactThermalAlert[]>("thermal.alerts", new { limit = 10 },
@@ -479,7 +479,7 @@ public sealed class FactsCollector
             }
         }
 
-        var (summary, _) = await CachedCallAsync<FactScanSummary>("storage.summary", new { id }, CatalogTtl, ct).ConfigureAwait(false);
+        var (summary, _) = await CachedCallAsync<FactScanSummary>("storage.summary", new { scanId = id }, CatalogTtl, ct).ConfigureAwait(false);
         if (summary is null)
         {
             f.AddUnavailable("Storage scan");
@@ -499,7 +499,7 @@ public sealed class FactsCollector
             extra.Add(Task.Run(async () =>
             {
                 var (files, _) = await CachedCallAsync<FactFile[]>("storage.largeFiles",
-                    new { id, minSizeMB = 40 }, CatalogTtl, ct).ConfigureAwait(false);
+                    new { scanId = id, minBytes = 40L * 1024 * 1024 }, CatalogTtl, ct).ConfigureAwait(false);
                 if (files is not null)
                     f.LargeFiles = files;
             }, ct));
@@ -509,7 +509,7 @@ public sealed class FactsCollector
             extra.Add(Task.Run(async () =>
             {
                 var (files, _) = await CachedCallAsync<FactFile[]>("storage.oldFiles",
-                    new { id, olderThanDays = request.OlderThanDays ?? 365, limit = 40, minSizeBytes = 10L * 1024 * 1024 },
+                    new { scanId = id, olderThanDays = request.OlderThanDays ?? 365, limit = 40, minBytes = 10L * 1024 * 1024 },
                     CatalogTtl, ct).ConfigureAwait(false);
                 if (files is not null)
                     f.OldFiles = files;
@@ -523,7 +523,7 @@ public sealed class FactsCollector
                 extra.Add(Task.Run(async () =>
                 {
                     var (node, _) = await CachedCallAsync<FactNode>("storage.getNode",
-                        new { id, path = fp, depth = 1, childLimit = 12 }, CatalogTtl, ct).ConfigureAwait(false);
+                        new { scanId = id, path = fp, depth = 1, maxChildren = 12 }, CatalogTtl, ct).ConfigureAwait(false);
                     if (node is not null)
                         f.Folder = node;
                 }, ct));

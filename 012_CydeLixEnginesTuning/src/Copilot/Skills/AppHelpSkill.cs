@@ -572,7 +572,7 @@ public sealed class AppHelpSkill : SkillBase
             if (personal)
                 d.P("Your photos, documents and other files are never on the cleaner's list either; it only ever removes temporary files programs rebuild.", 70);
             if (about == "analyze") d.Action("Analyze junk with the cleaner", "cleaner.analyze", new { });
-            else if (about == "scan") d.Action("Scan C: now", "storage.scan", new { paths = new[] { req.Facts.SystemDrive is { } sd ? Root(sd) : "C:" } });
+            else if (about == "scan") d.Action("Scan C: now", "storage.scan", new { roots = new[] { req.Facts.SystemDrive is { } sd ? Root(sd) : "C:" } });
             else d.Action("Run a checkup", "copilot.checkup", new { });
             d.Follow("What can I clean safely?", "Is CydeLix safe to use?", "What is in the vault?");
             return;
@@ -598,7 +598,7 @@ public sealed class AppHelpSkill : SkillBase
                        "the sizes and draws the map of what uses space. Nothing is deleted, moved " +
                        "or changed.",
                        "No: a scan is read-only; it measures and changes nothing.");
-                d.Action("Scan C: now", "storage.scan", new { paths = new[] { req.Facts.SystemDrive is { } sd ? Root(sd) : "C:" } });
+                d.Action("Scan C: now", "storage.scan", new { roots = new[] { req.Facts.SystemDrive is { } sd ? Root(sd) : "C:" } });
                 break;
             case "checkup":
                 d.Lead("**No.** The checkup only reads: space, junk, startup, memory, CPU, " +

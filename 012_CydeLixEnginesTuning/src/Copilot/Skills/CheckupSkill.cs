@@ -156,7 +156,7 @@ public sealed class CheckupSkill : SkillBase
                 Id = "chk-clean",
                 Label = $"Clean {Fmt.B(safe)} of safe junk (kept in the vault for 30 days)",
                 RpcMethod = "cleaner.execute",
-                Params = new { analysisId = clean.AnalysisId, cats = cats.Select(c => c.Id).ToArray(), options = new { confirmed = true, purgeVault = false } },
+                Params = new { analysisId = clean.AnalysisId, selection = new { categoryIds = cats.Select(c => c.Id).ToArray() }, options = new { quarantine = true } },
                 Risk = RiskTier.Low,
                 RequiresElevation = cats.Any(c => c.RequiresElevation) && !req.IsElevated ? true : null
             };
@@ -187,7 +187,7 @@ public sealed class CheckupSkill : SkillBase
                 Id = "chk-dupes",
                 Label = $"Resolve duplicates, keep newest ({Fmt.B(dup.WastedBytes)})",
                 RpcMethod = "duplicates.resolve",
-                Params = new { scanId = dup.ScanId, keep = "newest", confirmed = true },
+                Params = new { scanId = dup.ScanId, keep = "newest", quarantine = true },
                 Risk = RiskTier.Medium
             };
             d.Card("duplicates", "Duplicates", status,
@@ -214,7 +214,7 @@ public sealed class CheckupSkill : SkillBase
                 Id = "chk-startup",
                 Label = $"Disable {first.Name} at startup",
                 RpcMethod = "startup.setEnabled",
-                Params = new { id = first.Id, enable = false },
+                Params = new { id = first.Id, enabled = false },
                 Risk = RiskTier.Low,
                 RequiresElevation = NeedsAdmin(first, req)
             };
@@ -426,7 +426,7 @@ public sealed class CheckupSkill : SkillBase
                 Id = "chk-trim",
                 Label = $"Run TRIM on {(f.Volumes ?? Array.Empty<VolumeInfo>()).First(v => v.Recommendation == OptimizeRecommendation.Trim).Letter}: (the SSD's weekly tidy-up)",
                 RpcMethod = "optimize.run",
-                Params = new { volume = (f.Volumes ?? Array.Empty<VolumeInfo>()).First(v => v.Recommendation == OptimizeRecommendation.Trim).Letter, operation = "trim" },
+                Params = new { letter = (f.Volumes ?? Array.Empty<VolumeInfo>()).First(v => v.Recommendation == OptimizeRecommendation.Trim).Letter, mode = "trim" },
                 Risk = RiskTier.Safe,
                 RequiresElevation = req.IsElevated ? null : true
             };

@@ -290,7 +290,7 @@ public sealed class CleanerSkill : SkillBase
         // here and fall through to the Cleaner link at line 238.
         if (bytes > 0 && results is not null && f.Clean is not null && info.Risk is "safe" or "low")
             d.Action($"Clean {info.Name} ({Fmt.B(bytes)}, quarantined)", "cleaner.execute",
-                     new { analysisId = f.Clean.AnalysisId, categories = results.Select(c => c.Id).ToArray(), quarantine = true, confirmHighRisk = info.Risk == "high" },
+                     new { analysisId = f.Clean.AnalysisId, selection = new { categoryIds = results.Select(c => c.Id).ToArray() }, options = new { quarantine = true } },
                      RiskTier.Safe,
                      needsAdmin: live?.RequiresElevation == true && !req.IsElevated ? true : null);
         else if (f.Clean is null) d.Action("Analyze junk with the cleaner", "cleaner.analyze", new { }, RiskTier.Safe);
@@ -342,7 +342,7 @@ public sealed class CleanerSkill : SkillBase
             // about deleting it. The button tier is Safe only for the safe tier and Low otherwise.
             if (bytes > 0 && results is not null && f.Clean is not null && info.Risk is "safe" or "low" or "medium")
                 d.Promote(d.Action($"Clean {info.Name.ToLowerInvariant()} ({Fmt.B(bytes)}, quarantined)", "cleaner.execute",
-                    new { analysisId = f.Clean.AnalysisId, categories = results.Select(c => c.Id).ToArray(), quarantine = true, confirmHighRisk = info.Risk == "high" },
+                    new { analysisId = f.Clean.AnalysisId, selection = new { categoryIds = results.Select(c => c.Id).ToArray() }, options = new { quarantine = true } },
                     info.Risk == "safe" ? RiskTier.Safe : RiskTier.Low));
             else if (f.Clean is null || bytes == 0)
                 d.Action(f.Clean is null ? "Analyze junk with the cleaner" : "Analyze " + info.Name.ToLowerInvariant() + " again", "cleaner.analyze",
@@ -440,7 +440,7 @@ public sealed class CleanerSkill : SkillBase
         d.P("If you want, a storage scan lists the largest and oldest files in it so you can decide with numbers.", 50);
         var path = FolderPath(folder);
         if (folderNode is null)
-            d.Action(path is not null ? "Scan " + folder : "Scan the system drive", "storage.scan", new { paths = new[] { path ?? "C:" } }, RiskTier.Safe);
+            d.Action(path is not null ? "Scan " + folder : "Scan the system drive", "storage.scan", new { roots = new[] { path ?? "C:" } }, RiskTier.Safe);
         d.Follow("What is taking space in my " + folder + " folder?", "Which files have I not touched in a year?", "What can I clean safely?");
     }
 
@@ -555,7 +555,7 @@ public sealed class CleanerSkill : SkillBase
                 d.List(results.OrderByDescending(c => c.Bytes).Take(4).Select(c => $"**{c.Name}** — {Fmt.B(c.Bytes)}, {Fmt.Count(c.Count, "item")}"), 65, 1);
                 d.P(info.WhatHappens, 50);
                 d.Promote(d.Action($"Clean {info.Name.ToLowerInvariant()} ({Fmt.B(bytes)}, quarantined)", "cleaner.execute",
-                    new { analysisId = f.Clean.AnalysisId, categories = results.Select(c => c.Id).ToArray(), quarantine = true, confirmHighRisk = info.Risk == "high" },
+                    new { analysisId = f.Clean.AnalysisId, selection = new { categoryIds = results.Select(c => c.Id).ToArray() }, options = new { quarantine = true } },
                     info.Risk is "safe" or "low" ? RiskTier.Safe : RiskTier.Low,
                     needsAdmin: results.Any(c => c.RequiresElevation) && !req.IsElevated ? true : null));
             }
@@ -582,7 +582,7 @@ public sealed class CleanerSkill : SkillBase
             d.List(safeCats.OrderByDescending(c => c.Bytes).Take(4).Select(c => "**" + c.Name + "** — " + Fmt.B(c.Bytes)), 70, 2);
             d.P("It is quarantined, not deleted: 30 days to restore anything, and every run is in the audit log.", 50);
             SuggestedAction safeAct = d.Action("Clean " + Fmt.B(safeBytes) + " of safe junk now (quarantined)", "cleaner.execute",
-                new { analysisId = f.Clean.AnalysisId, categories = safeCats.Select(c => c.Id).ToArray(), quarantine = true, confirmHighRisk = false },
+                new { analysisId = f.Clean.AnalysisId, selection = new { categoryIds = safeCats.Select(c => c.Id).ToArray() }, options = new { quarantine = true } },
                 RiskTier.Safe, needsAdmin: safeCats.Any(c => c.RequiresElevation) && !req.IsElevated ? true : null);
             d.Promote(safeAct);
             // Medium-risk bytes are mentioned but never added to safeAct's category list.
@@ -598,7 +598,7 @@ public sealed class CleanerSkill : SkillBase
             d.Promote(analyze);
             // The Daily clean profile is a second, non-promoted path that analyzes and cleans in
             // one go, so it is rated Low instead of Safe.
-            d.Action("Run the Daily clean profile (analyze and clean safe tiers)", "profiles.run", new { profileId = "daily-clean", dryRun = false }, RiskTier.Low);
+            d.Action("Run the Daily clean profile (analyze and clean safe tiers)", "profiles.run", new { id = "daily-clean", dryRun = false }, RiskTier.Low);
         }
         d.Follow("What can I clean safely?", "Can I undo a clean?", "Is my PC healthy?");
     }

@@ -56,7 +56,7 @@ public sealed class DuplicatesSkill : SkillBase
                 "Nothing doubled up: the last duplicate scan came back empty.");
             d.P("If you want a closer look, a scan with near-duplicate images enabled also catches resized and re-saved photos.", 50);
             d.Action("Scan again with near-duplicate images", "duplicates.scan",
-                new { roots = UserFolders(), options = new { minSizeBytes = 65536, includeImages = true } }, RiskTier.Safe);
+                new { roots = UserFolders(), options = new { minBytes = 65536, includeNearImages = true } }, RiskTier.Safe);
         }
         else
         {
@@ -69,13 +69,13 @@ public sealed class DuplicatesSkill : SkillBase
             // The label quotes all of WastedBytes as quarantined because keep-newest leaves
             // exactly one copy per group and moves every other copy.
             d.Action($"Resolve duplicates, keep newest ({Fmt.B(dup.WastedBytes)} quarantined)", "duplicates.resolve",
-                new { scanId = dup.ScanId, keep = "newest", toQuarantine = true }, RiskTier.Medium);
+                new { scanId = dup.ScanId, keep = "newest", quarantine = true }, RiskTier.Medium);
             // A fresh scan when asked outright, or when the last one is more than a day old.
             if (req.Ask.IsImperative ||
                 (dup.CompletedUtc is { } done && f.NowUtc - done > TimeSpan.FromDays(1)))
             {
                 d.Action("Scan again for duplicates (fresh results)", "duplicates.scan",
-                    new { roots = UserFolders(), options = new { minSizeBytes = 1048576, includeImages = true } }, RiskTier.Safe);
+                    new { roots = UserFolders(), options = new { minBytes = 1048576, includeNearImages = true } }, RiskTier.Safe);
             }
             d.P($"Review the groups first on the {RouteLink("Duplicates page", "duplicates")} if you would rather pick by hand.", 40);
         }
@@ -132,9 +132,9 @@ public sealed class DuplicatesSkill : SkillBase
             // Both keep rules quarantine rather than delete and carry RiskTier.Medium, while every
             // scan action here is RiskTier.Safe.
             d.Action("Resolve duplicates, keep newest", "duplicates.resolve",
-                new { scanId = dup.ScanId, keep = "newest", toQuarantine = true }, RiskTier.Medium);
+                new { scanId = dup.ScanId, keep = "newest", quarantine = true }, RiskTier.Medium);
             d.Action("Resolve duplicates, keep oldest (originals)", "duplicates.resolve",
-                new { scanId = dup.ScanId, keep = "oldest", toQuarantine = true }, RiskTier.Medium);
+                new { scanId = dup.ScanId, keep = "oldest", quarantine = true }, RiskTier.Medium);
         }
         else
         {
@@ -165,7 +165,7 @@ public sealed class DuplicatesSkill : SkillBase
         // UserFolders(), so that list is assumed never to be empty.
         string? pictures = FolderPath("Pictures");
         d.Action("Scan Pictures for near-duplicate photos", "duplicates.scan",
-            new { roots = new[] { pictures ?? UserFolders()[0] }, options = new { minSizeBytes = 65536, includeImages = true, similarityPct = 10 } }, RiskTier.Safe);
+            new { roots = new[] { pictures ?? UserFolders()[0] }, options = new { minBytes = 65536, includeNearImages = true } }, RiskTier.Safe);
         d.Source("Support guide: near-duplicate photos");
         d.Follow("Which duplicate copy should I keep?", "Do I have duplicate files?", "What is taking space in my Pictures folder?");
     }

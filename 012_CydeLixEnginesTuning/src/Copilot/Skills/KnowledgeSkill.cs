@@ -365,13 +365,13 @@ public sealed class KnowledgeSkill : SkillBase
             // so it comes last.
             foreach (VolumeInfo hdd in vol.Where(x => x.Kind == DriveKind.Hdd).OrderByDescending(x => x.FragmentationPercent ?? 0).Take(2))
                 d.Action($"Defragment {hdd.Letter}:" + (hdd.FragmentationPercent is double f ? $" ({f:0} % fragmented)" : ""),
-                    "optimize.run", new { drive = hdd.Letter, operation = "defrag" }, default(RiskTier),
+                    "optimize.run", new { letter = hdd.Letter, mode = "defrag" }, default(RiskTier),
                     !req.IsElevated ? true : null);
             // On a PC with no hard disks, a defrag ask gets a TRIM button for the SSD instead of
             // no button at all.
             if (!vol.Any(x => x.Kind == DriveKind.Hdd) && pick.Kind == DriveKind.Ssd && pick.TrimSupported)
                 d.Action($"Run TRIM on {pick.Letter}: instead (the SSD's weekly tidy-up)",
-                    "optimize.run", new { drive = pick.Letter, operation = "trim" }, default(RiskTier),
+                    "optimize.run", new { letter = pick.Letter, mode = "trim" }, default(RiskTier),
                     !req.IsElevated ? true : null);
         }
         else if (topic.Id == "ssd-health-trim")
@@ -381,7 +381,7 @@ public sealed class KnowledgeSkill : SkillBase
             VolumeInfo? ssd = pick.Kind == DriveKind.Ssd ? pick : vol.FirstOrDefault(x => x.Kind == DriveKind.Ssd);
             if (ssd is not null && ssd.TrimSupported)
                 d.Action($"Run TRIM on {ssd.Letter}: now (the SSD's weekly tidy-up)",
-                    "optimize.run", new { drive = ssd.Letter, operation = "trim" }, default(RiskTier),
+                    "optimize.run", new { letter = ssd.Letter, mode = "trim" }, default(RiskTier),
                     !req.IsElevated ? true : null);
         }
     }

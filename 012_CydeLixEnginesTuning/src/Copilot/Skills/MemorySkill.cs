@@ -129,7 +129,7 @@ public sealed class MemorySkill : SkillBase
 
         // The trim action needs a positive PID. The action carries both the PID and the name.
         if (top.Count > 0 && suspects.Count > 0 && suspects[0].Pid > 0)
-            d.Action($"Trim {suspects[0].Name}'s memory", "memory.trimProcess", new { pid = suspects[0].Pid, name = suspects[0].Name }, RiskTier.Low);
+            d.Action($"Trim {suspects[0].Name}'s memory", "memory.trimProcess", new { pid = suspects[0].Pid, expectedName = suspects[0].Name }, RiskTier.Low);
         d.Follow("Do I have a memory leak?", "What is standby memory?", "How big should my page file be?");
     }
 
@@ -171,7 +171,7 @@ public sealed class MemorySkill : SkillBase
                     .Select(p => $"**{p.Name}** — {Fmt.B(p.PrivateBytes)}{(p.GrowthBytesPerMin is double gr && gr > 0 ? $", +{Rate(gr)}" : "")}"), 55, 2, "Also growing:");
             d.P("A suspect is steady growth, not proof. Restarting the app frees everything it holds; if it fills up again within hours, update it or report the bug to its maker.", 60);
             if (s.Pid > 0)
-                d.Action($"Trim {s.Name}'s memory", "memory.trimProcess", new { pid = s.Pid, name = s.Name }, RiskTier.Low);
+                d.Action($"Trim {s.Name}'s memory", "memory.trimProcess", new { pid = s.Pid, expectedName = s.Name }, RiskTier.Low);
         }
         else if (tagSuspects.Count > 0)
         {

@@ -112,7 +112,7 @@ public sealed partial class PerformanceSkill : SkillBase
             d.Steps(fixes, 90);
             if (offending != null)
                 d.Action($"Disable {offending.Name} at startup", "startup.setEnabled",
-                    new { Id = offending.Id, On = false }, RiskTier.Low, NeedsAdmin(offending, req));
+                    new { id = offending.Id, enabled = false }, RiskTier.Low, NeedsAdmin(offending, req));
             // Only the top cause is quoted as the reason; the rest are left out of the plan reply.
             if (causes.Count > 0) d.P("Why: " + causes[0].line + ".", 60);
             d.Detail = true;
@@ -181,7 +181,7 @@ public sealed partial class PerformanceSkill : SkillBase
                                   .OrderByDescending(i => i.ImpactScore).FirstOrDefault()
             : null;
         if (quickWin != null) d.Action($"Disable {quickWin.Name} at startup", "startup.setEnabled",
-            new { Id = quickWin.Id, On = false }, RiskTier.Low, NeedsAdmin(quickWin, req));
+            new { id = quickWin.Id, enabled = false }, RiskTier.Low, NeedsAdmin(quickWin, req));
         AddCleanActions(req, d, facts.Clean == null);
         d.Follow("What is using my CPU?", "Why does my PC take so long to start?", "Is my PC healthy?");
     }

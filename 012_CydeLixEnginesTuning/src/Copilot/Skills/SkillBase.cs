@@ -156,7 +156,7 @@ public abstract class SkillBase
                 ? $"Clean {Fmt.B(junk)} of safe junk (kept in the vault; {Fmt.B(recycle)} Recycle Bin is permanent)"
                 : $"Clean {Fmt.B(junk)} of safe junk (kept in the vault, reversible)";
             d.Action(label, "cleaner.execute",
-                new { scanId = f.Clean.AnalysisId, categoryIds = safe.Select(c => c.Id).ToArray(), createRestorePoint = true, fixHibernationPatch = false },
+                new { analysisId = f.Clean.AnalysisId, selection = new { categoryIds = safe.Select(c => c.Id).ToArray() }, options = new { quarantine = true, createRestorePoint = true } },
                 needsAdmin: safe.Any(c => c.RequiresElevation) && !req.IsElevated ? true : null);
         }
         var shaders = ShaderJunk(f.Clean, excluded);
@@ -164,7 +164,7 @@ public abstract class SkillBase
         {
             d.Action($"Also clear {Fmt.B(shaders.Sum(c => c.Bytes))} of shader caches (games rebuild them; first launch is slower)",
                 "cleaner.execute",
-                new { scanId = f.Clean.AnalysisId, categoryIds = shaders.Select(c => c.Id).ToArray(), createRestorePoint = true, fixHibernationPatch = false },
+                new { analysisId = f.Clean.AnalysisId, selection = new { categoryIds = shaders.Select(c => c.Id).ToArray() }, options = new { quarantine = true, createRestorePoint = true } },
                 needsAdmin: shaders.Any(c => c.RequiresElevation) && !req.IsElevated ? true : null);
         }
         // An analyze action is offered when there is no scan or the last one finished more than 12
