@@ -1,0 +1,174 @@
+using System.Text.Json;
+using CydeLix.Core;
+using CydeLix.Core.Rpc;
+using CydeLix.Engines.Safety;
+using CydeLix.Engines.Tuning;
+using CydeLix.Engines.Tuning.Copilot;
+using CydeLix.Stubs.Tuning;
+
+namespace CydeLix.Tests.Tuning;
+
+public sealed class CopilotTests
+{
+    private static (AppServices Services, TuningModule Module) Start()
+    {
+        var services = AppServices.CreateForTests();
+        new SafetyModule(services).Register(services.Router);
+        // The storage engine is not in this build; its drive list is answered in its own shape.
+        services.Router.Register<object[]>("storage.drives", _ => Task.FromResult<object[]>(
+        [
+            new { id = "C:", letter = "C", label = "System", kind = "ssd", totalBytes = 500L << 30, freeBytes = 120L << 30, usedBytes = 380L << 30, isSystem = true },
+        ]));
+        var module = new TuningModule(services, new FakeSystemTweaks());
+        module.Register(services.Router);
+        return (services, module);
+    }
+
+    /// <summary>Asks through the router and waits for the answer's copilot.done message.</summary>
+    private static async Task<JsonElement> AskAsync(AppServices s, string question, string? sessionId = null)
+    {
+        var handle = await s.Router.InvokeAsync<CopilotAskHandle>("copilot.ask", new { question, sessionId });
+        return await DoneAsync(s, handle!.MessageId);
+    }
+
+    private static async Task<JsonElement> DoneAsync(AppServices s, string messageId)
+    {
+        var sink = (RecordingEventSink)s.Router.Sink;
+        for (var i = 0; i < 600; i++)
+        {
+            foreach (var (name, payload) in sink.Events)
+            {
+                if (name is not ("copilot.done" or "copilot.error")) continue;
+                var e = JsonSerializer.SerializeToElement(payload, RpcJson.Options);
+                if (e.GetProperty("messageId").GetString() != messageId) continue;
+                Assert.Equal("copilot.done", name);
+                return e.GetProperty("message");
+            }
+            await Task.Delay(50);
+        }
+        throw new TimeoutException("No answer for " + messageId);
+    }
+
+    private static string Intent(TuningModule m, JsonElement message) =>
+        m.Copilot.UnderstoodFor(message.GetProperty("id").GetString()!)!.Asks[0].IntentId;
+
+    [Fact]
+    public async Task A_question_is_answered_from_the_engines_facts_and_streamed()
+    {
+        var (services, module) = Start();
+
+        var drive = await AskAsync(services, "how much free space is on my C drive?");
+        var vault = await AskAsync(services, "what is in the vault?");
+
+        Assert.Equal("storage.driveSpace", Intent(module, drive));
+        Assert.Contains("120", drive.GetProperty("content").GetString());
+        Assert.Equal("safety.vault", Intent(module, vault));
+        Assert.Contains("vault is empty", vault.GetProperty("content").GetString());
+        Assert.Contains(((RecordingEventSink)services.Router.Sink).Events, e => e.Item1 == "copilot.delta");
+    }
+
+    [Fact]
+    public async Task A_misspelt_question_is_still_classified()
+    {
+        var (services, module) = Start();
+        var answer = await AskAsync(services, "how much free spcae is left on my drive");
+        var understood = module.Copilot.UnderstoodFor(answer.GetProperty("id").GetString()!)!;
+        Assert.Equal("storage.driveSpace", understood.Asks[0].IntentId);
+        Assert.Contains(("spcae", "space"), understood.Asks[0].Corrections);
+    }
+
+    [Fact]
+    public async Task An_unclear_question_gets_a_clarifying_question()
+    {
+        var (services, module) = Start();
+        var answer = await AskAsync(services, "restore");
+        var ask = module.Copilot.UnderstoodFor(answer.GetProperty("id").GetString()!)!.Asks[0];
+        Assert.True(ask.IsClarify);
+        Assert.Contains(ask.ClarifyOptions, o => o.Intent.Id == "safety.restorePoints");
+        Assert.Contains(ask.ClarifyOptions, o => o.Intent.Id == "safety.undo");
+    }
+
+    [Fact]
+    public async Task A_checkup_runs_through_the_router()
+    {
+        var (services, _) = Start();
+        var session = await services.Router.InvokeAsync<CopilotSession>("copilot.sessions.new", new { title = "Checkup" });
+        var handle = await services.Router.InvokeAsync<CopilotAskHandle>("copilot.checkup", new { sessionId = session!.Id });
+        var message = await DoneAsync(services, handle!.MessageId);
+        Assert.Equal(session.Id, handle.SessionId);
+        Assert.False(string.IsNullOrWhiteSpace(message.GetProperty("content").GetString()));
+    }
+
+    [Fact]
+    public async Task Sessions_are_created_renamed_listed_read_and_deleted()
+    {
+        var (services, _) = Start();
+        var router = services.Router;
+        var session = await router.InvokeAsync<CopilotSession>("copilot.sessions.new", new { });
+        await AskAsync(services, "hi", session!.Id);
+        await router.InvokeAsync<CopilotSession>("copilot.sessions.rename", new { id = session.Id, title = "Greetings" });
+
+        var listed = await router.InvokeAsync<CopilotSession[]>("copilot.sessions.list");
+        Assert.Equal("Greetings", Assert.Single(listed!).Title);
+        var got = await router.InvokeAsync<CopilotSessionGetResult>("copilot.sessions.get", new { id = session.Id });
+        Assert.Equal([CopilotRole.User, CopilotRole.Assistant], got!.Messages.Select(m => m.Role));
+
+        await router.InvokeAsync<object>("copilot.sessions.delete", new { id = session.Id });
+        Assert.Empty((await router.InvokeAsync<CopilotSession[]>("copilot.sessions.list"))!);
+        var ex = await Assert.ThrowsAsync<RpcException>(() => router.InvokeAsync<CopilotSessionGetResult>("copilot.sessions.get", new { id = session.Id }));
+        Assert.Equal(RpcErrorCodes.NotFound, ex.Code);
+    }
+
+    [Fact]
+    public async Task Notices_are_posted_listed_marked_read_and_dismissed()
+    {
+        var (services, _) = Start();
+        var router = services.Router;
+        var a = await router.InvokeAsync<CopilotNotice>("copilot.postNotice", new { title = "CPU hot", body = "92 °C for 5 minutes" });
+        await router.InvokeAsync<CopilotNotice>("copilot.postNotice", new { title = "Drive almost full", body = "C: has 4 GB free" });
+        Assert.Contains(((RecordingEventSink)router.Sink).Events, e => e.Item1 == "copilot.notice");
+
+        var listed = await router.InvokeAsync<CopilotNoticeList>("copilot.notices.list");
+        Assert.Equal((2, 2), (listed!.Notices.Count, listed.Unread));
+        var read = await router.InvokeAsync<CopilotNoticeList>("copilot.notices.markRead", new { ids = new[] { a!.Id } });
+        Assert.Equal(1, read!.Unread);
+        var left = await router.InvokeAsync<CopilotNoticeList>("copilot.notices.dismiss", new { ids = new[] { a.Id } });
+        Assert.Equal(["Drive almost full"], left!.Notices.Select(n => n.Title));
+    }
+
+    [Fact]
+    public async Task Settings_refuse_a_public_endpoint_and_keep_the_old_one()
+    {
+        var (services, _) = Start();
+        var ex = await Assert.ThrowsAsync<RpcException>(() =>
+            services.Router.InvokeAsync<CopilotSettings>("copilot.settings.set", new { localEndpoint = "http://203.0.113.7:11434", useLocalLlm = true }));
+        Assert.Equal(RpcErrorCodes.InvalidParams, ex.Code);
+        var settings = await services.Router.InvokeAsync<CopilotSettings>("copilot.settings.get");
+        Assert.Null(settings!.LocalEndpoint);
+        Assert.False(settings.UseLocalLlm);
+    }
+
+    [Fact]
+    public async Task A_local_model_is_detected_phrases_the_answer_and_a_dead_one_falls_back_to_the_rules()
+    {
+        var (services, _) = Start();
+        JsonElement phrased;
+        using (var server = new LocalModelServer())
+        {
+            var settings = await services.Router.InvokeAsync<CopilotSettings>("copilot.settings.set",
+                new { localEndpoint = server.Endpoint, useLocalLlm = true });
+            Assert.Equal(CopilotStatus.Ready, settings!.Status);
+            var found = Assert.Single(settings.Detected!, d => d.Endpoint == server.Endpoint);
+            Assert.Equal([LocalModelServer.ModelName], found.Models);
+
+            phrased = await AskAsync(services, "what is in the vault?");
+            Assert.Equal(1, server.ChatCalls);
+        }
+        Assert.Equal("localLlm", phrased.GetProperty("engine").GetString());
+        Assert.StartsWith("Answering \"what is in the vault?\"", phrased.GetProperty("content").GetString());
+
+        var fallback = await AskAsync(services, "what is in the vault?");
+        Assert.Equal("rules", fallback.GetProperty("engine").GetString());
+        Assert.Contains("vault is empty", fallback.GetProperty("content").GetString());
+    }
+}
