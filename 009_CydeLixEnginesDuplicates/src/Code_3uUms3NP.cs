@@ -71,7 +71,7 @@ public sealed record DuplicateFile
     public DateTime? CreatedUtc { get; init; }
     public DateTime? AccessedUtc { get; init; }
     public string Extension { get; init; } = "";
-    public FileCategory Category { get; init; } = FileCategory.Unknown;
+    public FileCategory Category { get; init; } = FileCategory.Other;
     public IReadOnlyList<string> Attributes { get; init; } = Array.Empty<string>();
     public bool SuggestedKeep { get; init; }
     /// <summary>

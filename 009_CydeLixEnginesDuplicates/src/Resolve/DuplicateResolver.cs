@@ -204,7 +204,7 @@ internal sealed class DuplicateResolver
                     // Math.Max guards the division against zero, for example 3 of 12 reports 25.
                     ctx.Report(100.0 * processed / Math.Max(1, total), verb + " " + f.Name, processed, total, bytes);
 
-                    if (_services.Ignore.IsProtectedPath(f.Path))
+                    if (_services.Ignore.IsProtectedPath(f.Path, isDirectory: false))
                     { ctx.Outcome.Fail(f.Path, "Skipped: it is on your ignore list.", "protected"); continue; }
                     if (_services.Paths.IsOwnPath(f.Path) || IsRefused(f.Path))
                     { ctx.Outcome.Fail(f.Path, "Skipped: this file is in a protected location.", "protected"); continue; }
@@ -270,7 +270,7 @@ internal sealed class DuplicateResolver
             // A run counts as Failed only when nothing succeeded and something failed; a run that
             // skipped and removed nothing at all is reported as Success.
             var outcome = cancelled ? AuditOutcome.Cancelled
-                : succeeded == 0 && failed > 0 ? AuditOutcome.Failed
+                : succeeded == 0 && failed > 0 ? AuditOutcome.Failure
                 : AuditOutcome.Success;
             _services.Audit.Append("duplicates.resolve", session.Id, outcome, bytes,
                 $"{(quarantine ? "Quarantined" : "Permanently deleted")} {succeeded} of {total} duplicate files in {plans.Count} groups"
@@ -284,7 +284,7 @@ internal sealed class DuplicateResolver
             {
                 try
                 {
-                    var entry = await journal.RecordAsync(UndoKind.File, $"Quarantined {removedPaths.Count} duplicate file{(removedPaths.Count == 1 ? "" : "s")} ({ByteSize.Format(bytes)})",
+                    var entry = await journal.RecordAsync(UndoKind.Duplicates, $"Quarantined {removedPaths.Count} duplicate file{(removedPaths.Count == 1 ? "" : "s")} ({ByteSize.Format(bytes)})",
                         steps, ctx.JobId, bytes, CancellationToken.None).ConfigureAwait(false);
                     ctx.Outcome.UndoId = entry.Id;
                 }

@@ -4,6 +4,6 @@ namespace CydeLix.Engines.Duplicates.Resolve;
 
 /// <summary>
 /// What a resolution does with one group: one file to retain, the rest to remove (issue #9).
-/// Produced by <see cref="ResolutionPlanner"/>; the split rule lives there, not here.
+/// Produced by <see cref="DuplicateResolver.Plan"/>; the split rule lives there, not here.
 /// </summary>
 internal sealed record GroupPlan(DuplicateGroup Group, DuplicateFile Keep, IReadOnlyList<DuplicateFile> Remove);

@@ -1,6 +1,5 @@
 using System.Linq;
 using CydeLix.Engines.Duplicates.Hashing;
-using CydeLix.Engines.Duplicates.Models;
 
 namespace CydeLix.Engines.Duplicates.Results;
 

@@ -5,7 +5,7 @@ namespace CydeLix.Engines.Duplicates.Results;
 
 /// <summary>
 /// Folds persisted <see cref="IIgnoreList"/> state into the classification a stored result was built
-/// with (issue #11) — applied at read time by <see cref="ResultStore"/> and drives, so a rule added,
+/// with (issue #11) — applied at read time by <see cref="DuplicatesModule"/> and drives, so a rule added,
 /// removed, or toggled between scans changes what these calls show without re-running the scan.
 /// A skipped file leaves its parent group; a file's protected flag follows the current rules.
 /// Groups whose membership is unchanged come back untouched.
@@ -51,13 +51,13 @@ internal static class IgnoreView
         {
             // Skip rules win over protect rules: a skipped file leaves the group even if it is
             // also protected.
-            if (ignore.ShouldSkipPath(file.Path))
+            if (ignore.ShouldSkipPath(file.Path, isDirectory: false))
             {
                 changed = true;
                 continue;
             }
 
-            var guarded = ignore.IsProtectedPath(file.Path);
+            var guarded = ignore.IsProtectedPath(file.Path, isDirectory: false);
             // A missing flag counts as unprotected, so null and false never trigger a rebuild on
             // their own.
             if (guarded != (file.Protected ?? false))

@@ -74,7 +74,7 @@ internal sealed class DuplicateScanner(
         var walker = new DirectoryWalker(
             _filter,
             opts.MinBytes,
-            maxConcurrency: _enumerationParallelism ?? EnumerationParallelism(session.Roots, gate));
+            parallelism: _enumerationParallelism ?? EnumerationParallelism(session.Roots, gate));
         await walker.WalkAsync(
             session.Roots,
             candidate =>
