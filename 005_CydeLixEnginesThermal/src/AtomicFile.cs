@@ -37,7 +37,7 @@ internal static class AtomicFile
         }
         catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or UnauthorizedAccessException)
         {
-            Logging.Log.Warn("Thermal: " + Path.GetFileName(path) + " could not be read: " + ex.Message);
+            Core.Logging.Log.Warn("Thermal: " + Path.GetFileName(path) + " could not be read: " + ex.Message);
             return default;
         }
     }

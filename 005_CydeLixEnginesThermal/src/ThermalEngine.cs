@@ -26,7 +26,9 @@ internal sealed partial class ThermalEngine : IDisposable
     static readonly TimeSpan PagePollWindow = TimeSpan.FromSeconds(10);
 
     /// <summary>
-    /// This and the next span are not used by any code shown here.
+    /// How long a firmware zone may read one unchanged value before it counts as fixed: a fine
+    /// zone (tenths of a kelvin) moves within minutes, a coarse one (whole kelvin) can sit still
+    /// for much longer.
     /// </summary>
     static readonly TimeSpan FixedAfterFine = TimeSpan.FromMinutes(5);
 
@@ -152,7 +154,7 @@ internal sealed partial class ThermalEngine : IDisposable
         // reference keep a consistent set.
         lock (_settingsGate)
         {
-            next = ThermalSettingsTools.Apply(_settings, patch);
+            next = ThermalSettingsTools.Apply(_settings, patch ?? new());
             _settings = next;
         }
 
@@ -178,8 +180,8 @@ internal sealed partial class ThermalEngine : IDisposable
             _services.Audit?.Append(
                 "thermal.settings.set",
                 "thermal alerts",
-                AuditOutcome.Ok,
-                details: $"enabled={next.Enabled}, preset={next.Preset}, cooldown={next.CooldownMinutes} min, interval={next.BackgroundIntervalSec} s, channels={Channel(next)}"
+                AuditOutcome.Success,
+                detail: $"enabled={next.Enabled}, preset={next.Preset}, cooldown={next.CooldownMinutes} min, interval={next.BackgroundIntervalSec} s, channels={Channel(next)}"
                     .TrimEnd()
             );
         }
@@ -655,7 +657,7 @@ internal sealed partial class ThermalEngine : IDisposable
             {
                 await router.InvokeAsync<object>(
                     "copilot.postNotice",
-                    new { title = "Jalvarex", body = message, page = "temperatures", severity },
+                    new { title = "Jalvarex", body = message, route = "temperatures", severity },
                     CancellationToken.None
                 ).ConfigureAwait(false);
                 delivered.Add("copilot");

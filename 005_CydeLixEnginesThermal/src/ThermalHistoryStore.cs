@@ -101,7 +101,7 @@ internal sealed class ThermalHistoryStore
     }
 
     /// <summary>The live line: the last <paramref name="minutes"/> per sensor, bucketed down to at most 600 points.</summary>
-    public ThermalHistory Query(DateTime nowUtc, int minutes, IReadOnlyCollection<string> sensorIds, Func<string, bool>? isHidden = null)
+    public ThermalHistory Query(DateTime nowUtc, int minutes, IReadOnlyCollection<string>? sensorIds, Func<string, bool>? isHidden = null)
     {
         // At most 1,440 minutes, because the ring holds no more than 24 hours.
         minutes = Math.Clamp(minutes, 1, 1440);

@@ -41,7 +41,7 @@ public sealed class ThermalModule : IRpcModule, IDisposable
             // A background poll is not the panel being looked at. Only a
             // foreground read counts as a page poll.
             if (req is null || !req.Background.GetValueOrDefault()) Engine.NotePagePoll();
-            var snap = Engine.Sample();
+            var snap = Engine.Sample(full: req?.Background != true);
             return ThermalIgnore.Apply(snap, _services.Ignore, req?.ShowIgnored == true);
         }, ct));
 
@@ -81,7 +81,7 @@ public sealed class ThermalModule : IRpcModule, IDisposable
         return Task.Run(() =>
         {
             try { Engine.Start(); }
-            catch (Exception ex) { Logging.Log.Warn("Thermal: start failed: " + ex.Message); }
+            catch (Exception ex) { Core.Logging.Log.Warn("Thermal: start failed: " + ex.Message); }
         }, ct);
     }
 

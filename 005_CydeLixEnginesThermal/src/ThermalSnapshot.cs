@@ -75,7 +75,7 @@ public sealed record ThermalSource
     /// False means the backend produced no readings, and Reason is expected to say why.
     /// </summary>
     public bool Available { get; init; }
-    public string Reason { get; init; } = "";
+    public string? Reason { get; init; }
 
     /// <summary>
     /// When true the backend's useful sensors require admin elevation.

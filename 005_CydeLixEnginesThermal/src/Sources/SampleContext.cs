@@ -7,10 +7,11 @@ namespace CydeLix.Engines.Thermal.Sources;
 internal sealed class RawSensor
 {
     public ThermalGroup Group;
-    public string Id = "", Name = "", Source = "", Hardware;
+    public string Id = "", Name = "", Source = "";
+    public string? Hardware;
     public double? Celsius, Warning, Critical;
-    public string Reason;
-    public List<ThermalExtra> Extra;
+    public string? Reason;
+    public List<ThermalExtra>? Extra;
     public bool FirmwareZone;
     public bool Fine;
     public bool Secondary;
