@@ -147,14 +147,14 @@ internal sealed partial class ThermalEngine : IDisposable
 
     /// <summary>Applies a patch, saves it, and rebuilds the evaluator's state from the
     /// result.</summary>
-    public ThermalAlertSettings SetSettings(ThermalAlertSettingsPatch? patch)
+    public ThermalAlertSettings SetSettings(ThermalAlertSettingsPatch patch)
     {
         ThermalAlertSettings next;
         // Settings are swapped as a whole object, never changed in place. Readers who took a
         // reference keep a consistent set.
         lock (_settingsGate)
         {
-            next = ThermalSettingsTools.Apply(_settings, patch ?? new());
+            next = ThermalSettingsTools.Apply(_settings, patch);
             _settings = next;
         }
 
