@@ -14,5 +14,5 @@ public sealed record CleanCategory
     /// process always sees false here.
     /// </summary>
     public bool RequiresElevation { get; init; }
-    public string Icon { get; init; }
+    public string? Icon { get; init; }
 }

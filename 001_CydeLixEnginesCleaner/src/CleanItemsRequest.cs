@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using CydeLix.Core.Enums;
-using CydeLix.Core.Interfaces;
-using CydeLix.Core.Models;
 using CydeLix.Engines.Cleaner;
 
 namespace CydeLix.Engines.Cleaner;

@@ -53,7 +53,7 @@ public sealed class CleanerEngine
         if (_undoRegistered || _services.Undo is null) return;
         try
         {
-            _services.Undo.RegisterHandler(UndoKind.Cleaner, _executor.UndoAsync);
+            _services.Undo.RegisterHandler(UndoKind.Clean, _executor.UndoAsync);
             _undoRegistered = true;
         }
         catch (Exception ex)

@@ -181,10 +181,10 @@ public sealed class Analyzer
             var kept = new List<AnalyzedItem>(cat.Items.Count);
             foreach (var item in cat.Items)
             {
-                // Only files and startup entries are de-duplicated; other kinds pass through even
-                // when a path repeats. The set ignores case, so two paths that differ only in case
+                // Only files are de-duplicated; other kinds pass through even when a path
+                // repeats. The set ignores case, so two paths that differ only in case
                 // count as one.
-                if (item.Kind is CleanItemKind.File or CleanItemKind.StartupEntry && !freedPaths.Add(item.Path))
+                if (item.Kind is CleanItemKind.File && !freedPaths.Add(item.Path))
                 {
                     // Double count: an earlier category already frees this same path. Drop it so the
                     // numbers shown agree with what the clean will reclaim.

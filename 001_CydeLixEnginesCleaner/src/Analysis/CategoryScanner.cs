@@ -182,7 +182,7 @@ public sealed partial class CategoryScanner
                     {
                         if (loc.PruneEmptyDirs) cat.PruneRoots.Add(root.Path);
 
-                        if (loc.Recursive)
+                        if (loc.Recurse)
                         {
                             // Large parallel walk.
                             DirectoryWalker.WalkParallel(
@@ -200,7 +200,7 @@ public sealed partial class CategoryScanner
                         else
                         {
                             DirectoryWalker.Walk(
-                                root.Path, includeSubdirectories: false, ct,
+                                root.Path, recursive: false, ct,
                                 f => ConsiderFile(session, cat, loc, f),
                                 onError: (_, ex) =>
                                 {
@@ -446,7 +446,7 @@ public sealed partial class CategoryScanner
                             }
                         },
                         onError: (_, _) => Interlocked.Increment(ref errors),
-                        parallelism: _env.WalkParallelism);
+                        degree: _env.WalkParallelism);
                     Interlocked.Add(ref cat.Errors, errors);
                     // An incomplete size must never drive a confident verdict.
                     if (errors > 0) continue;

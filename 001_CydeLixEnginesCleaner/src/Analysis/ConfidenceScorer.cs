@@ -6,10 +6,10 @@ namespace CydeLix.Engines.Cleaner.Analysis;
 public static class ConfidenceScorer
 {
     public readonly record struct Input(
-        DateTime? ModifiedUtc,
-        DateTime? CreatedUtc,
+        DateTime? LastWriteUtc,
+        DateTime? CreationUtc,
         FileAttributes Attributes,
-        string? RunningOwner    // image name that currently has it open, if known
+        string? RunningLockerName    // image name that currently has it open, if known
     );
 
     public readonly record struct Result(int Confidence, string Reason);
@@ -27,7 +27,7 @@ public static class ConfidenceScorer
         // The newer of the two stamps is used, so a directory whose write time never moved still
         // counts as active if it was created recently, and a null pair skips the age adjustment
         // entirely.
-        var stamp = Newest(input.ModifiedUtc, input.CreatedUtc);
+        var stamp = Newest(input.LastWriteUtc, input.CreationUtc);
         if (stamp is { } when)
         {
             var age = nowUtc - when;
@@ -50,10 +50,10 @@ public static class ConfidenceScorer
         }
 
         // An empty owner name counts the same as an unknown one and leaves the score alone.
-        if (!string.IsNullOrEmpty(input.RunningOwner))
+        if (!string.IsNullOrEmpty(input.RunningLockerName))
         {
             score -= 15;
-            notes.Add(input.RunningOwner + " is running");
+            notes.Add(input.RunningLockerName + " is running");
         }
 
         var attr = input.Attributes;

@@ -228,7 +228,7 @@ public static class DirectoryWalker
     }
 
     /// <summary>Totals for a subtree — used by the dashboard's per-folder "what lives here" pass.</summary>
-    public static (long bytes, long files, DateTime newest, int errors) Measure(string root, CancellationToken ct)
+    public static (long Bytes, long Files, DateTime NewestWriteUtc, int ErrorCount) Measure(string root, CancellationToken ct)
     {
         long bytes = 0, files = 0;
         // Ticks are used so the newest stamp can be updated with Interlocked; with no files it

@@ -7,7 +7,6 @@ using CydeLix.Core.Audit;
 using CydeLix.Core.Files;
 using CydeLix.Core.Jobs;
 using CydeLix.Core.Logging;
-using CydeLix.Core.Paths;
 using CydeLix.Core.Rpc;
 using CydeLix.Core.Safety;
 using CydeLix.Engines.Cleaner.Analysis;
@@ -16,19 +15,6 @@ using CydeLix.Engines.Cleaner.Rules;
 using CydeLix.Engines.Cleaner.Safety;
 
 namespace CydeLix.Engines.Cleaner.Execution;
-
-/// <summary>Options chosen in the preview pane.</summary>
-/// <param name="Quarantine">
-/// Soft delete: <see cref="CleanItemKind.File"/> and
-/// <see cref="CleanItemKind.Dir"/> entries are moved into the vault instead of
-/// being deleted, so every one of them can still be restored. The default.
-/// The per-rule policy can downgrade a single entry to a permanent delete.
-/// </param>
-/// <param name="RecycleEmpty">Empty the Recycle Bin first (handled as one item).</param>
-public readonly record struct CleanExecuteOptions(
-    bool Quarantine = true,
-    bool CreateRestorePoint = false,
-    bool RecycleEmpty = false);
 
 /// <summary>
 /// Deletes a resolved selection, item by item, as a cancellable background job
@@ -329,12 +315,12 @@ public sealed class CleanExecutor
                 try
                 {
                     var entry = await _services.Undo.RecordAsync(
-                        UndoKind.RegistryChange,
+                        UndoKind.Clean,
                         $"Cleaned {ctx.Outcome.Succeeded:N0} items ({ByteSize.Format(reclaimed)}) in " +
                         string.Join(", ", tallies.Select(t => t.Rule.Name)),
                         undoSteps,
-                        batchId: vaulted ? jobId : null,
-                        bytesReclaimed: reclaimed).ConfigureAwait(false);
+                        quarantineBatchId: vaulted ? jobId : null,
+                        bytes: reclaimed).ConfigureAwait(false);
                     ctx.Outcome.UndoId = entry.Id;
                 }
                 catch (Exception ex)
@@ -446,7 +432,7 @@ public sealed class CleanExecutor
                     try
                     {
                         await _services.Quarantine!.QuarantineAsync(
-                            item.Path, QuarantineSource.CleanerFile, rule.Id, ctx.JobId, ct)
+                            item.Path, QuarantineSource.Cleaner, rule.Id, ctx.JobId, ct)
                             .ConfigureAwait(false);
                         // The scanned size is reported, not a fresh measurement, because the vault
                         // move itself gives no byte count.
@@ -562,7 +548,7 @@ public sealed class CleanExecutor
         // Opt-in stuck-folder repair: take ownership once, at the root, then
         // retry. Elevated only, and audited.
         if (outcome.Failed > 0 && rule.TakeOwnershipOnDenied && _env.IsElevated
-            && outcome.Errors.Any(e => e.Error.Contains("access denied", StringComparison.OrdinalIgnoreCase)))
+            && outcome.Errors.Any(e => e.Message.Contains("access denied", StringComparison.OrdinalIgnoreCase)))
         {
             var privilegeA = TokenPrivileges.Enable("SeTakeOwnershipPrivilege");
             var privilegeB = TokenPrivileges.Enable("SeRestorePrivilege");
@@ -625,7 +611,7 @@ public sealed class CleanExecutor
         var first = outcome.Errors.FirstOrDefault();
         var desc = outcome.Failed == 0
             ? $"{Path.GetFileName(item.Path.TrimEnd('\\'))}: the folder could not be removed."
-            : $"{Path.GetFileName(item.Path.TrimEnd('\\'))}: {outcome.Failed} of its files could not be removed ({first.Error}).";
+            : $"{Path.GetFileName(item.Path.TrimEnd('\\'))}: {outcome.Failed} of its files could not be removed ({first.Message}).";
 
         if (outcome.BytesDeleted > 0)
         {
@@ -738,11 +724,10 @@ public sealed class CleanExecutor
             info.Attributes);
 
         // Only the rule's first location template is used to rebuild the filter context, with
-        // Recursive set to true. An empty string is used when the rule has no locations.
+        // Recurse set to true. An empty string is used when the rule has no locations.
         var location = new CleanLocation(
             rule.Locations.FirstOrDefault()?.Template ?? "",
-            Recursive: true,
-            ListFilesDirectly: false,
+            Recurse: true,
             MinAgeDays: item.MinAgeDays);
 
         if (CategoryScanner.PassesFilters(rule.Filters, location, entry, _env.Clock()))

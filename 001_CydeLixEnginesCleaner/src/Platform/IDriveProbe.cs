@@ -6,3 +6,6 @@ public interface IDriveProbe
     /// <summary>Every fixed, ready drive — the set the rules roam and the preview projects onto.</summary>
     IReadOnlyList<DriveSpace> GetDrives();
 }
+
+/// <summary>One fixed drive: its root (<c>C:\</c>), free and total bytes.</summary>
+public sealed record DriveSpace(string Root, long FreeBytes, long TotalBytes);

@@ -12,3 +12,16 @@ public interface IInstallRegistry
     /// <summary>The executable paths referenced by installed programs.</summary>
     IReadOnlyList<string> ReferencedExecutables();
 }
+
+/// <summary>
+/// One Add/Remove Programs entry. <see cref="KeyPath"/> is the hive-qualified registry key
+/// (<c>HKLM\...\Uninstall\{id}</c>), which is also what a registry clean removes.
+/// </summary>
+public sealed record UninstallEntry(
+    string KeyPath,
+    string? DisplayName,
+    string? InstallLocation,
+    string? UninstallString,
+    string? DisplayIcon,
+    bool IsSystemComponent,
+    bool IsWindowsInstaller);

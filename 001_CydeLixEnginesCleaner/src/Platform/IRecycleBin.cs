@@ -12,3 +12,6 @@ public interface IRecycleBin
     /// <summary>Empties the bin for one drive.</summary>
     void Empty(string driveRoot);
 }
+
+/// <summary>One drive's Recycle Bin: its root (<c>C:\</c>), the bytes and the item count it holds.</summary>
+public sealed record RecycleBinInfo(string DriveRoot, long Bytes, long Count);

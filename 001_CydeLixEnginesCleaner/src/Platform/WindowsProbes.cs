@@ -176,17 +176,17 @@ public sealed partial class InstallRegistry : IInstallRegistry
                         continue;
                     }
 
-                    // Id joins the hive-qualified key path with the subkey name, so it stays
+                    // KeyPath joins the hive-qualified key path with the subkey name, so it stays
                     // unique across the four sources even when two carry the same subkey name.
                     into.Add(new UninstallEntry(
-                        Id: $"{display}\\{sub}",
+                        KeyPath: $"{display}\\{sub}",
                         DisplayName: key.GetValue("DisplayName") as string,
                         InstallLocation: key.GetValue("InstallLocation") as string,
                         UninstallString: key.GetValue("UninstallString") as string
                             ?? key.GetValue("QuietUninstallString") as string,
                         DisplayIcon: key.GetValue("DisplayIcon") as string,
-                        SystemComponent: Convert.ToInt32(key.GetValue("SystemComponent", 0)) == 1,
-                        WindowsInstaller: Convert.ToInt32(key.GetValue("WindowsInstaller", 0)) == 1));
+                        IsSystemComponent: Convert.ToInt32(key.GetValue("SystemComponent", 0)) == 1,
+                        IsWindowsInstaller: Convert.ToInt32(key.GetValue("WindowsInstaller", 0)) == 1));
                 }
                 catch
                 {

@@ -1,5 +1,4 @@
 using CydeLix.Core;
-using CydeLix.Core.Detection;
 using CydeLix.Core.Settings;
 
 namespace CydeLix.Engines.Cleaner.Rules;
@@ -91,5 +90,5 @@ public sealed record CleanRule
     /// <summary>
     /// True when a restore point should be created before this rule runs.
     /// </summary>
-    public bool RestorePointRecommended => RiskTier >= RiskTier.Medium || Granularity is ItemGranularity.AssocSetA or ItemGranularity.AssocSetB;
+    public bool RestorePointRecommended => RiskTier >= RiskTier.Medium;
 }

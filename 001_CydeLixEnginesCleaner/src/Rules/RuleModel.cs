@@ -5,7 +5,7 @@ namespace CydeLix.Engines.Cleaner.Rules;
 /// </summary>
 public sealed record CleanLocation(
     string Template,
-    bool Recursive = true,
+    bool Recurse = true,
     bool PruneEmptyDirs = false,
     double? MinAgeDays = null);
 
