@@ -62,7 +62,7 @@ public sealed record CleanRule
     /// <summary>
     /// Singular noun used in progress counters.
     /// </summary>
-    public string? ItemNoun { get; init; } = "file";
+    public string ItemNoun { get; init; } = "file";
 
     public bool ExpectHidden { get; init; }
 
