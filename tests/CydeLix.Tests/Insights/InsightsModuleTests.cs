@@ -45,7 +45,7 @@ public class InsightsModuleTests
     {
         var (services, module, _, _) = Start();
         var router = services.Router;
-        var cleaner = Cleaner(services);
+        var cleaner = InsightsTestKit.Cleaner(services);
         // AutoBeast (002) is not in this branch: its run is a job of its own, with no parent.
         var autoBeast = router.StandIn("autobeast.run", _ => services.Jobs.Start(JobKind.AutoBeast, ctx =>
         {
@@ -90,7 +90,7 @@ public class InsightsModuleTests
     {
         var (services, module, _, _) = Start();
         var router = services.Router;
-        var cleaner = Cleaner(services);
+        var cleaner = InsightsTestKit.Cleaner(services);
         var profile = await router.InvokeAsync<Profile>("profiles.save", WeekendProfile);
 
         var preview = await router.InvokeAsync<ImpactPreview>("profiles.preview", new { id = profile!.Id });
