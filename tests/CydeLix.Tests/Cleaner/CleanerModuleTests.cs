@@ -6,6 +6,7 @@ using CydeLix.Core.Rpc;
 using CydeLix.Engines.Cleaner;
 using CydeLix.Engines.Cleaner.Platform;
 using CydeLix.Engines.Cleaner.Rules;
+using CydeLix.Engines.Safety;
 using CydeLix.Stubs.Cleaner;
 
 namespace CydeLix.Tests.Cleaner;
@@ -41,6 +42,8 @@ public sealed class CleanerModuleTests : IDisposable
             // The files were written a moment ago; two days on they pass the temp rule's 1-day age.
             Clock = () => DateTime.UtcNow.AddDays(2),
         };
+        // As Program.Main does: Safety first, so the vault and the undo journal are there.
+        new SafetyModule(_services).Register(_services.Router);
         new CleanerModule(_services, env).Register(_services.Router);
     }
 
@@ -147,5 +150,34 @@ public sealed class CleanerModuleTests : IDisposable
         Assert.Equal("changed", Assert.Single(result.Errors).Code);
         Assert.True(File.Exists(changed));
         Assert.Null(result.UndoId);
+    }
+
+    [Fact]
+    public async Task Execute_quarantines_files_backs_up_registry_keys_and_undo_brings_both_back()
+    {
+        var id = await AnalyzeAsync();
+        var file = Path.GetFullPath(Path.Combine(_temp, "old.tmp"));
+
+        var handle = await Router.InvokeAsync<JobHandle>("cleaner.execute", new
+        {
+            analysisId = id,
+            selection = new { categoryIds = Picked },
+            options = new { quarantine = true },
+        });
+        var result = await _services.Jobs.WaitAsync(handle!.JobId);
+
+        Assert.Equal(0, result.Failed);
+        Assert.False(File.Exists(file));
+        Assert.False(_registry.KeyExists(GoneKey));
+        Assert.Single(Directory.GetFiles(_services.Paths.Journal, "*.reg"));
+        Assert.Equal(0, _bin.Query().Single().Bytes);
+        Assert.Equal(file, Assert.Single((await _services.Quarantine!.ListAsync()).Items).OriginalPath);
+
+        var undo = await Router.InvokeAsync<JobHandle>("safety.undo.apply", new { id = result.UndoId });
+        var undone = await _services.Jobs.WaitAsync(undo!.JobId);
+
+        Assert.Equal(0, undone.Failed);
+        Assert.Equal("Gone App", Assert.Single(_registry.UninstallEntries()).DisplayName);
+        Assert.True(File.Exists(file));
     }
 }
