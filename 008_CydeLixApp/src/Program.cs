@@ -8,11 +8,17 @@ using CydeLix.Core.Logging;
 using CydeLix.Core.Rpc;
 using CydeLix.Core.Settings;
 using CydeLix.Engines.AutoBeast;
+using CydeLix.Engines.Cleaner;
+using CydeLix.Engines.Drivers;
+using CydeLix.Engines.Duplicates;
 using CydeLix.Engines.Insights;
 using CydeLix.Engines.Memory;
 using CydeLix.Engines.Monitor;
 using CydeLix.Engines.Safety;
+using CydeLix.Engines.Startup;
 using CydeLix.Engines.Storage;
+using CydeLix.Engines.Thermal;
+using CydeLix.Engines.Tuning;
 
 namespace CydeLix.App;
 
@@ -71,11 +77,17 @@ internal static class Program
         IRpcModule[] modules =
         [
             new SafetyModule(services),
+            new CleanerModule(services),
             new AutoBeastModule(services),
             new MonitorModule(services),
             new StorageModule(services),
+            new ThermalModule(services),
             new InsightsModule(services),
             new MemoryModule(services),
+            new DuplicatesModule(services),
+            new DriversModule(services),
+            new TuningModule(services),
+            new StartupModule(services),
         ];
         foreach (var module in modules) module.Register(router);
 

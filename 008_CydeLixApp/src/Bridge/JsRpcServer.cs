@@ -6,9 +6,9 @@ public sealed record ExportFileRequest(string SuggestedName, string Content, str
 /// <summary>
 /// Path is meaningful only when Cancelled is false.
 /// </summary>
-public sealed record ExportFileResult(string Path, bool Cancelled);
+public sealed record ExportFileResult(string? Path, bool Cancelled);
 public sealed record PickFolderRequest(string? Title = null);
-public sealed record PickFolderResult(string Path);
+public sealed record PickFolderResult(string? Path);
 public sealed record NotifyRequest(string Title, string Body);
 public sealed record LogRequest(string Level, string Message);
 

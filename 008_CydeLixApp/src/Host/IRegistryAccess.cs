@@ -21,7 +21,7 @@ internal interface IRegistryAccess
     IReadOnlyDictionary<string, string>? ReadStrings(RegistryRoot root, string keyPath);
 
     /// <summary>One string value; null when missing.</summary>
-    string? ReadString(RegistryRoot root, string keyPath, string valueName);
+    string? ReadString(RegistryRoot root, string keyPath, string? valueName);
 
     /// <summary>Writes (creating the key if needed) one string value.</summary>
     void WriteString(RegistryRoot root, string keyPath, string valueName, string value);

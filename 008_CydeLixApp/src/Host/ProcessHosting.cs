@@ -40,7 +40,7 @@ internal sealed class WindowsRegistry : IRegistryAccess
         return result;
     }
 
-    public string? ReadString(RegistryRoot root, string keyPath, string valueName)
+    public string? ReadString(RegistryRoot root, string keyPath, string? valueName)
     {
         using var key = Hive(root).OpenSubKey(keyPath);
         return key?.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;

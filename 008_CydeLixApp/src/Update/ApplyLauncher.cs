@@ -17,7 +17,7 @@ internal static class ApplyLauncher
     /// The caller must exit <i>after</i> this returns; the applier is told
     /// to wait on <seealso cref="ApplyLaunch.WaitPid"/>.
     /// </remarks>
-    public static (ApplyStartOutcome Outcome, string Message) Start(ApplyLaunch launch)
+    public static (ApplyStartOutcome Outcome, string? Message) Start(ApplyLaunch launch)
     {
         // Any failure to start, including a missing applier file, becomes Failed with the
         // exception's message instead of propagating to the caller.

@@ -22,4 +22,4 @@ internal static class SwapExit
     };
 }
 
-internal sealed record SwapResult(SwapOutcome Outcome, string Error, string OldVersion);
+internal sealed record SwapResult(SwapOutcome Outcome, string? Error, string OldVersion);

@@ -42,7 +42,7 @@ internal sealed class UpdateHostHooks
         = () => new RelaunchPayload(Array.Empty<string>(), "visible", null);
 
     /// <summary>Starts the detached applier for an already-pending package.</summary>
-    public Func<ApplyLaunch, (ApplyStartOutcome Outcome, string Detail)> StartApply { get; init; }
+    public Func<ApplyLaunch, (ApplyStartOutcome Outcome, string? Detail)> StartApply { get; init; }
         = _ => (ApplyStartOutcome.Failed, "No host.");
 
     /// <summary>The host shutting itself down.</summary>

@@ -33,7 +33,7 @@ internal sealed class UpdateService : IDisposable
     private string? _latest;
     private string? _notes;
     private string? _error;
-    private string _updatedFrom;
+    private string? _updatedFrom;
 
     private double? _progress;
     private long? _bytesDone;
