@@ -303,7 +303,7 @@ public sealed class IgnoreRpc
             case IgnoreKind.Path:
                 // Every kind of file beneath it, the way a folder ignore covers it.
                 var node = await CallAsync("storage.getNode",
-                    new { scanId = scan, path = value, depth = 1, sortBy = 3 }, ct
+                    new { scanId = scan, path = value, depth = 1 }, ct
                 ).ConfigureAwait(false);
                 if (node is not { ValueKind: JsonValueKind.Object }) break;
                 // A path that names a file counts as one entry; a folder reports its file count.

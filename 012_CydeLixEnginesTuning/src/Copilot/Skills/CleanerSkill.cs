@@ -346,7 +346,7 @@ public sealed class CleanerSkill : SkillBase
                     info.Risk == "safe" ? RiskTier.Safe : RiskTier.Low));
             else if (f.Clean is null || bytes == 0)
                 d.Action(f.Clean is null ? "Analyze junk with the cleaner" : "Analyze " + info.Name.ToLowerInvariant() + " again", "cleaner.analyze",
-                         new { categories = new[] { info.IdPrefix.TrimEnd('.') } }, RiskTier.Safe);
+                         new { categoryIds = f.Categories?.Where(c => c.Id.StartsWith(info.IdPrefix, StringComparison.OrdinalIgnoreCase)).Select(c => c.Id).ToArray() }, RiskTier.Safe);
             d.Source("Cleaner catalog");
             d.Follow("What can I clean safely?", "What is in the " + info.Name.ToLowerInvariant() + " category?", "Can I undo a clean?");
             return;
@@ -565,7 +565,7 @@ public sealed class CleanerSkill : SkillBase
                        info.SafeAnswer + " First an analysis of " + info.Name.ToLowerInvariant() + " (read-only), then the clean itself with one confirmation.");
                 d.P(info.WhatHappens, 50);
                 d.Promote(d.Action("Analyze " + info.Name.ToLowerInvariant(), "cleaner.analyze",
-                    new { categories = new[] { info.IdPrefix.TrimEnd('.') } }, RiskTier.Safe));
+                    new { categoryIds = f.Categories?.Where(c => c.Id.StartsWith(info.IdPrefix, StringComparison.OrdinalIgnoreCase)).Select(c => c.Id).ToArray() }, RiskTier.Safe));
             }
             d.Source("Cleaner catalog");
             d.Follow("What can I clean safely?", "What is in the " + info.Name.ToLowerInvariant() + " category?", "Can I undo a clean?");

@@ -193,7 +193,7 @@ public sealed class DriversSkill : SkillBase
 
         // Offer a restart of the first problem device unless it is critical, then a rescan.
         if (!string.IsNullOrEmpty(first.InstanceId) && !first.IsCritical)
-            d.Action("Restart " + first.Name, "drivers.deviceAction", new { instanceId = first.InstanceId, action = "restart", name = first.Name }, RiskTier.Low, Admin(req));
+            d.Action("Restart " + first.Name, "drivers.deviceAction", new { instanceId = first.InstanceId, action = "restart", expectedName = first.Name }, RiskTier.Low, Admin(req));
         d.Action("Scan for hardware changes", "drivers.scanHardware", new {}, RiskTier.Low, Admin(req));
         d.P("Open the " + Link("devices view", "devices") + " for every device, with roll back and reinstall.", 25);
         d.Follow("What caused my blue screen?", "How do I back up my drivers?", "Check my drivers");
@@ -565,7 +565,7 @@ public sealed class DriversSkill : SkillBase
         // The same rule as in Devices applies: restart is offered only for a problem device that
         // isn't critical and has an InstanceId.
         if (gpu is { Status: "problem", IsCritical: false } && !string.IsNullOrEmpty(gpu.InstanceId))
-            d.Action("Restart " + gpu.Name, "drivers.deviceAction", new { instanceId = gpu.InstanceId, action = "restart", name = gpu.Name }, RiskTier.Low, Admin(req));
+            d.Action("Restart " + gpu.Name, "drivers.deviceAction", new { instanceId = gpu.InstanceId, action = "restart", expectedName = gpu.Name }, RiskTier.Low, Admin(req));
         var ko = Knowledge.Topics.Find("display-driver-tdr");
         // The TDR topic may have no Direct text. An empty paragraph is passed in that case.
         if (ko is not null) d.P(ko.Direct ?? "", 45);

@@ -131,7 +131,7 @@ public sealed partial class GamingSkill : SkillBase
             d.P($"Power plan **{f.Snapshot?.Power?.Plan ?? "unknown"}**; when a boost is active this answer shows what it paused and offers to restore it.", 50);
             // The start button uses the picked profile id though its label always says
             // Competitive.
-            d.Action("Start a Competitive boost", "gaming.boost", new { profile = ProfileId(req) }, RiskTier.Low);
+            d.Action("Start a Competitive boost", "gaming.boost", new { profileId = ProfileId(req) }, RiskTier.Low);
             d.Follow("Boost my PC for gaming", "Why do my games stutter?", "What is using my GPU?");
             return;
         }
@@ -164,9 +164,9 @@ public sealed partial class GamingSkill : SkillBase
                     };
                     d.List(lines, 85, 3);
                     d.P("Nothing is uninstalled or deleted; the boost writes an undo entry and the End boost button (or closing the game) restores everything.", 50);
-                    d.Action($"Start a {p.Name} boost", "gaming.boost", new { profile = p.Id }, RiskTier.Low);
+                    d.Action($"Start a {p.Name} boost", "gaming.boost", new { profileId = p.Id }, RiskTier.Low);
                     foreach (var alt in profiles.Where(x => x.Id != p.Id && x.BuiltIn).Take(2))
-                        d.Action($"Start a {alt.Name} boost instead", "gaming.boost", new { profile = alt.Id }, RiskTier.Low);
+                        d.Action($"Start a {alt.Name} boost instead", "gaming.boost", new { profileId = alt.Id }, RiskTier.Low);
                     d.Detail = true;
                     d.Follow("Why do my games stutter?", "What does the Streaming profile do?", "What is using my GPU?");
                     return;
@@ -196,12 +196,12 @@ public sealed partial class GamingSkill : SkillBase
                     // Display name falls back by id, so a missing profile list still gives a
                     // readable label.
                     var pickName = profiles.FirstOrDefault(p => p.Id == pick)?.Name ?? (pick == "streaming" ? "Streaming" : "Competitive");
-                    d.Promote(d.Action($"Start a {pickName} boost" + (pick == "streaming" ? " (keeps Discord)" : ""), "gaming.boost", new { profile = pick }, RiskTier.Low));
+                    d.Promote(d.Action($"Start a {pickName} boost" + (pick == "streaming" ? " (keeps Discord)" : ""), "gaming.boost", new { profileId = pick }, RiskTier.Low));
                     // Alternatives are withheld when chat must stay, so Competitive is not offered
                     // as a one-tap option.
                     if (!keep)
                         foreach (var alt in profiles.Where(p => p.Id != pick && p.BuiltIn).Take(2))
-                            d.Action($"Start a {alt.Name} boost instead", "gaming.boost", new { profile = alt.Id }, RiskTier.Low);
+                            d.Action($"Start a {alt.Name} boost instead", "gaming.boost", new { profileId = alt.Id }, RiskTier.Low);
                     LiveGamingFacts(req, d);
                     d.Follow("What does the Streaming profile do?", "Why do my games stutter?", "What is using my GPU?");
                     return;
@@ -212,10 +212,10 @@ public sealed partial class GamingSkill : SkillBase
                         "Ready to boost: background sync and chat apps get paused, the power plan goes to High performance, and it all comes back when you end the session.",
                         $"The **{exe?.Name ?? "Competitive"}** profile is the one to start; it undoes itself when you finish.");
                     if (profiles.Length > 0) d.P("Profiles: " + string.Join(", ", profiles.Select(p => "**" + p.Name + "**")) + ". Competitive is the aggressive one (pauses chat too); Streaming keeps Discord and OBS alive; Balanced is the middle.", 55);
-                    var act = d.Action($"Start a {exe?.Name ?? "Competitive"} boost", "gaming.boost", new { profile = pid }, RiskTier.Low);
+                    var act = d.Action($"Start a {exe?.Name ?? "Competitive"} boost", "gaming.boost", new { profileId = pid }, RiskTier.Low);
                     d.Promote(act);
                     foreach (var alt in profiles.Where(p => p.Id != pid && p.BuiltIn).Take(2))
-                        d.Action($"Start a {alt.Name} boost instead", "gaming.boost", new { profile = alt.Id }, RiskTier.Low);
+                        d.Action($"Start a {alt.Name} boost instead", "gaming.boost", new { profileId = alt.Id }, RiskTier.Low);
                 }
             }
         }
@@ -306,17 +306,17 @@ public sealed partial class GamingSkill : SkillBase
         {
             // Priority 92 with lead set puts this recommendation ahead of the cause lead.
             d.P((asksPick ? "My pick: " : "") + "**Streaming**, since Discord has to stay open: it pauses cloud sync and updaters and switches to High performance, and Discord and OBS keep running. Competitive would pause Discord (paused, not closed) for a few frames more.", 92, mustKeep: true);
-            d.Promote(d.Action("Start a Streaming boost (keeps Discord)", "gaming.boost", new { profile = "streaming" }, RiskTier.Low));
+            d.Promote(d.Action("Start a Streaming boost (keeps Discord)", "gaming.boost", new { profileId = "streaming" }, RiskTier.Low));
         }
         else
         {
             if (asksPick)
                 d.P("My pick: **Competitive**, the most aggressive profile; it pauses Discord too, so say so if you need voice chat and I will point you at Streaming instead.", 92, mustKeep: true);
-            d.Action("Start a Competitive boost", "gaming.boost", new { profile = "competitive" }, RiskTier.Low);
+            d.Action("Start a Competitive boost", "gaming.boost", new { profileId = "competitive" }, RiskTier.Low);
             // When the user asked for a pick only Competitive is offered, so the answer stays a
             // single choice.
             if (!asksPick)
-                d.Action("Start a Streaming boost (keeps Discord)", "gaming.boost", new { profile = "streaming" }, RiskTier.Low);
+                d.Action("Start a Streaming boost (keeps Discord)", "gaming.boost", new { profileId = "streaming" }, RiskTier.Low);
         }
         // The clear button appears only above 100 MiB (104,857,600 bytes) of cache in total.
         if (shaderBytes > 100L * 1024 * 1024 && f.ShaderCaches is not null)
@@ -487,7 +487,7 @@ public sealed partial class GamingSkill : SkillBase
                 $"Power plan: {p.PowerPlan}; game priority: {(p.SetPriority ? p.GamePriority.ToString() : "unchanged")}",
                 $"Notifications off: {(p.DisableNotifications ? "yes" : "no")}; clear standby memory: {(p.ClearStandbyMemory ? "yes" : "no")}; 1 ms timer: {(p.TimerResolution ? "yes" : "no")}"
             }, 70);
-            d.Action($"Start a {p.Name} boost", "gaming.boost", new { profile = p.Id }, RiskTier.Low);
+            d.Action($"Start a {p.Name} boost", "gaming.boost", new { profileId = p.Id }, RiskTier.Low);
         }
         else
         {
@@ -504,7 +504,7 @@ public sealed partial class GamingSkill : SkillBase
                      "Save; the profile appears in the boost list."], 55);
             d.P($"Open the {RouteLink("Gaming page", "gaming")} to create it.", 40);
             foreach (var x in profiles.Where(y => y.BuiltIn).Take(2))
-                d.Action($"Start a {x.Name} boost", "gaming.boost", new { profile = x.Id }, RiskTier.Low);
+                d.Action($"Start a {x.Name} boost", "gaming.boost", new { profileId = x.Id }, RiskTier.Low);
         }
         // All profile names are exposed, custom ones included, not only the built-ins shown.
         d.ListItems.AddRange(profiles.Select(x => x.Name));

@@ -213,7 +213,7 @@ public sealed partial class PerformanceSkill : SkillBase
         {
             d.Action("Pause background apps to free memory (gaming boost, reversible)",
                 "gaming.boost",
-                new { mode = "competitive" },
+                new { profileId = "competitive" },
                 RiskTier.Low);
         }
 

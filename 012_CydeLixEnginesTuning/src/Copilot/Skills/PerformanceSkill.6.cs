@@ -61,7 +61,7 @@ public sealed partial class PerformanceSkill : SkillBase
                 // of which id was chosen.
                 string pid = profiles.FirstOrDefault(p => p.Id == "balanced")?.Id ?? "competitive";
                 string pname = profiles.FirstOrDefault(p => p.Id == pid)?.Name ?? "Balanced";
-                d.Promote(d.Action($"Start a {pname} boost (switches to High performance, reverts when ended)", "gaming.boost", new { profile = pid }, RiskTier.Low));
+                d.Promote(d.Action($"Start a {pname} boost (switches to High performance, reverts when ended)", "gaming.boost", new { profileId = pid }, RiskTier.Low));
                 d.P("High performance keeps clocks up all the time: faster in games, louder and hotter on the " +
                     "desktop, so Balanced is the better day-to-day plan.", 55);
             }

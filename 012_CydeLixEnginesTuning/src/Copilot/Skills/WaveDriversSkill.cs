@@ -106,14 +106,14 @@ public sealed class WaveDriversSkill : SkillBase
             // target the device.
             if (!string.IsNullOrEmpty(first.InstanceId) && !first.IsCritical)
                 d.Action("Restart " + first.Name, "drivers.deviceAction",
-                    new { instanceId = first.InstanceId, action = "restart", name = first.Name },
+                    new { instanceId = first.InstanceId, action = "restart", expectedName = first.Name },
                     RiskTier.Low, Admin(req));
 
             // 10, 31, 39 and 43 are often a driver that will not start; a rollback is the usual step.
             if (!string.IsNullOrEmpty(first.InstanceId)
                 && first.ProblemCode is 10 or 31 or 39 or 43 && !string.IsNullOrEmpty(first.DriverVersion))
                 d.Action("Roll " + first.Name + " back to its previous driver", "drivers.deviceAction",
-                    new { instanceId = first.InstanceId, action = "rollback", name = first.Name },
+                    new { instanceId = first.InstanceId, action = "rollback", expectedName = first.Name },
                     RiskTier.Medium, Admin(req));
         }
         else if (facts.Devices != null)
@@ -396,12 +396,12 @@ public sealed class WaveDriversSkill : SkillBase
             if (!string.IsNullOrEmpty(device.InstanceId))
             {
                 d.Action("Roll " + device.Name + " back to its previous driver", "drivers.deviceAction",
-                    new { instanceId = device.InstanceId, action = "rollback", name = device.Name },
+                    new { instanceId = device.InstanceId, action = "rollback", expectedName = device.Name },
                     RiskTier.Medium, Admin(req));
                 // Uninstall is withheld for critical devices, which get only the rollback action.
                 if (!device.IsCritical)
                     d.Action("Uninstall " + device.Name + " so Windows reinstalls it", "drivers.deviceAction",
-                        new { instanceId = device.InstanceId, action = "uninstall", name = device.Name },
+                        new { instanceId = device.InstanceId, action = "uninstall", expectedName = device.Name },
                         RiskTier.Medium, Admin(req));
             }
             d.P("If the rollback is refused, the older driver is gone; install the earlier version from the maker instead.", 55);
