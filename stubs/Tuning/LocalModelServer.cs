@@ -1,6 +1,8 @@
 // Stand-in for a local model server (Ollama), which this machine does not have. It listens on a
-// loopback port the test chooses and answers the two calls the Copilot's client makes:
-// GET /api/tags lists its one model, POST /api/chat streams a reply as Ollama's NDJSON. The
+// loopback port the test chooses and answers the calls the Copilot's client makes:
+// GET /api/tags lists its one model, POST /api/chat streams a reply as Ollama's NDJSON, and
+// POST /v1/chat/completions (Ollama's OpenAI-compatible route, which the client uses for an
+// endpoint it has not detected) streams the same reply as SSE frames. The
 // "model" is a plain summarizer: it restates the user's question, names the facts the system
 // prompt's digest carries, and echoes the first offered action as an ACTION line.
 using System.Net;
@@ -52,16 +54,19 @@ internal sealed class LocalModelServer : IDisposable
             await WriteAsync(ctx.Response, JsonSerializer.Serialize(new { models = new[] { new { name = ModelName } } }));
             return;
         }
-        if (ctx.Request.HttpMethod == "POST" && path == "/api/chat")
+        if (ctx.Request.HttpMethod == "POST" && path is "/api/chat" or "/v1/chat/completions")
         {
             ChatCalls++;
+            var openAi = path == "/v1/chat/completions";
             using var doc = await JsonDocument.ParseAsync(ctx.Request.InputStream);
             var reply = Compose(doc.RootElement);
             var sb = new StringBuilder();
             foreach (var word in reply.Split(' '))
-                sb.Append(JsonSerializer.Serialize(new { model = ModelName, message = new { role = "assistant", content = word + " " }, done = false })).Append('\n');
-            sb.Append(JsonSerializer.Serialize(new { model = ModelName, message = new { role = "assistant", content = "" }, done = true })).Append('\n');
-            await WriteAsync(ctx.Response, sb.ToString(), "application/x-ndjson");
+                sb.Append(openAi
+                    ? "data: " + JsonSerializer.Serialize(new { model = ModelName, choices = new[] { new { delta = new { content = word + " " } } } }) + "\n"
+                    : JsonSerializer.Serialize(new { model = ModelName, message = new { role = "assistant", content = word + " " }, done = false })).Append('\n');
+            sb.Append(openAi ? "data: [DONE]\n" : JsonSerializer.Serialize(new { model = ModelName, message = new { role = "assistant", content = "" }, done = true })).Append('\n');
+            await WriteAsync(ctx.Response, sb.ToString(), openAi ? "text/event-stream" : "application/x-ndjson");
             return;
         }
         ctx.Response.StatusCode = 404;

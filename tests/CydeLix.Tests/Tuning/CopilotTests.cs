@@ -10,9 +10,9 @@ namespace CydeLix.Tests.Tuning;
 
 public sealed class CopilotTests
 {
-    private static (AppServices Services, TuningModule Module) Start()
+    private static (AppServices Services, TuningModule Module) Start(AppServices? services = null)
     {
-        var services = AppServices.CreateForTests();
+        services ??= AppServices.CreateForTests();
         new SafetyModule(services).Register(services.Router);
         // The storage engine is not in this build; its drive list is answered in its own shape.
         services.Router.Register<object[]>("storage.drives", _ => Task.FromResult<object[]>(
@@ -143,24 +143,27 @@ public sealed class CopilotTests
         var ex = await Assert.ThrowsAsync<RpcException>(() =>
             services.Router.InvokeAsync<CopilotSettings>("copilot.settings.set", new { localEndpoint = "http://203.0.113.7:11434", useLocalLlm = true }));
         Assert.Equal(RpcErrorCodes.InvalidParams, ex.Code);
-        var settings = await services.Router.InvokeAsync<CopilotSettings>("copilot.settings.get");
-        Assert.Null(settings!.LocalEndpoint);
+        // Read from the stored settings: copilot.settings.get would also probe the well-known
+        // model addresses, and no test sends a request there.
+        var settings = new CopilotSettingsStore(services.Paths.Root).Current;
+        Assert.Null(settings.LocalEndpoint);
         Assert.False(settings.UseLocalLlm);
     }
 
     [Fact]
     public async Task A_local_model_is_detected_phrases_the_answer_and_a_dead_one_falls_back_to_the_rules()
     {
-        var (services, _) = Start();
+        var services = AppServices.CreateForTests();
         JsonElement phrased;
         using (var server = new LocalModelServer())
         {
-            var settings = await services.Router.InvokeAsync<CopilotSettings>("copilot.settings.set",
-                new { localEndpoint = server.Endpoint, useLocalLlm = true });
-            Assert.Equal(CopilotStatus.Ready, settings!.Status);
-            var found = Assert.Single(settings.Detected!, d => d.Endpoint == server.Endpoint);
-            Assert.Equal([LocalModelServer.ModelName], found.Models);
+            // The setting points the Copilot at the stand-in. It is stored before the module starts
+            // because copilot.settings.set/get also probe the well-known model addresses.
+            var settings = new CopilotSettingsStore(services.Paths.Root).Apply(new CopilotSettingsPatch { LocalEndpoint = server.Endpoint, UseLocalLlm = true });
+            var found = await new LocalLlmClient().DetectEndpointAsync(settings.LocalEndpoint!, CancellationToken.None);
+            Assert.Equal([LocalModelServer.ModelName], found!.Models);
 
+            Start(services);
             phrased = await AskAsync(services, "what is in the vault?");
             Assert.Equal(1, server.ChatCalls);
         }
