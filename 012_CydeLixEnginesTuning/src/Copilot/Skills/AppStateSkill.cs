@@ -373,7 +373,7 @@ public sealed class AppStateSkill : SkillBase
         if (change && current is not null && !string.Equals(asked, current, StringComparison.OrdinalIgnoreCase))
         {
             d.P($"Switching to {Levels[asked!].Name} would list {Levels[asked!].Exposure}.", 65);
-            d.Action("Switch to " + Levels[asked!].Name, "app.setSettings", new { level = asked }, RiskTier.Low);
+            d.Action("Switch to " + Levels[asked!].Name, "app.setSettings", new { experienceLevel = asked }, RiskTier.Low);
         }
         else if (!change && current is not null)
         {
