@@ -11,8 +11,9 @@ namespace CydeLix.Tests.Memory;
 /// <summary>
 /// The module wired the way Program.Main wires it: Safety first (it supplies the undo journal),
 /// then memory, both registered on the router. The tests that point SystemRoot at a scratch
-/// folder live in this one class, so they never run side by side.
+/// folder run alone (ProcessEnvironmentCollection).
 /// </summary>
+[Collection(nameof(ProcessEnvironmentCollection))]
 public class MemoryModuleTests
 {
     private static AppServices Start(AppServices? services = null)

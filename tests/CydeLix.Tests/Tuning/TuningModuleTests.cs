@@ -172,11 +172,8 @@ public sealed class TuningModuleTests
     }
 }
 
-[CollectionDefinition(nameof(LocalAppDataCollection), DisableParallelization = true)]
-public sealed class LocalAppDataCollection;
-
 /// <summary>Points the user's local application data folder at a temp folder for its tests.</summary>
-[Collection(nameof(LocalAppDataCollection))]
+[Collection(nameof(ProcessEnvironmentCollection))]
 public sealed class ShaderCacheTests
 {
     [Fact]
