@@ -15,7 +15,8 @@ namespace CydeLix.Engines.Startup;
 /// <c>startup.services</c>, <c>startup.setServiceStartType</c>, <c>debloat.catalog</c> and
 /// <c>debloat.apply</c>, plus the undo handlers for what they change. Created after the Safety
 /// module, which supplies the undo journal. External tools (PowerShell, DISM, sc, schtasks) run
-/// through <paramref name="runner"/>, and the Store app staging lookups read <paramref name="registry"/>.
+/// through <paramref name="runner"/>; the startup entries and the Store app staging lookups go
+/// through <paramref name="registry"/>.
 /// </summary>
 public sealed class StartupModule : IRpcModule
 {
@@ -28,7 +29,8 @@ public sealed class StartupModule : IRpcModule
     {
         _services = services;
         runner ??= HiddenProcessRunner.Instance;
-        _startup = new StartupEngine(services);
+        registry ??= WindowsRegistry.Instance;
+        _startup = new StartupEngine(services, registry);
         _serviceEngine = new ServiceEngine(services, runner);
         _debloat = new DebloatEngine(services, _serviceEngine, new AppxInventory(runner, registry), new OptionalFeatures(runner), new ScheduledTasks(runner));
     }

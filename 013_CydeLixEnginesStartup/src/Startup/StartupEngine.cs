@@ -6,6 +6,7 @@ using CydeLix.Core.Audit;
 using CydeLix.Core.Logging;
 using CydeLix.Core.Rpc;
 using CydeLix.Core.Safety;
+using CydeLix.Engines.Startup.Abstractions;
 using Microsoft.Win32;
 
 namespace CydeLix.Engines.Startup.Startup;
@@ -14,8 +15,9 @@ namespace CydeLix.Engines.Startup.Startup;
 /// Autostart entries: the Run keys (this user; every user, 64- and 32-bit) and the Startup
 /// folders (this user; every user). An entry is switched off the way Windows' own Startup page
 /// does it, through its <c>StartupApproved</c> value, so the entry itself is never deleted.
+/// The registry is read and written through <paramref name="registry"/>.
 /// </summary>
-internal sealed class StartupEngine(AppServices services)
+internal sealed class StartupEngine(AppServices services, IRegistry registry)
 {
     public const string RunKind = "run", FolderKind = "folder";
     /// <summary>The journal action: Target is the item id, PreviousValue the old approval bytes (hex, null = none).</summary>
@@ -53,16 +55,13 @@ internal sealed class StartupEngine(AppServices services)
 
     private void ReadRunKey(StartupScope scope, RegistryView view, Dictionary<string, (long Cpu, long Disk)> costs, List<StartupItem> items)
     {
-        using var run = OpenKey(scope, view, RunPath);
-        if (run is null) return;
         var probe = new StartupItemId(RunKind, scope, view, "");
-        using var approved = OpenKey(scope, RegistryView.Registry64, ApprovedKey(probe));
-        foreach (var name in run.GetValueNames())
+        foreach (var name in registry.GetValueNames(Hive(scope), RunPath, View(scope, view)))
         {
             // The unnamed default value is not an autostart entry.
-            if (name.Length == 0 || run.GetValue(name) is not string command) continue;
+            if (name.Length == 0 || registry.GetValue(Hive(scope), RunPath, View(scope, view), name) is not string command) continue;
             var id = probe with { Key = name };
-            items.Add(Build(id, name, command, StartupLocation.Run, IsApproved(approved?.GetValue(name) as byte[]), costs));
+            items.Add(Build(id, name, command, StartupLocation.Run, IsApproved(Approval(id)), costs));
         }
     }
 
@@ -71,14 +70,13 @@ internal sealed class StartupEngine(AppServices services)
         var folder = StartupFolder(scope);
         if (folder.Length == 0 || !Directory.Exists(folder)) return;
         var probe = new StartupItemId(FolderKind, scope, RegistryView.Registry64, "");
-        using var approved = OpenKey(scope, RegistryView.Registry64, ApprovedKey(probe));
         foreach (var file in Directory.EnumerateFiles(folder))
         {
             var fileName = Path.GetFileName(file);
             if (fileName.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
             var command = file.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) ? ShortcutCommand(file) ?? file : file;
-            items.Add(Build(probe with { Key = fileName }, Path.GetFileNameWithoutExtension(file), command,
-                StartupLocation.StartupFolder, IsApproved(approved?.GetValue(fileName) as byte[]), costs));
+            var id = probe with { Key = fileName };
+            items.Add(Build(id, Path.GetFileNameWithoutExtension(file), command, StartupLocation.StartupFolder, IsApproved(Approval(id)), costs));
         }
     }
 
@@ -128,10 +126,9 @@ internal sealed class StartupEngine(AppServices services)
         if (!req.Enabled && StartupAdvice.For(name, CommandLine.ExecutablePath(command)).Essential)
             throw RpcException.Unsupported(name + " is security software and stays on at startup.");
 
-        using var key = OpenKey(id.Scope, RegistryView.Registry64, ApprovedKey(id), create: true)!;
-        var previous = key.GetValue(id.Key) as byte[];
+        var previous = Approval(id);
         if (IsApproved(previous) == req.Enabled) return new ChangeResult(false, null);
-        key.SetValue(id.Key, ApprovalValue(req.Enabled, DateTime.UtcNow), RegistryValueKind.Binary);
+        registry.SetValue(Hive(id.Scope), ApprovedKey(id), View(id.Scope, RegistryView.Registry64), id.Key, ApprovalValue(req.Enabled, DateTime.UtcNow), RegistryValueKind.Binary);
 
         var verb = req.Enabled ? "Enabled" : "Disabled";
         services.Audit.Append("startup.setEnabled", name, AuditOutcome.Success, null, verb + " at startup");
@@ -144,19 +141,16 @@ internal sealed class StartupEngine(AppServices services)
     public void Revert(UndoStep step)
     {
         if (!StartupItemId.TryParse(step.Target, out var id)) throw new InvalidOperationException("The journal entry names no startup entry.");
-        using var key = OpenKey(id.Scope, RegistryView.Registry64, ApprovedKey(id), create: true)!;
-        if (step.PreviousValue is null) key.DeleteValue(id.Key, throwOnMissingValue: false);
-        else key.SetValue(id.Key, Convert.FromHexString(step.PreviousValue), RegistryValueKind.Binary);
+        var (hive, path, view) = (Hive(id.Scope), ApprovedKey(id), View(id.Scope, RegistryView.Registry64));
+        if (step.PreviousValue is null) registry.DeleteValue(hive, path, view, id.Key);
+        else registry.SetValue(hive, path, view, id.Key, Convert.FromHexString(step.PreviousValue), RegistryValueKind.Binary);
     }
 
     /// <summary>The entry's name and command, or null when it no longer exists.</summary>
-    private static (string Name, string Command)? Find(StartupItemId id)
+    private (string Name, string Command)? Find(StartupItemId id)
     {
         if (id.Kind == RunKind)
-        {
-            using var run = OpenKey(id.Scope, id.View, RunPath);
-            return run?.GetValue(id.Key) is string command ? (id.Key, command) : null;
-        }
+            return registry.GetValue(Hive(id.Scope), RunPath, View(id.Scope, id.View), id.Key) is string command ? (id.Key, command) : null;
         var file = Path.Combine(StartupFolder(id.Scope), id.Key);
         // The key is a bare file name; anything that climbs out of the folder is not an entry.
         if (Path.GetFileName(id.Key) != id.Key || !File.Exists(file)) return null;
@@ -187,14 +181,14 @@ internal sealed class StartupEngine(AppServices services)
         return value;
     }
 
+    /// <summary>The entry's approval value, read from the 64-bit view; null when there is none.</summary>
+    private byte[]? Approval(StartupItemId id) =>
+        registry.GetValue(Hive(id.Scope), ApprovedKey(id), View(id.Scope, RegistryView.Registry64), id.Key) as byte[];
+
+    private static RegistryHive Hive(StartupScope scope) => scope == StartupScope.User ? RegistryHive.CurrentUser : RegistryHive.LocalMachine;
+
     /// <summary>HKCU is one view for everyone; HKLM is opened in the entry's 32- or 64-bit view.</summary>
-    private static RegistryKey? OpenKey(StartupScope scope, RegistryView view, string path, bool create = false)
-    {
-        using var root = scope == StartupScope.User
-            ? RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default)
-            : RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
-        return create ? root.CreateSubKey(path, writable: true) : root.OpenSubKey(path);
-    }
+    private static RegistryView View(StartupScope scope, RegistryView view) => scope == StartupScope.User ? RegistryView.Default : view;
 
     private static string StartupFolder(StartupScope scope) =>
         Environment.GetFolderPath(scope == StartupScope.User ? Environment.SpecialFolder.Startup : Environment.SpecialFolder.CommonStartup);

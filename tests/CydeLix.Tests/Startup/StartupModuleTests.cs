@@ -14,13 +14,13 @@ namespace CydeLix.Tests.Startup;
 
 /// <summary>
 /// The module wired as Program.Main wires it (Safety first, for the undo journal), with the Windows
-/// tools and the Store's staging keys behind its runner and registry seams.
+/// tools, the Store's staging keys and the Run keys behind its runner and registry seams.
 /// </summary>
 public class StartupModuleTests
 {
     private const string NewsFullName = "Microsoft.BingNews_4.55.0.0_x64__8wekyb3d8bbwe";
 
-    private static (AppServices Services, FakeProcessRunner Runner, string Manifest) Start()
+    private static (AppServices Services, FakeProcessRunner Runner, string Manifest) Start(FakeRegistry? registry = null)
     {
         var services = AppServices.CreateForTests();
         var install = Directory.CreateDirectory(Path.Combine(services.Paths.Root, "WindowsApps", NewsFullName)).FullName;
@@ -36,7 +36,7 @@ public class StartupModuleTests
         runner.Tools["schtasks.exe"] = args => args.Contains("Compatibility Appraiser")
             ? new ProcessResult(0, "<Task><Settings><Enabled>false</Enabled></Settings></Task>", "", false)
             : new ProcessResult(1, "", "ERROR: The system cannot find the file specified.", false);
-        var registry = new FakeRegistry();
+        registry ??= new FakeRegistry();
         registry.SubKeys[@"SOFTWARE\Microsoft\Windows\CurrentVersion\Appx\AppxAllUserStore\Applications"] = [NewsFullName];
         new SafetyModule(services).Register(services.Router);
         new StartupModule(services, runner, registry).Register(services.Router);
@@ -109,6 +109,24 @@ public class StartupModuleTests
             Assert.Equal(RpcErrorCodes.InvalidParams, refused.Code);
         }
         Assert.Empty(services.Jobs.List());
+    }
+
+    [Fact]
+    public async Task A_startup_entry_is_listed_switched_off_and_back_on_through_undo()
+    {
+        var registry = new FakeRegistry();
+        registry.Values[@"CurrentUser\Software\Microsoft\Windows\CurrentVersion\Run"] = new() { ["Steam"] = "\"C:\\Steam\\steam.exe\" -silent" };
+        var (services, _, _) = Start(registry);
+        async Task<StartupItem> Steam() =>
+            Assert.Single(await services.Router.InvokeAsync<IReadOnlyList<StartupItem>>("startup.list") ?? [], i => i.Id == "run|user|64|Steam");
+
+        Assert.True((await Steam()).Enabled);
+        var change = await services.Router.InvokeAsync<ChangeResult>("startup.setEnabled", new { id = "run|user|64|Steam", enabled = false });
+        Assert.False((await Steam()).Enabled);
+
+        var undo = await services.Router.InvokeAsync<JobHandle>("safety.undo.apply", new { id = change!.UndoId });
+        Assert.Equal(1, (await services.Jobs.WaitAsync(undo!.JobId)).Succeeded);
+        Assert.True((await Steam()).Enabled);
     }
 
     [Fact]
