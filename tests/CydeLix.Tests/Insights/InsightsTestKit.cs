@@ -1,26 +1,82 @@
-using System.Text.Json;
 using CydeLix.Core;
-using CydeLix.Core.Jobs;
 using CydeLix.Core.Rpc;
+using CydeLix.Engines.AutoBeast;
+using CydeLix.Engines.Cleaner;
+using CydeLix.Engines.Cleaner.Platform;
+using CydeLix.Engines.Drivers;
+using CydeLix.Engines.Duplicates;
 using CydeLix.Engines.Insights;
+using CydeLix.Engines.Monitor;
 using CydeLix.Engines.Safety;
+using CydeLix.Engines.Startup;
+using CydeLix.Engines.Thermal;
+using CydeLix.Engines.Tuning;
+using CydeLix.Stubs.Cleaner;
 using CydeLix.Stubs.Insights;
+using BeastProbe = CydeLix.Stubs.AutoBeast.FakeSystemProbe;
+using BeastRunner = CydeLix.Stubs.AutoBeast.FakeProcessRunner;
+using MemoryModule = CydeLix.Engines.Memory.MemoryModule;
+using StorageModule = CydeLix.Engines.Storage.StorageModule;
 
 namespace CydeLix.Tests.Insights;
 
-/// <summary>
-/// The module wired the way Program.Main wires it: the real Safety module first, then Insights over
-/// the probe and schtasks stand-ins. Engines that are not in this branch (Cleaner, Startup, Thermal,
-/// the App's save dialog) are answered by stand-in handlers on the router.
-/// </summary>
 internal static class InsightsTestKit
 {
     public const long GiB = 1L << 30;
 
-    public static (AppServices Services, InsightsModule Module, FakeSystemProbe Probe, FakeSchtasks Tasks) Start()
+    /// <summary>A running program: its services, Insights, and the junk its engines can reach.</summary>
+    public sealed record Rig(AppServices Services, InsightsModule Module, FakeSchtasks Tasks, MemoryRecycleBin Bin,
+        string[] Scratch, string[] Junk) : IDisposable
+    {
+        public RpcRouter Router => Services.Router;
+
+        public void Dispose()
+        {
+            foreach (var dir in Scratch)
+                try { Directory.Delete(dir, recursive: true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>
+    /// Every engine module created and registered the way Program.Main does, Safety first. Insights
+    /// gets the probe and schtasks stand-ins; the cleaner and AutoBeast get their stand-in machines
+    /// from stubs/, since their own would read and clean this machine's folders. The cleaner finds a
+    /// 4096-byte temp file and 1000 bytes in the Recycle Bin, AutoBeast a 4000-byte Riot client log.
+    /// The other engines answer from this machine as it is.
+    /// </summary>
+    public static Rig Start()
     {
         var services = AppServices.CreateForTests();
-        new SafetyModule(services).Register(services.Router);
+        // The cleaner's rule templates are Windows paths ('/' becomes '\'), so %TEMP% is a bare
+        // folder name under the working directory, which has no separator to turn.
+        var temp = "insights-temp-" + Guid.NewGuid().ToString("N");
+        var bin = new MemoryRecycleBin();
+        bin.Put(@"C:\", 1000, 2);
+        var registry = new MemoryRegistry();
+        var cleaner = new CleanerEnvironment
+        {
+            Env = new MapEnvironmentResolver().Map("TEMP", temp),
+            Drives = new DriveProbe(),
+            Processes = new ProcessProbe(),
+            RecycleBin = bin,
+            Commands = new HiddenCommandRunner(),
+            InstallRegistry = registry,
+            Registry = registry,
+            // Two days on, the temp file passes the temp rule's 1-day age.
+            Clock = () => DateTime.UtcNow.AddDays(2),
+        };
+        // Ninety days on, the log passes the catalogue's age gates. The folders are outside the
+        // program's own, which the vault refuses to take files from.
+        var machine = Path.Combine(Path.GetTempPath(), "CydeLixInsightsTests", Guid.NewGuid().ToString("N"));
+        var beast = new BeastProbe { Now = DateTime.UtcNow.AddDays(90) };
+        foreach (var name in new[] { "LOCALAPPDATA", "APPDATA", "USERPROFILE", "TEMP", "WINDIR", "PROGRAMDATA" })
+            beast.Vars[name] = Directory.CreateDirectory(Path.Combine(machine, name)).FullName;
+        beast.DriveList.Add(new CydeLix.Engines.AutoBeast.Platform.DriveFacts("C:", "Windows", true, true, 100 * GiB, 20 * GiB));
+        string[] junk =
+        [
+            Write(temp, "old.tmp", 4096),
+            Write(Path.Combine(beast.Vars["LOCALAPPDATA"], "Riot Games", "Riot Client", "Logs"), "client.log", 4000),
+        ];
         var probe = new FakeSystemProbe(Path.Combine(services.Paths.Root, "machine"));
         probe.DriveList.Add(new DriveInfoDto
         {
@@ -28,9 +84,24 @@ internal static class InsightsTestKit
             Kind = "ssd", IsSystem = true, IsReady = true,
         });
         var tasks = new FakeSchtasks();
-        var module = new InsightsModule(services, probe, tasks);
-        module.Register(services.Router);
-        return (services, module, probe, tasks);
+        var insights = new InsightsModule(services, probe, tasks);
+        IRpcModule[] modules =
+        [
+            new SafetyModule(services),
+            new CleanerModule(services, cleaner),
+            new AutoBeastModule(services, beast, new BeastRunner(), null, null),
+            new MonitorModule(services),
+            new StorageModule(services),
+            new ThermalModule(services),
+            insights,
+            new MemoryModule(services),
+            new DuplicatesModule(services),
+            new DriversModule(services),
+            new TuningModule(services),
+            new StartupModule(services),
+        ];
+        foreach (var module in modules) module.Register(services.Router);
+        return new Rig(services, insights, tasks, bin, [temp, machine], junk);
     }
 
     /// <summary>Polls until <paramref name="probe"/> gives a value (background work such as report building).</summary>
@@ -44,51 +115,11 @@ internal static class InsightsTestKit
         throw new TimeoutException("The expected state was not reached.");
     }
 
-    /// <summary>A handler that records its params and answers with <paramref name="answer"/>.</summary>
-    public static List<JsonElement> StandIn(this RpcRouter router, string method, Func<JsonElement, object?> answer)
+    private static string Write(string dir, string name, int bytes)
     {
-        var calls = new List<JsonElement>();
-        router.Register<JsonElement, object?>(method, (p, _) =>
-        {
-            lock (calls) calls.Add(p.ValueKind == JsonValueKind.Undefined ? p : p.Clone());
-            return Task.FromResult(answer(p));
-        });
-        return calls;
-    }
-
-    /// <summary>
-    /// Cleaner stand-in (001 is not in this branch), answering with the shapes of its records:
-    /// categories with group and riskTier, an analysis that completes with <c>cleaner.complete</c>,
-    /// a preview, and an execute that runs a Clean job under the given parent.
-    /// </summary>
-    public static Dictionary<string, List<JsonElement>> Cleaner(AppServices services)
-    {
-        var router = services.Router;
-        return new()
-        {
-            ["cleaner.categories"] = router.StandIn("cleaner.categories", _ => new object[]
-            {
-                new { id = "temp", group = "system", riskTier = "safe" },
-                new { id = "browser-cache", group = "browsers", riskTier = "safe" },
-                new { id = "recycle", group = "recycleBin", riskTier = "low" },
-                new { id = "update-cache", group = "windowsUpdate", riskTier = "medium" },
-            }),
-            ["cleaner.analyze"] = router.StandIn("cleaner.analyze", p =>
-            {
-                _ = Task.Run(async () =>
-                {
-                    await Task.Delay(20);
-                    router.Emit("cleaner.complete", new { analysisId = "an-1", totalBytes = 5000, totalCount = 5 });
-                });
-                return new { analysisId = "an-1" };
-            }),
-            ["cleaner.preview"] = router.StandIn("cleaner.preview", _ => new { bytes = 3000, count = 3 }),
-            ["cleaner.execute"] = router.StandIn("cleaner.execute", p => services.Jobs.Start(JobKind.Clean, ctx =>
-            {
-                ctx.Outcome.Ok(2000);
-                ctx.Outcome.Ok(1000);
-                return Task.FromResult(ctx.Outcome);
-            }, parentJobId: p.GetProperty("parentJobId").GetString())),
-        };
+        Directory.CreateDirectory(dir);
+        var path = Path.Combine(dir, name);
+        File.WriteAllBytes(path, new byte[bytes]);
+        return path;
     }
 }
