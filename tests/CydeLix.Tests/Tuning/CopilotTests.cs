@@ -1,31 +1,63 @@
 using System.Text.Json;
 using CydeLix.Core;
 using CydeLix.Core.Rpc;
+using CydeLix.Engines.AutoBeast;
+using CydeLix.Engines.Cleaner;
+using CydeLix.Engines.Drivers;
+using CydeLix.Engines.Duplicates;
+using CydeLix.Engines.Insights;
+using CydeLix.Engines.Memory;
+using CydeLix.Engines.Monitor;
 using CydeLix.Engines.Safety;
+using CydeLix.Engines.Startup;
+using CydeLix.Engines.Startup.Abstractions;
+using CydeLix.Engines.Storage;
+using CydeLix.Engines.Storage.Drives;
+using CydeLix.Engines.Thermal;
 using CydeLix.Engines.Tuning;
 using CydeLix.Engines.Tuning.Copilot;
+using CydeLix.Stubs.Startup;
+using CydeLix.Stubs.Storage;
 using CydeLix.Stubs.Tuning;
 
 namespace CydeLix.Tests.Tuning;
 
 public sealed class CopilotTests
 {
-    private static (AppServices Services, TuningModule Module) Start(AppServices? services = null)
+    /// <summary>
+    /// Every engine module, created and registered in Program.Main's order (Safety first). Two take
+    /// a stand-in at their own seam: Storage lists folders through System.IO because its Win32
+    /// lister's kernel32 calls cannot load here, and Startup's tools answer through a runner
+    /// because this machine has no PowerShell (its Store-app list names one staged app, News).
+    /// </summary>
+    internal static (AppServices Services, TuningModule Module) Start(AppServices? services = null)
     {
         services ??= AppServices.CreateForTests();
-        new SafetyModule(services).Register(services.Router);
-        // The storage engine is not in this build; its drive list is answered in its own shape.
-        services.Router.Register<object[]>("storage.drives", _ => Task.FromResult<object[]>(
+        var tools = new FakeProcessRunner();
+        tools.Tools["powershell.exe"] = args => new ProcessResult(0, args.Contains("Get-AppxPackage")
+            ? """[{"Name":"Microsoft.BingNews","PackageFullName":"Microsoft.BingNews_4.55.0.0_x64__8wekyb3d8bbwe"}]""" : "", "", false);
+        var tuning = new TuningModule(services);
+        IRpcModule[] modules =
         [
-            new { id = "C:", letter = "C", label = "System", kind = "ssd", totalBytes = 500L << 30, freeBytes = 120L << 30, usedBytes = 380L << 30, isSystem = true },
-        ]));
-        var module = new TuningModule(services, new FakeSystemTweaks());
-        module.Register(services.Router);
-        return (services, module);
+            new SafetyModule(services),
+            new CleanerModule(services),
+            new AutoBeastModule(services),
+            new MonitorModule(services),
+            new StorageModule(services, new ManagedDirectoryLister(), new WmiPhysicalDiskProvider()),
+            new ThermalModule(services),
+            new InsightsModule(services),
+            new MemoryModule(services),
+            new DuplicatesModule(services),
+            new DriversModule(services),
+            tuning,
+            new StartupModule(services, tools),
+        ];
+        foreach (var module in modules) module.Register(services.Router);
+        return (services, tuning);
     }
 
     /// <summary>Asks through the router and waits for the answer's copilot.done message.</summary>
-    private static async Task<JsonElement> AskAsync(AppServices s, string question, string? sessionId = null)
+    internal static async Task<JsonElement> AskAsync(AppServices s, string question, string? sessionId = null)
     {
         var handle = await s.Router.InvokeAsync<CopilotAskHandle>("copilot.ask", new { question, sessionId });
         return await DoneAsync(s, handle!.MessageId);
@@ -33,39 +65,30 @@ public sealed class CopilotTests
 
     private static async Task<JsonElement> DoneAsync(AppServices s, string messageId)
     {
+        var (name, e) = await EventAsync(s, n => n is "copilot.done" or "copilot.error", e => e.GetProperty("messageId").GetString() == messageId);
+        Assert.Equal("copilot.done", name);
+        return e.GetProperty("message");
+    }
+
+    /// <summary>Waits for the first recorded event that matches, as its JSON payload.</summary>
+    internal static async Task<(string Name, JsonElement Payload)> EventAsync(AppServices s, Func<string, bool> name, Func<JsonElement, bool> match)
+    {
         var sink = (RecordingEventSink)s.Router.Sink;
         for (var i = 0; i < 600; i++)
         {
-            foreach (var (name, payload) in sink.Events)
+            foreach (var (n, payload) in sink.Events.ToArray())
             {
-                if (name is not ("copilot.done" or "copilot.error")) continue;
+                if (!name(n)) continue;
                 var e = JsonSerializer.SerializeToElement(payload, RpcJson.Options);
-                if (e.GetProperty("messageId").GetString() != messageId) continue;
-                Assert.Equal("copilot.done", name);
-                return e.GetProperty("message");
+                if (match(e)) return (n, e);
             }
             await Task.Delay(50);
         }
-        throw new TimeoutException("No answer for " + messageId);
+        throw new TimeoutException("No matching event");
     }
 
-    private static string Intent(TuningModule m, JsonElement message) =>
+    internal static string Intent(TuningModule m, JsonElement message) =>
         m.Copilot.UnderstoodFor(message.GetProperty("id").GetString()!)!.Asks[0].IntentId;
-
-    [Fact]
-    public async Task A_question_is_answered_from_the_engines_facts_and_streamed()
-    {
-        var (services, module) = Start();
-
-        var drive = await AskAsync(services, "how much free space is on my C drive?");
-        var vault = await AskAsync(services, "what is in the vault?");
-
-        Assert.Equal("storage.driveSpace", Intent(module, drive));
-        Assert.Contains("120", drive.GetProperty("content").GetString());
-        Assert.Equal("safety.vault", Intent(module, vault));
-        Assert.Contains("vault is empty", vault.GetProperty("content").GetString());
-        Assert.Contains(((RecordingEventSink)services.Router.Sink).Events, e => e.Item1 == "copilot.delta");
-    }
 
     [Fact]
     public async Task A_misspelt_question_is_still_classified()

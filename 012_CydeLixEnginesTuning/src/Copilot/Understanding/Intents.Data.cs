@@ -222,7 +222,7 @@ public static partial class Intents
             P("temperature ((alert|alerts)|(warning|warnings))", "(heat|overheat) ((alert|alerts)|(warning|warnings))"),
             ["alert:1.5", "warning:1"], null),
         I("therm.curve", "thermal", "Alert thresholds", "when does the temperature alert fire?", FactNeeds.ThermalSettings,
-            P("alert (curve|threshold|thresholds)", "when (does|do) [the] (alert|alerts) (fire|trigger)", "(relaxed|strict) preset"),
+            P("alert (curve|threshold|thresholds)", "when (does|do) [the] [temperature] (alert|alerts) (fire|trigger)", "(alert|alerts) (fire|fires|trigger|triggers)", "(relaxed|strict) preset"),
             ["threshold:2", "curve:2", "preset:1.5"], null),
         I("therm.fan", "thermal", "Fan speed", "why are my fans so loud?", FactNeeds.ThermalSensors,
             P("fan (speed|rpm|curve)", "(fans|fan) (loud|noisy|spinning)"),
