@@ -4,7 +4,6 @@ using CydeLix.Core.Ignore;
 using CydeLix.Core.Jobs;
 using CydeLix.Core.Rpc;
 using CydeLix.Engines.Cleaner;
-using CydeLix.Engines.Cleaner.Platform;
 using CydeLix.Engines.Cleaner.Rules;
 using CydeLix.Engines.Safety;
 using CydeLix.Stubs.Cleaner;
@@ -30,18 +29,7 @@ public sealed class CleanerModuleTests : IDisposable
         _registry.Set(GoneKey, "DisplayName", "Gone App");
         _registry.Set(GoneKey, "InstallLocation", @"C:\Program Files\Gone App");
         _bin.Put(@"C:\", 1000, 3);
-        var env = new CleanerEnvironment
-        {
-            Env = new MapEnvironmentResolver().Map("TEMP", _temp),
-            Drives = new DriveProbe(),
-            Processes = new ProcessProbe(),
-            RecycleBin = _bin,
-            Commands = new HiddenCommandRunner(),
-            InstallRegistry = _registry,
-            Registry = _registry,
-            // The files were written a moment ago; two days on they pass the temp rule's 1-day age.
-            Clock = () => DateTime.UtcNow.AddDays(2),
-        };
+        var env = CleanerTestKit.Environment(_temp, _bin, _registry);
         // As Program.Main does: Safety first, so the vault and the undo journal are there.
         new SafetyModule(_services).Register(_services.Router);
         new CleanerModule(_services, env).Register(_services.Router);

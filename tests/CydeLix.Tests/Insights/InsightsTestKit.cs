@@ -2,7 +2,6 @@ using CydeLix.Core;
 using CydeLix.Core.Rpc;
 using CydeLix.Engines.AutoBeast;
 using CydeLix.Engines.Cleaner;
-using CydeLix.Engines.Cleaner.Platform;
 using CydeLix.Engines.Drivers;
 using CydeLix.Engines.Duplicates;
 using CydeLix.Engines.Insights;
@@ -12,6 +11,7 @@ using CydeLix.Engines.Startup;
 using CydeLix.Engines.Thermal;
 using CydeLix.Engines.Tuning;
 using CydeLix.Stubs.Cleaner;
+using CydeLix.Tests.Cleaner;
 using CydeLix.Stubs.Insights;
 using BeastProbe = CydeLix.Stubs.AutoBeast.FakeSystemProbe;
 using BeastRunner = CydeLix.Stubs.AutoBeast.FakeProcessRunner;
@@ -53,18 +53,7 @@ internal static class InsightsTestKit
         var bin = new MemoryRecycleBin();
         bin.Put(@"C:\", 1000, 2);
         var registry = new MemoryRegistry();
-        var cleaner = new CleanerEnvironment
-        {
-            Env = new MapEnvironmentResolver().Map("TEMP", temp),
-            Drives = new DriveProbe(),
-            Processes = new ProcessProbe(),
-            RecycleBin = bin,
-            Commands = new HiddenCommandRunner(),
-            InstallRegistry = registry,
-            Registry = registry,
-            // Two days on, the temp file passes the temp rule's 1-day age.
-            Clock = () => DateTime.UtcNow.AddDays(2),
-        };
+        var cleaner = CleanerTestKit.Environment(temp, bin, registry);
         // Ninety days on, the log passes the catalogue's age gates. The folders are outside the
         // program's own, which the vault refuses to take files from.
         var machine = Path.Combine(Path.GetTempPath(), "CydeLixInsightsTests", Guid.NewGuid().ToString("N"));

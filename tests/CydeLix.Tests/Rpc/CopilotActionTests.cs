@@ -2,10 +2,10 @@ using System.Text.Json;
 using CydeLix.Core;
 using CydeLix.Core.Rpc;
 using CydeLix.Engines.Cleaner;
-using CydeLix.Engines.Cleaner.Platform;
 using CydeLix.Engines.Safety;
 using CydeLix.Engines.Tuning;
 using CydeLix.Stubs.Cleaner;
+using CydeLix.Tests.Cleaner;
 using CydeLix.Stubs.Tuning;
 
 namespace CydeLix.Tests.Rpc;
@@ -27,17 +27,7 @@ public sealed class CopilotActionTests : IDisposable
         // Junk outside the asked-about category, so an unfiltered analysis would show it.
         bin.Put(@"C:\", 1000, 3);
         var registry = new MemoryRegistry();
-        var env = new CleanerEnvironment
-        {
-            Env = new MapEnvironmentResolver().Map("TEMP", _temp),
-            Drives = new DriveProbe(),
-            Processes = new ProcessProbe(),
-            RecycleBin = bin,
-            Commands = new HiddenCommandRunner(),
-            InstallRegistry = registry,
-            Registry = registry,
-            Clock = () => DateTime.UtcNow.AddDays(2),
-        };
+        var env = CleanerTestKit.Environment(_temp, bin, registry);
         new SafetyModule(_services).Register(_services.Router);
         new CleanerModule(_services, env).Register(_services.Router);
         new TuningModule(_services, new FakeSystemTweaks()).Register(_services.Router);
