@@ -100,7 +100,8 @@ internal static class Native
         [FieldOffset(8)] public long LargeValue;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
+    /// <summary>One LUID_AND_ATTRIBUTES right after the count: Pack 4 keeps the 8-byte LUID at offset 4.</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct TOKEN_PRIVILEGES
     {
         public uint PrivilegeCount;

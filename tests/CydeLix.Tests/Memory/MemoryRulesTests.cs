@@ -1,4 +1,6 @@
 using System.Buffers.Binary;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using CydeLix.Engines.Memory;
 
 namespace CydeLix.Tests.Memory;
@@ -174,4 +176,13 @@ public class MemoryRulesTests
     [InlineData(512, 256, false)]
     public void The_standby_guard_purges_only_when_standby_is_big_and_free_is_low(long standbyMb, long freeMb, bool purge)
         => Assert.Equal(purge, SettingsMath.ShouldPurge(standbyMb << 20, freeMb << 20, new StandbyGuardSettings()));
+
+    [Fact]
+    public void The_privilege_request_has_windows_token_privileges_layout()
+    {
+        var type = typeof(Native).GetNestedType("TOKEN_PRIVILEGES", BindingFlags.NonPublic)!;
+        Assert.Equal((16, 4, 12), (Marshal.SizeOf(type),
+            (int)Marshal.OffsetOf(type, "Luid"),
+            (int)Marshal.OffsetOf(type, "Attributes")));
+    }
 }
