@@ -32,7 +32,10 @@ internal static class StartupAdvice
         // run on, so "securityhealth" finds SecurityHealthSystray.
         new(new Regex(@"\b(?:" + words + ")", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant), action, confidence, reason, essential);
 
-    /// <summary>First match wins, so security software is never caught by a later rule.</summary>
+    /// <summary>
+    /// First match wins, so security software is never caught by a later rule, and an app whose
+    /// entry starts through its updater (Discord's Update.exe) gets its own rule, not the updater's.
+    /// </summary>
     private static readonly Rule[] Rules =
     [
         R(@"securityhealth|windows security|windows defender|msmpeng|antivirus|avast|avg|norton|mcafee|kaspersky|bitdefender|eset|malwarebytes|sophos",
@@ -41,12 +44,12 @@ internal static class StartupAdvice
             SuggestionAction.Keep, 80, "audio, graphics and input drivers need their helper at sign-in"),
         R(@"onedrive|dropbox|google drive|googledrivefs|icloud",
             SuggestionAction.Keep, 60, "cloud sync keeps your files up to date"),
-        R(@"[a-z]*update|jusched|adobearm|acrotray",
-            SuggestionAction.Disable, 85, "it only checks for updates; the program updates itself when you open it"),
         R(@"steam|epicgames|epic games|battle\.net|ea app|eadesktop|ubisoft|upc\.exe|gog galaxy|creative cloud|adobe cef|ccxprocess|spotify|itunes|cortana|microsoftedgeautolaunch|skype",
             SuggestionAction.Disable, 75, "a launcher or helper that is only needed once you open the program"),
         R(@"discord|teams|slack|zoom|whatsapp|telegram",
             SuggestionAction.Delay, 65, "useful, but heavy at sign-in; it can start when you open it"),
+        R(@"[a-z]*update|jusched|adobearm|acrotray",
+            SuggestionAction.Disable, 85, "it only checks for updates; the program updates itself when you open it"),
     ];
 
     /// <summary>

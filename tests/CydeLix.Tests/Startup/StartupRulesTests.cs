@@ -75,6 +75,22 @@ public class StartupRulesTests
         Assert.Equal((action, essential), (suggestion?.Action, isEssential));
     }
 
+    [Fact]
+    public async Task An_app_started_through_its_updater_is_advised_by_its_own_rule_and_a_plain_updater_is_off()
+    {
+        var registry = new FakeRegistry();
+        registry.Values[@"CurrentUser\Software\Microsoft\Windows\CurrentVersion\Run"] = new()
+        {
+            ["Discord"] = @"C:\Users\u\AppData\Local\Discord\Update.exe --processStart Discord.exe",
+            ["GoogleUpdate"] = @"C:\Google\Update\GoogleUpdate.exe /c",
+        };
+        var services = CydeLix.Core.AppServices.CreateForTests();
+        new StartupModule(services, new FakeProcessRunner(), registry).Register(services.Router);
+        var items = await services.Router.InvokeAsync<IReadOnlyList<StartupItem>>("startup.list") ?? [];
+        Assert.Equal((SuggestionAction.Delay, SuggestionAction.Disable),
+            (items.Single(i => i.Name == "Discord").Suggestion?.Action, items.Single(i => i.Name == "GoogleUpdate").Suggestion?.Action));
+    }
+
     [Theory]
     [InlineData("\"C:\\Program Files\\App\\app.exe\" --minimized", @"C:\Program Files\App\app.exe")]
     [InlineData(@"C:\Program Files\App\app.exe -silent", @"C:\Program Files\App\app.exe")]
