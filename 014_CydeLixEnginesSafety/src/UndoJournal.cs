@@ -33,6 +33,9 @@ public sealed class UndoJournal : IUndoJournal
     /// <summary>One apply at a time, so two undo requests for one entry cannot both run it.</summary>
     private readonly SemaphoreSlim _applyGate = new(1, 1);
 
+    /// <summary>True in the flow that holds <see cref="_applyGate"/>, so a handler can apply the sub-entry it recorded.</summary>
+    private readonly AsyncLocal<bool> _holdsGate = new();
+
     /// <summary>What one file holds: the record and the steps that reverse it.</summary>
     private sealed record Stored(UndoRecord Record, IReadOnlyList<UndoStep> Steps);
 
@@ -124,7 +127,9 @@ public sealed class UndoJournal : IUndoJournal
     /// </summary>
     public async Task<UndoApplyResult> ApplyDetailedAsync(string id, CancellationToken ct = default)
     {
-        await _applyGate.WaitAsync(ct).ConfigureAwait(false);
+        bool nested = _holdsGate.Value;
+        if (!nested) await _applyGate.WaitAsync(ct).ConfigureAwait(false);
+        _holdsGate.Value = true;
         try
         {
             Stored stored;
@@ -178,7 +183,7 @@ public sealed class UndoJournal : IUndoJournal
         }
         finally
         {
-            _applyGate.Release();
+            if (!nested) _applyGate.Release();
         }
     }
 

@@ -285,7 +285,7 @@ internal sealed class DuplicateResolver
                 try
                 {
                     var entry = await journal.RecordAsync(UndoKind.Duplicates, $"Quarantined {removedPaths.Count} duplicate file{(removedPaths.Count == 1 ? "" : "s")} ({ByteSize.Format(bytes)})",
-                        steps, ctx.JobId, bytes, CancellationToken.None).ConfigureAwait(false);
+                        steps, steps.Count, ctx.JobId, bytes, CancellationToken.None).ConfigureAwait(false);
                     ctx.Outcome.UndoId = entry.Id;
                 }
                 catch (Exception e) { Log.Error($"Duplicates: undo entry could not be recorded", e); }

@@ -1,6 +1,9 @@
 using CydeLix.Core.Jobs;
 using CydeLix.Core.Safety;
 using CydeLix.Engines.AutoBeast;
+using CydeLix.Engines.Cleaner;
+using CydeLix.Stubs.Cleaner;
+using CydeLix.Tests.Cleaner;
 using static CydeLix.Tests.AutoBeast.AutoBeastTestKit;
 
 namespace CydeLix.Tests.AutoBeast;
@@ -49,5 +52,34 @@ public class ReclaimTests
         var undo = await rig.Router.InvokeAsync<JobHandle>("safety.undo.apply", new { id = entry.Id });
         await rig.Services.Jobs.WaitAsync(undo!.JobId);
         Assert.True(File.Exists(riot) && File.Exists(rdp));
+    }
+
+    [Fact]
+    public async Task A_run_with_a_cleaner_step_is_undone_and_a_later_undo_still_completes()
+    {
+        var rig = await StartAsync();
+        // The cleaner's rule templates are Windows paths, so its %LOCALAPPDATA% is a bare folder name.
+        var local = "autobeast-local-" + Guid.NewGuid().ToString("N");
+        var env = CleanerTestKit.Environment(local, new MemoryRecycleBin(), new MemoryRegistry());
+        ((MapEnvironmentResolver)env.Env).Map("LOCALAPPDATA", local);
+        new CleanerModule(rig.Services, env).Register(rig.Router);
+        var logs = new[] { "a.log", "b.log", "c.log" }.Select(n => Write(Path.Combine(local, "App", "logs"), n, 1000)).ToArray();
+        foreach (var log in logs) File.SetLastWriteTimeUtc(log, DateTime.UtcNow.AddDays(-60));
+
+        var map = await ScanAsync(rig, new { vectorIds = new[] { "logs.generic-app-logs" } });
+        var plan = (await rig.Router.InvokeAsync<ExecutionPlan>("autobeast.plan", new { scanId = map.ScanId, aggressiveness = "balanced" }))!;
+        var run = await rig.Router.InvokeAsync<JobHandle>("autobeast.execute", new { planId = plan.PlanId });
+        var result = await rig.Services.Jobs.WaitAsync(run!.JobId);
+        Assert.All(logs, f => Assert.False(File.Exists(f)));
+
+        // The run's undo applies the cleaner's own entry from inside its handler.
+        var other = await rig.Services.Undo!.RecordAsync(UndoKind.AutoBeast, "an unrelated change", []);
+        foreach (var id in new[] { result.UndoId, other.Id })
+        {
+            var undo = await rig.Router.InvokeAsync<JobHandle>("safety.undo.apply", new { id });
+            await rig.Services.Jobs.WaitAsync(undo!.JobId).WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        Assert.All(logs, f => Assert.True(File.Exists(f)));
+        Directory.Delete(local, recursive: true);
     }
 }

@@ -148,6 +148,20 @@ public class DuplicatesModuleTests
     }
 
     [Fact]
+    public async Task A_resolve_is_listed_for_undo_with_as_many_items_as_its_undo_puts_back()
+    {
+        var services = Start();
+        var scan = await ScanAsync(services, MakeTree());
+        var job = await services.Router.InvokeAsync<JobHandle>("duplicates.resolve", new { scanId = scan.ScanId, keep = "newest" });
+        await services.Jobs.WaitAsync(job!.JobId);
+
+        var entry = Assert.Single((await services.Router.InvokeAsync<IReadOnlyList<UndoEntry>>("safety.undo.list"))!);
+        var undo = await services.Router.InvokeAsync<JobHandle>("safety.undo.apply", new { id = entry.Id });
+
+        Assert.Equal((3, 3), (entry.ItemCount, (await services.Jobs.WaitAsync(undo!.JobId)).Succeeded));
+    }
+
+    [Fact]
     public async Task Resolve_leaves_a_group_alone_when_its_kept_copy_changed_since_the_scan()
     {
         var services = Start();
