@@ -56,10 +56,13 @@ public sealed class FactsCollector
     /// </summary>
     public void Observe(string eventName, object? payload)
     {
+        // A finished job or scan, or a changed ignore list, leaves the cached facts behind.
+        if (eventName.EndsWith(".complete", StringComparison.Ordinal) || eventName == "ignore.changed")
+            Invalidate();
         if (payload is null)
             return;
-        // Only these two completion events are kept. All other notifications, and null payloads,
-        // are ignored.
+        // Only these two completion events are kept. Beyond the invalidation above, all other
+        // notifications, and null payloads, are ignored.
         if (eventName is not ("cleaner.complete" or "duplicates.complete"))
             return;
         try
@@ -81,7 +84,7 @@ public sealed class FactsCollector
         }
     }
 
-    /// <summary>Called when a long operation is starting and caches would lie.</summary>
+    /// <summary>Called when the router reports a change, so cached facts would lie.</summary>
     public void Invalidate() => _cache.Clear();
 
     /// <summary>

@@ -1,4 +1,5 @@
 using CydeLix.Core;
+using CydeLix.Core.Jobs;
 using CydeLix.Core.Safety;
 using CydeLix.Engines.Tuning;
 
@@ -68,5 +69,35 @@ public sealed class CopilotFamilyTests(CopilotFactsFixture rig) : IClassFixture<
         Assert.Equal(intent, CopilotTests.Intent(rig.Module, answer));
         Assert.Contains(answer.GetProperty("sources").EnumerateArray(), s => s.GetString()!.StartsWith(source, StringComparison.Ordinal));
         Assert.Contains(fact, answer.GetProperty("content").GetString() + answer.GetProperty("actions").GetRawText());
+    }
+
+    /// <summary>Everyday wordings reach their intent; turning alerts off is offered as such.</summary>
+    [Theory]
+    [InlineData("which files are the biggest?", "storage.biggestFiles", "")]
+    [InlineData("which files take the most space?", "storage.biggestFiles", "")]
+    [InlineData("which programs start with windows", "startup.list", "")]
+    [InlineData("which apps start automatically?", "startup.list", "")]
+    [InlineData("Can you take back the last change?", "safety.undo", "")]
+    [InlineData("Have I got the same file saved in several places?", "duplicates.find", "")]
+    [InlineData("turn off temperature alerts", "therm.curve", "Turn temperature alerts off")]
+    public async Task An_everyday_wording_reaches_its_intent(string question, string intent, string action)
+    {
+        var answer = await CopilotTests.AskAsync(rig.Services, question);
+
+        Assert.Equal(intent, CopilotTests.Intent(rig.Module, answer));
+        Assert.Contains(action, answer.GetProperty("actions").GetRawText());
+    }
+
+    /// <summary>A job's new undo entry shows in the next answer, though the undo list was just cached.</summary>
+    [Fact]
+    public async Task A_change_seen_through_the_router_shows_in_the_next_answer()
+    {
+        Assert.Contains("nothing to undo", (await CopilotTests.AskAsync(rig.Services, "can I undo that?")).GetProperty("content").GetString());
+        var file = Path.Combine(Directory.CreateTempSubdirectory("cydelix-undo-").FullName, "notes.txt");
+        File.WriteAllText(file, "archive me");
+        var job = await rig.Services.Router.InvokeAsync<JobHandle>("storage.archive", new { paths = new[] { file }, destination = Path.GetDirectoryName(file) + "-archive", mode = "zip" });
+        await rig.Services.Jobs.WaitAsync(job!.JobId);
+
+        Assert.Contains("safety.undo.apply", (await CopilotTests.AskAsync(rig.Services, "can I undo that?")).GetProperty("actions").GetRawText());
     }
 }

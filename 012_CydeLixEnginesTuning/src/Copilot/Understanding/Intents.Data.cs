@@ -19,7 +19,7 @@ public static partial class Intents
             P("(free|get back|make|clear|need) [up] {size}", "free up [some] (space|storage|room)", "make (room|space) for", "how (do|can) i free [up] (space|storage)"),
             ["free up:2", "make room:1.5", "need space:1"], ["what is:1"], ["amount", "drive"]),
         I("storage.biggestFiles", "storage", "The biggest files", "what are my biggest (file|files)", FactNeeds.Drives | FactNeeds.Scan | FactNeeds.LargeFiles,
-            P("(biggest|largest|huge|big) files", "what files are (biggest|largest|taking the most)", "large files"),
+            P("(biggest|largest|huge|big) files", "what files are (biggest|largest|taking the most)", "large files", "which file[s] (is|are|take|takes|use|uses) [up] [the] (biggest|largest|most space|most room)"),
             ["biggest:1.5", "largest:1.5", "big files:1.5"], ["duplicate:1.5"], ["drive", "count"]),
         I("storage.oldFiles", "storage", "Old files I never open", "which old files could go?", FactNeeds.Drives | FactNeeds.Scan | FactNeeds.OldFiles,
             P("old files", "files i (never|have not|haven't) (used|opened|touched)", "(unused|forgotten) files", "files older than {time}"),
@@ -60,7 +60,7 @@ public static partial class Intents
     static readonly IntentDef[] Duplicates =
     [
         I("duplicates.find", "duplicates", "Find duplicate files", "do I have duplicate (file|files)", FactNeeds.Duplicates,
-            P("[do i have] duplicate (files|photos|copies)", "find duplicates", "(same|identical) files", "files (twice|more than once)"),
+            P("[do i have] duplicate (files|photos|copies)", "find duplicates", "(same|identical) files", "files (twice|more than once)", "same file[s] (saved|stored|kept) in (several|different|many|two) (places|folders)"),
             ["duplicate:2", "duplicates:2", "copies:1"], ["keep:1.5", "which copy:2", "similar:1"]),
         I("duplicates.explain", "duplicates", "How duplicates are found", "how does the duplicate finder work?", FactNeeds.Duplicates,
             P("how (does|do) [the] duplicate (finder|search|scan) work", "how are duplicates (found|detected)"),
@@ -220,9 +220,9 @@ public static partial class Intents
             ["temperatures:2", "sensors:1.5"], null),
         I("therm.alerts", "thermal", "Temperature alerts", "did I get any temperature (alert|alerts)", FactNeeds.ThermalAlerts | FactNeeds.ThermalSettings,
             P("temperature ((alert|alerts)|(warning|warnings))", "(heat|overheat) ((alert|alerts)|(warning|warnings))"),
-            ["alert:1.5", "warning:1"], null),
+            ["alert:1.5", "warning:1"], ["(turn off|turn on|switch off|switch on|disable|enable|mute|silence|later|sooner|earlier):3"]),
         I("therm.curve", "thermal", "Alert thresholds", "when does the temperature alert fire?", FactNeeds.ThermalSettings,
-            P("alert (curve|threshold|thresholds)", "when (does|do) [the] [temperature] (alert|alerts) (fire|trigger)", "(alert|alerts) (fire|fires|trigger|triggers)", "(relaxed|strict) preset"),
+            P("alert (curve|threshold|thresholds)", "when (does|do) [the] [temperature] (alert|alerts) (fire|trigger)", "(alert|alerts) (fire|fires|trigger|triggers)", "(relaxed|strict) preset", "(turn|switch) (off|on) [the] [temperature] (alert|alerts)", "(disable|enable|mute|silence) [the] [temperature] (alert|alerts)", "(alert|alerts|warn) [me] (later|sooner|earlier)"),
             ["threshold:2", "curve:2", "preset:1.5"], null),
         I("therm.fan", "thermal", "Fan speed", "why are my fans so loud?", FactNeeds.ThermalSensors,
             P("fan (speed|rpm|curve)", "(fans|fan) (loud|noisy|spinning)"),
@@ -235,7 +235,7 @@ public static partial class Intents
     static readonly IntentDef[] Startup =
     [
         I("startup.list", "startup", "What starts with Windows", "what starts when Windows (boot|boots)", FactNeeds.Startup,
-            P("what (starts|runs|launches) (with|when) windows", "startup (programs|apps|items|list)", "(programs|apps) (at|on) startup"),
+            P("what (starts|runs|launches) (with|when) windows", "startup (programs|apps|items|list)", "(programs|apps) (at|on) startup", "which (programs|apps) (start|run|launch) (with windows|automatically)"),
             ["startup:2", "autostart:2"], ["slow:1", "disable:1"]),
         I("startup.disable", "startup", "Disable a startup item", "disable Spotify at startup", FactNeeds.Startup,
             P("(disable|stop|remove|turn off) [the] {process} (at|from|on) startup", "(disable|stop|remove|turn off) startup (programs|apps|items)", "stop {process} (starting|launching) (with windows|at startup)"),
@@ -279,7 +279,7 @@ public static partial class Intents
             P("(the|my) vault", "quarantine", "what is in the vault", "restore (a|my) (deleted|cleaned) file"),
             ["vault:2", "quarantine:2"], null),
         I("safety.undo", "safety", "Undo a change", "can I undo that?", FactNeeds.Undo,
-            P("(can i|how do i|how to) undo", "undo [the] (last|clean|change|that)", "revert (it|that|the change)", "put (it|them) back"),
+            P("(can i|how do i|how to) undo", "undo [the] (last|clean|change|that)", "revert (it|that|the change)", "put (it|them) back", "take back [the] [last] (change|clean|that)"),
             ["undo:2", "revert:1.5"], null),
         I("safety.whatChanged", "safety", "What was changed", "what did CydeLix change?", FactNeeds.Audit,
             P("what (did|have) (you|cydelix|jalvarex) (change|changed|do|done)", "audit (log|trail)", "history of changes"),
