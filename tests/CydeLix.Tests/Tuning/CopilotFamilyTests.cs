@@ -80,6 +80,8 @@ public sealed class CopilotFamilyTests(CopilotFactsFixture rig) : IClassFixture<
     [InlineData("Can you take back the last change?", "safety.undo", "")]
     [InlineData("Have I got the same file saved in several places?", "duplicates.find", "")]
     [InlineData("turn off temperature alerts", "therm.curve", "Turn temperature alerts off")]
+    [InlineData("switch off the temperature warnings", "therm.curve", "Turn temperature alerts off")]
+    [InlineData("Which apps launch by themselves when I sign in?", "startup.list", "")]
     public async Task An_everyday_wording_reaches_its_intent(string question, string intent, string action)
     {
         var answer = await CopilotTests.AskAsync(rig.Services, question);

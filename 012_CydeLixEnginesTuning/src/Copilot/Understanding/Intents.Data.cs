@@ -222,7 +222,7 @@ public static partial class Intents
             P("temperature ((alert|alerts)|(warning|warnings))", "(heat|overheat) ((alert|alerts)|(warning|warnings))"),
             ["alert:1.5", "warning:1"], ["(turn off|turn on|switch off|switch on|disable|enable|mute|silence|later|sooner|earlier):3"]),
         I("therm.curve", "thermal", "Alert thresholds", "when does the temperature alert fire?", FactNeeds.ThermalSettings,
-            P("alert (curve|threshold|thresholds)", "when (does|do) [the] [temperature] (alert|alerts) (fire|trigger)", "(alert|alerts) (fire|fires|trigger|triggers)", "(relaxed|strict) preset", "(turn|switch) (off|on) [the] [temperature] (alert|alerts)", "(disable|enable|mute|silence) [the] [temperature] (alert|alerts)", "(alert|alerts|warn) [me] (later|sooner|earlier)"),
+            P("alert (curve|threshold|thresholds)", "when (does|do) [the] [temperature] (alert|alerts) (fire|trigger)", "(alert|alerts) (fire|fires|trigger|triggers)", "(relaxed|strict) preset", "(turn|switch) (off|on) [the] [temperature] (alert|alerts|warning|warnings)", "(disable|enable|mute|silence) [the] [temperature] (alert|alerts|warning|warnings)", "(alert|alerts|warn) [me] (later|sooner|earlier)"),
             ["threshold:2", "curve:2", "preset:1.5"], null),
         I("therm.fan", "thermal", "Fan speed", "why are my fans so loud?", FactNeeds.ThermalSensors,
             P("fan (speed|rpm|curve)", "(fans|fan) (loud|noisy|spinning)"),
@@ -235,7 +235,7 @@ public static partial class Intents
     static readonly IntentDef[] Startup =
     [
         I("startup.list", "startup", "What starts with Windows", "what starts when Windows (boot|boots)", FactNeeds.Startup,
-            P("what (starts|runs|launches) (with|when) windows", "startup (programs|apps|items|list)", "(programs|apps) (at|on) startup", "which (programs|apps) (start|run|launch) (with windows|automatically)"),
+            P("what (starts|runs|launches) (with|when) windows", "startup (programs|apps|items|list)", "(programs|apps) (at|on) startup", "which (programs|apps) (start|run|launch) (with windows|automatically|by themselves)", "(start|starts|run|runs|launch|launches) when i (sign|log) in"),
             ["startup:2", "autostart:2"], ["slow:1", "disable:1"]),
         I("startup.disable", "startup", "Disable a startup item", "disable Spotify at startup", FactNeeds.Startup,
             P("(disable|stop|remove|turn off) [the] {process} (at|from|on) startup", "(disable|stop|remove|turn off) startup (programs|apps|items)", "stop {process} (starting|launching) (with windows|at startup)"),
