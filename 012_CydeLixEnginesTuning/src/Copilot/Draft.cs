@@ -54,7 +54,7 @@ public sealed class Draft
         int? maxItems = null, int? maxChars = null)
     {
         var clean = items.Where(i => !string.IsNullOrWhiteSpace(i)).Select(Composer.Plain)
-            .Select(i => maxChars is { } m && i.Length > m ? i[..Math.Max(1, m - 1)].TrimEnd() + "…" : i)
+            .Select(i => maxChars is { } m ? Cut(i, m) : i)
             .Take(maxItems ?? int.MaxValue).ToList();
         // The minimum is capped at the item count, so a one-item list with the default of 2 asks
         // for just 1.
@@ -76,11 +76,14 @@ public sealed class Draft
     public Draft Tbl(IReadOnlyList<string> header, IReadOnlyList<IReadOnlyList<string>> rows, int priority = 55, int? trimTo = null)
     {
         if (trimTo is { } t)
-            rows = rows.Select(r => (IReadOnlyList<string>)r.Select(c => c.Length > t ? c[..Math.Max(1, t - 1)].TrimEnd() + "…" : c).ToList()).ToList();
+            rows = rows.Select(r => (IReadOnlyList<string>)r.Select(c => Cut(c, t)).ToList()).ToList();
         // A table with no rows is skipped even when it has a header.
         if (rows.Count > 0) { Blocks.Add(new Table(header, rows, priority)); }
         return this;
     }
+
+    /// <summary>Text longer than <paramref name="max"/> cut to fit, ending in "…".</summary>
+    private static string Cut(string text, int max) => text.Length > max ? text[..Math.Max(1, max - 1)].TrimEnd() + "…" : text;
 
     public Draft Follow(params string[] qs)
     {
