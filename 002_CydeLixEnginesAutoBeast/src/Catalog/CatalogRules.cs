@@ -703,7 +703,7 @@ public static class CatalogRules
             return @"System32";
         }
 
-        if (Contains(@"\Windows\Installer"))
+        if (Contains(@"\Windows\Installer") || Contains(@"%WINDIR%\Installer") || Contains(@"%SYSTEMROOT%\Installer"))
         {
             return @"Windows\Installer";
         }
