@@ -159,8 +159,8 @@ internal static class WindowsCacheVectors
                 },
                 Commands: new[]
                 {
-                    @"Get-ChildItem -LiteralPath ""$env:WINDIR\System32\config\systemprofile\AppData\Local\Microsoft\Windows\INetCache\IE"" -File -Recurse -Force | Where-Object LastWriteTime -lt (Get-Date).AddDays(-7) | Move-Item -Destination ""$env:SYSTEMDRIVE\JalvarexQuarantine\systemprofile-INetCache"" -Force",
-                    @"Get-ChildItem -LiteralPath ""$env:WINDIR\ServiceProfiles\NetworkService\AppData\Local\Microsoft\Windows\INetCache\IE"" -File -Recurse -Force | Where-Object LastWriteTime -lt (Get-Date).AddDays(-7) | Move-Item -Destination ""$env:SYSTEMDRIVE\JalvarexQuarantine\NetworkService-INetCache"" -Force",
+                    @"$src = ""$env:WINDIR\System32\config\systemprofile\AppData\Local\Microsoft\Windows\INetCache\IE""; $dst = ""$env:SYSTEMDRIVE\JalvarexQuarantine\systemprofile-INetCache""; Get-ChildItem -LiteralPath $src -File -Recurse -Force | Where-Object LastWriteTime -lt (Get-Date).AddDays(-7) | ForEach-Object { $d = $dst + $_.DirectoryName.Substring($src.Length); New-Item -ItemType Directory -Path $d -Force | Out-Null; Move-Item -LiteralPath $_.FullName -Destination $d -Force }",
+                    @"$src = ""$env:WINDIR\ServiceProfiles\NetworkService\AppData\Local\Microsoft\Windows\INetCache\IE""; $dst = ""$env:SYSTEMDRIVE\JalvarexQuarantine\NetworkService-INetCache""; Get-ChildItem -LiteralPath $src -File -Recurse -Force | Where-Object LastWriteTime -lt (Get-Date).AddDays(-7) | ForEach-Object { $d = $dst + $_.DirectoryName.Substring($src.Length); New-Item -ItemType Directory -Path $d -Force | Out-Null; Move-Item -LiteralPath $_.FullName -Destination $d -Force }",
                     @"reg add ""HKU\S-1-5-18\Software\Microsoft\Windows\CurrentVersion\Internet Settings\5.0\Cache\Content"" /v CacheLimit /t REG_DWORD /d 51200 /f",
                 },
                 DocsUrl: "https://learn.microsoft.com/en-us/windows/win32/wininet/setting-and-retrieving-internet-options",
@@ -339,7 +339,7 @@ internal static class WindowsCacheVectors
                 {
                     @"Get-CimInstance Win32_Service -Filter ""Name LIKE 'CDPUserSvc_%'"" | Select-Object Name, State",
                     @"Stop-Service -Name CDPUserSvc_<suffix>",
-                    @"Get-ChildItem ""$env:LOCALAPPDATA\ConnectedDevicesPlatform\*\ActivitiesCache.db*"" | Move-Item -Destination ""$env:LOCALAPPDATA\ConnectedDevicesPlatform\quarantine"" -Force",
+                    @"Get-ChildItem ""$env:LOCALAPPDATA\ConnectedDevicesPlatform\*\ActivitiesCache.db*"" | ForEach-Object { $d = ""$env:LOCALAPPDATA\ConnectedDevicesPlatform\quarantine\"" + $_.Directory.Name; New-Item -ItemType Directory -Path $d -Force | Out-Null; Move-Item -LiteralPath $_.FullName -Destination $d -Force }",
                     @"Start-Service -Name CDPUserSvc_<suffix>",
                 },
                 SettingsUri: "ms-settings:privacy-activityhistory",
@@ -389,12 +389,12 @@ internal static class WindowsCacheVectors
                     "Sign out and back in, or restart the PC; the notification service checkpoints wpndatabase.db-wal on its next start.",
                     "Check the size again after a day. If the -wal keeps growing past the database, continue with the reset.",
                     "Sign out of this account and sign in with another administrator account (or start from a different session), so the WpnUserService of this account is not running.",
-                    @"Rename the folder %LOCALAPPDATA%\Microsoft\Windows\Notifications of the affected account to Notifications.old; Windows creates a fresh database on the next sign-in.",
+                    @"Rename the folder <profile>\AppData\Local\Microsoft\Windows\Notifications, where <profile> is the affected account's profile folder (not the signed-in account's %LOCALAPPDATA%), to Notifications.old; Windows creates a fresh database on the next sign-in.",
                     "Sign back in, check that notifications work, then delete Notifications.old. Push-based apps (Mail, Teams, Phone Link) re-register their channels on their next start.",
                 },
                 Commands: new[]
                 {
-                    @"ren ""%LOCALAPPDATA%\Microsoft\Windows\Notifications"" Notifications.old",
+                    @"ren ""<profile>\AppData\Local\Microsoft\Windows\Notifications"" Notifications.old",
                 },
                 SettingsUri: "ms-settings:notifications",
                 DocsUrl: "https://learn.microsoft.com/en-us/windows/apps/design/shell/tiles-and-notifications/windows-push-notification-services--wns--overview",
@@ -536,7 +536,7 @@ internal static class WindowsCacheVectors
                     @"Get-Printer | Get-PrintJob | Select-Object PrinterName, ID, DocumentName, JobStatus, SubmittedTime, Size",
                     @"Remove-PrintJob -PrinterName ""<printer>"" -ID <id> -ErrorAction Stop",
                     "Stop-Service Spooler -Force",
-                    @"Move-Item ""$env:WINDIR\System32\spool\PRINTERS\*.*"" -Destination ""$env:SYSTEMDRIVE\JalvarexQuarantine\spool"" -Force",
+                    @"New-Item -ItemType Directory -Path ""$env:SYSTEMDRIVE\JalvarexQuarantine\spool"" -Force | Out-Null; Move-Item ""$env:WINDIR\System32\spool\PRINTERS\*.*"" -Destination ""$env:SYSTEMDRIVE\JalvarexQuarantine\spool"" -Force",
                     "Start-Service Spooler",
                 },
                 SettingsUri: "ms-settings:printers",
