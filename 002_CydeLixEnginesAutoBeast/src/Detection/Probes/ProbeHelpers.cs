@@ -26,7 +26,7 @@ internal static class ProbeHelpers
         var root = Var(ctx, variable);
         // The variable's value is the first segment and the parts follow in order; null when the
         // variable is unset, so callers can skip the location rather than size a relative path.
-        return root is null ? null : Path.Combine(new[] { root }.Concat(parts).ToArray());
+        return root is null ? null : Path.Combine(new[] { root.EndsWith(':') ? root + "\\" : root }.Concat(parts).ToArray());
     }
 
     public static string SystemDrive(DetectorContext ctx)
