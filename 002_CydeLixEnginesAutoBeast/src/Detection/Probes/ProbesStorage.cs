@@ -58,10 +58,11 @@ internal sealed class DriverStoreProbe : ProbeBase
         // `pnputil /enum-drivers` reports no state, so "unreferenced" is all it offers.
         // `/enum-devices /drivers` names what each device is actually using, by the
         // OEM#.inf it was installed under.
-        var inUse = devices.TimedOut
-            ? (IReadOnlySet<string>)new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-            : PnputilParser.ParseInUseDriverNames(devices.Output);
-        // An empty in-use set, from a timeout or an empty listing, leaves every package unmarked,
+        // Without a device listing nothing can be marked in use, so no package is reported.
+        if (devices.TimedOut || devices.ExitCode != 0)
+            return new DetectionResult { Reason = devices.TimedOut ? "pnputil did not answer within 120 seconds." : $"pnputil exited with code {devices.ExitCode}." };
+        var inUse = PnputilParser.ParseInUseDriverNames(devices.Output);
+        // An empty in-use set, from an empty listing, leaves every package unmarked,
         // so none is excluded as in use.
         if (inUse.Count > 0)
             packages = packages.Select(p => inUse.Contains(p.PublishedName) ? p with { InUse = true } : p).ToList();
