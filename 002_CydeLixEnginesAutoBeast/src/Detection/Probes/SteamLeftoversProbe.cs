@@ -113,8 +113,8 @@ internal sealed class SteamLeftoversProbe : ProbeBase
                     // and it lowers confidence.
                     if (denied2) { denied++; continue; }
                     bytes += size; count++;
-                    // Deletable only when the whole scope was requested; otherwise it is only reported.
-                    if (scope == "") paths.Add(dir);
+                    // Deletable under every scope that includes workshop content.
+                    paths.Add(dir);
                     evidence.Add(ProbeHelpers.Ev(dir, size,
                         detail: $"workshop content for app {app}, which is not installed in any library"));
                 }
