@@ -524,11 +524,10 @@ public sealed class Executor
             return null;
         // A fresh query at execution time decides; a value the detection observed only lets a newer update count.
         int? days = detection.State.TryGetValue("recentUpdateDays", out var s) && int.TryParse(s, out var v) ? v : null;
-        // The window blocks only when the fresh query is under 10 days and newer than what
-        // detection saw; e.g. detection 12, query 3 blocks, while detection 2, query 3 does not.
-        if (gates.RecentUpdateDays() is { } queried && queried < 10
-            && (days is null || queried < days.Value))
-            return Planner.RecentUpdateReason(queried);
+        // The window blocks when the newer of the fresh query and what detection saw is under
+        // 10 days; e.g. detection 12, query 3 blocks, and so does detection 2, query 3.
+        if (gates.RecentUpdateDays() is { } queried && Math.Min(queried, days ?? queried) < 10)
+            return Planner.RecentUpdateReason(Math.Min(queried, days ?? queried));
         return null;
     }
 
