@@ -63,9 +63,13 @@ internal sealed class RegistryAction : IRemediator
         int written = 0;
         foreach (var w in writes)
         {
-            // Cancellation stops between writes; values already written stay written and their
-            // undo steps are lost with the throw.
-            ctx.CancellationToken.ThrowIfCancellationRequested();
+            // Cancellation stops between writes; once a value has been written, the run ends
+            // early and returns the undo steps recorded so far.
+            if (ctx.CancellationToken.IsCancellationRequested)
+            {
+                if (undo.Count == 0) ctx.CancellationToken.ThrowIfCancellationRequested();
+                break;
+            }
             var label = w.Key + "::" + w.ValueName;
             try
             {
@@ -86,7 +90,7 @@ internal sealed class RegistryAction : IRemediator
         }
 
         // Example: 3 writes with 1 error give Partial; 0 of 3 written gives Failed.
-        var outcome = errors.Count == 0
+        var outcome = errors.Count == 0 && written == writes.Count
             ? StepOutcome.Success
             : written == 0 ? StepOutcome.Failed : StepOutcome.Partial;
 
