@@ -356,6 +356,7 @@ public static class AlertRules
 		{
 			// A corrupt file falls back to the defaults rather than leaving the engine with NO rules (IN-006).
 			Log.Warn($"Alert rules could not be read ({e.Message}); using defaults.");
+			return Defaults();
 		}
 
 		var defaults = Defaults();
