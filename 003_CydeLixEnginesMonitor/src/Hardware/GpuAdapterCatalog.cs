@@ -114,7 +114,9 @@ internal sealed class GpuAdapterCatalog
         foreach (var w in wmi)
         {
             // Match on name (the most robust key we have across OS versions).
-            var dxgiHit = dxgi.FirstOrDefault(d => string.Equals(d.Name, w.Name, StringComparison.OrdinalIgnoreCase));
+            var dxgiHit = dxgi.FirstOrDefault(d => string.Equals(d.Name, w.Name, StringComparison.OrdinalIgnoreCase)
+                                                   && !merged.Any(r => r.Luid is not null && r.Luid == d.Luid))
+                          ?? dxgi.FirstOrDefault(d => string.Equals(d.Name, w.Name, StringComparison.OrdinalIgnoreCase));
 
             long? vram = dxgiHit?.VramBytes;
             // VRAM falls through three sources in order: the DirectX row, then the class-registry
@@ -219,11 +221,15 @@ internal sealed class GpuAdapterCatalog
             Log.Debug($"DirectX registry database unavailable: {ex.Message}");
         }
 
-        // Dedupe by name, keeping the row with the highest LastSeen — after a
+        // Dedupe by name, keeping the rows with the highest LastSeen — after a
         // driver rename the database retains both rows; the newest is real.
         return rows
             .GroupBy(x => x.Adapter.Name, StringComparer.OrdinalIgnoreCase)
-            .Select(g => g.OrderByDescending(x => x.LastSeen).First().Adapter)
+            .SelectMany(g =>
+            {
+                var newest = g.Max(x => x.LastSeen);
+                return g.Where(x => x.LastSeen == newest).Select(x => x.Adapter);
+            })
             .ToList();
     }
 
