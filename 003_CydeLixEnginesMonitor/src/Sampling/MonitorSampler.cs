@@ -525,6 +525,7 @@ internal sealed class MonitorSampler : IDisposable
         {
             // MIB_IF_ROW2 reports lifetime byte counters; the first differenced read needs a base.
             try { _network.Prime(); } catch { /* the first read will still run and report zero rates */ }
+            _lastSampleTicks = Stopwatch.GetTimestamp();
         }
 
         // Only what the enabled rules need — and what the UI would have sampled
