@@ -63,7 +63,7 @@ public sealed class EventCapture : IDisposable
                 _buffer.RemoveAt(0);
             }
 
-            // Wakes only the current waiter; a waiter that finds no match rescans after being
+            // Wakes every current waiter; a waiter that finds no match rescans after being
             // woken.
             _signal?.TrySetResult(true);
         }
@@ -92,7 +92,12 @@ public sealed class EventCapture : IDisposable
                     return hit;
                 }
 
-                signal = _signal = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                if (_signal == null || _signal.Task.IsCompleted)
+                {
+                    _signal = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                }
+
+                signal = _signal;
             }
 
             var remaining = deadline - DateTime.UtcNow;
