@@ -762,8 +762,9 @@ public partial class MainWindow : Window
     private void SyncWebViewVisibility()
     {
         if (_webView is null) return;
-        // The browser is hidden while minimized and shown again on restore.
-        var visibility = WindowState == WindowState.Minimized ? Visibility.Hidden : Visibility.Visible;
+        // The browser is hidden while minimized or while the fallback panel is shown, and shown
+        // again otherwise.
+        var visibility = WindowState == WindowState.Minimized || _fallbackShown ? Visibility.Hidden : Visibility.Visible;
         if (_webView.Visibility != visibility) _webView.Visibility = visibility;
     }
 
