@@ -217,6 +217,9 @@ internal static class UpdateApplier
     {
         var fs = new RealApplyFileSystem();
         RecoverInterrupted(target, fs);
+        if (File.Exists(Path.Combine(target, JournalFileName)))
+            return new SwapResult(SwapOutcome.Refused, "An earlier swap is still running or could not be undone (see update.log).",
+                                  fs.ExeVersion(Path.Combine(target, "CydeLix.exe")) ?? "unknown");
         return PerformSwap(source, target, UpdateTrust.Default, fs, Thread.Sleep);
     }
 
