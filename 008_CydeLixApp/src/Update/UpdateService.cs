@@ -1045,7 +1045,7 @@ internal sealed class UpdateService : IDisposable
     private async Task TryApplyAsync()
     {
         StagedUpdate staged;
-        bool beginWaiting = false;
+        bool beginWaiting = false, waiting = false;
         lock (_gate)
         {
             if (_state != UpdateState.Ready || _staged is null)
@@ -1059,6 +1059,7 @@ internal sealed class UpdateService : IDisposable
             {
                 beginWaiting = !_waitingForIdle;
                 _waitingForIdle = true;
+                waiting = true;
                 _applyAtUtc = Now + TimeSpan.FromSeconds(5);
                 Rearm();
             }
@@ -1072,7 +1073,7 @@ internal sealed class UpdateService : IDisposable
                 _applyAtUtc = null;
             }
         }
-        if (_waitingForIdle)
+        if (waiting)
         {
             if (beginWaiting)
             {
