@@ -96,7 +96,7 @@ internal sealed class LruCache<TKey, TValue> where TKey : notnull
         var node = _order.Last;
         // If every item behind the front is pinned, the walk ends with Count still above Capacity,
         // so the cache can stay oversized.
-        while (_order.Count > Capacity && node is not null)
+        while (_order.Count > Capacity && node is not null && node != _order.First)
         {
             // The previous node is captured before removal, since a removed node's Previous
             // becomes null.
