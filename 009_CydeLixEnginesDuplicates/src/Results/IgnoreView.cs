@@ -18,9 +18,9 @@ internal static class IgnoreView
     /// </summary>
     public static IReadOnlyList<DuplicateGroup> Apply(IReadOnlyList<DuplicateGroup> groups, IIgnoreList? ignore)
     {
-        // No entries means nothing can skip or protect a file, so the input list is returned as is
-        // without walking it.
-        if (ignore is null || ignore.Entries.Count == 0) return groups;
+        // No list means nothing can skip or protect a file, so the input list is returned as is
+        // without walking it. An empty list is still walked so stored protected flags are cleared.
+        if (ignore is null) return groups;
 
         var withoutAny = new List<DuplicateGroup>(groups.Count);
         var touched = false;
