@@ -87,6 +87,12 @@ public sealed class IgnoreList : IIgnoreList
 
   internal bool ContainsProtectedPathFast(string directory)
   {
+    // While the list cannot be read, every directory counts as holding protected content.
+    if (_loadFailed && Unavailable)
+    {
+      return !string.IsNullOrEmpty(directory);
+    }
+
     ReadOnlySpan<char> dir = IgnorePaths.Prepare(directory, out _);
     // A drive root such as "C:\" is cut to "C:". The stored path keys presumably carry no trailing
     // separator, so the prefix test only works in that form.
@@ -254,6 +260,8 @@ public sealed class IgnoreList : IIgnoreList
 
     lock (_gate)
     {
+      // Any pending reload happens before the working list is taken, so it starts from the file's entries.
+      _ = _loadFailed && Unavailable;
       List<IgnoreEntry> working = _snap.Entries.ToList();
       foreach (IgnoreAddRequest r in normalized)
       {
@@ -318,6 +326,7 @@ public sealed class IgnoreList : IIgnoreList
     IgnoreEntry updated;
     lock (_gate)
     {
+      _ = _loadFailed && Unavailable;
       List<IgnoreEntry> working = _snap.Entries.ToList();
       int at = working.FindIndex(e => string.Equals(e.Id, id, StringComparison.Ordinal));
       if (at < 0)
@@ -346,6 +355,7 @@ public sealed class IgnoreList : IIgnoreList
     List<IgnoreEntry> removed;
     lock (_gate)
     {
+      _ = _loadFailed && Unavailable;
       removed = _snap.Entries.Where(e => wanted.Contains(e.Id)).ToList();
       if (removed.Count == 0)
       {
