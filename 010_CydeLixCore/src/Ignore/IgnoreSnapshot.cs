@@ -69,7 +69,7 @@ internal sealed partial class IgnoreSnapshot
                     _items[ns.ToString()] = bucket = new(StringComparer.OrdinalIgnoreCase);
                 // TryAdd keeps the first entry for a duplicate id within a namespace; later ones
                 // are ignored.
-                bucket.TryAdd(entry.Value, entry);
+                bucket.TryAdd(entry.Value.Trim(), entry);
             }
         }
 
@@ -134,8 +134,7 @@ internal sealed partial class IgnoreSnapshot
         if (_items is null || ns is null || id is null) return null;
 
         if (!_items.TryGetValue(ns, out var bucket)) return null;
-        // Ids are trimmed on lookup but stored as given, so a stored value with surrounding spaces
-        // cannot be found.
+        // Ids are trimmed both when stored and on lookup, so surrounding spaces do not matter.
         return bucket.TryGetValue(id.Trim(), out var entry) ? entry : null;
     }
 
