@@ -20,7 +20,7 @@ public static class LlmResponseParser
     // Whole-line declarations (the normal emission) and anywhere-inline ones; both capture the id.
     private static readonly Regex ActionLine = new(
         @"^\s*ACTION\s*:\s*([\w-]+)\s*$", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
-    private static readonly Regex InlineAction = new(@"ACTION\s*:\s*([\w-]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex InlineAction = new(@"\bACTION\s*:\s*([\w-]+)", RegexOptions.Compiled);
 
     /// <summary>Splits a complete reply into its displayable prose and the validated actions it asked for (deduped, in order).</summary>
     public static (string Text, IReadOnlyList<SuggestedAction> Actions) Parse(string? content, IReadOnlyList<SuggestedAction> offered)
