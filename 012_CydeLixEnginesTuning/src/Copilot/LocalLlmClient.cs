@@ -398,7 +398,7 @@ public sealed class LocalLlmClient
             contentType.Contains("ndjson", StringComparison.OrdinalIgnoreCase))
         {
             // Streams that never send [DONE] still end here when the server closes the connection.
-            while (!reader.EndOfStream)
+            while (true)
             {
                 ct.ThrowIfCancellationRequested();
                 var line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
@@ -498,12 +498,13 @@ public sealed class LocalLlmClient
         await using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         using var reader = new StreamReader(stream, Encoding.UTF8);
 
-        while (!reader.EndOfStream)
+        while (true)
         {
             ct.ThrowIfCancellationRequested();
             var line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
-            // Blank lines between NDJSON objects are skipped; a null from end of stream also lands
-            // here and the loop condition then ends it.
+            if (line is null) break;
+            // Blank lines between NDJSON objects are skipped; a null from end of stream ends the
+            // loop above.
             if (string.IsNullOrWhiteSpace(line)) continue;
 
             try
