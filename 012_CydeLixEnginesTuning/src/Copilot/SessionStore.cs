@@ -178,7 +178,7 @@ public sealed class SessionStore
             try
             {
                 var path = PathFor(id);
-                if (File.Exists(path))
+                if (File.Exists(path) && string.Equals(Path.GetDirectoryName(Path.GetFullPath(path)), Path.GetFullPath(_dir), StringComparison.Ordinal))
                 {
                     File.Delete(path);
                 }
