@@ -395,7 +395,7 @@ public sealed class CleanerSkill : SkillBase
         // Loose .iso, .msi and .exe files in the scanned folder are added when the large-file list
         // missed them. Paths are de-duplicated case-insensitively, and a missing modified time
         // becomes DateTime.MinValue.
-        foreach (var c in f.Folder?.Children.Where(c => c.Kind == "file") ?? Array.Empty<FactNode>())
+        foreach (var c in folderNode?.Children.Where(c => c.Kind == "file") ?? Array.Empty<FactNode>())
             if (c.Name.EndsWith(".iso", StringComparison.OrdinalIgnoreCase) || c.Name.EndsWith(".msi", StringComparison.OrdinalIgnoreCase)
                 || c.Name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                 if (!installers.Any(r => r.Path.Equals(c.Path, StringComparison.OrdinalIgnoreCase)))
@@ -483,7 +483,7 @@ public sealed class CleanerSkill : SkillBase
         if (failed == 0)
         {
             var whole = req.E.Numbers.FirstOrDefault(n => n is >= 1 and < 100000 && n == Math.Floor(n));
-            if (whole > 0) failed = (int)whole;
+            if (whole > 0 && Regex.IsMatch(req.Normalized(), @"\b" + (int)whole + @"(?:\s+\w+){0,2}\s+(?:failures?|failed|errors?|skipped)\b", RegexOptions.IgnoreCase)) failed = (int)whole;
         }
         if (stressed)
         {
@@ -535,7 +535,7 @@ public sealed class CleanerSkill : SkillBase
     private void Run(SkillRequest req, Draft d)
     {
         var f = req.Facts;
-        var (safeBytes, safeCats) = SafeJunk(f.Clean);
+        var (safeBytes, safeCats) = SafeJunk(f.Clean, req.E.Excluded);
 
         var named = req.E.Categories.FirstOrDefault();
         var info = named is null ? null : CategoryKnowledge.Find(named);
