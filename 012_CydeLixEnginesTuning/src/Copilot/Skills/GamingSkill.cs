@@ -65,12 +65,13 @@ public sealed partial class GamingSkill : SkillBase
         var text = req.Normalized();
         var names = ProfileNameRe().Matches(text)
             .Select(m => m.Value.ToLowerInvariant()).ToList();
-        var lastSaid = LastSaysRe().IsMatch(text); // "balanced it is" moves on
+        var said = LastSaysRe().Matches(text);
+        var lastSaid = said.Count > 0; // "balanced it is" moves on
         // A single named profile wins outright; several names win only with a "pick X"/"X it is"
         // phrase, otherwise chat-keeping is checked first and the last-named profile is the
         // fallback. Example: "competitive or streaming? keep discord" picks streaming.
         if (names.Count > 0 && (lastSaid || names.Count == 1))
-            return (names[^1], "the one you asked for");
+            return (lastSaid ? PickedName(said[said.Count - 1]) : names[^1], "the one you asked for");
         // Placed after the explicit-choice check so "balanced it is" still beats a chat mention,
         // and before the multi-name fallback so "competitive vs streaming, discord stays" resolves
         // to streaming.
@@ -84,6 +85,9 @@ public sealed partial class GamingSkill : SkillBase
             return (req.E.Profile!, "the one you asked for");
         return ("competitive", "the most aggressive one");
     }
+
+    private static string PickedName(Match m) =>
+        (m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToLowerInvariant();
 
     // ---- boost / session start / end ----
     private void LiveGamingFacts(SkillRequest req, Draft d)
@@ -124,7 +128,7 @@ public sealed partial class GamingSkill : SkillBase
             d.Action("End the boost and restore everything", "gaming.endBoost", new { }, RiskTier.Safe);
         }
         // Ending a boost the user didn't start: never end what isn't running.
-        else if (Regex.IsMatch(req.Normalized(), @"\b(?:end|stop|finish|cancel|turn off|disable|deactivate|kill|quit|exit|close|undo|revert)\b.*\b(?:boost|session|game mode|gaming mode|it)\b|\bboost (?:off|over|done|ended|finished)\b"))
+        else if (Regex.IsMatch(req.Normalized(), @"\b(?:end|stop|finish|cancel|turn off|disable|deactivate|kill|quit|exit|close|undo|revert)\b(?:(?!\b(?:and|then)\b).)*\b(?:boost|session|game mode|gaming mode|it)\b|\bboost (?:off|over|done|ended|finished)\b"))
         {
             d.Lead("No boost is running right now, so there is nothing to end; everything is already in its normal state.",
                 "Nothing to end: no gaming boost is active at the moment.");
