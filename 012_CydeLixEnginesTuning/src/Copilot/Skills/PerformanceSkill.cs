@@ -222,9 +222,9 @@ public sealed partial class PerformanceSkill : SkillBase
             // Only computed for memory, where total > 0 guarantees live and live.Memory are
             // non-null.
             var pressure = metric == "memory" && total > 0 && 100.0 * (live!.Memory!.UsedBytes) / total > 90;
-            // Chips attach to the first group whose biggest process is Protected, and
+            // Chips attach to the first group whose biggest process is not Protected, and
             // ResolvedProcess follows that group.
-            var head1 = top.FirstOrDefault(g => Protected(g.Biggest));
+            var head1 = top.FirstOrDefault(g => !Protected(g.Biggest));
             if (head1 is not null)
             {
                 d.ResolvedProcess = head1.Name;
