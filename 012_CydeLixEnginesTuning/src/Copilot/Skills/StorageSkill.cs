@@ -600,7 +600,7 @@ public sealed class StorageSkill : SkillBase
         bool hasTarget = req.E.Bytes is not null && !max;
         // With no target, goal is long.MaxValue, which Add can never reach, so every measured step
         // is included.
-        long goal = req.E.Bytes ?? long.MaxValue;
+        long goal = max ? long.MaxValue : req.E.Bytes ?? long.MaxValue;
 
         // A data drive that already has the requested space gets a "nothing to do" answer. The
         // system drive always gets the full plan.
@@ -890,7 +890,7 @@ public sealed class StorageSkill : SkillBase
         if (media > 0) advice.Insert(0, $"Media alone is **{Fmt.B(media)}** on the scanned drive.");
         d.List(advice, priority: 70, maxItems: 2, heading: null);
 
-        var old = (f.OldFiles ?? Array.Empty<FactFile>()).Take(10).ToList();
+        var old = (f.OldFiles ?? Array.Empty<FactFile>()).Where(x => sys is null || x.Path.StartsWith(sys.Letter, StringComparison.OrdinalIgnoreCase)).Take(10).ToList();
         // The archive action needs both old files and a second drive to move them to.
         if (old.Count > 0 && drives.Count > 0)
             d.Action($"Move {Fmt.Count(old.Count, "old file")} ({Fmt.B(old.Sum(x => x.SizeBytes))}) to {drives[0].Letter}:\\Archive", "storage.archive",
