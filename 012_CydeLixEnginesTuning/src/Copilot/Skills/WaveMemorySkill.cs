@@ -85,7 +85,8 @@ namespace CydeLix.Engines.Tuning.Copilot.Skills
                 answer = $"**Yes, at the current rate you would reach the limit in {Minutes(eta)}.** Commit is {Fmt.B(cs.CommitBytes)} of {Fmt.B(cs.CommitLimitBytes)} ({Fmt.Pct(pct)}) and grows about {Rate(f!.SlopeBytesPerMin)}.";
             else if (wantYesNo && pct < 85) answer = $"**Not at the moment:** commit is {Fmt.B(cs.CommitBytes)} of a {Fmt.B(cs.CommitLimitBytes)} limit ({Fmt.Pct(pct)}), {band}.";
             else if (wantYesNo) answer = $"**It could happen:** commit is {Fmt.B(cs.CommitBytes)} of a {Fmt.B(cs.CommitLimitBytes)} limit ({Fmt.Pct(pct)}), {band}.";
-            else answer = $"**Commit charge is {Fmt.B(cs.CommitBytes)} of a {Fmt.B(cs.CommitLimitBytes)} limit ({Fmt.Pct(pct)}), {band}.**";
+            else answer = $"**Commit charge is {Fmt.B(cs.CommitBytes)} of a {Fmt.B(cs.CommitLimitBytes)} limit ({Fmt.Pct(pct)}), {band}.**" +
+                (f?.MinutesToLimit is double left ? $" At the current rate it would reach the limit in {Minutes(left)}, growing about {Rate(f!.SlopeBytesPerMin)}." : "");
             d.Lead(answer, $"**{Fmt.B(cs.CommitBytes)} of {Fmt.B(cs.CommitLimitBytes)} is committed ({Fmt.Pct(pct)}):** {band}.");
 
             // Three cases are distinguished. A forecast with no time means the trend never reaches
