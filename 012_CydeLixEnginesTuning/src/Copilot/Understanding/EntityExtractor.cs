@@ -399,6 +399,7 @@ public sealed class EntityExtractor
             Add(ProcessAliases.TryGetValue(m.Groups[1].Value, out var mapped) ? mapped : m.Groups[1].Value, m.Value, "exe");
 
         // Longest alias first so "msedgewebview2" wins over "msedge" and "steam webhelper" over "steam".
+        var claimed = new List<(int Start, int End)>();
         foreach (var key in ProcessAliases.Keys.OrderByDescending(k => k.Length))
         {
             if (key.Length < 3) continue;                       // never latch onto a 2-letter word like "it" — real Windows process names are 3+ characters
@@ -421,8 +422,14 @@ public sealed class EntityExtractor
             // The lookbehind and lookahead reject neighbouring dots and dashes, so "msedge" does
             // not match inside "msedgewebview2.exe". Only the alias keys in GameWords are tagged
             // as games.
-            if (Regex.IsMatch(q, @"(?<![\w.\-])" + Regex.Escape(key) + @"(?![\w.\-])"))
+            // Text already taken by a longer alias is not matched again by a shorter one inside it.
+            var hits = Regex.Matches(q, @"(?<![\w.\-])" + Regex.Escape(key) + @"(?![\w.\-])").Cast<Match>()
+                .Where(x => !claimed.Any(c => x.Index >= c.Start && x.Index + x.Length <= c.End)).ToList();
+            if (hits.Count > 0)
+            {
+                foreach (var h in hits) claimed.Add((h.Index, h.Index + h.Length));
                 Add(ProcessAliases[key], key, GameWords.Contains(key) ? "game" : "alias");
+            }
         }
         // Unmatched "app called X" phrases are a last resort. Anything that is a command word, a
         // known lexicon term or a common English word is dropped, so "service called the" adds
