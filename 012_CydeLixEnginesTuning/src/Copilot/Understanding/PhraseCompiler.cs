@@ -148,7 +148,7 @@ public static class PhraseCompiler
     private static string Inner(string token)
     {
         // Slot
-        if (token.StartsWith("{") && token.EndsWith("}"))
+        if (token.StartsWith("{") && token.EndsWith("}") && token.IndexOf('}') == token.Length - 1)
         {
             string name = token[1..^1];
             // Resolution order for {x}: a named slot, else the literal word —
