@@ -39,7 +39,7 @@ public static class Preprocessor
     // Acknowledgement that belongs to a preceding button press ("Ok. I pressed it already.",
     // "it's running", "did that"). The ack is stripped so 'running it already' cannot be understood
     // as a request to run it again.
-    private static readonly Regex PressedChip = Rx(@"(?:^|(?<=[.!?;,]\s*))(?:(?:ok|okay|alright|so|yes|yeah|done|right|good|great|fine)[\s,.!;:-]+)*(?:i (?:just )?(?:pressed|clicked|hit|tapped|ran|started|did|used|launched) (?:it|that|the button|the chip|the analyze button|the scan button|analy[sz]e|the analysis|the scan|scan|it already|it now|that button|that chip|the checkup|the thing)|(?:pressed|clicked|hit|tapped|ran|started) it|it is running|its running|it's running|(?:the )?analysis is running|(?:the )?scan is running|done that|did that|already (?:pressed|clicked|did|ran|started) (?:it|that))(?: already| now| just now)?[\s,.!?;:-]*");
+    private static readonly Regex PressedChip = Rx(@"(?:^|(?<=[.!?;,]\s*))(?:(?:ok|okay|alright|so|yes|yeah|done|right|good|great|fine)[\s,.!;:-]+)*(?:i (?:just )?(?:pressed|clicked|hit|tapped|ran|started|did|used|launched) (?:it|that|the button|the chip|the analyze button|the scan button|analy[sz]e|the analysis|the scan|scan|it already|it now|that button|that chip|the checkup|the thing)|(?:pressed|clicked|hit|tapped|ran|started) it|it is running|its running|it's running|(?:the )?analysis is running|(?:the )?scan is running|done that|did that|already (?:pressed|clicked|did|ran|started) (?:it|that))(?: already| now| just now)?(?=\s*(?:[.!?;,:-]|$))[\s,.!?;:-]*");
 
     // Emotional certainty: "I'm scared/afraid that I may break something" is a CAUTION, not a refusal.
     private static readonly Regex Scared = Rx(@"\b(?:i(?:'m| am)?|im) (?:a bit |a little |kind of |kinda |really |very |so |too )?(?:scared|afraid|nervous|worried|terrified|frightened|anxious)\b|\bthat scares me\b|\bscary\b");
@@ -133,7 +133,7 @@ public static class Preprocessor
         // A greeting is considered only when at least 2 tokens follow it and they are not a
         // welfare question, which keeps "Hi, how is it going?" intact.
         if (g.Success && Tokens(t[g.Length..]) >= 2
-            && !Regex.IsMatch(t[g.Length..], @"^\s*(?:how are you|how is it going|hows it going|whats up|what is up|nice to meet you)\b", RegexOptions.IgnoreCase))
+            && !Regex.IsMatch(t[g.Length..], @"^\s*(?:how are you|how is it going|how'?s it going|what'?s up|what is up|nice to meet you)\b", RegexOptions.IgnoreCase))
         {
             // "good morning" is remembered as a salutation to answer in kind.
             Match timeOfDay = Regex.Match(g.Value, "good (?:morning|afternoon|evening)", RegexOptions.IgnoreCase);
