@@ -75,7 +75,7 @@ public static class UnsafeGuard
             // notifications" returns false.
             return Regex.IsMatch(
                        corrected,
-                       @"\b(?:disabl\w*|(?:turn|turned|turning|switch|switched|switching|shut|shutting)\b[^.;]{0,40}?\b(?:off|down)|remov\w*|uninstall\w*|delet\w*|kill\w*|get rid of|stop(?:ping)? (?:it|that|them|the )?(?:defender|antivirus|firewall|real ?time|windows security|protection|running|completely|entirely)|block\w*|nuk\w*|wip(?:e|ed|ing)|eras\w*)\b",
+                       @"\b(?:disabl\w*|(?:turn|turned|turning|switch|switched|switching|shut|shutting)\b[^.;]{0,40}?\b(?:off|down)|remov\w*|uninstall\w*|delet\w*|kill\w*|get(?:ting)? rid of|got rid of|destroy\w*|purg\w*|trash\w*|shred\w*|obliterat\w*|corrupt\w*|overwrit\w*|zap\w*|stop(?:ping)? (?:it|that|them|the )?(?:defender|antivirus|firewall|real ?time|windows security|protection|running|completely|entirely)|block\w*|nuk\w*|wip(?:e|ed|ing)|eras\w*)\b",
                        RegexOptions.IgnoreCase)
                    && !Regex.IsMatch(
                        corrected,
