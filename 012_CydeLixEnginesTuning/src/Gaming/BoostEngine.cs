@@ -110,9 +110,11 @@ public sealed class BoostEngine
             if (memBefore >= 0 && memAfter >= 0) s.FreedMemoryBytes = Math.Max(0, memAfter - memBefore);
             if (s.FreedMemoryBytes > 0)
                 s.Actions.Add($"Freed {FormatBytes(s.FreedMemoryBytes)} of memory");
+            s.Applied.TrySetResult();
         }
         catch (Exception)
         {
+            s.Applied.TrySetResult();
             // A failed start must not leave a half-applied boost behind.
             await EndAsync("failed start").ConfigureAwait(false);
             throw;
@@ -143,6 +145,9 @@ public sealed class BoostEngine
             _session = null;
         }
         if (s == null) return (BoostState.Inactive, null);
+        // An end that arrives while the start is still applying steps waits until it is done, so
+        // every step it records is reversed and its watcher is disposed.
+        await s.Applied.Task.ConfigureAwait(false);
 
         // The watcher is disposed before reversal so no tick adds a priority step after the step
         // list is copied; a tick already running still returns early at line 418 once the session
@@ -545,6 +550,7 @@ public sealed class BoostEngine
         public readonly HashSet<int> SuspendedPids = new();
         public readonly HashSet<int> PrioritizedPids = new();
         public Timer? Watcher;
+        public readonly TaskCompletionSource Applied = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public bool TimerPeriodActive;
         public long FreedMemoryBytes;
         public string? GameExeName;   // image name (no .exe), for FindProcesses("name")
