@@ -282,15 +282,19 @@ internal static class FileOps
             {
                 throw new IOException(source + " contains a folder link (junction or symbolic link) and cannot be moved to another drive.");
             }
+            bool destinationExisted = Directory.Exists(destination);
             try
             {
                 await CopyDirectoryAsync(source, destination, ct).ConfigureAwait(false);
             }
             catch
             {
-                // A copy that dies midway must not leave a plain directory
+                // A copy that dies midway must not leave a directory it created
                 // holding a plausible subset of the original.
-                TryDeleteTree(destination);
+                if (!destinationExisted)
+                {
+                    TryDeleteTree(destination);
+                }
                 throw;
             }
             // The copy is complete and verified. If the removal of the original
@@ -328,6 +332,7 @@ internal static class FileOps
         }
         else
         {
+            bool destinationExisted = File.Exists(destination);
             try
             {
                 await CopyFileVerifiedAsync(source, destination, ct).ConfigureAwait(false);
@@ -336,7 +341,10 @@ internal static class FileOps
             {
                 // Remove the partial or unverified copy; its file handles are
                 // already released at this point.
-                TryDeleteFile(destination);
+                if (!destinationExisted)
+                {
+                    TryDeleteFile(destination);
+                }
                 throw;
             }
             try
