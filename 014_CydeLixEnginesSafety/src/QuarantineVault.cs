@@ -142,11 +142,19 @@ public sealed class QuarantineVault : IQuarantineVault
         {
             // The residue must never be lost: keep it as an entry the UI can purge or rescue.
             entry = NewEntry();
-            AppendManifestLine(batch, entry);
-            // Present is false when the residue is recoverable, so such an entry is listed as not
-            // restorable. Anything else leaves it restorable. The exception is rethrown, so the
-            // caller still sees the failure.
-            _entries[entry.Id] = new VaultEntry { Manifest = entry, Batch = batch, Present = !pm.Recoverable };
+            await batch.Gate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+            try
+            {
+                AppendManifestLine(batch, entry);
+                // Present is false when the residue is recoverable, so such an entry is listed as not
+                // restorable. Anything else leaves it restorable. The exception is rethrown, so the
+                // caller still sees the failure.
+                _entries[entry.Id] = new VaultEntry { Manifest = entry, Batch = batch, Present = !pm.Recoverable };
+            }
+            finally
+            {
+                batch.Gate.Release();
+            }
             throw;
         }
         catch
@@ -157,9 +165,17 @@ public sealed class QuarantineVault : IQuarantineVault
         }
 
         entry = NewEntry();
-        AppendManifestLine(batch, entry);
         var vaultEntry = new VaultEntry { Manifest = entry, Batch = batch, Present = true };
-        _entries[entry.Id] = vaultEntry;
+        await batch.Gate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+        try
+        {
+            AppendManifestLine(batch, entry);
+            _entries[entry.Id] = vaultEntry;
+        }
+        finally
+        {
+            batch.Gate.Release();
+        }
 
         _audit?.Append("safety.quarantine", $"{(isDirectory ? "folder" : "file")} -> {batch.Dir}",
             AuditOutcome.Success, size, default, AuditActor.Service);
