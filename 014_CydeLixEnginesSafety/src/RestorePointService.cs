@@ -244,9 +244,9 @@ public sealed class RestorePointService : IRestorePointService
                 try
                 {
                     var points = await ListInternalAsync(ct, bypassCache: true).ConfigureAwait(false);
-                    // Prefer our normalized description; failing that, the restore point with the
-                    // highest SequenceNumber above the pre-create mark.
-                    created = points.FirstOrDefault(p => string.Equals(p.Description, desc, StringComparison.Ordinal))
+                    // Among points above the pre-create SequenceNumber mark, prefer our normalized
+                    // description; failing that, the one with the highest SequenceNumber.
+                    created = points.FirstOrDefault(p => p.Sequence > before && string.Equals(p.Description, desc, StringComparison.Ordinal))
                               ?? points.Where(p => p.Sequence > before)
                                   .OrderByDescending(p => p.Sequence)
                                   .FirstOrDefault();
