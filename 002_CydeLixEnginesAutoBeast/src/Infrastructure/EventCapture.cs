@@ -42,7 +42,7 @@ public sealed class EventCapture : IDisposable
             // Capped at 256 entries; the oldest is dropped first, so an unmatched flood can push
             // out an event a later wait wanted.
             if (_buffer.Count > 256) _buffer.RemoveAt(0);   // bounded; never unbounded growth
-            // Wakes the current waiter, which then rescans the buffer; a signal already completed
+            // Wakes every current waiter, which then rescans the buffer; a signal already completed
             // is left as it is.
             _signal?.TrySetResult(true);
         }
@@ -61,9 +61,12 @@ public sealed class EventCapture : IDisposable
                 // is still found; the first match is removed so it is consumed once.
                 var index = _buffer.FindIndex(e => match(e.Name, e.Payload));
                 if (index >= 0) { var hit = _buffer[index]; _buffer.RemoveAt(index); return hit; }
-                // A fresh signal each pass; continuations run asynchronously so a waiter does not
-                // resume inside OnEvent while the lock is held.
-                signal = _signal = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                // A fresh signal once the last one fired, shared by every waiter meanwhile;
+                // continuations run asynchronously so a waiter does not resume inside OnEvent
+                // while the lock is held.
+                if (_signal is null || _signal.Task.IsCompleted)
+                    _signal = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                signal = _signal;
             }
             // One deadline spans every pass, so repeated non-matching events cannot extend the
             // total wait beyond the timeout.
