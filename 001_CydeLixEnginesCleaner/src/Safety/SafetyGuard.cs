@@ -154,7 +154,7 @@ public sealed class SafetyGuard
         var ignore = _ignore?.Invoke();
         // The path is tested as both file and directory because its kind is not known here; a
         // match either way refuses it.
-        if (ignore is { Entries.Count: > 0 }
+        if (ignore is not null
             && (ignore.IsProtectedPath(p, isDirectory: false) || ignore.IsProtectedPath(p, isDirectory: true)))
         { why = "on your ignore list"; return true; }
 
@@ -169,8 +169,9 @@ public sealed class SafetyGuard
     public string? IgnoreRefusal(string path, bool isDirectory)
     {
         var ignore = _ignore?.Invoke();
-        // An empty or missing ignore list refuses nothing.
-        if (ignore is not { Entries.Count: > 0 } || string.IsNullOrWhiteSpace(path)) return null;
+        // A missing ignore list refuses nothing. An empty one is still asked, since a list that
+        // could not be read protects everything.
+        if (ignore is null || string.IsNullOrWhiteSpace(path)) return null;
 
         var p = path.TrimEnd('\\');
         if (ignore.IsProtectedPath(p, isDirectory))

@@ -309,7 +309,7 @@ public sealed class Detectors : IDetectorRunner
             var ignore = ctx.Ignore;
             // Directory.Exists is passed so that folder-style ignore entries match only
             // directories.
-            return ignore is { Entries.Count: > 0 } &&
+            return ignore is not null &&
                    ignore.IsProtectedPath(path, Directory.Exists(path));
         }
         catch (Exception ex) {

@@ -81,8 +81,9 @@ internal sealed class ProbeAction : IRemediator
     internal static string? IgnoredTargetReason(Core.Ignore.IIgnoreList ignore, ProbeKind kind,
         IReadOnlyDictionary<string, string> state, string systemDrive)
     {
-        // With no ignore list or an empty one nothing can be protected, so no refusal is possible.
-        if (ignore is null || ignore.Entries.Count == 0) return null;
+        // With no ignore list nothing can be protected, so no refusal is possible. An empty one is
+        // still asked, since a list that could not be read protects everything.
+        if (ignore is null) return null;
         switch (kind)
         {
             case ProbeKind.Hiberfil:
@@ -124,7 +125,7 @@ internal sealed class ProbeAction : IRemediator
         IReadOnlyDictionary<string, string> state)
     {
         // Without a packages entry in the state there is nothing to match against the ignore list.
-        if (ignore is null || ignore.Entries.Count == 0 || !state.TryGetValue("packages", out var packages))
+        if (ignore is null || !state.TryGetValue("packages", out var packages))
             return null;
         // The first protected package refuses the whole step, since the cleanup cannot exclude a
         // single package.

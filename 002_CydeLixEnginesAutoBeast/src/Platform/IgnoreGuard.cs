@@ -12,7 +12,7 @@ public static class IgnoreGuard
     /// </summary>
     public static string? Refusal(IIgnoreList? ignore, string path, bool isDirectory = false)
     {
-        if (ignore is not { Entries.Count: > 0 } || string.IsNullOrWhiteSpace(path)) return null;
+        if (ignore is null || string.IsNullOrWhiteSpace(path)) return null;
         var p = path.TrimEnd('\\');
         if (ignore.IsProtectedPath(p, isDirectory))
         {
