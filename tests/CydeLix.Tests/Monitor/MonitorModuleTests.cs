@@ -58,6 +58,14 @@ public class MonitorModuleTests
             var loaded = await services.Router.InvokeAsync<AlertRule[]>("monitor.alerts.get");
             Assert.Equal(["cpu", "CPU-1"], loaded!.Select(r => r.Id));
         }
+
+        // A file that no longer parses gives the defaults for now but stays as the user left it.
+        var file = Path.Combine(services.Paths.Root, "alerts.json");
+        File.WriteAllText(file, "[{\"id\": \"cpu\",");
+        var (_, third) = Start(services);
+        using (third)
+            Assert.Contains((await services.Router.InvokeAsync<AlertRule[]>("monitor.alerts.get"))!, r => r.Id == "temp-high");
+        Assert.Equal("[{\"id\": \"cpu\",", File.ReadAllText(file));
     }
 
     [Fact]
