@@ -45,5 +45,18 @@ public class IgnoreListTests
         File.WriteAllText(broken, "{ not json");
         Assert.Equal(IgnoreInside.Clear, new IgnoreList(broken).CheckInside("C:\\Anything"));
         Assert.False(File.Exists(broken));
+
+        // A file held by another program protects everything; a change once it reads again keeps its entries.
+        var held = Path.Combine(dir, "held.json");
+        new IgnoreList(held).Add(new IgnoreAddRequest { Kind = IgnoreKind.Program, Value = "obs64" });
+        IgnoreList late;
+        using (File.Open(held, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            late = new IgnoreList(held);
+            Assert.True(late.IsProtectedPath("C:\\Anything", false));
+        }
+        Thread.Sleep(2100);
+        late.Add(new IgnoreAddRequest { Kind = IgnoreKind.Program, Value = "steam" });
+        Assert.Equal(2, new IgnoreList(held).Entries.Count);
     }
 }
