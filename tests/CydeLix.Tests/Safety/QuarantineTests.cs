@@ -56,6 +56,17 @@ public class QuarantineTests
     }
 
     [Fact]
+    public async Task A_move_to_another_drive_onto_a_taken_path_leaves_what_was_there()
+    {
+        var dir = TempDir();
+        var source = Write(dir, "a.txt", "moving");
+        var taken = Write(dir, "b.txt", "mine");
+
+        await Assert.ThrowsAnyAsync<IOException>(() => FileOps.MoveByCopyAsync(source, taken, false, default));
+        Assert.Equal(("moving", "mine"), (File.ReadAllText(source), File.ReadAllText(taken)));
+    }
+
+    [Fact]
     public async Task Protected_paths_the_vault_and_volume_roots_are_refused()
     {
         var (services, _) = Start();
