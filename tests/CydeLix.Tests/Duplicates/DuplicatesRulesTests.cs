@@ -89,4 +89,17 @@ public class DuplicatesRulesTests
         Assert.Equal([0, 1, 2], Assert.Single(groups));
         Assert.Equal((100, 75, 0), (DHash.Similarity(DHash.Distance(7, 7)), DHash.Similarity(16), DHash.Similarity(64)));
     }
+
+    [Fact]
+    public void A_new_scan_is_kept_when_every_older_one_is_still_running()
+    {
+        var evicted = new List<string>();
+        var sessions = new LruCache<string, string>(1, isPinned: s => s == "running", onEvict: evicted.Add);
+
+        sessions.Set("a", "running");
+        sessions.Set("b", "new");
+
+        Assert.Equal(["new", "running"], sessions.Values);
+        Assert.Empty(evicted);
+    }
 }
