@@ -15,7 +15,7 @@ public enum TempSource { Wmi, Nvidia, Amd, Estimate }
 public enum GpuVendor { Nvidia, Amd, Intel, Other }
 
 /// <summary>
-/// IN-006 — alert/notification system. The user defines guardrail rules (a metric, a threshold, a sustained time);
+/// The alert/notification system. The user defines guardrail rules (a metric, a threshold, a sustained time);
 /// <see cref="Alerts.AlertEvaluator"/> checks them against each tick's metrics and returns the breaches to deliver.
 /// </summary>
 public enum AlertMetric { Cpu, Memory, Gpu, DiskActive, Temp, FreeSpace, Network }

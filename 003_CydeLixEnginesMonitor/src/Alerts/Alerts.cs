@@ -61,7 +61,7 @@ public sealed class AlertEvaluator
 	public IReadOnlyList<AlertRule> Rules { get { lock (_gate) return _state.Values.Select(s => s.Rule).ToList(); } }
 
 	/// <summary>
-	/// Replaces the rule set, preserving each surviving rule's breach/cooldown state by id (rule management — IN-006 — edits a rule without
+	/// Replaces the rule set, preserving each surviving rule's breach/cooldown state by id (rule management edits a rule without
 	/// resetting anyone else). An unknown/changed rule starts clean.
 	/// </summary>
 	public void SetRules(IReadOnlyList<AlertRule> rules)
@@ -354,7 +354,7 @@ public static class AlertRules
 		}
 		catch (Exception e)
 		{
-			// A corrupt file falls back to the defaults rather than leaving the engine with NO rules (IN-006).
+			// A corrupt file falls back to the defaults rather than leaving the engine with NO rules.
 			Log.Warn($"Alert rules could not be read ({e.Message}); using defaults.");
 			return Defaults();
 		}

@@ -15,7 +15,7 @@ internal sealed record StartupProbe(bool Enabled, ForeignStartupEntry? Foreign);
 /// <summary>One value out of a registry key, with the hive it lives in.</summary>
 internal sealed record RunValue(RegistryRoot Root, string Name, string Command);
 
-/// <summary>The real registry (ADR-008).</summary>
+/// <summary>The real registry.</summary>
 internal sealed class WindowsRegistry : IRegistryAccess
 {
     /// <summary>

@@ -5,7 +5,7 @@ namespace CydeLix.Engines.Duplicates.Results;
 
 /// <summary>
 /// Folds persisted <see cref="IIgnoreList"/> state into the classification a stored result was built
-/// with (issue #11) — applied at read time by <see cref="DuplicatesModule"/> and drives, so a rule added,
+/// with, applied at read time by <see cref="DuplicatesModule"/> and drives, so a rule added,
 /// removed, or toggled between scans changes what these calls show without re-running the scan.
 /// A skipped file leaves its parent group; a file's protected flag follows the current rules.
 /// Groups whose membership is unchanged come back untouched.

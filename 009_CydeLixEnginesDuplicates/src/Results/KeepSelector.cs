@@ -5,7 +5,7 @@ using CydeLix.Engines.Duplicates.Internal;
 
 namespace CydeLix.Engines.Duplicates.Results;
 
-/// <summary>Picks which file of a group survives, per <see cref="KeepStrategy"/> (issue #9).</summary>
+/// <summary>Picks which file of a group survives, per <see cref="KeepStrategy"/>.</summary>
 /// <remarks>
 /// The default strategy honours a file already flagged <see cref="DuplicateFile.SuggestedKeep"/>.
 /// The shared tie-break prefers stable locations over transient scratch ones, then the shorter
@@ -56,7 +56,7 @@ internal static class KeepSelector
         Pool(files as IReadOnlyList<DuplicateFile> ?? files.ToList()).OrderBy(f => f, SuggestedOrder).First();
 
     /// <summary>
-    /// The files a group's keeper is chosen from (#68). When any file is protected, the keeper is
+    /// The files a group's keeper is chosen from. When any file is protected, the keeper is
     /// chosen among the protected ones, so a protected copy is never the one picked for removal;
     /// otherwise every file is a candidate.
     /// </summary>

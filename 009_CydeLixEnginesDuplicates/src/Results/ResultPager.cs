@@ -5,7 +5,7 @@ using System.Linq;
 namespace CydeLix.Engines.Duplicates.Results;
 
 /// <summary>
-/// The read API over a finished scan's groups (issue #9): filter by <see cref="DuplicateKind"/>,
+/// The read API over a finished scan's groups: filter by <see cref="DuplicateKind"/>,
 /// sort, and page — pulled out of <see cref="DuplicatesModule"/> so it is unit-testable and the
 /// scanner stays an adapter. Default sort is wasted bytes (largest savings first), ties broken by
 /// file count, matching the issue example <c>kind=exact&amp;sort=wasted&amp;limit=20</c>.
