@@ -1,102 +1,136 @@
-using System.Text.RegularExpressions;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace CydeLix.App.Update;
 
 /// <summary>
-/// NotesSigned is only set on the UpToDate and Newer verdicts. A rejection always leaves it false.
+/// Verifies update manifests against embedded public keys.
 /// </summary>
-internal sealed record UpdateDecision(UpdateVerdict Verdict, string? Reason = null, bool NotesSigned = false);
-
-/// <summary>
-/// Checks a manifest against the signature and the release conventions (version shape,
-/// archive name, size, checksum) and compares its version with the installed one.
-/// </summary>
-internal static class UpdatePolicy
+internal static class UpdateTrust
 {
-    /// <summary>
-    /// This is 250 MiB (250 × 1,048,576).
-    /// </summary>
-    public const long MaxZipBytes = 262_144_000;
+    /// <summary>Algorithm the manifests are signed with.</summary>
+    public const string Algorithm = "ecdsa-p256-sha256";
 
     /// <summary>
-    /// This allows exactly three numeric parts with 1–5 digits each, so a fourth part or a suffix
-    /// such as "-beta" is refused.
+    /// Identifier of the signing key pair named by <see cref="PublicKeyBase64"/>.
     /// </summary>
-    private static readonly Regex VersionPattern = new(@"^\d{1,5}\.\d{1,5}\.\d{1,5}$", RegexOptions.CultureInvariant);
-    private static readonly Regex Sha256Pattern = new("^[0-9a-fA-F]{64}$", RegexOptions.CultureInvariant);
+    public const string KeyId = "cc-090b5061";
 
-    public static bool TryParseVersion(string? text, out Version version)
+    /// <summary>
+    /// DER SubjectPublicKeyInfo for the P-256 key.
+    /// </summary>
+    public const string PublicKeyBase64 =
+        "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEPbmVdnggVQZMsd96uYEwXa/FlavcJod8cUzdsZXCyIcFF6bjku+st4kU0GLf2yuKjjQ4Yr/cq9rsA+CvBkixzg==";
+
+    /// <summary>
+    /// Backup public keys the client also trusts, reserving the ability to
+    /// rotate signing to a second key pair without shipping a new build.
+    /// </summary>
+    public static readonly IReadOnlyList<(string KeyId, string PublicKeyBase64)> BackupKeys =
+    [
+        ("cc-7dda1d7f", "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEZg+vw2wfxNlz8o+SMD/JNaVSzJ17LgL8qV8FzARUFDSZZgvK+TwbS2LR3CkAJP6QGE2I0W0EbceEuFNC76PTNA=="),
+    ];
+
+    /// <summary>Verifier holding every embedded trusted key.</summary>
+    public static UpdateVerifier Default { get; } = new(
+        [(KeyId, PublicKeyBase64), .. BackupKeys]);
+}
+
+/// <summary>Verifies update manifests against a set of embedded public keys.</summary>
+internal sealed class UpdateVerifier
+{
+    /// <summary>Id used in new signatures (the first embedded key).</summary>
+    public string KeyId { get; }
+
+    /// <summary>Verifier trusting a single key pair.</summary>
+    public UpdateVerifier(string publicKeyBase64, string keyId)
+        : this([(keyId, publicKeyBase64)])
     {
-        version = new Version(0, 0, 0);
-        // The regex gates the text first, so Version.TryParse only ever sees major.minor.patch. On
-        // failure, version is left as 0.0.0.
-        return text != null && VersionPattern.IsMatch(text) && Version.TryParse(text, out version);
     }
 
-    public static int Compare(string left, string right)
-        => ToVersion(left).CompareTo(ToVersion(right));
+    /// <summary>
+    /// Ordinal keys, so key ids must match the manifest's exactly; a repeated id in the constructor
+    /// list keeps the later key.
+    /// </summary>
+    private readonly Dictionary<string, byte[]> _keys = new(StringComparer.Ordinal);
 
-    internal static Version ToVersion(string? s)
+    /// <summary>Verifier that accepts any of several embedded key pairs.</summary>
+    /// <param name="keys">(KeyId, DER SubjectPublicKeyInfo, Base64), non-empty.</param>
+    public UpdateVerifier(
+        IReadOnlyList<(string KeyId, string PublicKeyBase64)> keys)
     {
-        if (string.IsNullOrWhiteSpace(s))
+        if (keys.Count == 0)
         {
-            return new Version(0, 0, 0);
+            throw new ArgumentException("At least one trusted key is required.", nameof(keys));
         }
 
-        // Only the leading digits and dots are kept, so "1.5.92-beta" compares as 1.5.92. Missing
-        // parts (-1 in Version) become 0, so "1.5" equals "1.5.0". Anything unparseable ranks as
-        // 0.0.0, below every real version.
-        return Version.TryParse(new string(s.Trim().TakeWhile(c => char.IsAsciiDigit(c) || c == '.').ToArray()), out var v)
-            ? new Version(Math.Max(v.Major, 0), Math.Max(v.Minor, 0), Math.Max(v.Build, 0))
-            : new Version(0, 0, 0);
+        foreach (var (keyId, spkiBase64) in keys)
+        {
+            _keys[keyId] = Convert.FromBase64String(spkiBase64);
+        }
+
+        // The first entry is the primary key used by VerifyPayload without a key id.
+        KeyId = keys[0].KeyId;
     }
 
-    /// <summary>The archive's file name for a version.</summary>
-    public static string ExpectedFileName(string version) => $"CydeLix-{version}-win-x64.zip";
-
-    public static UpdateDecision Evaluate(UpdateManifest m, string currentVersion, UpdateVerifier verifier)
+    /// <summary>True when the manifest is signed by a trusted private key.</summary>
+    public bool Verify(UpdateManifest manifest)
     {
-        // The signature is checked before the shape rules, so every later check reads only values
-        // that were signed.
-        if (!verifier.Verify(m))
+        try
         {
-            return new UpdateDecision(UpdateVerdict.Rejected,
-                "The signature does not verify with the built-in key (or the manifest is unsigned).");
-        }
+            if (!string.Equals(manifest.SignatureAlgorithm, UpdateTrust.Algorithm, StringComparison.Ordinal))
+            {
+                return false;
+            }
 
-        if (!TryParseVersion(m.Version, out _))
+            // Only formats 1 and 2 are accepted; others fail before any key lookup.
+            if (manifest.Format is < 1 or > 2)
+            {
+                return false;
+            }
+
+            if (!_keys.TryGetValue(manifest.KeyId, out var spki))
+            {
+                return false;
+            }
+
+            return VerifyPayload(manifest.CanonicalPayload(), manifest.Signature, spki);
+        }
+        catch
         {
-            return new UpdateDecision(UpdateVerdict.Rejected,
-                $"The version \"{m.Version}\" is not major.minor.patch.");
+            return false;
         }
-
-        // The file name is part of the signature; it must also be exactly the name the
-        // version implies, so a signed manifest cannot point at another release's archive.
-        if (!string.Equals(m.File, ExpectedFileName(m.Version), StringComparison.Ordinal))
-        {
-            return new UpdateDecision(UpdateVerdict.Rejected,
-                $"The file name \"{m.File}\" is not {ExpectedFileName(m.Version)}.");
-        }
-
-        // A zero or negative size is refused, as is anything above MaxZipBytes.
-        if (m.Bytes <= 0 || m.Bytes > MaxZipBytes)
-        {
-            return new UpdateDecision(UpdateVerdict.Rejected,
-                $"The size {m.Bytes} bytes is outside {1} byte to {MaxZipBytes} bytes.");
-        }
-
-        if (!Sha256Pattern.IsMatch(m.Sha256))
-        {
-            return new UpdateDecision(UpdateVerdict.Rejected, "The checksum is not a SHA-256 hex string.");
-        }
-
-        // Whether the notes about to be shown are covered by the signature.
-        var notesSigned = m.NotesAreSigned;
-        // An equal or older version is reported as UpToDate, so a signed older manifest never
-        // triggers a downgrade.
-        return Compare(m.Version, currentVersion) <= 0
-            ? new UpdateDecision(UpdateVerdict.UpToDate, NotesSigned: notesSigned)
-            : new UpdateDecision(UpdateVerdict.Newer, NotesSigned: notesSigned);
     }
 
+    /// <summary>Verifies an arbitrary canonical payload against the primary key.</summary>
+    public bool VerifyPayload(string payload, string signatureBase64)
+    {
+        // Throws KeyNotFoundException never here, since the constructor always stores the primary
+        // id; only the primary key is tried.
+        return VerifyPayload(payload, signatureBase64, _keys[KeyId]);
+    }
+
+    private static bool VerifyPayload(string payload, string signatureBase64, byte[] spki)
+    {
+        try
+        {
+            var sig = Convert.FromBase64String(signatureBase64);
+            // 64 bytes is the fixed r||s form for P-256; DER-encoded signatures are rejected.
+            if (sig.Length != 64)
+            {
+                return false;
+            }
+
+            using var ecdsa = ECDsa.Create();
+            ecdsa.ImportSubjectPublicKeyInfo(spki, out _);
+
+            // UTF-8 without a byte order mark, so the signed bytes match exactly.
+            var data = new UTF8Encoding(false).GetBytes(payload);
+            return ecdsa.VerifyData(data, sig, HashAlgorithmName.SHA256);
+        }
+        catch
+        {
+            return false;
+        }
+    }
 }
