@@ -526,8 +526,9 @@ public sealed class Executor
         int? days = detection.State.TryGetValue("recentUpdateDays", out var s) && int.TryParse(s, out var v) ? v : null;
         // The window blocks when the newer of the fresh query and what detection saw is under
         // 10 days; e.g. detection 12, query 3 blocks, and so does detection 2, query 3.
-        if (gates.RecentUpdateDays() is { } queried && Math.Min(queried, days ?? queried) < Planner.UpdateRollbackDays)
-            return Planner.RecentUpdateReason(Math.Min(queried, days ?? queried));
+        if (gates.RecentUpdateDays() is { } queried && Math.Min(queried, days ?? queried) is var newest
+            && newest < Planner.UpdateRollbackDays)
+            return Planner.RecentUpdateReason(newest);
         return null;
     }
 
