@@ -114,9 +114,9 @@ internal sealed class GpuAdapterCatalog
         foreach (var w in wmi)
         {
             // Match on name (the most robust key we have across OS versions).
-            var dxgiHit = dxgi.FirstOrDefault(d => string.Equals(d.Name, w.Name, StringComparison.OrdinalIgnoreCase)
-                                                   && !merged.Any(r => r.Luid is not null && r.Luid == d.Luid))
-                          ?? dxgi.FirstOrDefault(d => string.Equals(d.Name, w.Name, StringComparison.OrdinalIgnoreCase));
+            // A row whose LUID an earlier card of the same model took is used only as a fallback.
+            var named = dxgi.Where(d => string.Equals(d.Name, w.Name, StringComparison.OrdinalIgnoreCase)).ToList();
+            var dxgiHit = named.FirstOrDefault(d => !merged.Any(r => r.Luid is not null && r.Luid == d.Luid)) ?? named.FirstOrDefault();
 
             long? vram = dxgiHit?.VramBytes;
             // VRAM falls through three sources in order: the DirectX row, then the class-registry
