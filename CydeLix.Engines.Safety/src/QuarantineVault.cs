@@ -142,19 +142,10 @@ public sealed class QuarantineVault : IQuarantineVault
         {
             // The residue must never be lost: keep it as an entry the UI can purge or rescue.
             entry = NewEntry();
-            await batch.Gate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
-            try
-            {
-                AppendManifestLine(batch, entry);
-                // Present is false when the residue is recoverable, so such an entry is listed as not
-                // restorable. Anything else leaves it restorable. The exception is rethrown, so the
-                // caller still sees the failure.
-                _entries[entry.Id] = new VaultEntry { Manifest = entry, Batch = batch, Present = !pm.Recoverable };
-            }
-            finally
-            {
-                batch.Gate.Release();
-            }
+            // Present is false when the residue is recoverable, so such an entry is listed as not
+            // restorable. Anything else leaves it restorable. The exception is rethrown, so the
+            // caller still sees the failure.
+            await RecordAsync(new VaultEntry { Manifest = entry, Batch = batch, Present = !pm.Recoverable }).ConfigureAwait(false);
             throw;
         }
         catch
@@ -166,16 +157,7 @@ public sealed class QuarantineVault : IQuarantineVault
 
         entry = NewEntry();
         var vaultEntry = new VaultEntry { Manifest = entry, Batch = batch, Present = true };
-        await batch.Gate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
-        try
-        {
-            AppendManifestLine(batch, entry);
-            _entries[entry.Id] = vaultEntry;
-        }
-        finally
-        {
-            batch.Gate.Release();
-        }
+        await RecordAsync(vaultEntry).ConfigureAwait(false);
 
         _audit?.Append("safety.quarantine", $"{(isDirectory ? "folder" : "file")} -> {batch.Dir}",
             AuditOutcome.Success, size, default, AuditActor.Service);
@@ -523,6 +505,24 @@ public sealed class QuarantineVault : IQuarantineVault
     };
 
     /// <summary>Appends one entry to the batch's manifest.</summary>
+    /// <summary>
+    /// Appends the entry's manifest line and indexes it under the batch gate, so a restore or purge
+    /// rewriting the same manifest cannot drop the new line.
+    /// </summary>
+    private async Task RecordAsync(VaultEntry entry)
+    {
+        await entry.Batch.Gate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+        try
+        {
+            AppendManifestLine(entry.Batch, entry.Manifest);
+            _entries[entry.Manifest.Id] = entry;
+        }
+        finally
+        {
+            entry.Batch.Gate.Release();
+        }
+    }
+
     private void AppendManifestLine(Batch batch, QuarantineManifestEntry entry)
     {
         // The folder is created on the first move, not when the batch is opened, and a failed move
