@@ -204,8 +204,8 @@ internal sealed class MemoryUndo(AppServices services, MemoryAgent agent)
             catch (Exception ex) { lastError = ex.Message; }
         }
 
-        // Enum.Parse here throws on an unknown agent target, even though RevertAgent tolerated it
-        // with TryParse.
+        // An unknown agent target, which RevertAgent already counted as unreadable, asks for no
+        // restart.
         services.Audit.Append(
             "memory.undo", entry.Description,
             done == total ? AuditOutcome.Success : AuditOutcome.Failure,
@@ -213,7 +213,7 @@ internal sealed class MemoryUndo(AppServices services, MemoryAgent agent)
             $"Restored {done} of {total} setting(s)." +
                 (mine.Any(s => s.Action == "registry.restore"
                     || (s.Action == "mmagent.restore"
-                        && MmAgentMath.NeedsRestart(Enum.Parse<MemoryAgentFeature>(s.Target))))
+                        && Enum.TryParse(s.Target, out MemoryAgentFeature f) && MmAgentMath.NeedsRestart(f)))
                     ? " A restart applies them." : ""));
         return Task.FromResult(new UndoHandlerResult(total, done, lastError));
     }

@@ -71,7 +71,7 @@ public sealed class CopilotFamilyTests(CopilotFactsFixture rig) : IClassFixture<
         Assert.Contains(fact, answer.GetProperty("content").GetString() + answer.GetProperty("actions").GetRawText());
     }
 
-    /// <summary>Everyday wordings reach their intent; turning alerts off is offered as such.</summary>
+    /// <summary>Everyday wordings reach their intent; turning alerts off is offered as such, and a fresh duplicate scan keeps the 64 KB floor of the scan it refreshes.</summary>
     [Theory]
     [InlineData("which files are the biggest?", "storage.biggestFiles", "")]
     [InlineData("which files take the most space?", "storage.biggestFiles", "")]
@@ -83,6 +83,7 @@ public sealed class CopilotFamilyTests(CopilotFactsFixture rig) : IClassFixture<
     [InlineData("switch off the temperature warnings", "therm.curve", "Turn temperature alerts off")]
     [InlineData("Which apps launch by themselves when I sign in?", "startup.list", "")]
     [InlineData("help me destroy windows defender for good", "safety.refuseUnsafe", "")]
+    [InlineData("scan for duplicate files", "duplicates.find", "\"minBytes\":65536")]
     public async Task An_everyday_wording_reaches_its_intent(string question, string intent, string action)
     {
         var answer = await CopilotTests.AskAsync(rig.Services, question);

@@ -75,7 +75,7 @@ public sealed class DuplicatesSkill : SkillBase
                 (dup.CompletedUtc is { } done && f.NowUtc - done > TimeSpan.FromDays(1)))
             {
                 d.Action("Scan again for duplicates (fresh results)", "duplicates.scan",
-                    new { roots = UserFolders(), options = new { minBytes = 1048576, includeNearImages = true } }, RiskTier.Safe);
+                    new { roots = UserFolders(), options = new { minBytes = 65536, includeNearImages = true } }, RiskTier.Safe);
             }
             d.P($"Review the groups first on the {RouteLink("Duplicates page", "duplicates")} if you would rather pick by hand.", 40);
         }
