@@ -71,7 +71,7 @@ public sealed class CopilotFamilyTests(CopilotFactsFixture rig) : IClassFixture<
         Assert.Contains(fact, answer.GetProperty("content").GetString() + answer.GetProperty("actions").GetRawText());
     }
 
-    /// <summary>Everyday wordings reach their intent; turning alerts off is offered as such, and a fresh duplicate scan keeps the 64 KB floor of the scan it refreshes.</summary>
+    /// <summary>Everyday wordings reach their intent; turning alerts off is offered as such, and a fresh duplicate scan keeps the module's 64 KB default floor.</summary>
     [Theory]
     [InlineData("which files are the biggest?", "storage.biggestFiles", "")]
     [InlineData("which files take the most space?", "storage.biggestFiles", "")]
